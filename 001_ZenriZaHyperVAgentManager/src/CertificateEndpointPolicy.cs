@@ -1,0 +1,32 @@
+using System;
+using System.Text.Json.Nodes;
+
+namespace ZenriZa.HyperV.Agent.Manager;
+
+public static class CertificateEndpointPolicy
+{
+    // THE CERTIFICATE PUBLIC HOSTNAME AND THE BOUND LISTENER INTENTIONALLY
+    // STAY SEPARATE, SO A PUBLIC HOSTNAME CAN BE ADVERTISED WHILE THE
+    // LISTENER KEEPS THE SAME HTTPS PORT.
+    public static string PublicUrl(JsonObject agent, string bindUrl)
+    {
+        var configured = agent["CertificatePublicUrl"]?.GetValue<string>();
+        if (string.IsNullOrWhiteSpace(configured))
+            return bindUrl;
+        Uri endpoint;
+        // ONLY SCHEME, HOST AND PORT MAY BE SET; AN ABSOLUTE PATH OF "/" MEANS NO PATH WAS GIVEN.
+        if (!Uri.TryCreate(configured, UriKind.Absolute, out endpoint)
+            || endpoint.Scheme != Uri.UriSchemeHttps
+            || endpoint.UserInfo.Length != 0
+            || endpoint.AbsolutePath != "/"
+            || endpoint.Query.Length != 0
+            || endpoint.Fragment.Length != 0)
+            throw new InvalidOperationException("证书对外地址必须是 HTTPS 域名或 IP 源地址，不能含路径或凭据。");
+        Uri binding;
+        if (!Uri.TryCreate(bindUrl, UriKind.Absolute, out binding)
+            || binding.Scheme != Uri.UriSchemeHttps
+            || binding.Port != endpoint.Port)
+            throw new InvalidOperationException("域名证书模式下，监听地址必须保持 HTTPS，端口须与证书对外地址一致。");
+        return endpoint.GetLeftPart(UriPartial.Authority).TrimEnd('/');
+    }
+}

@@ -1,0 +1,9 @@
+using ZenriZa.Shared.Constants;
+using ZenriZa.Shared.Helpers;
+
+namespace ZenriZa.HyperV.Agent.Services;
+
+/// <summary>
+/// Health and operational status of a single volume, identified by its drive letter.
+/// </summary>
+public sealed record VolumeHealthInfo(string DriveLetter, string HealthStatus, string OperationalStatus);
