@@ -1,0 +1,194 @@
+# ZenriZa provisioning worker (Agent:ProvisionScriptPath), run by PowerShellProvisioner.
+# stdin: one ProvisionEnvelope {order, runtime} as camelCase JSON. It creates the order's Windows VM
+# on this Hyper-V host: the system VHD copied from the template and checked against
+# runtime.templateSha256, the VM with its CPU, memory, generation and secure boot, one network
+# adapter per NIC on its mapped switch and VLAN, the data disks; then it starts the VM and waits for
+# the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
+# On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
+# exits 1. Written for Windows PowerShell 5.1.
+
+$ErrorActionPreference = 'Stop'
+$ProgressPreference = 'SilentlyContinue'
+$utf8 = New-Object System.Text.UTF8Encoding($false)
+[Console]::InputEncoding = $utf8
+[Console]::OutputEncoding = $utf8
+
+$secrets = @()
+$rollbackOnFailure = $false
+$moduleLoaded = $false
+$stage = 'reading_request'
+$progress = 0
+
+function Step([string]$Name, [int]$Percent, [string]$Message) {
+    $script:stage = $Name
+    $script:progress = $Percent
+    Write-ZenriZaProgress -Stage $Name -Progress $Percent -Message $Message
+}
+
+# Creates a directory; when this run made it, a failed run removes it with all it holds.
+function Initialize-Directory([string]$Path) {
+    if (Test-Path -LiteralPath $Path) { return }
+    New-Item -ItemType Directory -Path $Path -Force | Out-Null
+    Register-ZenriZaRollback -Description "remove directory $Path" -ArgumentList $Path -Action {
+        param($directory)
+        if (Test-Path -LiteralPath $directory) { Remove-Item -LiteralPath $directory -Recurse -Force -ErrorAction Stop }
+    }
+}
+
+function Register-FileRollback([string]$Path) {
+    Register-ZenriZaRollback -Description "remove file $Path" -ArgumentList $Path -Action {
+        param($file)
+        if (Test-Path -LiteralPath $file) { Remove-Item -LiteralPath $file -Force -ErrorAction Stop }
+    }
+}
+
+try {
+    $envelope = [Console]::In.ReadToEnd() | ConvertFrom-Json
+    $order = $envelope.order
+    $runtime = $envelope.runtime
+    if (-not $order -or -not $runtime) { throw 'PROVISION_ENVELOPE_INVALID: stdin must hold a ProvisionEnvelope with order and runtime.' }
+    $secrets = @([string]$order.adminPassword)
+    $rollbackOnFailure = [bool]$runtime.rollbackOnFailure
+    Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
+    $moduleLoaded = $true
+    Import-Module Hyper-V -ErrorAction Stop
+
+    Step 'validating' 5 'Checking the order against this host.'
+    if ([string]$runtime.guestOs -ne 'windows') { throw "GUEST_OS_UNSUPPORTED: this worker creates Windows guests; the template's guest OS is '$($runtime.guestOs)'." }
+    $orderId = [string]$order.orderId
+    if (-not $orderId -or $orderId -in @('.', '..') -or $orderId.IndexOfAny([char[]]([IO.Path]::GetInvalidFileNameChars() + [char[]]'/\')) -ge 0) {
+        throw "ORDER_ID_INVALID: '$orderId' cannot name a folder."
+    }
+    $vmName = [string]$order.hostname
+    $nicPlan = @()
+    foreach ($nic in @($order.nics | Where-Object { $null -ne $_ })) {
+        $mapped = @($runtime.nics | Where-Object { $null -ne $_ -and [string]$_.networkId -eq [string]$nic.networkId }) | Select-Object -First 1
+        if (-not $mapped) { throw "NIC_NETWORK_UNMAPPED: network '$($nic.networkId)' of adapter '$($nic.adapterName)' has no switch on this host." }
+        $nicPlan += [pscustomobject]@{ Order = $nic; Runtime = $mapped }
+    }
+    if ($nicPlan.Count -eq 0) { throw 'NIC_REQUIRED: the order has no network adapter.' }
+    if (Get-VM -Name $vmName -ErrorAction SilentlyContinue) { throw "VM_ALREADY_EXISTS: a virtual machine named '$vmName' already exists on this host." }
+
+    $systemDirectory = Join-Path $runtime.vhdRoot $orderId
+    $systemVhd = Join-Path $systemDirectory ('system' + [IO.Path]::GetExtension([string]$runtime.templatePath))
+    $dataRoot = if ($runtime.dataVhdRoot) { [string]$runtime.dataVhdRoot } else { [string]$runtime.vhdRoot }
+    $dataDirectory = Join-Path $dataRoot $orderId
+    $vmPath = Join-Path $runtime.vmRoot $orderId
+    if (Test-Path -LiteralPath $systemVhd) { throw "SYSTEM_VHD_EXISTS: '$systemVhd' already exists." }
+
+    Step 'system_disk_copy' 10 'Copying the template to the system disk.'
+    Initialize-Directory $systemDirectory
+    Register-FileRollback $systemVhd
+    Copy-Item -LiteralPath $runtime.templatePath -Destination $systemVhd -ErrorAction Stop
+    # The template is kept read-only and the copy inherits that; the VM writes to its disk.
+    (Get-Item -LiteralPath $systemVhd).IsReadOnly = $false
+
+    Step 'template_verify' 25 'Checking the SHA-256 of the system disk against the template catalog.'
+    Assert-ZenriZaSha256 -Path $systemVhd -ExpectedSha256 ([string]$runtime.templateSha256)
+
+    Step 'system_disk_resize' 35 "Sizing the system disk to $($order.diskGb) GB."
+    $systemBytes = [int64]$order.diskGb * 1GB
+    $templateBytes = [int64](Get-VHD -Path $systemVhd -ErrorAction Stop).Size
+    if ($templateBytes -gt $systemBytes) { throw "SYSTEM_DISK_TOO_SMALL: the template's disk is $templateBytes bytes, more than the $($order.diskGb) GB ordered." }
+    if ($templateBytes -lt $systemBytes) { Resize-VHD -Path $systemVhd -SizeBytes $systemBytes -ErrorAction Stop }
+
+    Step 'vm_create' 45 "Creating virtual machine $vmName."
+    Initialize-Directory $vmPath
+    Register-ZenriZaRollback -Description "remove virtual machine $vmName" -ArgumentList $vmName -Action {
+        param($name)
+        $existing = Get-VM -Name $name -ErrorAction SilentlyContinue
+        if ($existing) {
+            if ([string]$existing.State -ne 'Off') { Stop-VM -Name $name -TurnOff -Force -ErrorAction Stop }
+            Remove-VM -Name $name -Force -ErrorAction Stop
+        }
+    }
+    $generation = [int16]$runtime.generation
+    New-VM -Name $vmName -Path $vmPath -Generation $generation -MemoryStartupBytes ([int64]$order.memoryMb * 1MB) -VHDPath $systemVhd -ErrorAction Stop | Out-Null
+    Set-VMProcessor -VMName $vmName -Count ([int64]$order.cpu) -ErrorAction Stop
+    if ($generation -eq 2) {
+        if ($runtime.secureBootEnabled) { Set-VMFirmware -VMName $vmName -EnableSecureBoot On -SecureBootTemplate ([string]$runtime.secureBootTemplate) -ErrorAction Stop }
+        else { Set-VMFirmware -VMName $vmName -EnableSecureBoot Off -ErrorAction Stop }
+    }
+    Set-VM -Name $vmName -AutomaticStartDelay ([int]$runtime.vmAutomaticStartDelaySeconds) -ErrorAction Stop
+
+    Step 'network' 55 'Connecting the network adapters to their switches.'
+    foreach ($adapter in @(Get-VMNetworkAdapter -VMName $vmName -ErrorAction Stop)) {
+        Remove-VMNetworkAdapter -VMName $vmName -Name $adapter.Name -ErrorAction Stop
+    }
+    foreach ($item in $nicPlan) {
+        Add-VMNetworkAdapter -VMName $vmName -Name ([string]$item.Order.adapterName) -SwitchName ([string]$item.Runtime.switchName) -ErrorAction Stop
+        if ([int]$item.Runtime.vlanId -gt 0) {
+            Set-VMNetworkAdapterVlan -VMName $vmName -VMNetworkAdapterName ([string]$item.Order.adapterName) -Access -VlanId ([int]$item.Runtime.vlanId) -ErrorAction Stop
+        }
+    }
+
+    Step 'data_disks' 65 'Creating the data disks.'
+    $dataDisks = @()
+    $index = 0
+    foreach ($disk in @($order.dataDisks | Where-Object { $null -ne $_ })) {
+        $index++
+        if ($index -eq 1) { Initialize-Directory $dataDirectory }
+        $diskPath = Join-Path $dataDirectory ('data-{0}.vhdx' -f $index)
+        if (Test-Path -LiteralPath $diskPath) { throw "DATA_VHD_EXISTS: '$diskPath' already exists." }
+        Register-FileRollback $diskPath
+        New-VHD -Path $diskPath -SizeBytes ([int64]$disk.sizeGb * 1GB) -Dynamic -ErrorAction Stop | Out-Null
+        Add-VMHardDiskDrive -VMName $vmName -ControllerType SCSI -Path $diskPath -ErrorAction Stop
+        $dataDisks += [ordered]@{ label = [string]$disk.label; sizeGb = [int]$disk.sizeGb; vhdPath = $diskPath }
+    }
+
+    Step 'vm_start' 75 "Starting $vmName."
+    Start-VM -Name $vmName -ErrorAction Stop
+
+    $timeoutMinutes = [int]$runtime.guestReadyTimeoutMinutes
+    Step 'guest_wait' 80 "Waiting up to $timeoutMinutes minutes for the guest's heartbeat."
+    $deadline = (Get-Date).AddMinutes($timeoutMinutes)
+    while ($true) {
+        $vm = Get-VM -Name $vmName -ErrorAction Stop
+        if ([string]$vm.State -ne 'Running') { throw "GUEST_NOT_RUNNING: $vmName is $($vm.State) while waiting for the guest." }
+        if ([string]$vm.Heartbeat -like 'Ok*') { break }
+        if ((Get-Date) -ge $deadline) { throw "GUEST_READY_TIMEOUT: the guest of $vmName sent no heartbeat within $timeoutMinutes minutes." }
+        Start-Sleep -Seconds 2
+    }
+
+    Step 'guest_ready' 95 'The guest is up.'
+    $nics = @()
+    foreach ($item in $nicPlan) {
+        $adapter = Get-VMNetworkAdapter -VMName $vmName -Name ([string]$item.Order.adapterName) -ErrorAction Stop | Select-Object -First 1
+        $nics += [ordered]@{
+            adapterName = [string]$item.Order.adapterName
+            networkId = [string]$item.Order.networkId
+            networkRole = [string]$item.Runtime.networkRole
+            switchName = [string]$adapter.SwitchName
+            ipAddress = [string]$item.Order.ipAddress
+            macAddress = [string]$adapter.MacAddress
+            additionalIpAddresses = @($item.Order.additionalIpAddresses | Where-Object { $null -ne $_ } | ForEach-Object { [ordered]@{ ipAddress = [string]$_.ipAddress; prefixLength = [int]$_.prefixLength } })
+        }
+    }
+    $primaryIp = if ($order.ipAddress) { [string]$order.ipAddress } else { [string]$nicPlan[0].Order.ipAddress }
+    Write-ZenriZaResult ([ordered]@{
+        hyperVVmId = [string]$vm.Id
+        state = [string]$vm.State
+        ipAddress = $primaryIp
+        provisioningStatus = 'guest_ready'
+        nics = $nics
+        dataDisks = $dataDisks
+        guestOs = 'windows'
+        adminUsername = [string]$runtime.adminUsername
+    })
+}
+catch {
+    $message = "Provisioning failed at stage '$stage': $($_.Exception.Message)"
+    if (-not $moduleLoaded) {
+        foreach ($value in $secrets) { if ($value) { $message = $message.Replace($value, '[REDACTED]') } }
+        [Console]::Error.WriteLine($message)
+        exit 1
+    }
+    if ($rollbackOnFailure) {
+        Write-ZenriZaProgress -Stage 'rolling_back' -Progress $progress -Message 'Undoing what this run made.'
+        $failedSteps = Invoke-ZenriZaRollback -Secret $secrets
+        if ($failedSteps.Count -gt 0) { $message += " Rollback incomplete: $($failedSteps -join '; ')." }
+        else { $message += ' Everything this run made was removed.' }
+    }
+    Write-ZenriZaError -Message $message -Secret $secrets
+    exit 1
+}
