@@ -523,9 +523,9 @@ internal sealed class LogCenterView : UserControl
             var source = Convert.ToString(sourceFilter.SelectedItem, CultureInfo.InvariantCulture);
             // With a null or unknown source neither folder opens; "全部来源" opens both.
             if (source is "全部来源" or "Agent")
-                OpenDirectory(roots.AgentLogRoot);
+                OpenDirectory(roots.AgentRoot);
             if (source is "全部来源" or "Manager")
-                OpenDirectory(roots.ManagerLogRoot);
+                OpenDirectory(roots.ManagerRoot);
         }
         catch (Exception exception)
         {

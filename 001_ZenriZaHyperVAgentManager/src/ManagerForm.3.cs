@@ -41,7 +41,7 @@ internal sealed partial class ManagerForm : Form
         int row = body.RowCount++; body.RowStyles.Add(new RowStyle(SizeType.AutoSize)); body.Controls.Add(field, 0, row);
     }
 
-    private Panel CreateInputChrome(Control input, int height, string actionGlyph, Action? action, int inputWidth = 0, string? secondActionGlyph = null, Action? secondAction = null)
+    private Panel CreateInputChrome(Control input, int height, string? actionGlyph = null, Action? action = null, int inputWidth = 0, string? secondActionGlyph = null, Action? secondAction = null)
     {
         var chromeBar = new ChromeBar();
         // A positive inputWidth gives a fixed width with no docking. Otherwise the panel docks to
@@ -262,10 +262,11 @@ internal sealed partial class ManagerForm : Form
         secretStatus.Text = "ⓘ  尚未配置 Secret；保存前必须输入新的 Secret，系统不会显示现有 Secret。";
     }
 
-    private static TextBox NewTextBox(bool multiline = false, bool password = false, bool monospace = false) => new()
+    private static TextBox NewTextBox(bool multiline = false, bool secret = false, bool readOnly = false, bool monospace = false) => new()
     {
         Multiline = multiline,
-        UseSystemPasswordChar = password,
+        UseSystemPasswordChar = secret,
+        ReadOnly = readOnly,
         ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None,
         Font = monospace ? new Font("Consolas", 9.0f) : new Font("Microsoft YaHei UI", 9.5f)
     };

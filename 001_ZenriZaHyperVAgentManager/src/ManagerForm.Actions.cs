@@ -236,7 +236,7 @@ internal sealed partial class ManagerForm
         // A newly created node has to be attached to the agent section. An existing one was
         // changed in place through the shared reference.
         if (createdControl) agent["BandwidthControl"] = control;
-        string backup = CredentialFiles.SaveWithBackup(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "bandwidth");
+        string backup = CredentialFiles.SaveWithBackup(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "bandwidth", string.Empty);
         loadedRoot = root;
         loadedAgent = agent;
         return backup;

@@ -2,29 +2,6 @@ namespace ZenriZa.HyperV.Agent.Manager;
 
 internal sealed partial class ManagerForm
 {
-    private readonly TextBox bindUrl = new();
-    private readonly TextBox certificateThumbprint = new();
-    private readonly TextBox certificateRenewIp = new();
-    private readonly CheckBox automaticCertificate = new();
-    private readonly Label accessModeSummary = new();
-    private readonly TextBox apiKeyId = new();
-    private readonly TextBox apiSecret = new();
-    private readonly TextBox allowedCidrs = new();
-    private readonly TextBox platformManagementCidrs = new();
-    private readonly CheckBox autoIncludeLocalManagementIp = new();
-    private readonly Label localManagementIpSummary = new();
-    private readonly TextBox consoleAllowedOrigins = new();
-    private readonly NumericUpDown maxAttempts = new();
-    private readonly NumericUpDown maxVmNics = new();
-    private readonly NumericUpDown maxDataDisks = new();
-    private readonly TextBox status = new();
-    private readonly List<Button> pageButtons = [];
-    private readonly Dictionary<string, Control> configurationPages = new(StringComparer.Ordinal);
-    private LogCenterView? logCenter;
-    private Control? resultPanel, footerActions;
-    private Label? contentTitle, contentSubtitle;
-    private Button? configurationHelp;
-
     private Control BuildPageTabs()
     {
         Panel outer = new()

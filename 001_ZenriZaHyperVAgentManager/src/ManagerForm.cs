@@ -96,7 +96,7 @@ internal sealed partial class ManagerForm : Form
     private readonly NumericUpDown maxAttempts = NewNumberInput(1, 5);
     private readonly NumericUpDown maxVmNics = NewNumberInput(1, 4);
     private readonly NumericUpDown maxDataDisks = NewNumberInput(0, 16);
-    private readonly TextBox networkMappings = NewTextBox(multiline: true, readOnly: true);
+    private readonly TextBox networkMappings = NewTextBox(multiline: true);
     private readonly Label networkMappingSummary = new()
     {
         AutoSize = false,
@@ -109,9 +109,9 @@ internal sealed partial class ManagerForm : Form
     private readonly TextBox externalSwitchName = NewTextBox();
     private readonly ComboBox externalAdapterName = NewAdapterPicker();
     private readonly TextBox internalSwitchName = NewTextBox();
-    private readonly TextBox storageProfiles = NewTextBox(multiline: true, readOnly: true);
+    private readonly TextBox storageProfiles = NewTextBox(multiline: true);
     private readonly TextBox storagePlanSummary = NewTextBox(multiline: true, readOnly: true);
-    private readonly TextBox templates = NewTextBox(multiline: true, readOnly: true);
+    private readonly TextBox templates = NewTextBox(multiline: true);
     private readonly TextBox templateScanDisplay = NewTextBox(multiline: true, readOnly: true);
     private readonly TextBox hostMetricsDisplay = NewTextBox(multiline: true, readOnly: true);
     private readonly TextBox migrationVmRef = NewTextBox();
@@ -120,7 +120,7 @@ internal sealed partial class ManagerForm : Form
     private readonly CheckBox migrationProbeDestination =
         NewCheckBox("同时探测目标宿主机");
     private readonly TextBox migrationSwitchMappings =
-        NewTextBox(multiline: true, readOnly: true);
+        NewTextBox(multiline: true);
     private readonly TextBox migrationResultDisplay =
         NewTextBox(multiline: true, readOnly: true);
     private readonly Label secretStatus = new()
@@ -504,7 +504,10 @@ internal sealed partial class ManagerForm : Form
         AddConfigurationPage(pageHost, "health",
             ("第 6 步：健康检查",
                 "检查 Agent 运行状态、HTML5 控制台和日志。",
-                BuildHealthCheckCard()));
+                BuildHealthCheckCard()),
+            ("宿主机监控",
+                "只读查看 Agent 返回的宿主机监控数据。",
+                BuildHostMetricsCard()));
         AddConfigurationPage(pageHost, "finish",
             ("第 7 步：保存生效",
                 "最后统一验证、保存配置、应用防火墙并重启 Agent。",

@@ -101,7 +101,7 @@ internal sealed partial class ManagerForm : Form
             var path = RequireConfigPath();
             var updated = BuildUpdatedRoot();
             WarnIfRemoteHttp(updated);
-            var backup = CredentialFiles.SaveWithBackup(path, updated.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "configuration");
+            var backup = CredentialFiles.SaveWithBackup(path, updated.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "configuration", string.Empty);
             // In-memory state is switched to the saved tree before the firewall step. A firewall
             // failure therefore leaves a saved file and only reports the error; the save is not
             // rolled back.
@@ -214,7 +214,7 @@ internal sealed partial class ManagerForm : Form
         var source = JsonNode.Parse(File.ReadAllText(path, Encoding.UTF8))?.AsObject() ?? throw new InvalidDataException("配置文件不是 JSON 对象。");
         var agent = source["Agent"]?.AsObject() ?? throw new InvalidDataException("配置文件缺少 Agent 节。");
         agent["Networks"] = ToJsonArray(networks);
-        var backup = CredentialFiles.SaveWithBackup(path, source.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "network");
+        var backup = CredentialFiles.SaveWithBackup(path, source.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), "network", string.Empty);
         loadedRoot = source;
         loadedAgent = agent;
         ManagerLog.Info("已仅更新 Agent 网络映射并创建备份：" + backup);
