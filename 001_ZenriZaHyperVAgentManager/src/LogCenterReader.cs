@@ -355,7 +355,8 @@ internal static partial class LogCenterReader
 internal static partial class LogSanitizer
 {
     /// <summary>
-    /// Order matters: JSON and key=value rules run before the Authorization header rule, and
+    /// Order matters: the JSON rule runs first, then the Authorization header rule, so that the
+    /// key=value rule cannot take the scheme word ("Bearer") for the value and leave the token;
     /// signatures are shortened last.
     /// </summary>
     public static string Sanitize(string value)
@@ -367,13 +368,15 @@ internal static partial class LogSanitizer
 
         var sanitized = JsonSecret().Replace(value, match =>
             match.Groups[1].Value + "[REDACTED]" + match.Groups[3].Value);
+        sanitized = AuthorizationHeader().Replace(sanitized, "$1[REDACTED]");
         // Redacts up to the next whitespace, comma, semicolon, brace or bracket, so a value
-        // containing spaces is only partly hidden.
+        // containing spaces is only partly hidden. A value already redacted is left as it is.
         sanitized = KeyValueSecret().Replace(sanitized, match =>
-            match.Groups[1].Value + match.Groups[2].Value + "[REDACTED]");
+            match.Groups[3].Value.StartsWith("[REDACTED", StringComparison.Ordinal)
+                ? match.Value
+                : match.Groups[1].Value + match.Groups[2].Value + "[REDACTED]");
         sanitized = CommandLineSecret().Replace(sanitized, "$1[REDACTED]");
         sanitized = SpokenSecret().Replace(sanitized, "$1[REDACTED]");
-        sanitized = AuthorizationHeader().Replace(sanitized, "$1[REDACTED]");
         // The {9,} minimum in both signature patterns guarantees the [..8] slice has enough
         // characters; it keeps the first 8 and adds an ellipsis.
         sanitized = JsonSignature().Replace(sanitized, match =>
