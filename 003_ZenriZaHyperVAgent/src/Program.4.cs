@@ -95,7 +95,7 @@ public partial class Program
         {
             // Only ProvisioningException is mapped to 503 with its own code and retry flag; any
             // other exception propagates out of the handler.
-            return Results.Json(Error(ex.Code, ex.Message, ex.Retryable), statusCode: StatusCodes.Status503ServiceUnavailable);
+            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -134,7 +134,7 @@ public partial class Program
         {
             // Any InvalidOperationException from the capability probe is reported as a retryable
             // 503 under a single fixed code.
-            return Results.Json(Error("MIGRATION_PRECHECK_UNAVAILABLE", ex.Message, true), statusCode: StatusCodes.Status503ServiceUnavailable);
+            return Results.Json(CoreError("MIGRATION_PRECHECK_UNAVAILABLE", ex.Message, true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -148,7 +148,7 @@ public partial class Program
     {
         // The receive side is gated by the same "liveMigration" licence product as precheck and
         // execute.
-        var blocked = RequireLicenseProduct(configured.Value, license, "liveMigration");
+        var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
 
@@ -156,9 +156,9 @@ public partial class Program
         // never see null.
         request.SwitchMappings ??= new(StringComparer.OrdinalIgnoreCase);
         request.AllowedSourceCidrs ??= Array.Empty<string>();
-        var validationErrors = ValidateRequest(request);
+        var validationErrors = ValidationDetails(request);
         if (!string.IsNullOrWhiteSpace(request.DestinationStoragePath) &&
-            !IsAllowedVmPath(request.DestinationStoragePath, request.VmName))
+            !MatchesVmName(request.DestinationStoragePath, request.VmName))
         {
             // The path check runs only when a path was supplied; whether an empty path is
             // acceptable is left to ValidateRequest.
@@ -168,13 +168,13 @@ public partial class Program
         // assignment overwrites the same key.
         foreach (var mapping in request.SwitchMappings)
         {
-            if (!IsSafeResourceName(mapping.Key))
+            if (!IsSafeVmName(mapping.Key))
                 validationErrors["switchMappings." + mapping.Key] = ["Switch mapping source contains unsupported characters."];
-            if (!IsSafeResourceName(mapping.Value))
+            if (!IsSafeVmName(mapping.Value))
                 validationErrors["switchMappings." + mapping.Key] = ["Switch mapping destination contains unsupported characters."];
         }
         if (validationErrors.Count > 0)
-            return ValidationFailure(validationErrors);
+            return RequestInvalid(validationErrors);
 
         try
         {
@@ -189,7 +189,7 @@ public partial class Program
         {
             // Every exception, including cancellation, goes through ToProblemResult so the status
             // code is chosen in one place for all transfer endpoints.
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -211,7 +211,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -224,9 +224,9 @@ public partial class Program
     {
         // The manifest is validated before the session token is checked, so a malformed manifest
         // gets a validation error even when the token is wrong.
-        var errors = ValidateRequest(manifest);
+        var errors = ValidationDetails(manifest);
         if (errors.Count > 0)
-            return ValidationFailure(errors);
+            return RequestInvalid(errors);
         try
         {
             return Results.Ok(await receive.PutManifestAsync(
@@ -238,7 +238,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -260,7 +260,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -289,7 +289,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -309,7 +309,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -329,7 +329,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -352,7 +352,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return ToProblemResult(ex);
+            return MapException(ex);
         }
     }
 
@@ -365,14 +365,14 @@ public partial class Program
         LiveMigrationPrecheckService migration,
         CancellationToken cancellationToken)
     {
-        var blocked = RequireLicenseProduct(configured.Value, license, "liveMigration");
+        var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
 
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         // Inputs are normalized in place before validation, so ValidateRequest and the service see
@@ -381,22 +381,22 @@ public partial class Program
         request.DestinationStorageRoot = request.DestinationStorageRoot?.Trim() ?? string.Empty;
         request.Mode = string.IsNullOrWhiteSpace(request.Mode) ? "live" : request.Mode.Trim().ToLowerInvariant();
         request.SwitchMappings ??= new(StringComparer.OrdinalIgnoreCase);
-        var errors = ValidateRequest(request);
+        var errors = ValidationDetails(request);
         // The destination root must end in the resolved VM's name, not the vmRef from the route,
         // so a lookup by ID still checks against the real name.
-        if (!string.IsNullOrWhiteSpace(request.DestinationStorageRoot) && !IsAllowedVmPath(request.DestinationStorageRoot, vm.Name))
+        if (!string.IsNullOrWhiteSpace(request.DestinationStorageRoot) && !MatchesVmName(request.DestinationStorageRoot, vm.Name))
         {
             errors["destinationStorageRoot"] = ["DestinationStorageRoot must be a local absolute path whose final directory equals the VM name."];
         }
         foreach (var mapping in request.SwitchMappings)
         {
-            if (!IsSafeResourceName(mapping.Key))
+            if (!IsSafeVmName(mapping.Key))
                 errors["switchMappings." + mapping.Key] = ["Switch mapping source contains unsupported characters."];
-            if (!IsSafeResourceName(mapping.Value))
+            if (!IsSafeVmName(mapping.Value))
                 errors["switchMappings." + mapping.Key] = ["Switch mapping destination contains unsupported characters."];
         }
         if (errors.Count > 0)
-            return ValidationFailure(errors);
+            return RequestInvalid(errors);
 
         try
         {
@@ -405,7 +405,7 @@ public partial class Program
         catch (InvalidOperationException ex)
         {
             // Precheck failures are reported as retryable 503s rather than validation errors.
-            return Results.Json(Error("MIGRATION_PRECHECK_FAILED", ex.Message, true), statusCode: StatusCodes.Status503ServiceUnavailable);
+            return Results.Json(CoreError("MIGRATION_PRECHECK_FAILED", ex.Message, true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -420,14 +420,14 @@ public partial class Program
         ProvisioningQueue queue,
         CancellationToken cancellationToken)
     {
-        var blocked = RequireLicenseProduct(configured.Value, license, "liveMigration");
+        var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
 
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         request.ConfirmVmId = request.ConfirmVmId?.Trim() ?? string.Empty;
@@ -440,16 +440,16 @@ public partial class Program
         request.DestinationSessionId = request.DestinationSessionId?.Trim() ?? string.Empty;
         request.DestinationTransferToken = request.DestinationTransferToken?.Trim() ?? string.Empty;
         request.SwitchMappings ??= new(StringComparer.OrdinalIgnoreCase);
-        var errors = ValidateRequest(request);
+        var errors = ValidationDetails(request);
         // Confirmation may use the OpenStack-style ID, the name or the internal ID, compared
         // case-insensitively; anything else blocks the move.
-        if (!string.Equals(request.ConfirmVmId, OpenStackCompatibleId(vm), StringComparison.OrdinalIgnoreCase) &&
+        if (!string.Equals(request.ConfirmVmId, VmDisplayId(vm), StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(request.ConfirmVmId, vm.Name, StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(request.ConfirmVmId, vm.Id, StringComparison.OrdinalIgnoreCase))
             errors["confirmVmId"] = ["confirmVmId must match the requested VM."];
         // Unlike precheck, this check runs even when the path is empty, so execute always requires
         // a destination path.
-        if (!IsAllowedVmPath(request.DestinationStoragePath, vm.Name))
+        if (!MatchesVmName(request.DestinationStoragePath, vm.Name))
             errors["destinationStoragePath"] = ["DestinationStoragePath must be a local absolute path whose final directory equals the VM name."];
         // Offline mode needs a receive session created beforehand on the destination agent; these
         // checks cover only its form, not whether the session exists.
@@ -468,17 +468,17 @@ public partial class Program
         }
         foreach (var mapping in request.SwitchMappings)
         {
-            if (!IsSafeResourceName(mapping.Key))
+            if (!IsSafeVmName(mapping.Key))
                 errors["switchMappings." + mapping.Key] = ["Switch mapping source contains unsupported characters."];
-            if (!IsSafeResourceName(mapping.Value))
+            if (!IsSafeVmName(mapping.Value))
                 errors["switchMappings." + mapping.Key] = ["Switch mapping destination contains unsupported characters."];
         }
         if (errors.Count > 0)
-            return ValidationFailure(errors);
+            return RequestInvalid(errors);
 
         // The migration is only queued here and the response reflects the queued task; the move
         // itself happens in a background worker.
-        return await QueueProtectedTaskAsync(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "migration",
             request,
@@ -503,7 +503,7 @@ public partial class Program
         ConsoleSessionService console,
         CancellationToken cancellationToken)
     {
-        var blocked = RequireLicenseProduct(configured.Value, license, "console");
+        var blocked = RequireForMutation(configured.Value, license, "console");
         if (blocked is not null)
             return blocked;
 
@@ -511,7 +511,7 @@ public partial class Program
         // A VM whose stored state is "Deleted" is treated the same as one that does not exist.
         if (vm is null || vm.State.Equals("Deleted", StringComparison.OrdinalIgnoreCase))
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         var idempotencyKey = context.Request.Headers["Idempotency-Key"].ToString();
@@ -527,14 +527,14 @@ public partial class Program
         {
             // Only ConsoleSessionException is mapped, using its own status code; other failures
             // propagate.
-            return Results.Json(Error(ex.Code, ex.Message), statusCode: ex.StatusCode);
+            return Results.Json(CoreError(ex.Code, ex.Message), statusCode: ex.StatusCode);
         }
     }
 
     private static IResult HandleGetConsoleSessionAsync(string sessionId, ConsoleSessionService console)
         => console.GetStatus(sessionId) is { } status
             ? Results.Ok(status)
-            : Results.NotFound(Error("CONSOLE_SESSION_NOT_FOUND", "The console session does not exist."));
+            : Results.NotFound(CoreError("CONSOLE_SESSION_NOT_FOUND", "The console session does not exist."));
 
     private static async Task<IResult> HandleCloseConsoleSessionAsync(
         string sessionId,
@@ -543,7 +543,7 @@ public partial class Program
     {
         var response = await console.CloseAsync(sessionId, cancellationToken);
         return response is null
-            ? Results.NotFound(Error("CONSOLE_SESSION_NOT_FOUND", "The console session does not exist."))
+            ? Results.NotFound(CoreError("CONSOLE_SESSION_NOT_FOUND", "The console session does not exist."))
             : Results.Ok(response);
     }
 
@@ -566,7 +566,7 @@ public partial class Program
         var task = await repo.GetTaskAsync(taskId, cancellationToken);
         if (task is null)
         {
-            return Results.NotFound(Error("TASK_NOT_FOUND", "The requested task does not exist."));
+            return Results.NotFound(CoreError("TASK_NOT_FOUND", "The requested task does not exist."));
         }
 
         // The VM may have been removed after the task ran; then the stored internal ID is shown as
@@ -578,7 +578,7 @@ public partial class Program
         return Results.Ok(new
         {
             id = task.Id,
-            vmId = vm is null ? task.VmId : OpenStackCompatibleId(vm),
+            vmId = vm is null ? task.VmId : VmDisplayId(vm),
             internalVmId = task.VmId,
             vmName = vm?.Name,
             orderId = vm?.OrderId,
@@ -604,14 +604,14 @@ public partial class Program
         FailedTaskCleanupService cleanup,
         CancellationToken cancellationToken)
     {
-        var errors = ValidateRequest(request);
+        var errors = ValidationDetails(request);
         // The route ID is repeated in the body as a deliberate confirmation; ValidateRequest runs
         // first, so ConfirmTaskId is presumed non-null at this point.
         if (!request.ConfirmTaskId.Equals(taskId, StringComparison.OrdinalIgnoreCase))
             errors["confirmTaskId"] = ["ConfirmTaskId must equal the taskId in the route."];
         if (!Guid.TryParse(request.ConfirmInternalVmId, out _))
             errors["confirmInternalVmId"] = ["ConfirmInternalVmId must be a UUID."];
-        if (errors.Count > 0) return ValidationFailure(errors);
+        if (errors.Count > 0) return RequestInvalid(errors);
         try
         {
             var result = await cleanup.CleanupAsync(taskId, request, cancellationToken);
@@ -637,13 +637,13 @@ public partial class Program
         }
         catch (AgentNotFoundException ex)
         {
-            return Results.NotFound(Error(ex.Code, ex.Message));
+            return Results.NotFound(CoreError(ex.Code, ex.Message));
         }
         catch (AgentConflictException ex)
         {
             // A conflict covers a task that is not in a cleanable state or whose confirmation does
             // not match the stored VM.
-            return Results.Conflict(Error(ex.Code, ex.Message));
+            return Results.Conflict(CoreError(ex.Code, ex.Message));
         }
     }
 }

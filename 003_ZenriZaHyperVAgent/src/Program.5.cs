@@ -1,6 +1,5 @@
 using ZenriZa.HyperV.Agent;
 using ZenriZa.HyperV.Agent.Contracts;
-using ZenriZa.HyperV.Agent.Hosting;
 using ZenriZa.HyperV.Agent.Infrastructure;
 using ZenriZa.HyperV.Agent.Security;
 using ZenriZa.HyperV.Agent.Services;
@@ -12,7 +11,7 @@ using System.Text.Json;
 
 public partial class Program
 {
-    internal async Task<IResult> GetVmStatusAsync(
+    internal static async Task<IResult> GetVmStatusAsync(
         string vmRef,
         AgentRepository repo,
         VmOperationsQueryService queries,
@@ -21,7 +20,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         var activeVmOperation = await repo.GetActiveVmOperationTaskAsync(vm.Id, cancellationToken);
@@ -70,8 +69,8 @@ public partial class Program
         // The id and vm_ref fields carry the same value.
         return Results.Ok(new
         {
-            id = ToVmRef(vm),
-            vm_ref = ToVmRef(vm),
+            id = VmDisplayId(vm),
+            vm_ref = VmDisplayId(vm),
             vm_id = vm.Id,
             order_id = vm.OrderId,
             customer_id = vm.CustomerId,
@@ -131,7 +130,7 @@ public partial class Program
         });
     }
 
-    internal async Task<IResult> GetVmHardwareAsync(
+    internal static async Task<IResult> GetVmHardwareAsync(
         string vmRef,
         AgentRepository repo,
         VmOperationsQueryService queries,
@@ -142,7 +141,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         try
@@ -151,7 +150,7 @@ public partial class Program
             var storageStatus = await storage.GetVmAsync(vm, cancellationToken);
             return Results.Ok(new
             {
-                vm_ref = ToVmRef(vm),
+                vm_ref = VmDisplayId(vm),
                 vm_id = vm.Id,
                 vm_name = vm.Name,
                 actual,
@@ -183,11 +182,11 @@ public partial class Program
                 .LogWarning(exception, "Unable to query hardware for VM {VmName}.", vm.Name);
             // Inventory failures are reported as a retryable 503 with a fixed message. The
             // exception detail goes only to the log.
-            return Results.Json(ApiError("HARDWARE_QUERY_UNAVAILABLE", "Hyper-V hardware inventory is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_QUERY_UNAVAILABLE", "Hyper-V hardware inventory is temporarily unavailable.", retryable: true), statusCode: 503);
         }
     }
 
-    internal async Task<IResult> PrecheckVmHardwareAsync(
+    internal static async Task<IResult> PrecheckVmHardwareAsync(
         string vmRef,
         HardwareResizeRequest request,
         AgentRepository repo,
@@ -198,32 +197,32 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         // This uses the same validation as the resize endpoint, so a precheck that passes
         // validation here passes the same rules there.
-        var validationErrors = ValidateHardwareResizeRequest(request, vm);
+        var validationErrors = ValidateResizeRequest(request, vm);
         if (validationErrors.Count > 0)
         {
-            return ValidationProblem(validationErrors);
+            return RequestInvalid(validationErrors);
         }
 
         try
         {
             var hardware = await queries.GetHardwareAsync(vm.Name, cancellationToken);
             // Precheck only returns the preview. It queues nothing and needs no license gate.
-            return Results.Ok(BuildHardwarePreview(vm, request, hardware));
+            return Results.Ok(CreateHardwareResizePreview(vm, request, hardware));
         }
         catch (Exception exception)
         {
             loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Hardware")
                 .LogWarning(exception, "Unable to preview hardware resize for VM {VmName}.", vm.Name);
-            return Results.Json(ApiError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
         }
     }
 
-    internal async Task<IResult> ResizeVmHardwareAsync(
+    internal static async Task<IResult> ResizeVmHardwareAsync(
         string vmRef,
         HttpContext context,
         HardwareResizeRequest request,
@@ -238,7 +237,7 @@ public partial class Program
     {
         // The license check runs before any database or Hyper-V access, so an inactive license is
         // rejected even for an unknown VM reference.
-        var licenseGate = RequireActiveLicenseForOperation(configured.Value, license, "provision");
+        var licenseGate = RequireForMutation(configured.Value, license, "provision");
         if (licenseGate is not null)
         {
             return licenseGate;
@@ -247,15 +246,15 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         // Request validation runs against the stored VM before Hyper-V is queried. Malformed
         // requests therefore never reach the hypervisor.
-        var validationErrors = ValidateHardwareResizeRequest(request, vm);
+        var validationErrors = ValidateResizeRequest(request, vm);
         if (validationErrors.Count > 0)
         {
-            return ValidationProblem(validationErrors);
+            return RequestInvalid(validationErrors);
         }
 
         HardwareResizePreview preview;
@@ -264,13 +263,13 @@ public partial class Program
             // The preview is rebuilt from live hardware at resize time rather than trusting an
             // earlier precheck call. The VM may have changed between the two requests.
             var hardware = await queries.GetHardwareAsync(vm.Name, cancellationToken);
-            preview = BuildHardwarePreview(vm, request, hardware);
+            preview = CreateHardwareResizePreview(vm, request, hardware);
         }
         catch (Exception exception)
         {
             loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Hardware")
                 .LogWarning(exception, "Unable to execute hardware resize precheck for VM {VmName}.", vm.Name);
-            return Results.Json(ApiError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
         }
 
         // A failed check returns 409 listing only the failing checks, and nothing is queued.
@@ -290,7 +289,7 @@ public partial class Program
 
         // The queued payload takes CPU and memory from the preview, not directly from the request,
         // along with the current values seen at precheck time.
-        return await QueueGuestOperationAsync(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "hardware-resize",
             new
@@ -314,12 +313,12 @@ public partial class Program
             1);
     }
 
-    internal async Task<IResult> GetVmTrafficAsync(string vmRef, AgentRepository repo, VmOperationsQueryService queries, CancellationToken cancellationToken)
+    internal static async Task<IResult> GetVmTrafficAsync(string vmRef, AgentRepository repo, VmOperationsQueryService queries, CancellationToken cancellationToken)
     {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         try
@@ -334,12 +333,12 @@ public partial class Program
         }
     }
 
-    internal async Task<IResult> GetVmBandwidthAsync(string vmRef, AgentRepository repo, BandwidthControlService bandwidth, CancellationToken cancellationToken)
+    internal static async Task<IResult> GetVmBandwidthAsync(string vmRef, AgentRepository repo, BandwidthControlService bandwidth, CancellationToken cancellationToken)
     {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         // SingleOrDefault throws when more than one external NIC is stored, so only the zero-NIC
@@ -348,7 +347,7 @@ public partial class Program
             x.NetworkRole.Equals("external", StringComparison.OrdinalIgnoreCase));
         if (externalNic is null)
         {
-            return Results.Conflict(ApiError("EXTERNAL_NIC_NOT_FOUND", "The VM has no persisted external NIC.", retryable: false));
+            return Results.Conflict(CoreError("EXTERNAL_NIC_NOT_FOUND", "The VM has no persisted external NIC.", retryable: false));
         }
 
         try
@@ -361,7 +360,7 @@ public partial class Program
         }
     }
 
-    internal async Task<IResult> GetVmSecurityPolicyAsync(
+    internal static async Task<IResult> GetVmSecurityPolicyAsync(
         string vmRef,
         AgentRepository repo,
         SecurityPolicyService securityPolicy,
@@ -370,7 +369,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         var stored = await repo.GetSecurityPolicyAsync(vm.Id, cancellationToken);
@@ -380,7 +379,7 @@ public partial class Program
         {
             return Results.Ok(new
             {
-                vm_ref = ToVmRef(vm),
+                vm_ref = VmDisplayId(vm),
                 vm_id = vm.Id,
                 attachment_status = "not_configured",
                 configured = true,
@@ -396,7 +395,7 @@ public partial class Program
         // single adapter.
         if (externalNics.Length != 1)
         {
-            return Results.Conflict(ApiError("EXTERNAL_NIC_CONFIGURATION_INVALID", "Exactly one persisted external NIC is required.", retryable: false));
+            return Results.Conflict(CoreError("EXTERNAL_NIC_CONFIGURATION_INVALID", "Exactly one persisted external NIC is required.", retryable: false));
         }
 
         try
@@ -409,7 +408,7 @@ public partial class Program
                 && !actual.TemporaryDenyPresent;
             return Results.Ok(new
             {
-                vm_ref = ToVmRef(vm),
+                vm_ref = VmDisplayId(vm),
                 vm_id = vm.Id,
                 attachment_status = attached ? "applied" : "drifted",
                 desired = SecurityPolicyValidator.ToDefinition(stored),
@@ -426,11 +425,11 @@ public partial class Program
         {
             // Inspection errors keep their own code and retryable flag but are always returned as
             // 503.
-            return Results.Json(ApiError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
+            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
         }
     }
 
-    internal async Task<IResult> GetVmNetworkLockAsync(
+    internal static async Task<IResult> GetVmNetworkLockAsync(
         string vmRef,
         AgentRepository repo,
         NetworkLockService networkLockService,
@@ -439,7 +438,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         var externalNics = (await repo.GetVmNicsAsync(vm.Id, cancellationToken))
@@ -447,7 +446,7 @@ public partial class Program
             .ToArray();
         if (externalNics.Length != 1)
         {
-            return Results.Conflict(ApiError("EXTERNAL_NIC_CONFIGURATION_INVALID", "Exactly one persisted external NIC is required.", retryable: false));
+            return Results.Conflict(CoreError("EXTERNAL_NIC_CONFIGURATION_INVALID", "Exactly one persisted external NIC is required.", retryable: false));
         }
 
         // The stored lock is read before inspection and may be null.
@@ -459,7 +458,7 @@ public partial class Program
             var desired = stored?.Enabled ?? false;
             return Results.Ok(new
             {
-                vm_ref = ToVmRef(vm),
+                vm_ref = VmDisplayId(vm),
                 vm_id = vm.Id,
                 nic_role = "external",
                 adapter_name = externalNics[0].AdapterName,
@@ -483,11 +482,11 @@ public partial class Program
         }
         catch (ProvisioningException ex)
         {
-            return Results.Json(ApiError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
+            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
         }
     }
 
-    internal async Task<IResult> GetVmMetricsAsync(
+    internal static async Task<IResult> GetVmMetricsAsync(
         string vmRef,
         AgentRepository repo,
         VmOperationsQueryService queries,
@@ -497,7 +496,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(ApiError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
         var externalNics = (await repo.GetVmNicsAsync(vm.Id, cancellationToken))
@@ -512,7 +511,7 @@ public partial class Program
                     "VM {VmName} has {ExternalNicCount} external NIC records; exactly one is required for metrics.",
                     vm.Name,
                     externalNics.Length);
-            return Results.Json(ApiError("METRICS_NETWORK_CONFIGURATION_INVALID", "Exactly one external network adapter is required for metrics.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("METRICS_NETWORK_CONFIGURATION_INVALID", "Exactly one external network adapter is required for metrics.", retryable: true), statusCode: 503);
         }
 
         try
@@ -526,7 +525,7 @@ public partial class Program
                 .LogWarning(exception, "Unable to read Hyper-V metrics for VM {VmName}.", vm.Name);
             // Metric read failures keep the exception in the log only and return a fixed retryable
             // 503.
-            return Results.Json(ApiError("METRICS_UNAVAILABLE", "Hyper-V metrics are temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("METRICS_UNAVAILABLE", "Hyper-V metrics are temporarily unavailable.", retryable: true), statusCode: 503);
         }
     }
 }

@@ -7,7 +7,6 @@ using ZenriZa.HyperV.Agent.Contracts;
 using ZenriZa.HyperV.Agent.Infrastructure;
 using ZenriZa.HyperV.Agent.Security;
 using ZenriZa.HyperV.Agent.Services;
-using ZenriZa.HyperV.Agent.Ssh;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
@@ -27,13 +26,13 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         var profile = configured.Value.FindStorageProfile(vm.StorageProfileId);
         if (profile is null)
         {
-            return Results.BadRequest(Error("STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured on this node."));
+            return Results.BadRequest(CoreError("STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured on this node."));
         }
 
         ResolvedTemplate template;
@@ -47,11 +46,11 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return Results.BadRequest(Error("TEMPLATE_INVALID", ex.Message));
+            return Results.BadRequest(CoreError("TEMPLATE_INVALID", ex.Message));
         }
         if (template is null)
         {
-            return Results.BadRequest(Error(
+            return Results.BadRequest(CoreError(
                 "TEMPLATE_NOT_FOUND",
                 "The VM template is no longer configured on this node."));
         }
@@ -74,8 +73,8 @@ public partial class Program
                 catch { return x; }
             })
             .ToArray();
-        var errors = Validate(request);
-        ValidateTemplateRequest(
+        var errors = ValidationDetails(request);
+        ValidateRemoteAccess(
             new RemoteAccessRequest
             {
                 Protocol = request.Protocol,
@@ -84,7 +83,7 @@ public partial class Program
             },
             errors,
             "remoteAccess");
-        if (!ConfirmMatches(request.ConfirmVmId, vm))
+        if (!SameVmReference(request.ConfirmVmId, vm))
         {
             errors["confirmVmId"] = ["ConfirmVmId must equal the VM reference in the route, the VM name, orderId, or internal UUID."];
         }
@@ -120,12 +119,12 @@ public partial class Program
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
         // The queued payload adds the template's OS and login details to the request fields, so
         // the background task works from the values checked here.
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "remote-access-update",
             new
@@ -162,7 +161,7 @@ public partial class Program
     {
         // The license and feature gate runs before the VM lookup, so an unavailable feature is
         // reported even for an unknown VM.
-        var availability = RequireOperationalFeature(
+        var availability = RequireForMutation(
             configured.Value,
             license,
             "securityGroups");
@@ -174,7 +173,7 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         // Validator errors take precedence. A generic annotation error is added only for a key the
@@ -182,20 +181,20 @@ public partial class Program
         SecurityPolicyValidator.Normalize(request);
         request.ConfirmVmId = request.ConfirmVmId?.Trim() ?? string.Empty;
         var errors = SecurityPolicyValidator.Validate(request, "securityPolicy");
-        foreach (var error in Validate(request))
+        foreach (var error in ValidationDetails(request))
         {
             if (!errors.ContainsKey(error.Key))
             {
                 errors[error.Key] = error.Value;
             }
         }
-        if (!ConfirmMatches(request.ConfirmVmId, vm))
+        if (!SameVmReference(request.ConfirmVmId, vm))
         {
             errors["confirmVmId"] = ["ConfirmVmId must equal the VM reference in the route, the VM name, orderId, or internal UUID."];
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
         // Enforcement is bound to a single external NIC. Zero or several persisted external NICs
@@ -208,7 +207,7 @@ public partial class Program
             .Length;
         if (externalNicCount != 1)
         {
-            return Results.Conflict(Error(
+            return Results.Conflict(CoreError(
                 "EXTERNAL_NIC_CONFIGURATION_INVALID",
                 "Exactly one persisted external NIC is required."));
         }
@@ -220,7 +219,7 @@ public partial class Program
         // through and reusing a revision with new content does not.
         if (existing is not null && request.Revision < existing.Revision)
         {
-            return Results.Conflict(Error(
+            return Results.Conflict(CoreError(
                 "SECURITY_POLICY_REVISION_STALE",
                 "The submitted security policy revision is older than the applied revision."));
         }
@@ -228,7 +227,7 @@ public partial class Program
             request.Revision == existing.Revision &&
             !policyHash.Equals(existing.PolicyHash, StringComparison.OrdinalIgnoreCase))
         {
-            return Results.Conflict(Error(
+            return Results.Conflict(CoreError(
                 "SECURITY_POLICY_REVISION_CONFLICT",
                 "The same security policy revision was already used with different content."));
         }
@@ -241,7 +240,7 @@ public partial class Program
             if (!capabilities.HostEnforcementAvailable)
             {
                 return Results.Json(
-                    Error(
+                    CoreError(
                         "SECURITY_POLICY_UNAVAILABLE",
                         "Hyper-V Extended Port ACL is unavailable on this node.",
                         retryable: true),
@@ -251,11 +250,11 @@ public partial class Program
         catch (ProvisioningException ex)
         {
             return Results.Json(
-                Error(ex.Code, ex.Message, ex.Retryable),
+                CoreError(ex.Code, ex.Message, ex.Retryable),
                 statusCode: StatusCodes.Status503ServiceUnavailable);
         }
 
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "security-policy-update",
             request,
@@ -281,14 +280,14 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         // Reason is lower-cased so the comparison with the stored lock reason and the allow-list
         // check see the same form.
         request.ConfirmVmId = request.ConfirmVmId?.Trim() ?? string.Empty;
         request.Reason = (request.Reason ?? string.Empty).Trim().ToLowerInvariant();
-        var errors = Validate(request);
+        var errors = ValidationDetails(request);
         if (!NetworkLockUpdateRequest.IsReasonAllowed(request.Enabled, request.Reason))
         {
             errors["reason"] =
@@ -296,7 +295,7 @@ public partial class Program
                 NetworkLockUpdateRequest.ReasonValidationMessage(request.Enabled)
             ];
         }
-        if (!ConfirmMatches(request.ConfirmVmId, vm))
+        if (!SameVmReference(request.ConfirmVmId, vm))
         {
             errors["confirmVmId"] = ["ConfirmVmId must equal the VM reference in the route, the VM name, orderId, or internal UUID."];
         }
@@ -312,7 +311,7 @@ public partial class Program
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
         var currentLock = await repo.GetNetworkLockAsync(vm.Id, cancellationToken);
@@ -339,13 +338,13 @@ public partial class Program
                 request.Enabled &&
                 activeTask.RequestHash.Equals(bodyHash, StringComparison.OrdinalIgnoreCase)
                     ? Results.Json(
-                        ToCreateVmAccepted(
+                        AcceptedPayload(
                             new SubmissionResult(
                                 activeTask,
                                 vm,
                                 Reused: true)),
                         statusCode: StatusCodes.Status202Accepted)
-                    : Results.Conflict(Error(
+                    : Results.Conflict(CoreError(
                         "NETWORK_LOCK_OPERATION_IN_PROGRESS",
                         "An expiry network operation is already running for this VM.",
                         retryable: true));
@@ -364,7 +363,7 @@ public partial class Program
             if (latestTask is not null)
             {
                 return Results.Json(
-                    ToCreateVmAccepted(
+                    AcceptedPayload(
                         new SubmissionResult(
                             latestTask,
                             vm,
@@ -380,7 +379,7 @@ public partial class Program
             .ToArray();
         if (externalNics.Length != 1)
         {
-            return Results.Conflict(Error(
+            return Results.Conflict(CoreError(
                 "EXTERNAL_NIC_CONFIGURATION_INVALID",
                 "Exactly one persisted external NIC is required."));
         }
@@ -391,7 +390,7 @@ public partial class Program
             if (!capabilities.HostEnforcementAvailable)
             {
                 return Results.Json(
-                    Error(
+                    CoreError(
                         "NETWORK_LOCK_UNAVAILABLE",
                         "Hyper-V Extended Port ACL is unavailable on this node.",
                         retryable: true),
@@ -401,7 +400,7 @@ public partial class Program
         catch (ProvisioningException ex)
         {
             return Results.Json(
-                Error(ex.Code, ex.Message, ex.Retryable),
+                CoreError(ex.Code, ex.Message, ex.Retryable),
                 statusCode: StatusCodes.Status503ServiceUnavailable);
         }
 
@@ -411,7 +410,7 @@ public partial class Program
         // reuse shortcuts, so replays are answered without a key.
         if (idempotencyKey.Length is < 8 or > 160)
         {
-            return Results.BadRequest(Error("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
+            return Results.BadRequest(CoreError("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
         }
         // The client key is scoped by direction and current lock state. The same Idempotency-Key
         // can then drive a later lock after an unlock without being treated as a replay of the
@@ -420,7 +419,7 @@ public partial class Program
             idempotencyKey,
             request.Enabled,
             currentLock);
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "network-lock-update",
             request,
@@ -449,22 +448,22 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         // Deletion checks only the request annotations and the confirmation. The VM state and
         // template are not consulted, so records whose template was removed can still be deleted.
-        var errors = Validate(request);
-        if (!ConfirmMatches(request.ConfirmVmId, vm))
+        var errors = ValidationDetails(request);
+        if (!SameVmReference(request.ConfirmVmId, vm))
         {
             errors["confirmVmId"] = ["ConfirmVmId must equal the VM reference in the route, the VM name, orderId, or internal UUID."];
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "delete",
             request,
@@ -489,13 +488,13 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         var profile = configured.Value.FindStorageProfile(vm.StorageProfileId);
         if (profile is null)
         {
-            return Results.BadRequest(Error("STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured on this node."));
+            return Results.BadRequest(CoreError("STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured on this node."));
         }
 
         ResolvedTemplate template;
@@ -509,22 +508,22 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return Results.BadRequest(Error("TEMPLATE_INVALID", ex.Message));
+            return Results.BadRequest(CoreError("TEMPLATE_INVALID", ex.Message));
         }
         if (template is null)
         {
-            return Results.BadRequest(Error(
+            return Results.BadRequest(CoreError(
                 "TEMPLATE_NOT_FOUND",
                 "The VM template is no longer configured on this node."));
         }
         if (!template.SupportsPasswordChange)
         {
-            return Results.Conflict(Error(
+            return Results.Conflict(CoreError(
                 "PASSWORD_CHANGE_NOT_ENABLED",
                 "Password change is not enabled for the selected template."));
         }
 
-        var errors = Validate(request);
+        var errors = ValidationDetails(request);
         // An exact ordinal comparison. Passwords that differ only by case count as different.
         if (request.CurrentAdminPassword == request.NewAdminPassword)
         {
@@ -560,7 +559,7 @@ public partial class Program
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
         // The current and new passwords are sent on together with the template login profile and
@@ -575,7 +574,7 @@ public partial class Program
             template.DefaultLoginProtocol,
             vm.RemotePort
         };
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "change-password",
             credentialBinding,
@@ -600,13 +599,13 @@ public partial class Program
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
-            return Results.NotFound(Error("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
         var profile = configured.Value.FindStorageProfile(vm.StorageProfileId);
         if (profile is null)
         {
-            return Results.BadRequest(Error(
+            return Results.BadRequest(CoreError(
                 "STORAGE_PROFILE_NOT_FOUND",
                 "The VM storage profile is no longer configured on this node."));
         }
@@ -622,17 +621,17 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            return Results.BadRequest(Error("TEMPLATE_INVALID", ex.Message));
+            return Results.BadRequest(CoreError("TEMPLATE_INVALID", ex.Message));
         }
         if (template is null)
         {
-            return Results.BadRequest(Error(
+            return Results.BadRequest(CoreError(
                 "TEMPLATE_NOT_FOUND",
                 "The VM template is no longer configured on this node."));
         }
 
-        var errors = Validate(request);
-        if (!ConfirmMatches(request.ConfirmVmId, vm))
+        var errors = ValidationDetails(request);
+        if (!SameVmReference(request.ConfirmVmId, vm))
         {
             errors["confirmVmId"] =
             [
@@ -674,7 +673,7 @@ public partial class Program
         }
         if (errors.Count > 0)
         {
-            return ValidationFailed(errors);
+            return RequestInvalid(errors);
         }
 
         // Repair carries no current password and binds ConfirmVmId with the new password and the
@@ -689,7 +688,7 @@ public partial class Program
             template.DefaultLoginProtocol,
             vm.RemotePort
         };
-        return await QueueStoredRequest(
+        return await CreateManagementTaskForVmAsync(
             vm,
             "linux-access-repair",
             credentialBinding,

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebSockets;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Net.Http.Headers;
-namespace ZenriZa.HyperV.Agent;
+using ZenriZa.HyperV.Agent;
 
 public partial class Program
 {

@@ -5,8 +5,7 @@ using System.Text.RegularExpressions;
 using ZenriZa.HyperV.Agent.Contracts;
 using ZenriZa.HyperV.Agent.Security;
 using ZenriZa.HyperV.Agent.Services;
-
-namespace ZenriZa.HyperV.Agent;
+using ZenriZa.HyperV.Agent;
 
 public partial class Program
 {

@@ -7,6 +7,52 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+
+// Moved here from ZenriZa.Hyperv.Agent.cs (an earlier start, out of the build).
+internal static class ZenriZaProcessErrorMode
+{
+    private const uint SemFailCriticalErrors = 0x0001;
+    private const uint SemNoGpFaultErrorBox = 0x0002;
+    private const uint SemNoOpenFileErrorBox = 0x8000;
+
+    [DllImport("kernel32.dll")]
+    private static extern uint SetErrorMode(uint mode);
+
+    public static void Apply()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
+        SetErrorMode(SemFailCriticalErrors | SemNoGpFaultErrorBox | SemNoOpenFileErrorBox);
+    }
+}
+
+internal static class CertificateLocator
+{
+    public static X509Certificate2 FindLocalMachineCertificate(string thumbprint)
+    {
+        var normalized = (thumbprint ?? string.Empty).Replace(" ", string.Empty, StringComparison.Ordinal).ToUpperInvariant();
+        if (normalized.Length == 0)
+        {
+            throw new InvalidOperationException("TlsCertificateThumbprint is required for HTTPS.");
+        }
+
+        using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.OpenExistingOnly);
+        var matches = store.Certificates.Find(X509FindType.FindByThumbprint, normalized, validOnly: false);
+        var certificate = matches.OfType<X509Certificate2>().FirstOrDefault();
+        if (certificate is null || !certificate.HasPrivateKey)
+        {
+            throw new InvalidOperationException("The configured LocalMachine/My TLS certificate was not found or has no private key.");
+        }
+
+        return certificate;
+    }
+}
 
 public partial class Program
 {

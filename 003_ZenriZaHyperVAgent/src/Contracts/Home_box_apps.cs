@@ -12,7 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using ZenriZa.HyperV.Agent.Configuration;
 using ZenriZa.HyperV.Agent.Services;
 using ZenriZa.HyperV.Agent.Security;
 using ZenriZa.HyperV.Agent.Contracts;

@@ -1,9 +1,7 @@
 using System.Data.Common;
 using System.Text;
 using System.Text.Json;
-using ZenriZa.HyperV.Agent.Application;
 using ZenriZa.HyperV.Agent.Contracts;
-using ZenriZa.HyperV.Agent.HyperV;
 using Microsoft.Data.Sqlite;
 
 namespace ZenriZa.HyperV.Agent.Infrastructure;

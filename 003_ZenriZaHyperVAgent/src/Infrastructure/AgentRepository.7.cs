@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using ZenriZa.HyperV.Agent.Contracts;
-using ZenriZa.HyperV.Agent.Application;
 using Microsoft.Data.Sqlite;
 
 namespace ZenriZa.HyperV.Agent.Infrastructure;

@@ -1,5 +1,3 @@
-using ZenriZa.Shared.Constants;
-using ZenriZa.Shared.Helpers;
 
 namespace ZenriZa.HyperV.Agent.Services;
 
