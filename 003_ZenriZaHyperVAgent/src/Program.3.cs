@@ -34,12 +34,6 @@ builder.Services.AddSingleton<LicenseStatusService>();
 builder.Services.AddHostedService<LicenseStatusService>(services => services.GetRequiredService<LicenseStatusService>());
 builder.Services.AddSingleton<VmMetricsHistoryService>();
 builder.Services.AddHostedService<VmMetricsHistoryService>(services => services.GetRequiredService<VmMetricsHistoryService>());
-// The same byte limit is applied to both multipart form bodies and Kestrel's request body size, so
-// neither one cuts uploads off at a lower value. The raw configuration key is read here because
-// options binding has not run yet at this point.
-var maximumUploadBytes = builder.Configuration.GetValue<long?>("AgentOptions:MaximumMigrationPackageBytes") ?? AgentOptions.DefaultMaximumMigrationPackageBytes;
-builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = maximumUploadBytes);
-builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = maximumUploadBytes);
 builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase);
 
 var app = builder.Build();

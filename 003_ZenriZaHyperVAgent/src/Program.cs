@@ -4,6 +4,7 @@ using ZenriZa.HyperV.Agent.Infrastructure;
 using ZenriZa.HyperV.Agent.Security;
 using ZenriZa.HyperV.Agent.Services;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
@@ -97,8 +98,13 @@ public partial class Program
         startupOptions.Validate();
         // This binds the same "Agent" section a second time for IOptions<AgentOptions>, which
         // endpoints read per request. The startup copy above is not what handlers see, so both
-        // must keep reading the same section.
-        builder.Services.Configure<AgentOptions>(options => builder.Configuration.GetSection("Agent").Bind(options));
+        // must keep reading the same section, and both are validated: Validate() also resolves
+        // ApiSecretProtected and derives BackupRoot and ManagementScriptPath.
+        builder.Services.Configure<AgentOptions>(options =>
+        {
+            builder.Configuration.GetSection("Agent").Bind(options);
+            options.Validate();
+        });
         // The certificate is looked up only for an absolute https BindUrl. A plain http or
         // unparsable URL reaches UseUrls without any server certificate. The lookup happens once,
         // so a changed thumbprint takes effect only after a restart.
@@ -108,6 +114,12 @@ public partial class Program
             builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         }
         builder.WebHost.UseUrls(startupOptions.BindUrl);
+        // The same byte limit is applied to both multipart form bodies and Kestrel's request body size, so
+        // neither one cuts uploads off at a lower value. The raw configuration key is read here because
+        // options binding has not run yet at this point.
+        var maximumUploadBytes = builder.Configuration.GetValue<long?>("Agent:MaximumMigrationPackageBytes") ?? AgentOptions.DefaultMaximumMigrationPackageBytes;
+        builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = maximumUploadBytes);
+        builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = maximumUploadBytes);
         // These directories must exist before the file logger and the Data Protection key ring try
         // to write into them. CreateDirectory does nothing when a directory is already there.
         Directory.CreateDirectory(startupOptions.PayloadRoot);
@@ -120,10 +132,13 @@ public partial class Program
         // application name isolates this key ring, and changing it makes existing protected data
         // unreadable. protectToLocalMachine scopes the DPAPI wrapping to the machine rather than
         // the service account, so a change of service account still opens the keys.
-        builder.Services.AddDataProtection()
+        // DPAPI exists only on Windows, so elsewhere the key ring stays unwrapped in its directory,
+        // the same way ZenriZaProcessErrorMode guards its Windows call.
+        var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName("ZenriZa.HyperV.Agent")
-            .PersistKeysToFileSystem(new DirectoryInfo(startupOptions.DataProtectionKeyRoot))
-            .ProtectKeysWithDpapi(protectToLocalMachine: true);
+            .PersistKeysToFileSystem(new DirectoryInfo(startupOptions.DataProtectionKeyRoot));
+        if (OperatingSystem.IsWindows())
+            dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
         builder.Services.AddSingleton<AgentRepository>();
         builder.Services.AddSingleton<ProtectedPayloadStore>();
         builder.Services.AddSingleton<ProvisioningQueue>();
@@ -179,7 +194,7 @@ public partial class Program
         app.UseMiddleware<HmacAuthenticationMiddleware>();
         // Health returns the current license status, so callers can read licensing without hitting
         // a licensed route.
-        app.MapGet("/health", (LicenseStatusService licenses) => Results.Ok(ApiResponse.Ok(licenses.Current())));
+        app.MapGet("/health", (LicenseStatusService licenses) => Results.Ok(ApiResponse.Ok(licenses.GetStatus())));
         // One handler serves both the bare path and the prefixed path, so a viewer reached through
         // either path behaves identically.
         IResult ConsoleViewer(HttpContext http) => ConsoleSessionService.Viewer(http, startupOptions);
@@ -190,380 +205,549 @@ public partial class Program
         app.MapGet("/api/v1/host/metrics", async (HostMetricsService metrics, CancellationToken ct) =>
             Results.Ok(ApiResponse.Ok(await metrics.GetAsync(ct))));
         app.MapGet("/api/v1/metrics/capabilities", (VmMetricsHistoryService history) =>
-            Results.Ok(ApiResponse.Ok(history.Capabilities())));
-        app.MapGet("/api/v1/storage/profiles", async (StorageCapacityService storage, IOptions<AgentOptions> options, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await storage.ProfilesAsync(options.Value, ct))));
-        app.MapGet("/api/v1/license/status", (LicenseStatusService licenses) =>
-            Results.Ok(ApiResponse.Ok(licenses.Current())));
-        app.MapPost("/api/v1/license/deactivate", async (LicenseDeactivationCommand command, LicenseStatusService licenses, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await licenses.DeactivateAsync(command, ct))));
-        app.MapGet("/api/v1/templates", (IOptions<AgentOptions> options) =>
-            Results.Ok(ApiResponse.Ok(new TemplateInventoryService(options.Value).List())));
-        app.MapGet("/api/v1/templates/diagnostics", (IOptions<AgentOptions> options) =>
-            Results.Ok(ApiResponse.Ok(new TemplateInventoryService(options.Value).Diagnostics())));
-        app.MapPost("/api/v1/templates/refresh", (IOptions<AgentOptions> options) =>
-            Results.Ok(ApiResponse.Ok(new TemplateInventoryService(options.Value).Refresh())));
-        app.MapGet("/api/v1/bandwidth/capabilities", (BandwidthControlService service) =>
-            Results.Ok(ApiResponse.Ok(service.Capabilities())));
-        app.MapGet("/api/v1/security-groups/capabilities", async (SecurityPolicyService service, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await service.CapabilitiesAsync(ct))));
+            Results.Ok(ApiResponse.Ok(history.GetCapabilities())));
+        app.MapGet("/api/v1/storage/profiles", HandleSystemStorageCapacityAsync);
+        app.MapGet("/api/v1/license/status", HandleLicenseStatus);
+        app.MapPost("/api/v1/license/deactivate", HandleDeactivateLicenseAsync);
+        app.MapGet("/api/v1/templates", HandleListTemplates);
+        app.MapGet("/api/v1/templates/diagnostics", HandleGetTemplateDefaults);
+        app.MapPost("/api/v1/templates/refresh", HandleTriggerTemplateDiscovery);
+        app.MapGet("/api/v1/bandwidth/capabilities", HandleGetBandwidthCapabilities);
+        app.MapGet("/api/v1/security-groups/capabilities", HandleGetSecurityPolicyCapabilitiesAsync);
         app.MapGet("/api/v1/network-lock/capabilities", () =>
             Results.Ok(ApiResponse.Ok(NetworkLockService.Capabilities())));
-        app.MapGet("/api/v1/console/capabilities", (ConsoleSessionService consoleSessions) =>
-            Results.Ok(ApiResponse.Ok(consoleSessions.Capabilities())));
-        app.MapGet("/api/v1/migration/capabilities", async (LiveMigrationPrecheckService migration, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await migration.CapabilitiesAsync(ct))));
-        app.MapPost("/api/v1/migration-receive-sessions", async (CreateMigrationReceiveSessionRequest request, HttpContext http, IOptions<AgentOptions> options, LicenseStatusService licenses, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-        {
-            // Creation-type operations are gated on CanCreate, while bandwidth and security policy
-            // are gated on CanManage. Current() is read again for each response, so the status
-            // echoed back can differ from the one that was checked.
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for migration session creation.", licenses.Current()));
-            return Results.Ok(ApiResponse.Ok(await receive.CreateAsync(Auth.Subject(http), request, options.Value.HostId, ct)));
-        });
-        app.MapGet("/api/v1/migration-receive-sessions/{sessionId}", async (string sessionId, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.StatusAsync(sessionId, Auth.Subject(http), ct))));
-        app.MapPut("/api/v1/migration-receive-sessions/{sessionId}/manifest", async (string sessionId, HttpContext http, MigrationTransferManifest manifest, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.PutManifestAsync(sessionId, Auth.Subject(http), manifest, ct))));
-        app.MapGet("/api/v1/migration-receive-sessions/{sessionId}/files/{fileId}", async (string sessionId, string fileId, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.GetFileAsync(sessionId, fileId, Auth.Subject(http), ct))));
+        app.MapGet("/api/v1/console/capabilities", HandleGetConsoleCapabilities);
+        app.MapGet("/api/v1/migration/capabilities", HandleGetMigrationCapabilitiesAsync);
+        app.MapPost("/api/v1/migration-receive-sessions", HandleCreateMigrationReceiveSessionAsync);
+        app.MapGet("/api/v1/migration-receive-sessions/{sessionId}", HandleGetMigrationReceiveSessionAsync);
+        app.MapPut("/api/v1/migration-receive-sessions/{sessionId}/manifest", HandlePutMigrationManifestAsync);
+        app.MapGet("/api/v1/migration-receive-sessions/{sessionId}/files/{fileId}", HandleGetMigrationFileStatusAsync);
         // The offset comes from the query string and the raw request body is handed straight to
         // the store as a stream, without model binding or buffering here.
-        app.MapPut("/api/v1/migration-receive-sessions/{sessionId}/files/{fileId}", async (string sessionId, string fileId, long offset, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.PutChunkAsync(sessionId, fileId, offset, http.Request.Body, Auth.Subject(http), ct))));
-        app.MapPost("/api/v1/migration-receive-sessions/{sessionId}/commit", async (string sessionId, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.CommitAsync(sessionId, Auth.Subject(http), ct))));
-        app.MapPost("/api/v1/migration-receive-sessions/{sessionId}/activate", async (string sessionId, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.ActivateAsync(sessionId, Auth.Subject(http), ct))));
-        app.MapDelete("/api/v1/migration-receive-sessions/{sessionId}", async (string sessionId, HttpContext http, OfflineMigrationReceiveService receive, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await receive.AbortAsync(sessionId, Auth.Subject(http), ct))));
-        app.MapPost("/api/v1/vms/{vmRef}/migration/precheck", async (string vmRef, MigrationPrecheckRequest request, IOptions<AgentOptions> options, LicenseStatusService licenses, AgentRepository repository, LiveMigrationPrecheckService migration, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for migration prechecks.", licenses.Current()));
-            var secret = await repository.GetMigrationSecretAsync(request.SessionId, ct);
-            // IsValid is evaluated first, so a missing secret short-circuits before the
-            // null-forgiving dereference. Both an unknown session and a mismatched token produce
-            // the same 400 message.
-            if (!MigrationSecretEnvelope.IsValid(secret?.TransportToken) || !TransportTokenMatches(request.TransportToken, secret!.TransportToken))
-                return Results.BadRequest(ApiResponse.Error("Migration transport token is required.", licenses.Current()));
-            return Results.Ok(ApiResponse.Ok(await migration.PrecheckAsync(vmRef, request, options.Value, ct), licenses.Current()));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/migration", async (string vmRef, HttpContext http,
-            MigrationExecuteRequest request,
-            IOptions<AgentOptions> options, LicenseStatusService licenses,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads,
-            ProvisioningQueue queue, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for migration.", licenses.Current()));
-            var migrationSecret = await repository.GetMigrationSecretAsync(request.Precheck.SessionId, ct);
-            // This applies the same rule as the precheck. The session and token come from the
-            // embedded precheck, so execution cannot pass with a session different from the one
-            // that was prechecked.
-            if (!MigrationSecretEnvelope.IsValid(migrationSecret?.TransportToken)
-                || !TransportTokenMatches(request.Precheck.TransportToken, migrationSecret!.TransportToken))
-                return Results.BadRequest(ApiResponse.Error("Migration transport token is required.", licenses.Current()));
-            // A missing VM is signalled by throwing KeyNotFoundException rather than returning a
-            // result, so the response code depends on whatever handles exceptions in the pipeline.
-            // Every vmRef route follows this pattern.
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.MigrateAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct), licenses.Current()));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/console-sessions", async (string vmRef, HttpContext http, CreateConsoleSessionRequest request,
-            IOptions<AgentOptions> options, LicenseStatusService licenses, AgentRepository repository, ConsoleSessionService consoleSessions, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for console session creation.", licenses.Current()));
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var context = ConsoleSessionContext.FromVm(vm, request, Auth.Subject(http), http.Connection.RemoteIpAddress);
-            return Results.Ok(ApiResponse.Ok(await consoleSessions.CreateAsync(vmRef, request, options.Value, context, licenses.Current(), ct), licenses.Current()));
-        });
+        app.MapPut("/api/v1/migration-receive-sessions/{sessionId}/files/{fileId}", HandlePutMigrationChunkAsync);
+        app.MapPost("/api/v1/migration-receive-sessions/{sessionId}/commit", HandleCommitMigrationSessionAsync);
+        app.MapPost("/api/v1/migration-receive-sessions/{sessionId}/activate", HandleActivateMigrationSessionAsync);
+        app.MapDelete("/api/v1/migration-receive-sessions/{sessionId}", HandleAbortMigrationSessionAsync);
+        app.MapPost("/api/v1/vms/{vmRef}/migration/precheck", HandleMigrationPrecheckAsync);
+        app.MapPost("/api/v1/vms/{vmRef}/migration", HandleExecuteMigrationAsync);
+        app.MapPost("/api/v1/vms/{vmRef}/console-sessions", HandleCreateConsoleSessionAsync);
         // The guid constraint rejects malformed ids at routing, yet the value still reaches the
         // service as a string.
-        app.MapGet("/api/v1/console-sessions/{sessionId:guid}", (string sessionId, ConsoleSessionService consoleSessions) =>
-            Results.Ok(ApiResponse.Ok(consoleSessions.Get(sessionId))));
-        app.MapDelete("/api/v1/console-sessions/{sessionId:guid}", async (string sessionId, ConsoleSessionService consoleSessions, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await consoleSessions.CleanupAsync(sessionId, ct))));
+        app.MapGet("/api/v1/console-sessions/{sessionId:guid}", HandleGetConsoleSessionAsync);
+        app.MapDelete("/api/v1/console-sessions/{sessionId:guid}", HandleCloseConsoleSessionAsync);
         // GET covers HTTP/1.1 WebSocket upgrades, and CONNECT covers the HTTP/2 extended CONNECT
         // form. Removing either method breaks console clients on that protocol.
-        app.MapMethods("/api/v1/console-sessions/{sessionId:guid}/signal", ["GET", "CONNECT"], async (string sessionId, HttpContext http, ConsoleSessionService consoleSessions, CancellationToken ct) =>
-            await consoleSessions.RelayAsync(sessionId, http, ct));
-        app.MapGet("/api/v1/tasks/{taskId:guid}", async (string taskId, AgentRepository repository, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await repository.GetTaskAsync(taskId, ct))));
-        app.MapPost("/api/v1/tasks/{taskId:guid}/cleanup", async (string taskId, CleanupFailedTaskRequest request,
-            FailedTaskCleanupService cleanup, CancellationToken ct) =>
-            Results.Ok(ApiResponse.Ok(await cleanup.CleanupAsync(taskId, request, ct))));
-        app.MapGet("/api/v1/vms/{vmRef}", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries, CancellationToken ct) =>
+        app.MapMethods("/api/v1/console-sessions/{sessionId:guid}/signal", ["GET", "CONNECT"], HandleConsoleSignalAsync);
+        app.MapGet("/api/v1/tasks/{taskId:guid}", HandleGetTaskAsync);
+        app.MapPost("/api/v1/tasks/{taskId:guid}/cleanup", HandleCleanupFailedTaskAsync);
+        app.MapGet("/api/v1/vms", async Task<IResult> (AgentRepository repo, HttpContext context, CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await queries.SummaryAsync(vm, ct)));
+            if (!int.TryParse(context.Request.Query["limit"], out var limit) || limit <= 0 || limit > 500)
+            {
+                limit = 100;
+            }
+
+            var vms = await repo.ListVmsAsync(limit, cancellationToken);
+            return Results.Ok(new { vms, nextCursor = (string?)null });
         });
-        app.MapGet("/api/v1/vms/{vmRef}/hardware", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries, StorageCapacityService storage, ILoggerFactory loggerFactory, CancellationToken ct) =>
+        app.MapGet("/api/v1/vms/{vmRef}", GetVmStatusAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/hardware", GetVmHardwareAsync);
+        app.MapPost("/api/v1/vms/{vmRef}/hardware/resize/preview", PrecheckVmHardwareAsync);
+        app.MapPost("/api/v1/vms/{vmRef}/hardware/resize", ResizeVmHardwareAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/traffic", GetVmTrafficAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/bandwidth", GetVmBandwidthAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/security-policy", GetVmSecurityPolicyAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/network-lock", GetVmNetworkLockAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/metrics", GetVmMetricsAsync);
+        app.MapGet("/api/v1/vms/{vmRef}/metrics/history",
+            async (string vmRef, string? from, string? to, int? intervalMinutes, AgentRepository repo,
+                VmMetricsHistoryService metricsHistory, CancellationToken cancellationToken) =>
+            {
+                var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+                if (vm is null)
+                    return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+                var capabilities = metricsHistory.GetCapabilities();
+                if (!capabilities.Enabled)
+                {
+                    return Results.Json(CoreError(
+                        "METRICS_HISTORY_DISABLED",
+                        "VM metrics history collection is disabled on this Agent."),
+                        statusCode: StatusCodes.Status503ServiceUnavailable);
+                }
+
+                var end = DateTimeOffset.UtcNow;
+                // A missing or blank "to" defaults to the current time. An unparseable value is rejected
+                // rather than ignored.
+                if (!string.IsNullOrWhiteSpace(to) && !DateTimeOffset.TryParse(to, out end))
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["to"] = ["to must be an ISO-8601 timestamp."]
+                    });
+                end = end.ToUniversalTime();
+
+                // When "from" is omitted, the window defaults to the 24 hours ending at "end". This
+                // default is computed after "end" has been converted to UTC.
+                var start = end.AddHours(-24);
+                if (!string.IsNullOrWhiteSpace(from) && !DateTimeOffset.TryParse(from, out start))
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["from"] = ["from must be an ISO-8601 timestamp."]
+                    });
+                start = start.ToUniversalTime();
+
+                if (end <= start)
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["timeRange"] = ["to must be later than from."]
+                    });
+                // Up to five minutes of clock skew is allowed before a future "to" is rejected.
+                if (end > DateTimeOffset.UtcNow.AddMinutes(5))
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["to"] = ["to cannot be more than five minutes in the future."]
+                    });
+
+                // The start is clipped to the retention boundary only when the window straddles it. A
+                // window that lies entirely before the boundary is passed through unchanged. For example,
+                // with 30-day retention, a window covering days -40 to -20 becomes days -30 to -20.
+                var retentionBoundary = DateTimeOffset.UtcNow.AddDays(-capabilities.RetentionDays);
+                if (end >= retentionBoundary && start < retentionBoundary)
+                    start = retentionBoundary;
+
+                // When no interval is given, it defaults to the collection interval with a minimum of 5
+                // minutes. A caller-supplied value is range-checked, and so is the default.
+                var resolvedInterval = intervalMinutes
+                    ?? Math.Max(5, capabilities.CollectionIntervalMinutes);
+                if (resolvedInterval is < 1 or > 1440)
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["intervalMinutes"] = ["intervalMinutes must be between 1 and 1440."]
+                    });
+                // Partial intervals round up. For example, 24 hours at 5 minutes gives 288 points, and 10
+                // minutes at 3 minutes gives 4.
+                var queryIntervals = (long)Math.Ceiling((end - start).TotalMinutes / resolvedInterval);
+                if (queryIntervals > capabilities.MaxQueryPoints)
+                    return RequestInvalid(new Dictionary<string, string[]>
+                    {
+                        ["intervalMinutes"] =
+                            [$"The requested range would return more than {capabilities.MaxQueryPoints} points. Increase intervalMinutes."]
+                    });
+
+                var history = await metricsHistory.GetHistoryAsync(
+                    vm, start, end, resolvedInterval, cancellationToken);
+                return Results.Ok(history);
+            });
+        // The disk expansion and IP expansion routes receive the licence gate, so their license
+        // rejections are shaped by RequireForMutation.
+        app.MapDiskExpansionEndpoints(RequireForMutation);
+        app.MapGet("/api/v1/vms/{vmRef}/storage", async (string vmRef, AgentRepository repo, StorageCapacityService storage, CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var hardware = await queries.HardwareAsync(vm, ct);
-            return Results.Ok(ApiResponse.Ok(await storage.AttachIfPossibleAsync(vm, hardware, ct)));
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            return Results.Ok(await storage.GetVmAsync(vm, cancellationToken));
         });
-        app.MapPost("/api/v1/vms/{vmRef}/hardware/resize/preview", async (string vmRef, HardwareResizeRequest request, AgentRepository repository, VmOperationsQueryService queries, ILoggerFactory loggerFactory, CancellationToken ct) =>
+        app.MapGet("/api/v1/vms/{vmRef}/snapshots", async (string vmRef, AgentRepository repo, VmOperationsQueryService queries, CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var preview = queries.PreviewHardwareResize(vm, request);
-            return Results.Ok(ApiResponse.Ok(preview));
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            try
+            {
+                return Results.Ok(await queries.GetSnapshotsAsync(vm.Name, cancellationToken));
+            }
+            catch (Exception exception)
+            {
+                return Results.Problem(
+                    detail: exception.Message,
+                    statusCode: StatusCodes.Status502BadGateway,
+                    title: "Unable to list Hyper-V snapshots.");
+            }
         });
-        app.MapPost("/api/v1/vms/{vmRef}/hardware/resize", async (string vmRef, HttpContext http, HardwareResizeRequest request,
-            IOptions<AgentOptions> options, LicenseStatusService licenses,
-            AgentRepository repository, VmOperationsQueryService queries,
-            ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            ILoggerFactory loggerFactory, CancellationToken ct) =>
+        app.MapGet("/api/v1/vms/{vmRef}/backups", async (
+            string vmRef,
+            AgentRepository repo,
+            VmOperationsQueryService queries,
+            IOptions<AgentOptions> configured,
+            ILoggerFactory loggerFactory,
+            CancellationToken cancellationToken) =>
         {
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for VM hardware resize.", licenses.Current()));
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.ResizeHardwareAsync(vm, request, repository, queries, protectedPayloads, options.Value, queue, Auth.Subject(http), ct), licenses.Current()));
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            try
+            {
+                return Results.Ok(await queries.GetBackupsAsync(
+                    configured.Value.BackupRoot, vm.OrderId, cancellationToken));
+            }
+            catch (Exception exception)
+            {
+                loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Backups")
+                    .LogWarning(exception, "Unable to list backups for VM {VmName}.", vm.Name);
+                return Results.Json(
+                    CoreError("BACKUPS_UNAVAILABLE", "VM backups are temporarily unavailable.", true),
+                    statusCode: StatusCodes.Status503ServiceUnavailable);
+            }
         });
-        app.MapGet("/api/v1/vms/{vmRef}/traffic", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries, CancellationToken ct) =>
+        app.MapGet("/api/v1/vms/{vmRef}/backups/{name}", async (
+            string vmRef,
+            string name,
+            AgentRepository repo,
+            VmOperationsQueryService queries,
+            IOptions<AgentOptions> configured,
+            ILoggerFactory loggerFactory,
+            CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await queries.TrafficAsync(vm, ct)));
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            // The name is checked before any backup path is used; anything rejected here never reaches the
+            // query service.
+            if (!IsSafeVmName(name))
+                return RequestInvalid(new Dictionary<string, string[]>
+                {
+                    ["name"] = ["Backup name contains unsupported characters."]
+                });
+            try
+            {
+                return Results.Ok(await queries.GetBackupAsync(
+                    configured.Value.BackupRoot, vm.OrderId, name, cancellationToken));
+            }
+            catch (InvalidOperationException exception) when (exception.Message.Contains("not found", StringComparison.OrdinalIgnoreCase))
+            {
+                return Results.NotFound(CoreError("BACKUP_NOT_FOUND", "The requested backup does not exist."));
+            }
+            catch (Exception exception)
+            {
+                loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Backups")
+                    .LogWarning(exception, "Unable to read backup {BackupName} for VM {VmName}.", name, vm.Name);
+                return Results.Json(
+                    CoreError("BACKUPS_UNAVAILABLE", "VM backups are temporarily unavailable.", true),
+                    statusCode: StatusCodes.Status503ServiceUnavailable);
+            }
         });
-        app.MapGet("/api/v1/vms/{vmRef}/bandwidth", async (string vmRef, AgentRepository repository, BandwidthControlService bandwidth, CancellationToken ct) =>
+        app.MapPost("/api/v1/vms/{vmRef}/backups/{name}/restore/preview", async (
+            string vmRef,
+            string name,
+            AgentRepository repo,
+            VmOperationsQueryService queries,
+            IOptions<AgentOptions> configured,
+            ILoggerFactory loggerFactory,
+            CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await bandwidth.StatusAsync(vm, ct)));
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            if (!IsSafeVmName(name))
+                return RequestInvalid(new Dictionary<string, string[]>
+                {
+                    ["name"] = ["Backup name contains unsupported characters."]
+                });
+            try
+            {
+                return Results.Ok(await queries.GetBackupRestorePreviewAsync(
+                    configured.Value.BackupRoot, vm.OrderId, name, vm.Name, cancellationToken));
+            }
+            catch (Exception exception)
+            {
+                loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Backups")
+                    .LogWarning(exception, "Unable to preview backup restore for backup {BackupName} and VM {VmName}.",
+                        name, vm.Name);
+                return Results.Json(
+                    CoreError(
+                        "BACKUP_RESTORE_PREVIEW_UNAVAILABLE",
+                        "Backup restore preview is temporarily unavailable.",
+                        true),
+                    statusCode: StatusCodes.Status503ServiceUnavailable);
+            }
         });
-        app.MapGet("/api/v1/vms/{vmRef}/security-policy", async (string vmRef, AgentRepository repository, SecurityPolicyService policy, CancellationToken ct) =>
+        app.MapPost("/api/v1/vms", async (
+            HttpContext context,
+            IOptions<AgentOptions> configured,
+            AgentRepository repo,
+            ProtectedPayloadStore payloadStore,
+            ProvisioningQueue queue,
+            LicenseStatusService license,
+            StorageCapacityService storageCapacity,
+            ILoggerFactory loggerFactory,
+            CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await policy.StatusAsync(vm, ct)));
+            // Write gating is checked before the body is read, so a refused write never parses or logs the
+            // request.
+            var write = RequireForMutation(configured.Value, license, "provision");
+            if (write is not null)
+                return write;
+
+            var diagnosticsLogger = loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.RequestDiagnostics");
+            var parsed = await ReadCreateRequestAsync(context, diagnosticsLogger, cancellationToken);
+            if (parsed.Details.Count > 0)
+                return BindingProblem(parsed.Details, "The create request is invalid.");
+
+            var request = parsed.Request!;
+            // Normalization runs before validation, so validation sees the normalized values.
+            NormalizeCreateVmRequest(request, configured.Value);
+            var fieldErrors = ValidateCreateVmRequest(request, configured.Value);
+            if (fieldErrors.Count > 0) {
+                LogCreateRequestRejected(context, diagnosticsLogger, "model_validation", fieldErrors);
+                return BindingProblem(fieldErrors, "The create request is invalid.");
+            }
+
+            // The key must be between 8 and 160 characters. A header that is missing, too short or too
+            // long all produce the same error.
+            if (!context.Request.Headers.TryGetValue("Idempotency-Key", out var keyValues)
+                || keyValues.ToString() is var idempotencyKey
+                && idempotencyKey.Length is < 8 or > 160)
+                return Results.BadRequest(CoreError("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
+            // The body hash is expected from earlier authentication middleware. Without it the request
+            // cannot be replayed idempotently, so it is rejected.
+            if (context.Items["ZenriZa.BodySha256"] is not string requestHash || string.IsNullOrWhiteSpace(requestHash))
+                return Results.BadRequest(CoreError("REQUEST_HASH_MISSING", "Authenticated request hash is unavailable."));
+
+            var storageProfile = configured.Value.FindStorageProfile(request.StorageProfileId);
+            if (storageProfile is null)
+            {
+                var storageErrors = new Dictionary<string, string[]>
+                {
+                    ["storageProfileId"] = ["The requested storage profile is not allowed on this node."]
+                };
+                LogCreateRequestRejected(context, diagnosticsLogger, "storage_profile_invalid", storageErrors);
+                return BindingProblem(storageErrors, "The requested storage profile is not allowed on this node.");
+            }
+
+            ResolvedTemplate template;
+            try
+            {
+                template = await TemplateCatalog.ResolveAsync(
+                    configured.Value, storageProfile, request.ImageCode, cancellationToken);
+            }
+            catch (Exception exception)
+            {
+                LogCreateRequestRejected(context, diagnosticsLogger, "template_invalid", new Dictionary<string, string[]>
+                {
+                    ["imageCode"] = ["The template filename identifier is invalid."]
+                });
+                return Results.BadRequest(CoreError("TEMPLATE_INVALID", exception.Message));
+            }
+
+            if (template is null)
+            {
+                var templateErrors = new Dictionary<string, string[]>
+                {
+                    ["imageCode"] = ["The template filename identifier does not exist in the selected storage profile."]
+                };
+                LogCreateRequestRejected(context, diagnosticsLogger, "template_not_found", templateErrors);
+                return BindingProblem(templateErrors, "The create request is invalid.");
+            }
+
+            var compatibilityErrors = Validate(request, template);
+            if (compatibilityErrors.Count > 0)
+                return BindingProblem(compatibilityErrors, "The request is incompatible with the selected template.");
+
+            // ValidateCreateVmRequest has already rejected NICs whose network is not configured, so each
+            // requested NIC maps to its one configured network here.
+            var runtimeNics = request.Nics.Select(nic => configured.Value.Networks.Single(
+                network => network.NetworkId.Equals(nic.NetworkId, StringComparison.OrdinalIgnoreCase)))
+                .Select(network => new ProvisionNicRuntime(
+                    network.NetworkId, network.SwitchName, network.NetworkRole.ToLowerInvariant(), network.VlanId)).ToArray();
+            SubmissionResult submission;
+            try
+            {
+                // This call either creates the task or returns the existing one for the same key.
+                // HashConflict means the same key was used with a different body.
+                submission = await repo.CreateOrReplayAsync(request, template.GuestOs, template.AdminUsername,
+                    template.ProvisioningMode, idempotencyKey, requestHash, configured.Value.MaxAttempts, cancellationToken);
+            }
+            catch (StorageCapacityException exception)
+            {
+                return Results.Json(CoreError(exception.Code, exception.Message),
+                    statusCode: StatusCodes.Status507InsufficientStorage);
+            }
+            catch (AgentConflictException exception)
+            {
+                return Results.Conflict(CoreError(exception.Code, exception.Message));
+            }
+
+            if (submission.HashConflict)
+                return Results.Conflict(CoreError("IDEMPOTENCY_BODY_MISMATCH", "The idempotency key was already used with a different request body."));
+
+            // Only a newly created task gets a payload and a queue entry. A replayed request returns the
+            // existing task without enqueuing it again.
+            if (!submission.Replayed)
+            {
+                var runtime = new ProvisionRuntime(
+                    template.Path,
+                    template.Sha256,
+                    storageProfile.InstanceRoot,
+                    storageProfile.SystemVhdRoot,
+                    configured.Value.StateRoot,
+                    runtimeNics,
+                    configured.Value.PowerShellModulePath,
+                    configured.Value.GuestReadyTimeoutMinutes,
+                    true,
+                    true,
+                    1) {
+                        VmAutomaticStartDelaySeconds = configured.Value.VmAutomaticStartDelaySeconds,
+                        DataVhdRoot = storageProfile.DataVhdRoot,
+                        StorageProfileId = storageProfile.StorageProfileId,
+                        GuestOs = template.GuestOs,
+                        OsDistribution = template.OsDistribution,
+                        AdminUsername = template.AdminUsername,
+                        ProvisioningMode = template.ProvisioningMode,
+                        Generation = template.Generation,
+                        SecureBootEnabled = template.SecureBootEnabled,
+                        SecureBootTemplate = template.SecureBootTemplate,
+                        SshClientPath = configured.Value.SshClientPath,
+                        SshKeygenPath = configured.Value.SshKeygenPath,
+                        NoCloudIsoToolPath = configured.Value.NoCloudIsoToolPath,
+                        BandwidthDownloadProvider = configured.Value.BandwidthControl.DownloadProvider,
+                        BandwidthDriverControlPath = configured.Value.BandwidthControl.DriverControlPath,
+                        PlatformManagementCidrs = configured.Value.PlatformManagementCidrs.ToArray(),
+                        BackupRoot = configured.Value.BackupRoot
+                    };
+                var envelope = new ProvisionEnvelope(request, runtime);
+                try
+                {
+                    await payloadStore.SaveAsync(
+                        submission.Task.Id,
+                        JsonSerializer.Serialize(envelope, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
+                        cancellationToken);
+                    // The payload is saved before the task is enqueued, so a worker never picks up a task
+                    // whose payload is missing.
+                    await queue.EnqueueAsync(submission.Task.Id, cancellationToken);
+                }
+                catch (Exception)
+                {
+                    // If saving or enqueuing fails, the task is marked failed so that later replays of the
+                    // same key do not report a task that will never run.
+                    await repo.FailAsync(submission.Task.Id, "PAYLOAD_PERSIST_FAILED",
+                        "The protected task payload could not be persisted.", cancellationToken);
+                    return Results.Problem(statusCode: StatusCodes.Status500InternalServerError,
+                        title: "Task persistence failed.");
+                }
+            }
+            return Results.Json(AcceptedPayload(submission), statusCode: StatusCodes.Status202Accepted);
         });
-        app.MapGet("/api/v1/vms/{vmRef}/network-lock", async (string vmRef, AgentRepository repository, NetworkLockService networkLock, CancellationToken ct) =>
+        app.MapPost("/api/v1/vms/{vmRef}/power", async (
+            string vmRef,
+            HttpContext context,
+            PowerRequest request,
+            AgentRepository repo,
+            ProtectedPayloadStore payloadStore,
+            ProvisioningQueue queue,
+            IOptions<AgentOptions> configured,
+            CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await networkLock.StatusAsync(vm, ct)));
+            var errors = ValidationDetails(request);
+            if (errors.Count > 0)
+                return RequestInvalid(errors);
+            var action = "power-" + request.Action.Trim().ToLowerInvariant();
+            var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            if (!context.Request.Headers.TryGetValue("Idempotency-Key", out var keyValues)
+                || keyValues.ToString() is var suppliedIdempotencyKey
+                && suppliedIdempotencyKey.Length is < 8 or > 160)
+                return Results.BadRequest(CoreError("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
+            // Unlike provisioning, a missing body hash becomes an empty string here rather than a
+            // rejection.
+            var requestHash = context.Items["ZenriZa.BodySha256"] as string ?? string.Empty;
+            var active = await repo.GetActiveVmPowerTaskAsync(vm.Id, cancellationToken);
+            if (active is not null)
+            {
+                // A power request identical to the one in flight, with the same action and the same body
+                // hash, is answered with the running task. A different request gets a 409.
+                if (active.Action.Equals(action, StringComparison.OrdinalIgnoreCase)
+                    && active.RequestHash.Equals(requestHash, StringComparison.OrdinalIgnoreCase))
+                    return Results.Json(AcceptedPayload(new SubmissionResult(active, vm, true, false)), statusCode: StatusCodes.Status202Accepted);
+                return Results.Conflict(new
+                {
+                    error = new
+                    {
+                        code = "POWER_OPERATION_IN_PROGRESS",
+                        message = "Another power operation is already running for this VM. Query the original task; clearing a finance record does not cancel it.",
+                        retryable = false,
+                        taskId = active.Id,
+                        statusUrl = $"/api/v1/tasks/{active.Id}"
+                    }
+                });
+            }
+            var latest = await repo.GetLatestVmPowerTaskAsync(vm.Id, cancellationToken);
+            // The supplied key is scoped using the action and the latest power task, so the same client
+            // key can be used again once the earlier operation has finished.
+            var idempotencyKey = PowerOperationIdempotency.Scope(
+                suppliedIdempotencyKey, action, latest);
+            return await CreateManagementTaskForVmAsync(vm, action, request, context, repo, payloadStore, queue,
+                configured.Value, cancellationToken, "queued_" + action.Replace('-', '_'), idempotencyKey);
         });
-        app.MapGet("/api/v1/vms/{vmRef}/metrics", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries, ILoggerFactory loggerFactory, CancellationToken ct) =>
+        app.MapPost("/api/v1/vms/{vmRef}/bandwidth", async (string vmRef, HttpContext context,
+            BandwidthLimitRequest request, AgentRepository repo, ProtectedPayloadStore payloadStore,
+            ProvisioningQueue queue, IOptions<AgentOptions> configured, LicenseStatusService license,
+            BandwidthControlService bandwidth, CancellationToken cancellationToken) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await queries.MetricsAsync(vm, ct)));
+            var write = RequireForMutation(configured.Value, license, "bandwidth");
+            if (write is not null)
+                return write;
+            // Bandwidth requests go through the same ValidatePower check, and then receive additional
+            // checks for bandwidth-control support.
+            var errors = ValidationDetails(request);
+            ValidateBandwidthLimit(request, configured.Value, bandwidth, errors, "bandwidth");
+            if (errors.Count > 0)
+                return RequestInvalid(errors);
+            return await CreateManagementTaskAsync(vmRef, "bandwidth-update", request, context, repo, payloadStore,
+                queue, configured.Value, cancellationToken, "queued");
         });
-        // from and to are passed through as unparsed strings, and maxPoints may be null.
-        // Interpretation of all three is left to the history service.
-        app.MapGet("/api/v1/vms/{vmRef}/metrics/history", async (string vmRef, string? from, string? to, int? maxPoints, AgentRepository repository, VmMetricsHistoryService history, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await history.QueryAsync(vm, from, to, maxPoints, ct)));
-        });
-        // The disk expansion and IP expansion routes receive LicenseConflict, so their license
-        // rejections are shaped by that helper.
-        app.MapDiskExpansionEndpoints(LicenseConflict);
-        app.MapGet("/api/v1/vms/{vmRef}/storage", async (string vmRef, AgentRepository repository, StorageCapacityService storage, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await storage.VmCapacityAsync(vm, ct)));
-        });
-        app.MapGet("/api/v1/vms/{vmRef}/snapshots", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await queries.SnapshotsAsync(vm, ct)));
-        });
-        app.MapGet("/api/v1/vms/{vmRef}/backups", async (string vmRef, AgentRepository repository, VmOperationsQueryService queries,
-            IOptions<AgentOptions> options, ILoggerFactory loggerFactory, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await queries.BackupsAsync(vm, options.Value, ct)));
-        });
-        app.MapGet("/api/v1/vms/{vmRef}/backups/{name}", async (string vmRef, string name, AgentRepository repository, VmOperationsQueryService queries,
-            IOptions<AgentOptions> options, ILoggerFactory loggerFactory, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            // The route value is unescaped once more and then reduced by SafeDisplayName before
-            // the lookup. Read and preview routes therefore look up backups by the sanitized name,
-            // not the raw one.
-            var safeName = RestorePointPreviewService.SafeDisplayName(Uri.UnescapeDataString(name));
-            return Results.Ok(ApiResponse.Ok(await queries.BackupAsync(vm, safeName, options.Value, ct)));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/backups/{name}/restore/preview", async (string vmRef, string name, AgentRepository repository, VmOperationsQueryService queries,
-            IOptions<AgentOptions> options, ILoggerFactory loggerFactory, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var safeName = RestorePointPreviewService.SafeDisplayName(Uri.UnescapeDataString(name));
-            return Results.Ok(ApiResponse.Ok(await queries.BackupRestorePreviewAsync(vm, safeName, options.Value, ct)));
-        });
-        app.MapPost("/api/v1/vms", async (HttpContext http, IOptions<AgentOptions> options, AgentRepository repository, ProtectedPayloadStore protectedPayloads,
-            ProvisioningQueue queue, LicenseStatusService licenses, StorageCapacityService storage, ILoggerFactory loggerFactory, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanCreate)
-                return Results.Conflict(ApiResponse.Error("License is not valid for VM creation.", licenses.Current()));
-            // The body is parsed from HttpContext rather than bound as a parameter. Validation
-            // runs first, then the name uniqueness check, and only then is the job started, so a
-            // rejected request queues nothing.
-            var request = Auth.ParseBody<CreateVmRequest>(http);
-            await request.Validate(options.Value);
-            await repository.EnsureNameAvailableAsync(request.Name, ct);
-            // The idempotency key comes from the request, so a retried create can be matched to
-            // the task already started instead of starting another.
-            return Results.Ok(ApiResponse.Ok(await storage.StartCreateVmAsync(request, options.Value, Auth.Subject(http), Auth.IdempotencyKey(http), repository, protectedPayloads, queue, ct), licenses.Current()));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/power", async (string vmRef, HttpContext http, PowerRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            // Power, remote access, delete, password, repair, reinstall, snapshot and backup
-            // routes check no license before queuing.
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.PowerAsync(vm, request, repository, protectedPayloads, queue, options.Value, Auth.Subject(http), ct)));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/bandwidth", async (string vmRef, HttpContext http, BandwidthLimitRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, LicenseStatusService licenses, BandwidthControlService bandwidth, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanManage)
-                return Results.Conflict(ApiResponse.Error("License is not valid for VM bandwidth management.", licenses.Current()));
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var precheck = await bandwidth.PrecheckAsync(vm, request, ct);
-            // An unsupported precheck returns 409 with the precheck itself as the payload, so the
-            // caller sees the reason. Nothing is queued in that case.
-            if (!precheck.Supported) return Results.Conflict(ApiResponse.Error(precheck.Reason ?? "Bandwidth limit is unsupported.", precheck));
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.SetBandwidthAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct), licenses.Current()));
-        });
-        app.MapPut("/api/v1/vms/{vmRef}/remote-access", async (string vmRef, HttpContext http, RemoteAccessUpdateRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.UpdateRemoteAccessAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
-        });
-        app.MapPut("/api/v1/vms/{vmRef}/security-policy", async (string vmRef, HttpContext http, SecurityPolicyUpdateRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, LicenseStatusService licenses, SecurityPolicyService policy, CancellationToken ct) =>
-        {
-            if (!licenses.Current().CanManage)
-                return Results.Conflict(ApiResponse.Error("License is not valid for VM security policy management.", licenses.Current()));
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            var precheck = await policy.PrecheckAsync(vm, request, ct);
-            if (!precheck.Supported) return Results.Conflict(ApiResponse.Error(precheck.Reason ?? "Security policy is unsupported.", precheck));
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.UpdateSecurityPolicyAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct), licenses.Current()));
-        });
-        app.MapPut("/api/v1/vms/{vmRef}/network-lock", async (string vmRef, HttpContext http, NetworkLockUpdateRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, SecurityPolicyService policy, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            // The network lock precheck runs through the security policy service, not
-            // NetworkLockService. Unlike bandwidth and policy updates, this route has no license
-            // gate.
-            var precheck = await policy.NetworkLockPrecheckAsync(vm, request, ct);
-            if (!precheck.Supported) return Results.Conflict(ApiResponse.Error(precheck.Reason ?? "Network lock is unsupported.", precheck));
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.UpdateNetworkLockAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/delete", async (string vmRef, HttpContext http, DeleteVmRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.DeleteVmAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/password", async (string vmRef, HttpContext http, ChangePasswordRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.ChangePasswordAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
-        });
-        app.MapPost("/api/v1/vms/{vmRef}/linux/access-repair", async (string vmRef, HttpContext http, LinuxAccessRepairRequest request,
-            AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
-            IOptions<AgentOptions> options, CancellationToken ct) =>
-        {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.LinuxAccessRepairAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
-        });
+        app.MapPut("/api/v1/vms/{vmRef}/remote-access", UpdateRemoteAccess);
+        app.MapPut("/api/v1/vms/{vmRef}/security-policy", UpdateSecurityPolicy);
+        app.MapPut("/api/v1/vms/{vmRef}/network-lock", UpdateNetworkLock);
+        app.MapPost("/api/v1/vms/{vmRef}/delete", DeleteVm);
+        app.MapPost("/api/v1/vms/{vmRef}/password", ChangePassword);
+        app.MapPost("/api/v1/vms/{vmRef}/linux/access-repair", RepairLinuxAccess);
         app.MapPost("/api/v1/vms/{vmRef}/reinstall", async (string vmRef, HttpContext http, ReinstallVmRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.ReinstallAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "reinstall", request, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/snapshots", async (string vmRef, HttpContext http, CreateSnapshotRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.SnapshotAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "snapshot-create", request, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/snapshots/{name}/restore", async (string vmRef, string name, HttpContext http, RestoreSnapshotRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
             // The name is unescaped and passed on as-is, with no SafeDisplayName step. The same
             // applies to snapshot delete, backup delete and the restore dry-run.
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.RestoreSnapshotAsync(vm, Uri.UnescapeDataString(name), request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "snapshot-restore", new { name = Uri.UnescapeDataString(name), request.ConfirmVmId }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapDelete("/api/v1/vms/{vmRef}/snapshots/{name}", async (string vmRef, string name, HttpContext http,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.RemoveSnapshotAsync(vm, Uri.UnescapeDataString(name), repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "snapshot-delete", new { name = Uri.UnescapeDataString(name) }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/backups", async (string vmRef, HttpContext http, CreateBackupRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.BackupAsync(vm, request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "backup-create", request, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapDelete("/api/v1/vms/{vmRef}/backups/{name}", async (string vmRef, string name, HttpContext http,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.RemoveBackupAsync(vm, Uri.UnescapeDataString(name), repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "backup-delete", new { name = Uri.UnescapeDataString(name) }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/backups/{name}/restore/dry-run", async (string vmRef, string name, HttpContext http,
             BackupRestoreDryRunRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            var vm = await repository.FindVmAsync(vmRef, ct)
-                     ?? throw new KeyNotFoundException($"VM {vmRef} not found.");
-            return Results.Ok(ApiResponse.Ok(await ExecutionTaskFactory.BackupRestoreDryRunAsync(vm, Uri.UnescapeDataString(name), request, repository, protectedPayloads, options.Value, queue, Auth.Subject(http), ct)));
+            return await CreateManagementTaskAsync(vmRef, "backup-restore-dry-run", new { name = Uri.UnescapeDataString(name), request }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
-        app.MapIpExpansionEndpoints(LicenseConflict);
+        app.MapIpExpansionEndpoints(RequireForMutation);
         // RunAsync starts the hosted services and listeners and returns only on shutdown.
         await app.RunAsync();
     }

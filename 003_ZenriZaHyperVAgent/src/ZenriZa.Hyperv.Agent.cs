@@ -64,11 +64,6 @@ public partial class Program
             builder.WebHost.ConfigureKestrel(options => options.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         }
 
-        builder.Services.Configure<AgentOptions>(options =>
-        {
-            builder.Configuration.GetSection("Agent").Bind(options);
-            options.Validate();
-        });
         builder.Services.AddSingleton<IAgentAuthorizationPolicy, AgentAuthorizationPolicy>();
         builder.Services.AddSingleton<ProtectedPayloadStore>();
         builder.Services.AddSingleton<AgentEventStream>();
@@ -658,16 +653,6 @@ public partial class Program
             return operation is null ? Results.NotFound() : Results.Ok(operation);
         });
 
-        app.MapGet("/v1/vms", async Task<IResult> (AgentRepository repo, HttpContext context, CancellationToken cancellationToken) =>
-        {
-            if (!int.TryParse(context.Request.Query["limit"], out var limit) || limit <= 0 || limit > 500)
-            {
-                limit = 100;
-            }
-
-            var vms = await repo.ListVmsAsync(limit, cancellationToken);
-            return Results.Ok(new { vms, nextCursor = (string?)null });
-        });
 
         app.MapGet("/v1/vms/{vmRef}", async Task<IResult> (string vmRef, AgentRepository repo, CancellationToken cancellationToken) =>
         {
