@@ -15,6 +15,11 @@ namespace ZenriZa.HyperV.Agent;
 public sealed class AgentOptions
 {
     public const string SectionName = "Agent";
+    /// <summary>
+    /// Upload limit for one request body when Agent:MaximumMigrationPackageBytes is not set: four
+    /// times the 16 MiB chunk that the offline-migration sender puts in one request.
+    /// </summary>
+    public const long DefaultMaximumMigrationPackageBytes = 64L * 1024 * 1024;
     public string BindUrl { get; set; } = "http://127.0.0.1:8790";
     public string ApiKeyId { get; set; } = string.Empty;
     public string ApiSecret { get; set; } = string.Empty;
@@ -361,6 +366,16 @@ public sealed class LicenseDefinition
     public bool RequireValidLicenseForBandwidth { get; set; } = true;
     public bool RequireValidLicenseForSecurityGroups { get; set; } = true;
     public bool RequireValidLicenseForLiveMigration { get; set; } = true;
+    /// <summary>
+    /// Sent as X-Api-Key to the licence server when set.
+    /// </summary>
+    public string ApiKey { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The licence server's endpoints, both under ServerUrl.
+    /// </summary>
+    public string ValidateUrl => ServerUrl.TrimEnd('/') + "/licenses/validate";
+    public string NodeDeactivateUrl => ServerUrl.TrimEnd('/') + "/licenses/deactivate";
 
     /// <summary>
     /// A blank Mode counts as "enforce", so leaving it out fails closed.

@@ -342,7 +342,7 @@ public partial class Program
                             new SubmissionResult(
                                 activeTask,
                                 vm,
-                                Reused: true)),
+                                Replayed: true, HashConflict: false)),
                         statusCode: StatusCodes.Status202Accepted)
                     : Results.Conflict(CoreError(
                         "NETWORK_LOCK_OPERATION_IN_PROGRESS",
@@ -367,7 +367,7 @@ public partial class Program
                         new SubmissionResult(
                             latestTask,
                             vm,
-                            Reused: true)),
+                            Replayed: true, HashConflict: false)),
                     statusCode: StatusCodes.Status202Accepted);
             }
         }

@@ -515,7 +515,7 @@ internal static async Task<IResult> CreateManagementTaskForVmAsync(
                 options.PowerShellModulePath,
                 options.ManagementScriptPath,
                 options.GuestReadyTimeoutMinutes,
-                ExitWaitSeconds: 1)
+                Attempt: 1)
             {
                 VmAutomaticStartDelaySeconds =
                     options.VmAutomaticStartDelaySeconds,

@@ -57,7 +57,7 @@ public partial class Program
         // Only checks at level "fail" decide support; "warn" checks appear in the result but never
         // block the resize.
         var supported = checks.Where(x => x.Level.Equals("fail", StringComparison.OrdinalIgnoreCase)).All(x => x.Passed);
-        return new HardwareResizePreview(CloneVmRecord(vm), vm.Id, vm.Name, actual.State,
+        return new HardwareResizePreview(VmDisplayId(vm), vm.Id, vm.Name, actual.State,
             actual.Cpu, cpu, actual.MemoryMb, requestedMemoryMb, true,
             actual.State.Equals("Running", StringComparison.OrdinalIgnoreCase) && request.RestorePreviousPowerState,
             supported, checks, actual.HostFreeMemoryBytes, requiredBytes, actual.ObservedAt);

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Security.Cryptography.X509Certificates;
 
 // Moved here from ZenriZa.Hyperv.Agent.cs (an earlier start, out of the build).

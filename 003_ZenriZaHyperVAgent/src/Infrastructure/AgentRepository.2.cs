@@ -19,7 +19,7 @@ public sealed partial class AgentRepository{
     public async Task<SubmissionResult> CreateManagementTaskOrReplayAsync(string vmId,string action,string idempotencyKey,string requestHash,int maxAttempts,CancellationToken cancellationToken,string initialStage="queued",DiskExpansionPlan? diskPlan=null)
     {
         await using var connection=await OpenAsync(cancellationToken);
-        await using var transaction=await connection.BeginTransactionAsync(cancellationToken);
+        await using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         var existing=await GetTaskByIdempotencyAsync(connection,transaction,idempotencyKey,cancellationToken);
         if(existing is not null)
         {
@@ -205,7 +205,7 @@ LIMIT 1
     public async Task<FailedTaskCleanupResult> CleanupFailedCreateTaskAsync(string taskId,string expectedInternalVmId,string expectedOrderId,string expectedVmName,CancellationToken cancellationToken)
     {
         await using var connection=await OpenAsync(cancellationToken);
-        await using var transaction=await connection.BeginTransactionAsync(cancellationToken);
+        await using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         var existingCommand=connection.CreateCommand();existingCommand.Transaction=transaction;
         existingCommand.CommandText="SELECT task_id,vm_id,order_id,vm_name,cleaned_at FROM failed_task_cleanups WHERE task_id=$taskId";
         existingCommand.Parameters.AddWithValue("$taskId",taskId);

@@ -336,7 +336,7 @@ public sealed partial class AgentRepository
             return new SubmissionResult(
                 existing, existingVm,
                 Replayed: true,
-                ConflictingIdempotency:
+                HashConflict:
                     !CryptographicOperations.FixedTimeEquals(
                         Convert.FromHexString(existing.RequestHash),
                         Convert.FromHexString(requestHash)));
@@ -366,7 +366,7 @@ public sealed partial class AgentRepository
             request.RemoteAccess.Port,
             request.RemoteAccess.AllowedSourceCidrs,
             State: "Provisioning",
-            HypervVmId: null,
+            HyperVVmId: null,
             CreatedAt: now,
             UpdatedAt: now,
             null,
@@ -519,7 +519,7 @@ public sealed partial class AgentRepository
                     throw new AgentConflictException("STORAGE_DATA_QUOTA_EXCEEDED", "The data-disk sellable capacity for this storage profile has been exhausted.");
             }
             await transaction.CommitAsync(cancellationToken);
-            return new SubmissionResult(task, vm, Replayed: false, ConflictingIdempotency: false);
+            return new SubmissionResult(task, vm, Replayed: false, HashConflict: false);
         }
         catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
         {

@@ -322,9 +322,9 @@ public sealed class DiskExpansionService
             checks, inventory.ObservedAt);
         preview = (preview with
         {
-            QuiesceMode = "graceful_shutdown_expand_start",
-            GracefulShutdownTimeoutSeconds = 180,
-            VmStartTimeoutSeconds = 120
+            PowerAction = "graceful_shutdown_expand_start",
+            ShutdownTimeoutSeconds = 180,
+            StartTimeoutSeconds = 120
         });
         // A new disk gets a random file name under the VM's order-id folder so repeated adds never
         // collide.

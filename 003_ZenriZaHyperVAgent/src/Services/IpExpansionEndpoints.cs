@@ -68,7 +68,7 @@ public static class IpExpansionEndpoints
                 // Replay is checked before any precheck or guest inspection, so a retried key
                 // returns the stored result even if the guest or reservations have since changed;
                 // a body-hash mismatch surfaces as 409 through Accepted.
-                var replayed = await repo.ReplayIpExpansionAsync(vm.Id, key, hash, cancellationToken);
+                var replayed = await repo.TryReplayDiskExpansionAsync(vm.Id, "ip-expand", key, hash, cancellationToken);
                 if (replayed is not null) return Accepted(replayed);
                 var preview = await PreviewAsync(vm, request, repo, executor, cancellationToken);
                 if (!preview.CanProceed) return Results.Json(new { code = "IP_EXPANSION_PRECHECK_FAILED", message = "IP expansion precheck failed.", replayed = false, preview }, statusCode: 409);
@@ -90,7 +90,7 @@ public static class IpExpansionEndpoints
                 var additions = request.AdditionalIpAddresses.Select(x => new AdditionalIpAddress(x.IpAddress, x.PrefixLength)).ToArray();
                 // The repository may still report a replay here when a concurrent request with the
                 // same key won the race, so no payload is written twice for one task.
-                var submission = await repo.CreateIpExpansionTaskAsync(vm.Id, nic.NicIndex, additions, key, hash, cancellationToken);
+                var submission = await repo.SubmitIpExpansionAsync(key, vm.Id, hash, nic.NicIndex, additions, cancellationToken);
                 if (submission.Replayed) return Accepted(submission);
                 var parameters = new IpExpansionParameters(nic.NicIndex, request.CurrentAdminPassword, additions);
                 // The trailing 1 is passed as given to ManagementRuntime; the password travels

@@ -35,16 +35,16 @@ public static class LicenseStateRules
         // Grace is considered only when the server is unreachable; any definite answer from the
         // server is returned unchanged.
         if (!allowGracePeriod || normalized != ServerUnavailable)
-            return new LicenseFailureDecision(normalized, Grace: false, GraceExpiresAt: null, serverStatus ?? Invalid);
+            return new LicenseFailureDecision(normalized, InGracePeriod: false, GraceUntil: null, serverStatus ?? Invalid);
 
         // A clock earlier than the last check, beyond the tolerance, could stretch grace, so grace
         // is refused.
         if (cached?.LastCheckedAt is { } cachedCheck && now + ClockRollbackTolerance < cachedCheck)
-            return new LicenseFailureDecision(ServerUnavailable, Grace: false, null, "clock_rollback_detected");
+            return new LicenseFailureDecision(ServerUnavailable, InGracePeriod: false, null, "clock_rollback_detected");
         if (cached?.ExpiresAt is { } licenseExpiry && licenseExpiry <= now)
-            return new LicenseFailureDecision(Expired, Grace: false, licenseExpiry, Expired);
+            return new LicenseFailureDecision(Expired, InGracePeriod: false, licenseExpiry, Expired);
         if (cached?.Valid != true || cached.LastValidAt is not { } lastValid)
-            return new LicenseFailureDecision(ServerUnavailable, Grace: false, null, serverStatus ?? ServerUnavailable);
+            return new LicenseFailureDecision(ServerUnavailable, InGracePeriod: false, null, serverStatus ?? ServerUnavailable);
 
         // Negative hours count as 0. Example: last valid 10:00, 72 hours, license ends at 20:00
         // the next day: grace ends at 20:00 the next day.

@@ -111,7 +111,7 @@ public sealed class LicenseStatusService(
         {
             using var client = new HttpClient
             {
-                Timeout = TimeSpan.FromSeconds(Math.Max(5, options.License.RequestTimeoutSeconds)),
+                Timeout = TimeSpan.FromSeconds(Math.Max(5, options.License.HttpTimeoutSeconds)),
             };
             if (!string.IsNullOrWhiteSpace(options.License.ApiKey))
             {
@@ -161,8 +161,12 @@ public sealed class LicenseStatusService(
                 var isVerifiedOffline = hasStoredProof;
                 var failure = NormalizeFailure(licenseStatus, errorCode, isVerifiedOffline, now);
                 var snapshot = new LicenseStatusSnapshot(
+                    Enabled: true,
+                    Mode: options.License.NormalizedMode,
                     Status: failure.Status,
-                    Message: response.StatusCode switch
+                    Valid: false,
+                    InGracePeriod: failure.InGracePeriod,
+                    LastErrorMessage: response.StatusCode switch
                     {
                         HttpStatusCode.Unauthorized => "licenseApiKeyInvalid",
                         HttpStatusCode.Forbidden => "licenseKeyNotActivated",
@@ -170,24 +174,20 @@ public sealed class LicenseStatusService(
                         var code when (int)code >= 500 => "licenseServiceUnavailable",
                         _ => "licenseCheckUnavailable",
                     },
-                    CheckedAt: now,
+                    LastCheckedAt: now,
+                    LastValidAt: isVerifiedOffline ? previous?.LastValidAt : null,
                     ExpiresAt: isVerifiedOffline ? previous?.ExpiresAt : null,
                     MaxNodes: isVerifiedOffline ? previous?.MaxNodes ?? 0 : 0,
                     MaxVms: isVerifiedOffline ? previous?.MaxVms ?? 0 : 0,
                     LicenseKeyPrefix: isVerifiedOffline ? previous?.LicenseKeyPrefix ?? request.LicenseKeyPrefix : request.LicenseKeyPrefix,
                     MachineFingerprintHash: request.MachineFingerprintHash,
-                    FeatureBlocked: false,
+                    Features: isVerifiedOffline && previous is not null ? previous.Features : new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase),
                     GraceUntil: failure.GraceUntil,
-                    BackendCodeFingerprint: isVerifiedOffline ? previous?.BackendCodeFingerprint : null,
-                    BackendCodeKeyId: isVerifiedOffline ? previous?.BackendCodeKeyId : null,
-                    BackendCodeVersion: isVerifiedOffline ? previous?.BackendCodeVersion : null,
-                    BackendCodeIssuedAt: isVerifiedOffline ? previous?.BackendCodeIssuedAt : null,
-                    ErrorCode: failure.ErrorCode,
-                    LicenseId: isVerifiedOffline ? previous?.LicenseId : null,
-                    NodeId: isVerifiedOffline ? previous?.NodeId : null,
-                    BundleCheckStatus: isVerifiedOffline ? previous?.BundleCheckStatus : null,
-                    SignedBundle: isVerifiedOffline ? previous?.SignedBundle : null,
-                    BundleKeyId: isVerifiedOffline ? previous?.BundleKeyId : null);
+                    LastErrorCode: failure.ErrorCode,
+                    LicenseId: isVerifiedOffline ? previous?.LicenseId ?? string.Empty : string.Empty,
+                    NodeId: isVerifiedOffline ? previous?.NodeId ?? string.Empty : string.Empty,
+                    NodeStatus: isVerifiedOffline ? previous?.NodeStatus ?? string.Empty : string.Empty,
+                    NodeCount: isVerifiedOffline ? previous?.NodeCount ?? 0 : 0);
                 lock (_sync)
                 {
                     _status = snapshot;
@@ -211,29 +211,28 @@ public sealed class LicenseStatusService(
                 previous: null,
                 isVerifiedOffline: false,
                 now);
-            // On success the stored backend code and bundle fields are cleared, and the snapshot
-            // is not written to the cache here.
+            // On success the snapshot is not written to the cache here.
             var status = new LicenseStatusSnapshot(
+                Enabled: true,
+                Mode: options.License.NormalizedMode,
                 Status: compliance.Status,
-                Message: body.Message,
-                CheckedAt: now,
+                Valid: !compliance.FeatureBlocked,
+                InGracePeriod: compliance.GraceUntil is not null,
+                LastErrorMessage: body.Message,
+                LastCheckedAt: now,
+                LastValidAt: compliance.FeatureBlocked ? null : now,
                 ExpiresAt: body.ExpiresAt,
                 MaxNodes: body.MaxNodes,
                 MaxVms: body.MaxVms,
                 LicenseKeyPrefix: request.LicenseKeyPrefix,
                 MachineFingerprintHash: request.MachineFingerprintHash,
-                FeatureBlocked: compliance.FeatureBlocked,
+                Features: body.Features,
                 GraceUntil: compliance.GraceUntil,
-                BackendCodeFingerprint: null,
-                BackendCodeKeyId: null,
-                BackendCodeVersion: null,
-                BackendCodeIssuedAt: null,
-                ErrorCode: compliance.ErrorCode,
-                LicenseId: string.IsNullOrWhiteSpace(body.LicenseId) ? null : body.LicenseId,
-                NodeId: string.IsNullOrWhiteSpace(body.NodeId) ? null : body.NodeId,
-                BundleCheckStatus: null,
-                SignedBundle: null,
-                BundleKeyId: null);
+                LastErrorCode: compliance.ErrorCode,
+                LicenseId: body.LicenseId,
+                NodeId: body.NodeId,
+                NodeStatus: body.NodeStatus,
+                NodeCount: body.NodeCount);
 
             lock (_sync)
             {
@@ -266,26 +265,26 @@ public sealed class LicenseStatusService(
                 hasStoredProof,
                 now);
             var unreachable = new LicenseStatusSnapshot(
+                Enabled: true,
+                Mode: options.License.NormalizedMode,
                 Status: failure.Status,
-                Message: "licenseCheckUnavailable",
-                CheckedAt: now,
+                Valid: false,
+                InGracePeriod: failure.InGracePeriod,
+                LastErrorMessage: "licenseCheckUnavailable",
+                LastCheckedAt: now,
+                LastValidAt: hasStoredProof ? previous?.LastValidAt : null,
                 ExpiresAt: hasStoredProof ? previous?.ExpiresAt : null,
                 MaxNodes: hasStoredProof ? previous?.MaxNodes ?? 0 : 0,
                 MaxVms: hasStoredProof ? previous?.MaxVms ?? 0 : 0,
                 LicenseKeyPrefix: hasStoredProof ? previous?.LicenseKeyPrefix ?? request.LicenseKeyPrefix : request.LicenseKeyPrefix,
                 MachineFingerprintHash: request.MachineFingerprintHash,
-                FeatureBlocked: false,
+                Features: hasStoredProof && previous is not null ? previous.Features : new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase),
                 GraceUntil: failure.GraceUntil,
-                BackendCodeFingerprint: hasStoredProof ? previous?.BackendCodeFingerprint : null,
-                BackendCodeKeyId: hasStoredProof ? previous?.BackendCodeKeyId : null,
-                BackendCodeVersion: hasStoredProof ? previous?.BackendCodeVersion : null,
-                BackendCodeIssuedAt: hasStoredProof ? previous?.BackendCodeIssuedAt : null,
-                ErrorCode: failure.ErrorCode,
-                LicenseId: hasStoredProof ? previous?.LicenseId : null,
-                NodeId: hasStoredProof ? previous?.NodeId : null,
-                BundleCheckStatus: hasStoredProof ? previous?.BundleCheckStatus : null,
-                SignedBundle: hasStoredProof ? previous?.SignedBundle : null,
-                BundleKeyId: hasStoredProof ? previous?.BundleKeyId : null);
+                LastErrorCode: failure.ErrorCode,
+                LicenseId: hasStoredProof ? previous?.LicenseId ?? string.Empty : string.Empty,
+                NodeId: hasStoredProof ? previous?.NodeId ?? string.Empty : string.Empty,
+                NodeStatus: hasStoredProof ? previous?.NodeStatus ?? string.Empty : string.Empty,
+                NodeCount: hasStoredProof ? previous?.NodeCount ?? 0 : 0);
 
             lock (_sync)
             {
@@ -351,7 +350,7 @@ public sealed class LicenseStatusService(
         var machineFingerprintHash = GetMachineFingerprintHash();
         using var client = new HttpClient
         {
-            Timeout = TimeSpan.FromSeconds(Math.Max(5, options.License.RequestTimeoutSeconds)),
+            Timeout = TimeSpan.FromSeconds(Math.Max(5, options.License.HttpTimeoutSeconds)),
         };
         if (!string.IsNullOrWhiteSpace(options.License.ApiKey))
         {

@@ -213,6 +213,20 @@ public sealed class LicenseDeactivationCommand
     public string ConfirmNodeId { get; set; } = string.Empty;
 
     public string Reason { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Must be exactly "deactivateNode"; any other value is refused before the server is called.
+    /// </summary>
+    public string Action { get; set; } = string.Empty;
+
+    public int CredentialVersion { get; set; }
+
+    /// <summary>
+    /// Sent as the idempotency key; a blank value gets a new random one.
+    /// </summary>
+    public string DeactivationId { get; set; } = string.Empty;
+
+    public string RequestedBy { get; set; } = string.Empty;
 }
 
 /// <summary>

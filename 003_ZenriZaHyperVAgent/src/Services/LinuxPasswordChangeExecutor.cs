@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using ZenriZa.HyperV.Agent.Contracts;
 using Microsoft.Extensions.Logging;
 using Renci.SshNet;
+using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 using Renci.SshNet.Common;
 
 namespace ZenriZa.HyperV.Agent.Services;

@@ -2,6 +2,7 @@ using System.Net.Sockets;
 using ZenriZa.HyperV.Agent.Contracts;
 using Microsoft.Extensions.Logging;
 using Renci.SshNet;
+using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 using Renci.SshNet.Common;
 using System.Text;
 using System.Text.Json;

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using ZenriZa.HyperV.Agent.Contracts;
 using Renci.SshNet;
+using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 using Renci.SshNet.Common;
 
 namespace ZenriZa.HyperV.Agent.Services;

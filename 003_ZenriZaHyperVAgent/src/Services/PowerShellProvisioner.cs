@@ -120,9 +120,9 @@ public sealed class PowerShellProvisioner
 }
 
 /// <summary>
-/// Code identifies the failure kind; Retryable is true for every failure raised in these executors.
+/// Code identifies the failure kind; a failure raised without a retry flag is not retried.
 /// </summary>
-public sealed class ProvisioningException(string code, string message, bool retryable, Exception? innerException = null)
+public sealed class ProvisioningException(string code, string message, bool retryable = false, Exception? innerException = null)
     : Exception(message, innerException)
 {
     public string Code { get; } = code;

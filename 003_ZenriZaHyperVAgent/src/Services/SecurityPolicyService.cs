@@ -78,17 +78,17 @@
                 capability.HostEnforcementAvailable,
                 capability.Provider,
                 capability.MissingCommands,
-                IpVersion: "ipv4",
+                AddressFamily: "ipv4",
                 ["inbound", "outbound"],
                 ["tcp", "udp", "icmp", "all"],
                 ["allow", "deny"],
                 MaxRules: 64,
-                SupportsPriority: true,
-                SupportsCidr: true,
-                DefaultInboundActionAllowed: "allow",
-                DefaultOutboundActionAllowed: "allow",
-                WeightRangeMinimum: ManagedWeightMinimum,
-                WeightRangeMaximum: ManagedWeightMaximum);
+                PreserveRemoteAccessSupported: true,
+                OutboundRulesSupported: true,
+                DefaultInboundAction: "allow",
+                DefaultOutboundAction: "allow",
+                ManagedWeightMinimum: ManagedWeightMinimum,
+                ManagedWeightMaximum: ManagedWeightMaximum);
         }
 
         public async Task<SecurityPolicyEnforcementResult> ApplyAsync(
@@ -361,7 +361,7 @@
         private static string ComputeAclHash(IReadOnlyList<SecurityPolicyAclEntry> entries) =>
             Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(entries.OrderBy(x => x.Weight), JsonOptions))).ToLowerInvariant();
 
-        private async Task<string> RunPowerShellAsync(string script, string standardInput, CancellationToken cancellationToken)
+        internal async Task<string> RunPowerShellAsync(string script, string standardInput, CancellationToken cancellationToken)
         {
             // The wrapper sets console encodings to UTF-8 without a BOM, so the JSON on stdin and
             // stdout round-trips with the UTF8Encoding(false) settings below. It also silences

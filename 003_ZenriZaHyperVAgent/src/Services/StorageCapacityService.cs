@@ -93,7 +93,7 @@ public sealed class StorageCapacityService
         var profile = options.FindStorageProfile(storageProfileId)
             ?? throw new AgentNotFoundException("STORAGE_PROFILE_NOT_FOUND", "The requested storage profile does not exist.");
         var usage = await repository.GetStorageCapacityUsageAsync(profile.StorageProfileId, cancellationToken);
-        return new StorageCapacitySnapshot(profile.StorageProfileId, profile.Capacity.Enabled, usage.Committed, usage.Effective, ToBytes(profile.Capacity.SystemDiskQuotaGB), ToBytes(profile.Capacity.DataDiskQuotaGB), InspectVolumes(profile), DateTimeOffset.UtcNow);
+        return new StorageCapacitySnapshot(profile.StorageProfileId, profile.Capacity.Enabled, usage.System, usage.Data, ToBytes(profile.Capacity.SystemDiskQuotaGB), ToBytes(profile.Capacity.DataDiskQuotaGB), InspectVolumes(profile), DateTimeOffset.UtcNow);
     }
 
     public async Task<VmStorageStatus> GetVmAsync(VmRecord vm, CancellationToken cancellationToken)

@@ -411,7 +411,7 @@ $canRestore=($backupExists -and $vmConfigs.Count -eq 1 -and $vhdFiles.Count -gt 
     /// so each value binds to the script's param() in array order. Callers must pass values in
     /// exactly the order the param() list declares them.
     /// </summary>
-    private async Task<JsonElement> RunAsync(string script,object?[] values,CancellationToken cancellationToken)
+    internal async Task<JsonElement> RunAsync(string script,object?[] values,CancellationToken cancellationToken)
     {
         // Each value becomes a single-quoted PowerShell literal after escaping, so a name holding
         // quotes arrives as text instead of as code. A null value is passed as an empty string,
