@@ -572,7 +572,7 @@ public partial class Program
             template.OsDistribution,
             template.DefaultLoginUser,
             template.DefaultLoginProtocol,
-            vm.RemotePort
+            DefaultLoginPort = vm.RemotePort
         };
         return await CreateManagementTaskForVmAsync(
             vm,
@@ -686,7 +686,7 @@ public partial class Program
             template.OsDistribution,
             template.DefaultLoginUser,
             template.DefaultLoginProtocol,
-            vm.RemotePort
+            DefaultLoginPort = vm.RemotePort
         };
         return await CreateManagementTaskForVmAsync(
             vm,

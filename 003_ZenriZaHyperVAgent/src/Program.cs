@@ -164,6 +164,7 @@ public partial class Program
         builder.Services.AddSingleton<NetworkLockService>();
         builder.Services.AddSingleton<FailedTaskCleanupService>();
         builder.Services.AddSingleton<ConsoleSessionService>();
+        builder.Services.AddSingleton<IConsoleVmStateProbe, HyperVConsoleVmStateProbe>();
         builder.Services.AddSingleton<LicenseStatusService>();
         builder.Services.AddHostedService<ProvisioningWorker>();
         // These are registered through a factory that resolves the existing singleton. Endpoints

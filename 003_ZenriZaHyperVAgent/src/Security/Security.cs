@@ -180,7 +180,7 @@ public sealed class ApiProtectionMiddleware
             !request.Path.StartsWithSegments("/api/v1/migration-receive-sessions", out PathString suffix))
             return false;
         string[] parts = (suffix.Value ?? string.Empty).Split('/', StringSplitOptions.RemoveEmptyEntries);
-        // This is the same path shape as HmacAuthenticationMiddleware.IsMigrationTransferPath,
+        // This is the file-chunk path shape of HmacAuthenticationMiddleware.IsMigrationTransferPath,
         // restricted here to PUT. Keep the two in step.
         return parts.Length == 3 && Guid.TryParse(parts[0], out _) && parts[1] == "files" && !string.IsNullOrEmpty(parts[2]);
     }
@@ -227,9 +227,10 @@ public sealed class HmacAuthenticationMiddleware
             }
         }
 
-        // Migration data is authenticated once at session creation. Later
-        // file URLs are exact, session-scoped capabilities returned inside
-        // that protected response.
+        // Migration data is authenticated once at session creation. The later
+        // session URLs (status, manifest, files, commit, activate, abort) are
+        // exact, session-scoped capabilities used with the one-time transfer
+        // token returned inside that protected response.
         if (IsMigrationTransferPath(context.Request.Path))
         {
             await next(context);
@@ -347,7 +348,9 @@ public sealed class HmacAuthenticationMiddleware
     {
         if (!path.StartsWithSegments("/api/v1/migration-receive-sessions", out PathString suffix)) return false;
         string[] parts = (suffix.Value ?? string.Empty).Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length == 3 && Guid.TryParse(parts[0], out _) && parts[1] == "files" && !string.IsNullOrEmpty(parts[2]);
+        return parts.Length >= 1 && Guid.TryParse(parts[0], out _) &&
+            (parts.Length == 1 || parts.Length == 2 && parts[1] is "manifest" or "commit" or "activate" ||
+             parts.Length == 3 && parts[1] == "files" && !string.IsNullOrEmpty(parts[2]));
     }
 
     private static Task Unauthorized(HttpContext context, string code)

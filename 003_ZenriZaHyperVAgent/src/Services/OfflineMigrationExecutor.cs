@@ -310,7 +310,7 @@ public sealed class OfflineMigrationExecutor
     /// </summary>
     private static Task StartSourceVmAsync(string vmName, CancellationToken cancellationToken) => RunPowerShellNoResultAsync("param($n) Import-Module Hyper-V -ErrorAction Stop; $vm=Get-VM -Name $n -ErrorAction Stop; if($vm.State -eq 'Off'){Start-VM -VM $vm -ErrorAction Stop|Out-Null}", [vmName], cancellationToken);
     private static async Task RunPowerShellNoResultAsync(string script, string[] arguments, CancellationToken cancellationToken) => await RunPowerShellAsync(script, arguments, cancellationToken);
-    private static async Task<string> RunPowerShellAsync(string script, string[] arguments, CancellationToken cancellationToken)
+    internal static async Task<string> RunPowerShellAsync(string script, string[] arguments, CancellationToken cancellationToken)
     {
         // Each call gets its own GUID-named script file, so concurrent migrations do not overwrite
         // each other's scripts. The UTF-8 BOM makes Windows PowerShell read the file as UTF-8.
