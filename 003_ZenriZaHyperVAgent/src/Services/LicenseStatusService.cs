@@ -337,14 +337,14 @@ public sealed class LicenseStatusService(
         // Only the exact, case-sensitive action "deactivateNode" is accepted.
         if (!string.Equals(command.Action, "deactivateNode", StringComparison.Ordinal))
         {
-            throw new InvalidOperationException("Unsupported license deactivation command.");
+            return LicenseDeactivationResult.Fail(LicenseBackendErrorCodes.AgentRequestInvalid, "Unsupported license deactivation command.", StatusCodes.Status400BadRequest);
         }
 
         var options = configured.Value;
         var licenseKey = options.License.LicenseKey.Trim();
         if (string.IsNullOrWhiteSpace(licenseKey))
         {
-            throw new InvalidOperationException(LicenseBackendErrorCodes.AgentLicenseNotActivated);
+            return LicenseDeactivationResult.Fail(LicenseBackendErrorCodes.AgentLicenseNotActivated, "No License Key is configured on this node.", StatusCodes.Status409Conflict);
         }
 
         var machineFingerprintHash = GetMachineFingerprintHash();
@@ -388,13 +388,17 @@ public sealed class LicenseStatusService(
                 _ => LicenseBackendErrorCodes.AgentCheckFailed,
             };
 
-            throw new InvalidOperationException(errorCode);
+            return LicenseDeactivationResult.Fail(errorCode, "The license server refused the deactivation.", (int)response.StatusCode);
         }
 
-        var completion = await response.Content.ReadFromJsonAsync<LicenseDeactivationResult>(
+        var completion = await response.Content.ReadFromJsonAsync<LicenseDeactivationServerResponse>(
             cancellationToken: cancellationToken);
-        // A success response with an empty or null body is treated as a validation failure.
-        return completion ?? throw new InvalidOperationException(LicenseBackendErrorCodes.AgentValidationFailed);
+        // A success response with an empty or null body is treated as a validation failure. The
+        // server's body is merged with its HTTP status code.
+        return completion is null
+            ? throw new InvalidOperationException(LicenseBackendErrorCodes.AgentValidationFailed)
+            : new LicenseDeactivationResult(completion.Ok, completion.Status, completion.Message, (int)response.StatusCode,
+                completion.LicenseId, completion.LicenseKeyPrefix, completion.NodeId, completion.NodeStatus, completion.Released);
     }
 
     private LicenseValidationRequest BuildRequest(AgentOptions options)
