@@ -1,0 +1,194 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Agent.Tests;
+
+/// <summary>
+/// One Agent for the whole run: the real Program.Main through WebApplicationFactory, configured by
+/// environment variables the way the README run is, with the licence server stand-in on a free
+/// loopback port (its certificate trusted through SSL_CERT_FILE) and storage profiles and template
+/// files in a temporary folder. Requests are signed exactly as the HMAC middleware checks them and
+/// carry the caller's address, which TestServer leaves empty otherwise.
+/// </summary>
+public sealed class AgentFixture : IAsyncLifetime
+{
+    public const string ApiKey = "zenriza-local-agent";
+    public const string ApiSecret = "zenriza-local-agent-secret-0123456789abcdef";
+    public const string AllowedCidr = "10.20.30.0/24";
+    public static readonly IPAddress Loopback = IPAddress.Loopback;
+
+    private readonly List<string> variables = [];
+    private WebApplication? licenseServer;
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public string ImageRoot => Path.Combine(Root, "fast", "images");
+
+    /// <summary>A gated request sent before the first licence check finished.</summary>
+    public Response Pending { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var port = FreePort();
+        Set("SSL_CERT_FILE", Path.Combine(Root, "license", "license-server.crt"));
+        licenseServer = LicenseServerStandIn.Start(port, Path.Combine(Root, "license"));
+        foreach (var (key, value) in new Dictionary<string, string>
+        {
+            ["DatabasePath"] = Path.Combine(Root, "state", "agent.db"),
+            ["PayloadRoot"] = Path.Combine(Root, "state", "payloads"),
+            ["DataProtectionKeyRoot"] = Path.Combine(Root, "state", "keys"),
+            ["StateRoot"] = Path.Combine(Root, "state"),
+            ["LogRoot"] = Path.Combine(Root, "logs"),
+            ["VmRoot"] = Path.Combine(Root, "vms"),
+            ["VhdRoot"] = Path.Combine(Root, "vhd"),
+            ["ProvisionScriptPath"] = Path.Combine(Root, "scripts", "Invoke-ZenriZaProvisioning.ps1"),
+            ["PowerShellModulePath"] = Path.Combine(Root, "src", "ZenriZa.HyperV.psm1"),
+            ["AllowedRemoteCidrs__0"] = AllowedCidr,
+            ["TemplateDiscovery__Mode"] = "auto",
+            ["License__ServerUrl"] = $"https://localhost:{port}/api/v1",
+            ["StorageProfiles__0__StorageProfileId"] = "fast",
+            ["StorageProfiles__1__StorageProfileId"] = "bulk",
+            ["StorageProfiles__1__Capacity__Enabled"] = "true",
+            ["StorageProfiles__1__Capacity__SystemDiskQuotaGB"] = "100",
+        })
+            Set("Agent__" + key, value);
+        foreach (var (profile, index) in new[] { ("fast", 0), ("bulk", 1) })
+            foreach (var root in new[] { "InstanceRoot", "ImageRoot", "SystemVhdRoot", "DataVhdRoot" })
+            {
+                var path = Path.Combine(Root, profile, root.Replace("Root", string.Empty).ToLowerInvariant() + "s");
+                Directory.CreateDirectory(path);
+                Set($"Agent__StorageProfiles__{index}__{root}", path);
+            }
+        WriteTemplate("good", readOnly: true, sidecarMatches: true);
+        WriteTemplate("badhash", readOnly: true, sidecarMatches: false);
+        WriteTemplate("writable", readOnly: false, sidecarMatches: true);
+
+        Factory = new AgentFactory();
+        _ = Factory.Server;
+        Pending = await SendAsync("POST", "/api/v1/vms", "{}", idempotencyKey: "pending-check-1");
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while ((await SendAsync("GET", "/api/v1/license/status")).Json.GetProperty("status").GetString() == "starting")
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The first licence check did not finish.");
+            await Task.Delay(250);
+        }
+    }
+
+    public async Task DisposeAsync()
+    {
+        Factory.Dispose();
+        if (licenseServer is not null) await licenseServer.DisposeAsync();
+        foreach (var name in variables) Environment.SetEnvironmentVariable(name, null);
+        foreach (var file in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
+            File.SetAttributes(file, FileAttributes.Normal);
+        Directory.Delete(Root, recursive: true);
+    }
+
+    /// <summary>
+    /// A template image with a sha256sum-style sidecar; the sidecar holds the file's hash or a
+    /// wrong one.
+    /// </summary>
+    public void WriteTemplate(string imageCode, bool readOnly, bool sidecarMatches)
+    {
+        var path = Path.Combine(ImageRoot, imageCode + ".vhdx");
+        var content = RandomNumberGenerator.GetBytes(65536);
+        File.WriteAllBytes(path, content);
+        var hash = Convert.ToHexStringLower(SHA256.HashData(sidecarMatches ? content : [1, 2, 3]));
+        File.WriteAllText(path + ".sha256", $"{hash}  {imageCode}.vhdx\n");
+        if (readOnly) File.SetAttributes(path, FileAttributes.ReadOnly);
+    }
+
+    public sealed record Response(int Status, string Body)
+    {
+        public JsonElement Json => JsonDocument.Parse(Body).RootElement;
+        public string? ErrorCode => Json.TryGetProperty("error", out var error) ? error.GetProperty("code").GetString() : null;
+    }
+
+    /// <summary>
+    /// Sends one request through the Agent's own pipeline. Signing follows the middleware: HMAC-SHA256
+    /// over method, path, timestamp, nonce and the body's SHA-256, joined by newlines.
+    /// </summary>
+    public async Task<Response> SendAsync(
+        string method,
+        string pathAndQuery,
+        string? body = null,
+        bool sign = true,
+        long? timestamp = null,
+        string? nonce = null,
+        string secret = ApiSecret,
+        IPAddress? remote = null,
+        string? idempotencyKey = null,
+        IDictionary<string, string>? headers = null)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+        var path = pathAndQuery.Split('?')[0];
+        var context = await Factory.Server.SendAsync(http =>
+        {
+            http.Request.Method = method;
+            http.Request.Path = path;
+            http.Request.QueryString = new QueryString(pathAndQuery.Contains('?') ? pathAndQuery[pathAndQuery.IndexOf('?')..] : string.Empty);
+            http.Connection.RemoteIpAddress = remote ?? Loopback;
+            http.Request.Body = new MemoryStream(bytes);
+            http.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(bytes.Length > 0));
+            http.Request.ContentLength = bytes.Length;
+            if (body is not null) http.Request.ContentType = "application/json";
+            if (idempotencyKey is not null) http.Request.Headers["Idempotency-Key"] = idempotencyKey;
+            foreach (var (name, value) in headers ?? new Dictionary<string, string>()) http.Request.Headers[name] = value;
+            if (!sign) return;
+            var timestampText = (timestamp ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds()).ToString();
+            var nonceText = nonce ?? Guid.NewGuid().ToString("N");
+            var canonical = string.Join('\n', method, path, timestampText, nonceText, Convert.ToHexStringLower(SHA256.HashData(bytes)));
+            http.Request.Headers["X-Api-Key"] = ApiKey;
+            http.Request.Headers["X-Timestamp"] = timestampText;
+            http.Request.Headers["X-Nonce"] = nonceText;
+            http.Request.Headers["X-Signature"] = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(canonical)));
+        });
+        using var reader = new StreamReader(context.Response.Body);
+        return new Response(context.Response.StatusCode, await reader.ReadToEndAsync());
+    }
+
+    /// <summary>
+    /// TestServer reports a request built in code as having no body unless told otherwise.
+    /// </summary>
+    private sealed record BodyDetection(bool CanHaveBody) : IHttpRequestBodyDetectionFeature;
+
+    /// <summary>
+    /// Also sets the variable in the native environment, where OpenSSL reads SSL_CERT_FILE when
+    /// .NET first loads the trusted roots.
+    /// </summary>
+    private void Set(string name, string value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        if (!OperatingSystem.IsWindows()) NativeSetEnv(name, value, 1);
+        variables.Add(name);
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "setenv")]
+    private static extern int NativeSetEnv(string name, string value, int overwrite);
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>
+    /// The installed Agent runs as Production; the factory would otherwise pick Development.
+    /// </summary>
+    private sealed class AgentFactory : WebApplicationFactory<Program>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+    }
+}
+
+[CollectionDefinition("agent")]
+public sealed class AgentCollection : ICollectionFixture<AgentFixture>;
