@@ -184,22 +184,19 @@ public sealed class ConsoleSessionService(
         }
         using var browser = await context.WebSockets.AcceptWebSocketAsync();
         var first = await ReceiveTextAsync(browser, cancellationToken);
+        bool valid;
         lock (session)
         {
-            var valid = first is not null
+            valid = first is not null
                 && CryptographicOperations.FixedTimeEquals(SHA256.HashData(Encoding.UTF8.GetBytes(first.Trim())), session.TokenHash)
                 && !session.BrowserAttached;
-            if (!valid)
-            {
-                session.ErrorCode = "CONSOLE_TOKEN_INVALID";
-            }
-            else
+            if (valid)
             {
                 session.BrowserAttached = true;
                 session.UpdatedAt = DateTimeOffset.UtcNow;
             }
         }
-        if (!session.BrowserAttached || session.ErrorCode == "CONSOLE_TOKEN_INVALID")
+        if (!valid)
         {
             await browser.CloseAsync(WebSocketCloseStatus.PolicyViolation, "CONSOLE_TOKEN_INVALID", cancellationToken);
             return;
