@@ -171,7 +171,7 @@ public sealed class AgentFixture : IAsyncLifetime
         variables.Add(name);
     }
 
-    [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "setenv")]
+    [System.Runtime.InteropServices.DllImport("libc.so.6", EntryPoint = "setenv")]
     private static extern int NativeSetEnv(string name, string value, int overwrite);
 
     private static int FreePort()
