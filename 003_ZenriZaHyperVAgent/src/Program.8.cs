@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebSockets;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Net.Http.Headers;
-namespace ZenriZa.HyperV.Agent;
+using ZenriZa.HyperV.Agent;
 
 public partial class Program
 {
@@ -515,7 +515,7 @@ internal static async Task<IResult> CreateManagementTaskForVmAsync(
                 options.PowerShellModulePath,
                 options.ManagementScriptPath,
                 options.GuestReadyTimeoutMinutes,
-                ExitWaitSeconds: 1)
+                Attempt: 1)
             {
                 VmAutomaticStartDelaySeconds =
                     options.VmAutomaticStartDelaySeconds,

@@ -25,49 +25,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
-internal static class ZenriZaProcessErrorMode
-{
-    private const uint SemFailCriticalErrors = 0x0001;
-    private const uint SemNoGpFaultErrorBox = 0x0002;
-    private const uint SemNoOpenFileErrorBox = 0x8000;
-
-    [DllImport("kernel32.dll")]
-    private static extern uint SetErrorMode(uint mode);
-
-    public static void Apply()
-    {
-        if (!OperatingSystem.IsWindows())
-        {
-            return;
-        }
-
-        SetErrorMode(SemFailCriticalErrors | SemNoGpFaultErrorBox | SemNoOpenFileErrorBox);
-    }
-}
-
-internal static class CertificateLocator
-{
-    public static X509Certificate2 FindLocalMachineCertificate(string thumbprint)
-    {
-        var normalized = (thumbprint ?? string.Empty).Replace(" ", string.Empty, StringComparison.Ordinal).ToUpperInvariant();
-        if (normalized.Length == 0)
-        {
-            throw new InvalidOperationException("TlsCertificateThumbprint is required for HTTPS.");
-        }
-
-        using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-        store.Open(OpenFlags.OpenExistingOnly);
-        var matches = store.Certificates.Find(X509FindType.FindByThumbprint, normalized, validOnly: false);
-        var certificate = matches.OfType<X509Certificate2>().FirstOrDefault();
-        if (certificate is null || !certificate.HasPrivateKey)
-        {
-            throw new InvalidOperationException("The configured LocalMachine/My TLS certificate was not found or has no private key.");
-        }
-
-        return certificate;
-    }
-}
-
 public partial class Program
 {
     public static void Main(string[] args)
@@ -107,11 +64,6 @@ public partial class Program
             builder.WebHost.ConfigureKestrel(options => options.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         }
 
-        builder.Services.Configure<AgentOptions>(options =>
-        {
-            builder.Configuration.GetSection("Agent").Bind(options);
-            options.Validate();
-        });
         builder.Services.AddSingleton<IAgentAuthorizationPolicy, AgentAuthorizationPolicy>();
         builder.Services.AddSingleton<ProtectedPayloadStore>();
         builder.Services.AddSingleton<AgentEventStream>();
@@ -701,16 +653,6 @@ public partial class Program
             return operation is null ? Results.NotFound() : Results.Ok(operation);
         });
 
-        app.MapGet("/v1/vms", async Task<IResult> (AgentRepository repo, HttpContext context, CancellationToken cancellationToken) =>
-        {
-            if (!int.TryParse(context.Request.Query["limit"], out var limit) || limit <= 0 || limit > 500)
-            {
-                limit = 100;
-            }
-
-            var vms = await repo.ListVmsAsync(limit, cancellationToken);
-            return Results.Ok(new { vms, nextCursor = (string?)null });
-        });
 
         app.MapGet("/v1/vms/{vmRef}", async Task<IResult> (string vmRef, AgentRepository repo, CancellationToken cancellationToken) =>
         {
