@@ -23,6 +23,9 @@ for f in e_sqlite3.dll console-viewer.html scripts/Invoke-ZenriZaLinuxIpExpansio
 for s in Invoke-ZenriZaProvisioning HostOperations Invoke-ZenriZaManagement Expand-ZenriZaDisk \
          Resolve-ZenriZaAdapterIdentity Invoke-ZenriZaIpExpansion; do script "Agent/scripts/$s.ps1"; done
 script Agent/src/ZenriZa.HyperV.psm1
+# The agent's own scripts and module replace their placeholders.
+cp "$repo"/003_ZenriZaHyperVAgent/scripts/*.ps1 "$out/Agent/scripts/"
+cp "$repo/003_ZenriZaHyperVAgent/src/ZenriZa.HyperV.psm1" "$out/Agent/src/"
 for f in ZenriZa-ConsoleHost-Phase3D.exe ZenriZa-ConsoleGateway-Phase3D.exe ZenriZa-H264-Phase3D-Consumer.exe \
          ZenriZa-WebRTC-Phase3D-Lab.exe viewer.html datachannel.dll freerdp3.dll juice.dll libcrypto-3-x64.dll \
          libssl-3-x64.dll srtp2.dll winpr3.dll msvcp140.dll vcruntime140.dll vcruntime140_1.dll zlib1.dll; do
@@ -42,3 +45,7 @@ done
 newest() { ls -t $1 2>/dev/null | head -n 1 || true; }
 manager=$(newest "$repo/001_ZenriZaHyperVAgentManager/bin/*/net48/ZenriZa-HyperV-Agent-Manager.exe")
 [ -z "$manager" ] || cp "$manager" "$out/Manager/ZenriZa-HyperV-Agent-Manager.exe"
+# On Windows the agent's apphost carries its file version; the SDK cannot stamp a Windows apphost
+# on Linux, so the managed assembly, which carries the same version, stands as the executable.
+agent=$(newest "$repo/003_ZenriZaHyperVAgent/bin/*/net10.0/ZenriZa-HyperV-Agent.dll")
+[ -z "$agent" ] || cp "$agent" "$out/Agent/ZenriZa-HyperV-Agent.exe"

@@ -54,6 +54,8 @@ public sealed class AgentFixture : IAsyncLifetime
             ["AllowedRemoteCidrs__0"] = AllowedCidr,
             ["TemplateDiscovery__Mode"] = "auto",
             ["License__ServerUrl"] = $"https://localhost:{port}/api/v1",
+            // Not a licence: a value for the stand-in server to refuse, so that the check runs.
+            ["License__LicenseKey"] = "UNLICENSED-LOCAL-NODE",
             ["StorageProfiles__0__StorageProfileId"] = "fast",
             ["StorageProfiles__1__StorageProfileId"] = "bulk",
             ["StorageProfiles__1__Capacity__Enabled"] = "true",

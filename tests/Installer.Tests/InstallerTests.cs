@@ -29,6 +29,53 @@ public sealed class InstallerTests : IDisposable
         Assert.Contains("--validate-only", output);
     }
 
+    [Fact]
+    public void ValidatePassesAndParsesEveryScript()
+    {
+        var (code, output) = Installer("--validate-only", "--package-root", package);
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("[MISSING]", output);
+        Assert.Contains("[OK] Agent version: 1.9.9.17", output);
+        Assert.Contains("[OK] Manager version: 1.3.46.0", output);
+        Assert.Contains("[OK] PowerShell syntax: Invoke-ZenriZaProvisioning.ps1", output);
+        Assert.Contains("[OK] PowerShell syntax: Install-PelnoNixNode.ps1", output);
+        Assert.EndsWith("ValidateOnly: OK. No installation was performed.\n", output);
+    }
+
+    [Fact]
+    public void ScriptWithSyntaxErrorIsInvalid()
+    {
+        File.WriteAllText(Path.Combine(package, "Install", "Repair-AcmeOnly.ps1"), "function Repair( {\n");
+        var (code, output) = Installer("--validate-only", "--package-root", package);
+        Assert.Equal(2, code);
+        Assert.Contains("[INVALID] PowerShell syntax: Repair-AcmeOnly.ps1 Missing ')' in function parameter list.", output);
+        Assert.Contains("[OK] PowerShell syntax: Test-PelnoNixNode.ps1", output);
+    }
+
+    [Fact]
+    public void DryRunPrintsTheInstallCommandWithoutTheLicenceKey()
+    {
+        var (code, output) = Installer("--dry-run", "--package-root", package, "--license-key", "KEY-SHOULD-NOT-SHOW",
+            "--allowed-remote-cidr", "10.0.0.0/8", "--allowed-remote-cidr", "192.0.2.0/24", "--install-trafficguard",
+            "--skip-hyperv-install", "--install-root", @"E:\Agent\");
+        Assert.Equal(0, code);
+        var command = output.Split('\n', StringSplitOptions.RemoveEmptyEntries)[^1];
+        Assert.StartsWith("System32/WindowsPowerShell/v1.0/powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"" + package + "/Install/Install-PelnoNixNode.ps1\" -InstallRoot \"E:\\Agent\\\\\"", command);
+        Assert.Contains("-AllowedRemoteCidrs \"10.0.0.0/8\",\"192.0.2.0/24\"", command);
+        Assert.EndsWith("-InstallTrafficGuard -TrafficGuardSwitchName \"zenriza_extranet_vmswitch\"", command);
+        Assert.DoesNotContain("-InstallHyperV", command);
+        Assert.DoesNotContain("KEY-SHOULD-NOT-SHOW", output);
+    }
+
+    [Fact]
+    public void InstallStopsAtTheElevationCheck()
+    {
+        var (code, output) = Installer("--package-root", package);
+        Assert.Equal(1, code);
+        Assert.StartsWith("ERROR: Windows Principal functionality is not supported on this platform.", output);
+        Assert.DoesNotContain("Starting installer script", output);
+    }
+
     [Theory]
     [InlineData("--package-root")]
     [InlineData("--install-trafficguard", "--skip-trafficguard")]
