@@ -73,7 +73,8 @@ try {
     $systemVhd = Join-Path $systemDirectory ('system' + [IO.Path]::GetExtension([string]$runtime.templatePath))
     $dataRoot = if ($runtime.dataVhdRoot) { [string]$runtime.dataVhdRoot } else { [string]$runtime.vhdRoot }
     $dataDirectory = Join-Path $dataRoot $orderId
-    $vmPath = Join-Path $runtime.vmRoot $orderId
+    # New-VM -Path keeps the VM's files in a folder named after the VM, as the failed-task cleanup expects.
+    $vmPath = Join-Path $runtime.vmRoot $vmName
     if (Test-Path -LiteralPath $systemVhd) { throw "SYSTEM_VHD_EXISTS: '$systemVhd' already exists." }
 
     Step 'system_disk_copy' 10 'Copying the template to the system disk.'
@@ -103,7 +104,7 @@ try {
         }
     }
     $generation = [int16]$runtime.generation
-    New-VM -Name $vmName -Path $vmPath -Generation $generation -MemoryStartupBytes ([int64]$order.memoryMb * 1MB) -VHDPath $systemVhd -ErrorAction Stop | Out-Null
+    New-VM -Name $vmName -Path $runtime.vmRoot -Generation $generation -MemoryStartupBytes ([int64]$order.memoryMb * 1MB) -VHDPath $systemVhd -ErrorAction Stop | Out-Null
     Set-VMProcessor -VMName $vmName -Count ([int64]$order.cpu) -ErrorAction Stop
     if ($generation -eq 2) {
         if ($runtime.secureBootEnabled) { Set-VMFirmware -VMName $vmName -EnableSecureBoot On -SecureBootTemplate ([string]$runtime.secureBootTemplate) -ErrorAction Stop }

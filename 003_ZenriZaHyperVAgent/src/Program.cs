@@ -479,155 +479,7 @@ public partial class Program
             var write = RequireForMutation(configured.Value, license, "provision");
             if (write is not null)
                 return write;
-
-            var diagnosticsLogger = loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.RequestDiagnostics");
-            var parsed = await ReadCreateRequestAsync(context, diagnosticsLogger, cancellationToken);
-            if (parsed.Details.Count > 0)
-                return BindingProblem(parsed.Details, "The create request is invalid.");
-
-            var request = parsed.Request!;
-            // Normalization runs before validation, so validation sees the normalized values.
-            NormalizeCreateVmRequest(request, configured.Value);
-            var fieldErrors = ValidateCreateVmRequest(request, configured.Value);
-            if (fieldErrors.Count > 0) {
-                LogCreateRequestRejected(context, diagnosticsLogger, "model_validation", fieldErrors);
-                return BindingProblem(fieldErrors, "The create request is invalid.");
-            }
-
-            // The key must be between 8 and 160 characters. A header that is missing, too short or too
-            // long all produce the same error.
-            if (!context.Request.Headers.TryGetValue("Idempotency-Key", out var keyValues)
-                || keyValues.ToString() is var idempotencyKey
-                && idempotencyKey.Length is < 8 or > 160)
-                return Results.BadRequest(CoreError("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
-            // The body hash is expected from earlier authentication middleware. Without it the request
-            // cannot be replayed idempotently, so it is rejected.
-            if (context.Items["ZenriZa.BodySha256"] is not string requestHash || string.IsNullOrWhiteSpace(requestHash))
-                return Results.BadRequest(CoreError("REQUEST_HASH_MISSING", "Authenticated request hash is unavailable."));
-
-            var storageProfile = configured.Value.FindStorageProfile(request.StorageProfileId);
-            if (storageProfile is null)
-            {
-                var storageErrors = new Dictionary<string, string[]>
-                {
-                    ["storageProfileId"] = ["The requested storage profile is not allowed on this node."]
-                };
-                LogCreateRequestRejected(context, diagnosticsLogger, "storage_profile_invalid", storageErrors);
-                return BindingProblem(storageErrors, "The requested storage profile is not allowed on this node.");
-            }
-
-            ResolvedTemplate template;
-            try
-            {
-                template = await TemplateCatalog.ResolveAsync(
-                    configured.Value, storageProfile, request.ImageCode, cancellationToken);
-            }
-            catch (Exception exception)
-            {
-                LogCreateRequestRejected(context, diagnosticsLogger, "template_invalid", new Dictionary<string, string[]>
-                {
-                    ["imageCode"] = ["The template filename identifier is invalid."]
-                });
-                return Results.BadRequest(CoreError("TEMPLATE_INVALID", exception.Message));
-            }
-
-            if (template is null)
-            {
-                var templateErrors = new Dictionary<string, string[]>
-                {
-                    ["imageCode"] = ["The template filename identifier does not exist in the selected storage profile."]
-                };
-                LogCreateRequestRejected(context, diagnosticsLogger, "template_not_found", templateErrors);
-                return BindingProblem(templateErrors, "The create request is invalid.");
-            }
-
-            var compatibilityErrors = Validate(request, template);
-            if (compatibilityErrors.Count > 0)
-                return BindingProblem(compatibilityErrors, "The request is incompatible with the selected template.");
-
-            // ValidateCreateVmRequest has already rejected NICs whose network is not configured, so each
-            // requested NIC maps to its one configured network here.
-            var runtimeNics = request.Nics.Select(nic => configured.Value.Networks.Single(
-                network => network.NetworkId.Equals(nic.NetworkId, StringComparison.OrdinalIgnoreCase)))
-                .Select(network => new ProvisionNicRuntime(
-                    network.NetworkId, network.SwitchName, network.NetworkRole.ToLowerInvariant(), network.VlanId)).ToArray();
-            SubmissionResult submission;
-            try
-            {
-                // This call either creates the task or returns the existing one for the same key.
-                // HashConflict means the same key was used with a different body.
-                submission = await repo.CreateOrReplayAsync(request, template.GuestOs, template.AdminUsername,
-                    template.ProvisioningMode, idempotencyKey, requestHash, configured.Value.MaxAttempts, cancellationToken);
-            }
-            catch (StorageCapacityException exception)
-            {
-                return Results.Json(CoreError(exception.Code, exception.Message),
-                    statusCode: StatusCodes.Status507InsufficientStorage);
-            }
-            catch (AgentConflictException exception)
-            {
-                return Results.Conflict(CoreError(exception.Code, exception.Message));
-            }
-
-            if (submission.HashConflict)
-                return Results.Conflict(CoreError("IDEMPOTENCY_BODY_MISMATCH", "The idempotency key was already used with a different request body."));
-
-            // Only a newly created task gets a payload and a queue entry. A replayed request returns the
-            // existing task without enqueuing it again.
-            if (!submission.Replayed)
-            {
-                var runtime = new ProvisionRuntime(
-                    template.Path,
-                    template.Sha256,
-                    storageProfile.InstanceRoot,
-                    storageProfile.SystemVhdRoot,
-                    configured.Value.StateRoot,
-                    runtimeNics,
-                    configured.Value.PowerShellModulePath,
-                    configured.Value.GuestReadyTimeoutMinutes,
-                    true,
-                    true,
-                    1) {
-                        VmAutomaticStartDelaySeconds = configured.Value.VmAutomaticStartDelaySeconds,
-                        DataVhdRoot = storageProfile.DataVhdRoot,
-                        StorageProfileId = storageProfile.StorageProfileId,
-                        GuestOs = template.GuestOs,
-                        OsDistribution = template.OsDistribution,
-                        AdminUsername = template.AdminUsername,
-                        ProvisioningMode = template.ProvisioningMode,
-                        Generation = template.Generation,
-                        SecureBootEnabled = template.SecureBootEnabled,
-                        SecureBootTemplate = template.SecureBootTemplate,
-                        SshClientPath = configured.Value.SshClientPath,
-                        SshKeygenPath = configured.Value.SshKeygenPath,
-                        NoCloudIsoToolPath = configured.Value.NoCloudIsoToolPath,
-                        BandwidthDownloadProvider = configured.Value.BandwidthControl.DownloadProvider,
-                        BandwidthDriverControlPath = configured.Value.BandwidthControl.DriverControlPath,
-                        PlatformManagementCidrs = configured.Value.PlatformManagementCidrs.ToArray(),
-                        BackupRoot = configured.Value.BackupRoot
-                    };
-                var envelope = new ProvisionEnvelope(request, runtime);
-                try
-                {
-                    await payloadStore.SaveAsync(
-                        submission.Task.Id,
-                        JsonSerializer.Serialize(envelope, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
-                        cancellationToken);
-                    // The payload is saved before the task is enqueued, so a worker never picks up a task
-                    // whose payload is missing.
-                    await queue.EnqueueAsync(submission.Task.Id, cancellationToken);
-                }
-                catch (Exception)
-                {
-                    // If saving or enqueuing fails, the task is marked failed so that later replays of the
-                    // same key do not report a task that will never run.
-                    await repo.FailAsync(submission.Task.Id, "PAYLOAD_PERSIST_FAILED",
-                        "The protected task payload could not be persisted.", cancellationToken);
-                    return Results.Problem(statusCode: StatusCodes.Status500InternalServerError,
-                        title: "Task persistence failed.");
-                }
-            }
-            return Results.Json(AcceptedPayload(submission), statusCode: StatusCodes.Status202Accepted);
+            return await CreateVmAsync(context, configured, repo, payloadStore, queue, loggerFactory, cancellationToken);
         });
         app.MapPost("/api/v1/vms/{vmRef}/power", async (
             string vmRef,
@@ -752,5 +604,169 @@ public partial class Program
         app.MapIpExpansionEndpoints(RequireForMutation);
         // RunAsync starts the hosted services and listeners and returns only on shutdown.
         await app.RunAsync();
+    }
+
+    /// <summary>
+    /// The create work of POST /api/v1/vms behind its licence gate: reads and validates the request,
+    /// resolves the storage profile and template, records the task under its idempotency key, and
+    /// saves the payload and queues the task for a new submission.
+    /// </summary>
+    internal static async Task<IResult> CreateVmAsync(
+        HttpContext context,
+        IOptions<AgentOptions> configured,
+        AgentRepository repo,
+        ProtectedPayloadStore payloadStore,
+        ProvisioningQueue queue,
+        ILoggerFactory loggerFactory,
+        CancellationToken cancellationToken)
+    {
+        var diagnosticsLogger = loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.RequestDiagnostics");
+        var parsed = await ReadCreateRequestAsync(context, diagnosticsLogger, cancellationToken);
+        if (parsed.Details.Count > 0)
+            return BindingProblem(parsed.Details, "The create request is invalid.");
+
+        var request = parsed.Request!;
+        // Normalization runs before validation, so validation sees the normalized values.
+        NormalizeCreateVmRequest(request, configured.Value);
+        var fieldErrors = ValidateCreateVmRequest(request, configured.Value);
+        if (fieldErrors.Count > 0) {
+            LogCreateRequestRejected(context, diagnosticsLogger, "model_validation", fieldErrors);
+            return BindingProblem(fieldErrors, "The create request is invalid.");
+        }
+
+        // The key must be between 8 and 160 characters. A header that is missing, too short or too
+        // long all produce the same error.
+        if (!context.Request.Headers.TryGetValue("Idempotency-Key", out var keyValues)
+            || keyValues.ToString() is var idempotencyKey
+            && idempotencyKey.Length is < 8 or > 160)
+            return Results.BadRequest(CoreError("IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required."));
+        // The body hash is expected from earlier authentication middleware. Without it the request
+        // cannot be replayed idempotently, so it is rejected.
+        if (context.Items["ZenriZa.BodySha256"] is not string requestHash || string.IsNullOrWhiteSpace(requestHash))
+            return Results.BadRequest(CoreError("REQUEST_HASH_MISSING", "Authenticated request hash is unavailable."));
+
+        var storageProfile = configured.Value.FindStorageProfile(request.StorageProfileId);
+        if (storageProfile is null)
+        {
+            var storageErrors = new Dictionary<string, string[]>
+            {
+                ["storageProfileId"] = ["The requested storage profile is not allowed on this node."]
+            };
+            LogCreateRequestRejected(context, diagnosticsLogger, "storage_profile_invalid", storageErrors);
+            return BindingProblem(storageErrors, "The requested storage profile is not allowed on this node.");
+        }
+
+        ResolvedTemplate template;
+        try
+        {
+            template = await TemplateCatalog.ResolveAsync(
+                configured.Value, storageProfile, request.ImageCode, cancellationToken);
+        }
+        catch (Exception exception)
+        {
+            LogCreateRequestRejected(context, diagnosticsLogger, "template_invalid", new Dictionary<string, string[]>
+            {
+                ["imageCode"] = ["The template filename identifier is invalid."]
+            });
+            return Results.BadRequest(CoreError("TEMPLATE_INVALID", exception.Message));
+        }
+
+        if (template is null)
+        {
+            var templateErrors = new Dictionary<string, string[]>
+            {
+                ["imageCode"] = ["The template filename identifier does not exist in the selected storage profile."]
+            };
+            LogCreateRequestRejected(context, diagnosticsLogger, "template_not_found", templateErrors);
+            return BindingProblem(templateErrors, "The create request is invalid.");
+        }
+
+        var compatibilityErrors = Validate(request, template);
+        if (compatibilityErrors.Count > 0)
+            return BindingProblem(compatibilityErrors, "The request is incompatible with the selected template.");
+
+        // ValidateCreateVmRequest has already rejected NICs whose network is not configured, so each
+        // requested NIC maps to its one configured network here.
+        var runtimeNics = request.Nics.Select(nic => configured.Value.Networks.Single(
+            network => network.NetworkId.Equals(nic.NetworkId, StringComparison.OrdinalIgnoreCase)))
+            .Select(network => new ProvisionNicRuntime(
+                network.NetworkId, network.SwitchName, network.NetworkRole.ToLowerInvariant(), network.VlanId)).ToArray();
+        SubmissionResult submission;
+        try
+        {
+            // This call either creates the task or returns the existing one for the same key.
+            // HashConflict means the same key was used with a different body.
+            submission = await repo.CreateOrReplayAsync(request, template.GuestOs, template.AdminUsername,
+                template.ProvisioningMode, idempotencyKey, requestHash, configured.Value.MaxAttempts, cancellationToken);
+        }
+        catch (StorageCapacityException exception)
+        {
+            return Results.Json(CoreError(exception.Code, exception.Message),
+                statusCode: StatusCodes.Status507InsufficientStorage);
+        }
+        catch (AgentConflictException exception)
+        {
+            return Results.Conflict(CoreError(exception.Code, exception.Message));
+        }
+
+        if (submission.HashConflict)
+            return Results.Conflict(CoreError("IDEMPOTENCY_BODY_MISMATCH", "The idempotency key was already used with a different request body."));
+
+        // Only a newly created task gets a payload and a queue entry. A replayed request returns the
+        // existing task without enqueuing it again.
+        if (!submission.Replayed)
+        {
+            var runtime = new ProvisionRuntime(
+                template.Path,
+                template.Sha256,
+                storageProfile.InstanceRoot,
+                storageProfile.SystemVhdRoot,
+                configured.Value.StateRoot,
+                runtimeNics,
+                configured.Value.PowerShellModulePath,
+                configured.Value.GuestReadyTimeoutMinutes,
+                true,
+                true,
+                1) {
+                    VmAutomaticStartDelaySeconds = configured.Value.VmAutomaticStartDelaySeconds,
+                    DataVhdRoot = storageProfile.DataVhdRoot,
+                    StorageProfileId = storageProfile.StorageProfileId,
+                    GuestOs = template.GuestOs,
+                    OsDistribution = template.OsDistribution,
+                    AdminUsername = template.AdminUsername,
+                    ProvisioningMode = template.ProvisioningMode,
+                    Generation = template.Generation,
+                    SecureBootEnabled = template.SecureBootEnabled,
+                    SecureBootTemplate = template.SecureBootTemplate,
+                    SshClientPath = configured.Value.SshClientPath,
+                    SshKeygenPath = configured.Value.SshKeygenPath,
+                    NoCloudIsoToolPath = configured.Value.NoCloudIsoToolPath,
+                    BandwidthDownloadProvider = configured.Value.BandwidthControl.DownloadProvider,
+                    BandwidthDriverControlPath = configured.Value.BandwidthControl.DriverControlPath,
+                    PlatformManagementCidrs = configured.Value.PlatformManagementCidrs.ToArray(),
+                    BackupRoot = configured.Value.BackupRoot
+                };
+            var envelope = new ProvisionEnvelope(request, runtime);
+            try
+            {
+                await payloadStore.SaveAsync(
+                    submission.Task.Id,
+                    JsonSerializer.Serialize(envelope, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
+                    cancellationToken);
+                // The payload is saved before the task is enqueued, so a worker never picks up a task
+                // whose payload is missing.
+                await queue.EnqueueAsync(submission.Task.Id, cancellationToken);
+            }
+            catch (Exception)
+            {
+                // If saving or enqueuing fails, the task is marked failed so that later replays of the
+                // same key do not report a task that will never run.
+                await repo.FailAsync(submission.Task.Id, "PAYLOAD_PERSIST_FAILED",
+                    "The protected task payload could not be persisted.", cancellationToken);
+                return Results.Problem(statusCode: StatusCodes.Status500InternalServerError,
+                    title: "Task persistence failed.");
+            }
+        }
+        return Results.Json(AcceptedPayload(submission), statusCode: StatusCodes.Status202Accepted);
     }
 }

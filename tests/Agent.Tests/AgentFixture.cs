@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -8,7 +9,14 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Xunit;
+using ZenriZa.HyperV.Agent;
+using ZenriZa.HyperV.Agent.Infrastructure;
+using ZenriZa.HyperV.Agent.Security;
+using ZenriZa.HyperV.Agent.Services;
 
 namespace Agent.Tests;
 
@@ -17,7 +25,8 @@ namespace Agent.Tests;
 /// environment variables the way the README run is, with the licence server stand-in on a free
 /// loopback port (its certificate trusted through SSL_CERT_FILE) and storage profiles and template
 /// files in a temporary folder. Requests are signed exactly as the HMAC middleware checks them and
-/// carry the caller's address, which TestServer leaves empty otherwise.
+/// carry the caller's address, which TestServer leaves empty otherwise. Hyper-V is the stand-in of
+/// stubs/powershell, with its state in the temporary folder and the switch the network names.
 /// </summary>
 public sealed class AgentFixture : IAsyncLifetime
 {
@@ -26,11 +35,16 @@ public sealed class AgentFixture : IAsyncLifetime
     public const string AllowedCidr = "10.20.30.0/24";
     public static readonly IPAddress Loopback = IPAddress.Loopback;
 
-    private readonly List<string> variables = [];
+    public const string SwitchName = "zenriza_extranet_vmswitch";
+    public const string AdminPassword = "Adm1n-Secret-Value-42";
+
+    private readonly List<(string Name, string? Previous)> variables = [];
+    private Task<CreatedVm>? runningVm;
     private WebApplication? licenseServer;
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "agent-tests-" + Guid.NewGuid().ToString("N"));
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public string ImageRoot => Path.Combine(Root, "fast", "images");
+    public string HyperVState => Path.Combine(Root, "hyperv");
 
     /// <summary>A gated request sent before the first licence check finished.</summary>
     public Response Pending { get; private set; } = null!;
@@ -39,6 +53,12 @@ public sealed class AgentFixture : IAsyncLifetime
     {
         var port = FreePort();
         Set("SSL_CERT_FILE", Path.Combine(Root, "license", "license-server.crt"));
+        var repository = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repository, "stubs", "powershell", "powershell.exe")))
+            repository = Path.GetDirectoryName(repository.TrimEnd('/')) ?? throw new DirectoryNotFoundException("stubs/powershell was not found above the test folder.");
+        Set("PATH", Path.Combine(repository, "stubs", "powershell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Set("ZENRIZA_HYPERV_STATE", HyperVState);
+        await RunPowerShellAsync($"New-VMSwitch -Name {SwitchName} -SwitchType Internal | Out-Null");
         licenseServer = LicenseServerStandIn.Start(port, Path.Combine(Root, "license"));
         foreach (var (key, value) in new Dictionary<string, string>
         {
@@ -49,8 +69,10 @@ public sealed class AgentFixture : IAsyncLifetime
             ["LogRoot"] = Path.Combine(Root, "logs"),
             ["VmRoot"] = Path.Combine(Root, "vms"),
             ["VhdRoot"] = Path.Combine(Root, "vhd"),
-            ["ProvisionScriptPath"] = Path.Combine(Root, "scripts", "Invoke-ZenriZaProvisioning.ps1"),
-            ["PowerShellModulePath"] = Path.Combine(Root, "src", "ZenriZa.HyperV.psm1"),
+            ["ProvisionScriptPath"] = Path.Combine(AppContext.BaseDirectory, "scripts", "Invoke-ZenriZaProvisioning.ps1"),
+            ["PowerShellModulePath"] = Path.Combine(AppContext.BaseDirectory, "src", "ZenriZa.HyperV.psm1"),
+            ["RetryDelaySeconds"] = "1",
+            ["Networks__0__VlanId"] = "120",
             ["AllowedRemoteCidrs__0"] = AllowedCidr,
             ["TemplateDiscovery__Mode"] = "auto",
             ["License__ServerUrl"] = $"https://localhost:{port}/api/v1",
@@ -88,7 +110,7 @@ public sealed class AgentFixture : IAsyncLifetime
     {
         Factory.Dispose();
         if (licenseServer is not null) await licenseServer.DisposeAsync();
-        foreach (var name in variables) Environment.SetEnvironmentVariable(name, null);
+        foreach (var (name, previous) in variables) Environment.SetEnvironmentVariable(name, previous);
         foreach (var file in Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories))
             File.SetAttributes(file, FileAttributes.Normal);
         Directory.Delete(Root, recursive: true);
@@ -106,6 +128,94 @@ public sealed class AgentFixture : IAsyncLifetime
         var hash = Convert.ToHexStringLower(SHA256.HashData(sidecarMatches ? content : [1, 2, 3]));
         File.WriteAllText(path + ".sha256", $"{hash}  {imageCode}.vhdx\n");
         if (readOnly) File.SetAttributes(path, FileAttributes.ReadOnly);
+    }
+
+    /// <summary>
+    /// POST /api/v1/vms as the route runs it once RequireForMutation lets it pass (PLAN.md §5):
+    /// Program.CreateVmAsync on this app's services, with the body hash that the HMAC middleware
+    /// records for a signed request.
+    /// </summary>
+    public async Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body);
+        using var scope = Factory.Services.CreateScope();
+        var services = scope.ServiceProvider;
+        var http = new DefaultHttpContext { RequestServices = services };
+        http.Request.Method = "POST";
+        http.Request.Path = "/api/v1/vms";
+        http.Request.ContentType = "application/json";
+        http.Request.Body = new MemoryStream(bytes);
+        if (idempotencyKey is not null) http.Request.Headers["Idempotency-Key"] = idempotencyKey;
+        http.Items["ZenriZa.BodySha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        http.Response.Body = new MemoryStream();
+        var result = await Program.CreateVmAsync(http, services.GetRequiredService<IOptions<AgentOptions>>(),
+            services.GetRequiredService<AgentRepository>(), services.GetRequiredService<ProtectedPayloadStore>(),
+            services.GetRequiredService<ProvisioningQueue>(), services.GetRequiredService<ILoggerFactory>(), CancellationToken.None);
+        await result.ExecuteAsync(http);
+        http.Response.Body.Position = 0;
+        return new Response(http.Response.StatusCode, await new StreamReader(http.Response.Body).ReadToEndAsync());
+    }
+
+    public static string CreateBody(string orderId, string hostname, string ipAddress, string imageCode, int cpu = 2) => $$"""
+        {"orderId":"{{orderId}}","customerId":7,"hostname":"{{hostname}}","cpu":{{cpu}},"memoryMb":2048,"diskGb":40,
+         "planCode":"std","imageCode":"{{imageCode}}","storageProfileId":"fast","adminPassword":"{{AdminPassword}}",
+         "dataDisks":[{"sizeGb":10,"label":"data"}],
+         "nics":[{"networkId":"extranet","adapterName":"External","ipAddress":"{{ipAddress}}","prefixLength":24,"gateway":"192.0.2.1","dnsServers":["192.0.2.53"]}]}
+        """;
+
+    public sealed record CreatedVm(string Body, string IdempotencyKey, Response Accepted, JsonElement Task, IReadOnlyList<string> Stages);
+
+    /// <summary>
+    /// The VM that the jobs after creation work on, created once behind the gate and worked by
+    /// ProvisioningWorker through the provisioning script.
+    /// </summary>
+    public Task<CreatedVm> RunningVm => runningVm ??= CreateAsync(CreateBody("CS20001", "web01", "192.0.2.10", "good"), "create-web01-0001");
+
+    private async Task<CreatedVm> CreateAsync(string body, string idempotencyKey)
+    {
+        var accepted = await CreateBehindGateAsync(body, idempotencyKey);
+        if (accepted.Status != 202) throw new InvalidOperationException("The create was not accepted: " + accepted.Body);
+        var (task, stages) = await WaitForTaskAsync(accepted.Json.GetProperty("taskId").GetString()!);
+        return new CreatedVm(body, idempotencyKey, accepted, task, stages);
+    }
+
+    /// <summary>
+    /// Polls GET /api/v1/tasks/{id} until the task succeeds or fails; returns its last answer and
+    /// each stage:progress it showed on the way.
+    /// </summary>
+    public async Task<(JsonElement Task, IReadOnlyList<string> Stages)> WaitForTaskAsync(string taskId)
+    {
+        var stages = new List<string>();
+        var deadline = DateTime.UtcNow.AddSeconds(120);
+        while (true)
+        {
+            var task = (await SendAsync("GET", "/api/v1/tasks/" + taskId)).Json;
+            var stage = $"{task.GetProperty("stage").GetString()}:{task.GetProperty("progress").GetInt32()}";
+            if (stages.LastOrDefault() != stage) stages.Add(stage);
+            if (task.GetProperty("status").GetString() is "succeeded" or "failed") return (task, stages);
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"Task {taskId} stayed at {stage}.");
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>The Hyper-V stand-in's own records of its VMs (vms.json).</summary>
+    public JsonElement[] HyperVVms()
+    {
+        var path = Path.Combine(HyperVState, "vms.json");
+        return File.Exists(path) ? JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("items").EnumerateArray().ToArray() : [];
+    }
+
+    public static async Task RunPowerShellAsync(string command)
+    {
+        using var process = Process.Start(new ProcessStartInfo("powershell.exe", ["-NoProfile", "-NonInteractive", "-Command", "$ErrorActionPreference='Stop'; " + command])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        var error = process.StandardError.ReadToEndAsync();
+        await process.StandardOutput.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0) throw new InvalidOperationException($"powershell.exe {command}: {await error}");
     }
 
     public sealed record Response(int Status, string Body)
@@ -168,9 +278,9 @@ public sealed class AgentFixture : IAsyncLifetime
     /// </summary>
     private void Set(string name, string value)
     {
+        variables.Add((name, Environment.GetEnvironmentVariable(name)));
         Environment.SetEnvironmentVariable(name, value);
         if (!OperatingSystem.IsWindows()) NativeSetEnv(name, value, 1);
-        variables.Add(name);
     }
 
     [System.Runtime.InteropServices.DllImport("libc.so.6", EntryPoint = "setenv")]

@@ -3,8 +3,12 @@
 # $env:ZENRIZA_HYPERV_STATE (vms.json, switches.json; each file names what it stands for). A VHD is
 # a real file: New-VHD makes a sparse file of the virtual size, Get-VHD reads the size and the
 # allocated bytes back from the file. A started VM's guest answers its heartbeat after GuestBootSeconds.
+# Get-VMHost reports the processors and memory of this machine.
 
 $script:GuestBootSeconds = 2
+# Windows names the computer to every process in COMPUTERNAME (upper-cased); scripts that import
+# this module read it.
+if (-not $env:COMPUTERNAME) { $env:COMPUTERNAME = [Environment]::MachineName.ToUpperInvariant() }
 $script:StateFiles = @{
     vms      = 'Hyper-V virtual machines: configuration, power state, hard disk drives and network adapters'
     switches = 'Hyper-V virtual switches'
@@ -138,14 +142,16 @@ function Start-VM {
 }
 
 function Stop-VM {
-    [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$Name, [switch]$TurnOff, [switch]$Force)
+    [CmdletBinding(DefaultParameterSetName = 'Name')]
+    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$TurnOff, [switch]$Force)
+    if ($VM) { $Name = $VM.Name }
     Invoke-HvCmdlet $PSCmdlet { Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 } }
 }
 
 function Remove-VM {
-    [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$Name, [switch]$Force)
+    [CmdletBinding(DefaultParameterSetName = 'Name')]
+    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$Force)
+    if ($VM) { $Name = $VM.Name }
     Invoke-HvCmdlet $PSCmdlet {
         Update-HvState vms {
             param($vmItems)
@@ -314,6 +320,27 @@ function Resize-VHD {
     }
 }
 
+function Get-VMSwitch {
+    [CmdletBinding()]
+    param()
+    Invoke-HvCmdlet $PSCmdlet { foreach ($item in (Read-HvState switches)) { [PSCustomObject]@{ Name = $item.Name; Id = [guid]$item.Id; SwitchType = $item.SwitchType } } }
+}
+
+# This machine's processors and memory; the default folders of VMs and VHDs lie in the state folder.
+function Get-VMHost {
+    [CmdletBinding()]
+    param()
+    Invoke-HvCmdlet $PSCmdlet {
+        $root = Get-HvStateRoot
+        [PSCustomObject]@{
+            LogicalProcessorCount = [Environment]::ProcessorCount
+            MemoryCapacity = [long](Get-CimInstance -ClassName Win32_ComputerSystem -ErrorAction Stop).TotalPhysicalMemory
+            VirtualMachinePath = Join-Path $root 'Virtual Machines'
+            VirtualHardDiskPath = Join-Path $root 'Virtual Hard Disks'
+        }
+    }
+}
+
 function New-VMSwitch {
     [CmdletBinding()]
     param([Parameter(Mandatory, Position = 0)][string]$Name, [Parameter(Mandatory)][ValidateSet('Internal', 'Private')][string]$SwitchType)
@@ -330,4 +357,4 @@ function New-VMSwitch {
 
 Export-ModuleMember -Function Get-VM, New-VM, Set-VM, Start-VM, Stop-VM, Remove-VM, Get-VMProcessor, Set-VMProcessor, Get-VMMemory,
     Set-VMFirmware, Get-VMNetworkAdapter, Add-VMNetworkAdapter, Remove-VMNetworkAdapter, Set-VMNetworkAdapterVlan,
-    Get-VMHardDiskDrive, Add-VMHardDiskDrive, Get-VHD, New-VHD, Resize-VHD, New-VMSwitch
+    Get-VMHardDiskDrive, Add-VMHardDiskDrive, Get-VHD, New-VHD, Resize-VHD, Get-VMSwitch, New-VMSwitch, Get-VMHost
