@@ -323,7 +323,7 @@ function Resize-VHD {
 function Get-VMSwitch {
     [CmdletBinding()]
     param()
-    Invoke-HvCmdlet $PSCmdlet { foreach ($item in (Read-HvState switches)) { [PSCustomObject]@{ Name = $item.Name; Id = [guid]$item.Id; SwitchType = $item.SwitchType } } }
+    Invoke-HvCmdlet $PSCmdlet { foreach ($item in (Read-HvState switches)) { [PSCustomObject]@{ Name = $item.Name; SwitchType = $item.SwitchType } } }
 }
 
 # This machine's processors and memory; the default folders of VMs and VHDs lie in the state folder.
