@@ -6,9 +6,6 @@
 # Get-VMHost reports the processors and memory of this machine.
 
 $script:GuestBootSeconds = 2
-# Windows names the computer to every process in COMPUTERNAME (upper-cased); scripts that import
-# this module read it.
-if (-not $env:COMPUTERNAME) { $env:COMPUTERNAME = [Environment]::MachineName.ToUpperInvariant() }
 $script:StateFiles = @{
     vms      = 'Hyper-V virtual machines: configuration, power state, hard disk drives and network adapters'
     switches = 'Hyper-V virtual switches'
