@@ -1,0 +1,61 @@
+# ZenriZa management worker (Agent:ManagementScriptPath), run by PowerShellManagementExecutor.
+# stdin: one ManagementTaskEnvelope {action, vm, nics, runtimeNics, parametersJson, runtime} as
+# camelCase JSON; parametersJson is a JSON string of the action's own parameters. It does the one
+# action on the envelope's VM with the Hyper-V cmdlets. stdout: {"type":"progress",...} lines and one
+# {"type":"result","result":{state, operation, hyperVVmId, details, sshHostKey}} line. On failure it
+# writes the error, with the stage it stopped at and no secret, to stderr and exits 1.
+# Written for Windows PowerShell 5.1.
+
+$ErrorActionPreference = 'Stop'
+$ProgressPreference = 'SilentlyContinue'
+$utf8 = New-Object System.Text.UTF8Encoding($false)
+[Console]::InputEncoding = $utf8
+[Console]::OutputEncoding = $utf8
+
+$secrets = @()
+$moduleLoaded = $false
+$action = ''
+$stage = 'reading_request'
+$progress = 0
+
+function Step([string]$Name, [int]$Percent, [string]$Message) {
+    $script:stage = $Name
+    $script:progress = $Percent
+    Write-ZenriZaProgress -Stage $Name -Progress $Percent -Message $Message
+}
+
+# The result line of an action on this VM: its power state as Hyper-V reports it now.
+function Complete-Action($Details) {
+    $current = Get-VM -Name $vmName -ErrorAction Stop | Select-Object -First 1
+    Write-ZenriZaResult ([ordered]@{ state = [string]$current.State; operation = $action; hyperVVmId = [string]$current.Id; details = $Details })
+}
+
+try {
+    $envelope = [Console]::In.ReadToEnd() | ConvertFrom-Json
+    $runtime = $envelope.runtime
+    if (-not $envelope.action -or -not $envelope.vm -or -not $runtime) { throw 'MANAGEMENT_ENVELOPE_INVALID: stdin must hold a ManagementTaskEnvelope with action, vm and runtime.' }
+    $action = [string]$envelope.action
+    $parameters = if ($envelope.parametersJson) { $envelope.parametersJson | ConvertFrom-Json } else { [pscustomobject]@{} }
+    foreach ($name in @('adminPassword', 'currentAdminPassword', 'newAdminPassword', 'password')) {
+        if ($parameters.PSObject.Properties[$name] -and $parameters.$name) { $secrets += [string]$parameters.$name }
+    }
+    $vm = $envelope.vm
+    $vmName = [string]$vm.name
+    Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
+    $moduleLoaded = $true
+    Import-Module Hyper-V -ErrorAction Stop
+
+    switch ($action) {
+        default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
+    }
+}
+catch {
+    $message = "Management action '$action' failed at stage '$stage': $($_.Exception.Message)"
+    if (-not $moduleLoaded) {
+        foreach ($value in $secrets) { if ($value) { $message = $message.Replace($value, '[REDACTED]') } }
+        [Console]::Error.WriteLine($message)
+        exit 1
+    }
+    Write-ZenriZaError -Message $message -Secret $secrets
+    exit 1
+}
