@@ -171,7 +171,8 @@ public sealed class AgentFixture : IAsyncLifetime
     /// </summary>
     public Task<CreatedVm> RunningVm => runningVm ??= CreateAsync(CreateBody("CS20001", "web01", "192.0.2.10", "good"), "create-web01-0001");
 
-    private async Task<CreatedVm> CreateAsync(string body, string idempotencyKey)
+    /// <summary>Creates a VM behind the gate and waits for its task to end.</summary>
+    public async Task<CreatedVm> CreateAsync(string body, string idempotencyKey)
     {
         var accepted = await CreateBehindGateAsync(body, idempotencyKey);
         if (accepted.Status != 202) throw new InvalidOperationException("The create was not accepted: " + accepted.Body);

@@ -352,6 +352,9 @@ function New-VMSwitch {
     }
 }
 
+# The other parts of the stand-in lie beside this file, one area a file, each exporting its own cmdlets.
+foreach ($part in Get-ChildItem -LiteralPath $PSScriptRoot -Filter '*.ps1') { . $part.FullName }
+
 Export-ModuleMember -Function Get-VM, New-VM, Set-VM, Start-VM, Stop-VM, Remove-VM, Get-VMProcessor, Set-VMProcessor, Get-VMMemory,
     Set-VMFirmware, Get-VMNetworkAdapter, Add-VMNetworkAdapter, Remove-VMNetworkAdapter, Set-VMNetworkAdapterVlan,
     Get-VMHardDiskDrive, Add-VMHardDiskDrive, Get-VHD, New-VHD, Resize-VHD, Get-VMSwitch, New-VMSwitch, Get-VMHost
