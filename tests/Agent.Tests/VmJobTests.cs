@@ -107,6 +107,12 @@ public sealed class VmJobTests(AgentFixture agent, ITestOutputHelper output)
         var failedVm = await agent.SendAsync("GET", "/api/v1/vms/CS20002");
         var payload = Path.Combine(agent.Root, "state", "payloads", taskId + ".payload");
         var payloadKept = File.Exists(payload);
+        var systemFolder = Path.Combine(agent.Root, "fast", "systemvhds", "CS20002");
+        var rolledBack = !Directory.Exists(systemFolder) && !agent.HyperVVms().Any(x => x.GetProperty("Name").GetString() == "web02");
+        // What a run whose rollback failed leaves: its VM, booting from its system disk, in its folder.
+        Directory.CreateDirectory(systemFolder);
+        await AgentFixture.RunPowerShellAsync($"New-VHD -Path '{systemFolder}/system.vhdx' -SizeBytes 1GB -Dynamic | Out-Null; " +
+            $"New-VM -Name web02 -Path '{agent.Root}/fast/instances' -Generation 2 -VHDPath '{systemFolder}/system.vhdx' | Out-Null");
         var unconfirmed = await agent.SendAsync("POST", $"/api/v1/tasks/{taskId}/cleanup", "{}");
         var mismatched = await agent.SendAsync("POST", $"/api/v1/tasks/{taskId}/cleanup", Confirmation(taskId, Guid.NewGuid().ToString()));
         var cleaned = await agent.SendAsync("POST", $"/api/v1/tasks/{taskId}/cleanup", Confirmation(taskId, internalId));
@@ -119,8 +125,7 @@ public sealed class VmJobTests(AgentFixture agent, ITestOutputHelper output)
         Assert.Contains("stage 'template_verify': TEMPLATE_HASH_MISMATCH", message);
         Assert.Contains("Everything this run made was removed.", message);
         Assert.DoesNotContain(AgentFixture.AdminPassword, task.ToString());
-        Assert.False(Directory.Exists(Path.Combine(agent.Root, "fast", "systemvhds", "CS20002")));
-        Assert.DoesNotContain(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "web02");
+        Assert.True(rolledBack);
         Assert.Equal("Failed", failedVm.Json.GetProperty("state").GetString());
         Assert.True(payloadKept);
 
@@ -131,8 +136,29 @@ public sealed class VmJobTests(AgentFixture agent, ITestOutputHelper output)
         Assert.Equal(200, cleaned.Status);
         Assert.False(cleaned.Json.GetProperty("replayed").GetBoolean());
         Assert.False(File.Exists(payload));
+        Assert.DoesNotContain(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "web02");
+        Assert.False(Directory.Exists(systemFolder));
+        Assert.False(Directory.Exists(Path.Combine(agent.Root, "fast", "instances", "web02")));
         Assert.Equal(404, (await agent.SendAsync("GET", "/api/v1/vms/CS20002")).Status);
         Assert.True(repeated.Json.GetProperty("replayed").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A8_Cleanup_leaves_a_vm_of_the_same_name_that_the_failed_run_did_not_make()
+    {
+        var instances = Path.Combine(agent.Root, "fast", "instances");
+        await AgentFixture.RunPowerShellAsync($"New-VM -Name i16-app05 -Path '{instances}' | Out-Null");
+        var accepted = await agent.CreateBehindGateAsync(AgentFixture.CreateBody("CS160001", "i16-app05", "192.0.2.160", "good"), "create-i16-app05-0001");
+        var taskId = accepted.Json.GetProperty("taskId").GetString()!;
+        var (task, _) = await agent.WaitForTaskAsync(taskId);
+        var cleaned = await agent.SendAsync("POST", $"/api/v1/tasks/{taskId}/cleanup", Confirmation(taskId, accepted.Json.GetProperty("internalVmId").GetString()!));
+        output.WriteLine($"task: {task}\ncleanup: {cleaned.Body}");
+
+        Assert.Contains("VM_ALREADY_EXISTS", task.GetProperty("errorMessage").GetString());
+        Assert.Equal(200, cleaned.Status);
+        var foreign = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i16-app05");
+        output.WriteLine($"vms.json after the cleanup: {foreign}");
+        Assert.True(Directory.Exists(Path.Combine(instances, "i16-app05")));
     }
 
     [Fact]

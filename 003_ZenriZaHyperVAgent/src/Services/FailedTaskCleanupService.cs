@@ -7,10 +7,11 @@ using ZenriZa.HyperV.Agent.Security;
 namespace ZenriZa.HyperV.Agent.Services;
 
 /// <summary>
-/// Cleans up after a VM creation that failed: removes a Hyper-V VM the provisioning script may
-/// have left under the VM's name, deletes the VM's instance and disk folders and the task's
-/// protected payload, and then releases the database records (which keeps a tombstone, so a
-/// repeated call is answered as a replay).
+/// Cleans up after a VM creation that failed: removes a Hyper-V VM the failed run left (one that
+/// boots from the order's own system disk folder, which that run made; a VM that merely carries
+/// the name is left alone), deletes the order's disk folders, the instance folder of a removed VM
+/// and the task's protected payload, and then releases the database records (which keeps a
+/// tombstone, so a repeated call is answered as a replay).
 /// </summary>
 public sealed class FailedTaskCleanupService(
     AgentRepository repository,
@@ -20,14 +21,15 @@ public sealed class FailedTaskCleanupService(
     ILogger<FailedTaskCleanupService> logger)
 {
     private const string RemoveVmScript = """
-param($vmName)
+param($vmName,$systemVhdFolder)
 Import-Module Hyper-V -ErrorAction Stop
-$vm=Get-VM -Name $vmName -ErrorAction SilentlyContinue
-if($vm){
+$runVms=@(Get-VM -Name $vmName -ErrorAction SilentlyContinue | Where-Object {
+  @(Get-VMHardDiskDrive -VM $_ -ErrorAction Stop | Where-Object { $_.Path -and [IO.Path]::GetDirectoryName($_.Path) -eq $systemVhdFolder }).Count -gt 0 })
+foreach($vm in $runVms){
   if([string]$vm.State -ne 'Off'){Stop-VM -VM $vm -TurnOff -Force -ErrorAction Stop}
   Remove-VM -VM $vm -Force -ErrorAction Stop
 }
-[PSCustomObject]@{vmName=$vmName;removed=[bool]$vm}|ConvertTo-Json -Compress
+[PSCustomObject]@{vmName=$vmName;removed=($runVms.Count -gt 0)}|ConvertTo-Json -Compress
 """;
 
     public async Task<FailedTaskCleanupResult> CleanupAsync(string taskId, CleanupFailedTaskRequest request, CancellationToken cancellationToken)
@@ -48,18 +50,23 @@ if($vm){
             || !vm.State.Equals("failed", StringComparison.OrdinalIgnoreCase))
             throw new AgentConflictException("TASK_NOT_CLEANABLE", "Only a failed VM creation task can be cleaned.");
 
+        var profile = configured.Value.FindStorageProfile(vm.StorageProfileId);
+        bool removed;
         try
         {
-            await queries.RunAsync(RemoveVmScript, [vm.Name], cancellationToken);
+            var systemVhdFolder = profile is null ? string.Empty : Path.Combine(profile.SystemVhdRoot, vm.OrderId);
+            removed = (await queries.RunAsync(RemoveVmScript, [vm.Name, systemVhdFolder], cancellationToken)).GetProperty("removed").GetBoolean();
         }
         catch (InvalidOperationException exception)
         {
             throw new AgentConflictException("VM_RESOURCE_REMOVAL_FAILED", "The Hyper-V VM left by the failed creation could not be removed: " + exception.Message);
         }
-        var profile = configured.Value.FindStorageProfile(vm.StorageProfileId);
         if (profile is not null)
         {
-            DeleteFolder(profile.InstanceRoot, vm.Name);
+            // The instance folder carries the VM's name; it is the failed run's only when that
+            // run's VM was there.
+            if (removed)
+                DeleteFolder(profile.InstanceRoot, vm.Name);
             DeleteFolder(profile.SystemVhdRoot, vm.OrderId);
             DeleteFolder(profile.DataVhdRoot, vm.OrderId);
         }

@@ -251,8 +251,9 @@ function Set-VMNetworkAdapterVlan {
 }
 
 function Get-VMHardDiskDrive {
-    [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$VMName)
+    [CmdletBinding(DefaultParameterSetName = 'Name')]
+    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$VMName, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM)
+    if ($VM) { $VMName = $VM.Name }
     Invoke-HvCmdlet $PSCmdlet {
         foreach ($vm in (Find-HvVm (Read-HvState vms) $VMName)) {
             foreach ($drive in @($vm.HardDrives)) {
