@@ -203,7 +203,7 @@ function Get-VMNetworkAdapter {
     Invoke-HvCmdlet $PSCmdlet {
         foreach ($vm in (Find-HvVm (Read-HvState vms) $VMName)) {
             foreach ($adapter in @($vm.NetworkAdapters | Where-Object { -not $Name -or $_.Name -eq $Name })) {
-                [PSCustomObject]@{ VMName = $vm.Name; Name = $adapter.Name; SwitchName = $adapter.SwitchName; MacAddress = $adapter.MacAddress }
+                [PSCustomObject]@{ VMName = $vm.Name; Name = $adapter.Name; SwitchName = $adapter.SwitchName; MacAddress = $adapter.MacAddress; BandwidthSetting = $adapter.BandwidthSetting }
             }
         }
     }
