@@ -2,7 +2,8 @@
 # stdin: one ProvisionEnvelope {order, runtime} as camelCase JSON. It creates the order's Windows VM
 # on this Hyper-V host: the system VHD copied from the template and checked against
 # runtime.templateSha256, the VM with its CPU, memory, generation and secure boot, one network
-# adapter per NIC on its mapped switch and VLAN, the data disks; then it starts the VM and waits for
+# adapter per NIC on its mapped switch and VLAN, the order's bandwidth limits on the external
+# adapter, the data disks; then it starts the VM and waits for
 # the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
 # On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
 # exits 1. Written for Windows PowerShell 5.1.
@@ -120,6 +121,20 @@ try {
         Add-VMNetworkAdapter -VMName $vmName -Name ([string]$item.Order.adapterName) -SwitchName ([string]$item.Runtime.switchName) -ErrorAction Stop
         if ([int]$item.Runtime.vlanId -gt 0) {
             Set-VMNetworkAdapterVlan -VMName $vmName -VMNetworkAdapterName ([string]$item.Order.adapterName) -Access -VlanId ([int]$item.Runtime.vlanId) -ErrorAction Stop
+        }
+    }
+    # The order's bandwidth limits hold on the external adapter: the upload through Hyper-V, the
+    # download through the bandwidth driver's control tool where this node uses the driver.
+    $external = @($nicPlan | Where-Object { [string]$_.Runtime.networkRole -eq 'external' }) | Select-Object -First 1
+    if ($external -and $order.bandwidth) {
+        $externalName = [string]$external.Order.adapterName
+        if ([int]$order.bandwidth.uploadMbps -gt 0) {
+            $adapter = Get-VMNetworkAdapter -VMName $vmName -Name $externalName -ErrorAction Stop
+            Set-VMNetworkAdapter -VMNetworkAdapter $adapter -MaximumBandwidth ([int64]$order.bandwidth.uploadMbps * 1000000) -ErrorAction Stop
+        }
+        if ([int]$order.bandwidth.downloadMbps -gt 0 -and [string]$runtime.bandwidthDownloadProvider -eq 'zenriza-vswitch-driver') {
+            & ([string]$runtime.bandwidthDriverControlPath) set --vm-name $vmName --adapter $externalName --download-mbps ([int]$order.bandwidth.downloadMbps) | Out-Null
+            if ($LASTEXITCODE -ne 0) { throw "BANDWIDTH_DRIVER_FAILED: the bandwidth driver's control tool exited with $LASTEXITCODE." }
         }
     }
 

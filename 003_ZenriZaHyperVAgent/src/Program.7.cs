@@ -169,7 +169,23 @@ public partial class Program
         {
             return availability;
         }
+        return await UpdateSecurityPolicyBehindGateAsync(vmRef, context, request, repo, payloadStore, queue, configured, securityPolicy, cancellationToken);
+    }
 
+    /// <summary>
+    /// The work of PUT /api/v1/vms/{vmRef}/security-policy once its licence gate lets it pass.
+    /// </summary>
+    internal static async Task<IResult> UpdateSecurityPolicyBehindGateAsync(
+        string vmRef,
+        HttpContext context,
+        SecurityPolicyUpdateRequest request,
+        AgentRepository repo,
+        ProtectedPayloadStore payloadStore,
+        ProvisioningQueue queue,
+        IOptions<AgentOptions> configured,
+        SecurityPolicyService securityPolicy,
+        CancellationToken cancellationToken)
+    {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {

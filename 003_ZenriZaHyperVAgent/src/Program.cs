@@ -541,14 +541,7 @@ public partial class Program
             var write = RequireForMutation(configured.Value, license, "bandwidth");
             if (write is not null)
                 return write;
-            // Bandwidth requests go through the same ValidatePower check, and then receive additional
-            // checks for bandwidth-control support.
-            var errors = ValidationDetails(request);
-            ValidateBandwidthLimit(request, configured.Value, bandwidth, errors, "bandwidth");
-            if (errors.Count > 0)
-                return RequestInvalid(errors);
-            return await CreateManagementTaskAsync(vmRef, "bandwidth-update", request, context, repo, payloadStore,
-                queue, configured.Value, cancellationToken, "queued");
+            return await SetVmBandwidthAsync(vmRef, context, request, repo, payloadStore, queue, configured, bandwidth, cancellationToken);
         });
         app.MapPut("/api/v1/vms/{vmRef}/remote-access", UpdateRemoteAccess);
         app.MapPut("/api/v1/vms/{vmRef}/security-policy", UpdateSecurityPolicy);
@@ -604,6 +597,24 @@ public partial class Program
         app.MapIpExpansionEndpoints(RequireForMutation);
         // RunAsync starts the hosted services and listeners and returns only on shutdown.
         await app.RunAsync();
+    }
+
+    /// <summary>
+    /// The work of POST /api/v1/vms/{vmRef}/bandwidth once its licence gate lets it pass.
+    /// </summary>
+    internal static async Task<IResult> SetVmBandwidthAsync(string vmRef, HttpContext context,
+        BandwidthLimitRequest request, AgentRepository repo, ProtectedPayloadStore payloadStore,
+        ProvisioningQueue queue, IOptions<AgentOptions> configured, BandwidthControlService bandwidth,
+        CancellationToken cancellationToken)
+    {
+        // Bandwidth requests go through the same ValidatePower check, and then receive additional
+        // checks for bandwidth-control support.
+        var errors = ValidationDetails(request);
+        ValidateBandwidthLimit(request, configured.Value, bandwidth, errors, "bandwidth");
+        if (errors.Count > 0)
+            return RequestInvalid(errors);
+        return await CreateManagementTaskAsync(vmRef, "bandwidth-update", request, context, repo, payloadStore,
+            queue, configured.Value, cancellationToken, "queued");
     }
 
     /// <summary>

@@ -82,6 +82,10 @@ public sealed class AgentFixture : IAsyncLifetime
             ["StorageProfiles__1__StorageProfileId"] = "bulk",
             ["StorageProfiles__1__Capacity__Enabled"] = "true",
             ["StorageProfiles__1__Capacity__SystemDiskQuotaGB"] = "100",
+            ["BandwidthControl__MaxMbps"] = "1000",
+            ["BandwidthControl__DownloadProvider"] = "zenriza-vswitch-driver",
+            ["BandwidthControl__DriverControlPath"] = Path.Combine(repository, "stubs", "trafficguard", "PelnoNix-TrafficGuard.exe"),
+            ["NetworkLock__ReconcileIntervalSeconds"] = "5",
         })
             Set("Agent__" + key, value);
         foreach (var (profile, index) in new[] { ("fast", 0), ("bulk", 1) })
@@ -135,22 +139,31 @@ public sealed class AgentFixture : IAsyncLifetime
     /// Program.CreateVmAsync on this app's services, with the body hash that the HMAC middleware
     /// records for a signed request.
     /// </summary>
-    public async Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey)
+    public Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey) =>
+        BehindGateAsync("POST", "/api/v1/vms", body, idempotencyKey, (http, services) => Program.CreateVmAsync(http,
+            services.GetRequiredService<IOptions<AgentOptions>>(), services.GetRequiredService<AgentRepository>(),
+            services.GetRequiredService<ProtectedPayloadStore>(), services.GetRequiredService<ProvisioningQueue>(),
+            services.GetRequiredService<ILoggerFactory>(), CancellationToken.None));
+
+    /// <summary>
+    /// A gated route's work as it runs once its licence gate lets it pass: the handler on this app's
+    /// services, with the request's body, its Idempotency-Key and the body hash that the HMAC
+    /// middleware records for a signed request.
+    /// </summary>
+    public async Task<Response> BehindGateAsync(string method, string path, string body, string? idempotencyKey, Func<HttpContext, IServiceProvider, Task<IResult>> handler)
     {
         var bytes = Encoding.UTF8.GetBytes(body);
         using var scope = Factory.Services.CreateScope();
         var services = scope.ServiceProvider;
         var http = new DefaultHttpContext { RequestServices = services };
-        http.Request.Method = "POST";
-        http.Request.Path = "/api/v1/vms";
+        http.Request.Method = method;
+        http.Request.Path = path;
         http.Request.ContentType = "application/json";
         http.Request.Body = new MemoryStream(bytes);
         if (idempotencyKey is not null) http.Request.Headers["Idempotency-Key"] = idempotencyKey;
         http.Items["ZenriZa.BodySha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
         http.Response.Body = new MemoryStream();
-        var result = await Program.CreateVmAsync(http, services.GetRequiredService<IOptions<AgentOptions>>(),
-            services.GetRequiredService<AgentRepository>(), services.GetRequiredService<ProtectedPayloadStore>(),
-            services.GetRequiredService<ProvisioningQueue>(), services.GetRequiredService<ILoggerFactory>(), CancellationToken.None);
+        var result = await handler(http, services);
         await result.ExecuteAsync(http);
         http.Response.Body.Position = 0;
         return new Response(http.Response.StatusCode, await new StreamReader(http.Response.Body).ReadToEndAsync());

@@ -16,6 +16,8 @@ public sealed class NetworkLockService(SecurityPolicyService securityPolicy, ILo
     public const int InboundWeight = SecurityPolicyService.TemporaryDenyWeight - 100;
     public const int OutboundWeight = SecurityPolicyService.TemporaryDenyWeight - 99;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    // A lock task and the background reconciliation apply one at a time.
+    private readonly SemaphoreSlim applying = new(1, 1);
 
     private const string ApplyScript = """
 $ErrorActionPreference='Stop'
@@ -68,9 +70,18 @@ if([bool]$request.enabled){
     {
         await onProgress(new ProvisionProgress(enabled ? "network_lock_applying" : "network_unlock_applying", 40));
         var request = new { vmName, adapterName, enabled, inboundWeight = InboundWeight, outboundWeight = OutboundWeight };
-        await securityPolicy.RunPowerShellAsync(ApplyScript, JsonSerializer.Serialize(request, JsonOptions), cancellationToken);
-        await onProgress(new ProvisionProgress(enabled ? "network_lock_verifying" : "network_unlock_verifying", 80));
-        var actual = await InspectAsync(vmName, adapterName, cancellationToken);
+        NetworkLockInspection actual;
+        await applying.WaitAsync(cancellationToken);
+        try
+        {
+            await securityPolicy.RunPowerShellAsync(ApplyScript, JsonSerializer.Serialize(request, JsonOptions), cancellationToken);
+            await onProgress(new ProvisionProgress(enabled ? "network_lock_verifying" : "network_unlock_verifying", 80));
+            actual = await InspectAsync(vmName, adapterName, cancellationToken);
+        }
+        finally
+        {
+            applying.Release();
+        }
         if (!actual.Verified || actual.Enabled != enabled)
             throw new ProvisioningException("NETWORK_LOCK_VERIFY_FAILED", "Hyper-V did not report the requested network lock state.", true);
         logger.LogInformation("event=network_lock_applied vm={VmName} adapter={AdapterName} enabled={Enabled} reason={Reason}", vmName, adapterName, enabled, reason);
@@ -79,19 +90,19 @@ if([bool]$request.enabled){
 }
 
 /// <summary>
-/// Every few minutes, compares each applied network lock with the adapter's ACL and puts back the
-/// stored state where the two have drifted apart, so a lock removed by hand does not stay open.
+/// Every five minutes (Agent:NetworkLock:ReconcileIntervalSeconds), compares each applied network
+/// lock with the adapter's ACL and puts back the stored state where the two have drifted apart, so a
+/// lock removed by hand does not stay open.
 /// </summary>
 public sealed class NetworkLockReconciliationService(
     AgentRepository repository,
     NetworkLockService networkLock,
+    IConfiguration configuration,
     ILogger<NetworkLockReconciliationService> logger) : BackgroundService
 {
-    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(5);
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        using var timer = new PeriodicTimer(Interval);
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(configuration.GetValue("Agent:NetworkLock:ReconcileIntervalSeconds", 300)));
         while (await timer.WaitForNextTickAsync(stoppingToken))
         {
             foreach (var target in await repository.GetNetworkLockTargetsAsync(stoppingToken))
@@ -100,6 +111,11 @@ public sealed class NetworkLockReconciliationService(
                 {
                     var actual = await networkLock.InspectAsync(target.VmName, target.AdapterName, stoppingToken);
                     if (actual.Verified && actual.Enabled == target.Enabled)
+                        continue;
+                    // A lock task may have changed the stored lock since this pass began, and one that
+                    // is queued or running sets the state itself.
+                    if (await repository.GetActiveTaskAsync(target.VmId, "network-lock-update", stoppingToken) is not null
+                        || (await repository.GetNetworkLockAsync(target.VmId, stoppingToken))?.Enabled != target.Enabled)
                         continue;
                     logger.LogWarning("event=network_lock_drift vm={VmName} desired={Desired} actual={Actual}", target.VmName, target.Enabled, actual.Enabled);
                     await networkLock.ApplyAsync(target.VmName, target.AdapterName, target.Enabled, target.Reason, _ => Task.CompletedTask, stoppingToken);
