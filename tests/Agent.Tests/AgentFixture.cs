@@ -45,6 +45,7 @@ public sealed class AgentFixture : IAsyncLifetime
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public string ImageRoot => Path.Combine(Root, "fast", "images");
     public string HyperVState => Path.Combine(Root, "hyperv");
+    public string ConsoleDataRoot => Path.Combine(Root, "console");
 
     /// <summary>A gated request sent before the first licence check finished.</summary>
     public Response Pending { get; private set; } = null!;
@@ -60,6 +61,9 @@ public sealed class AgentFixture : IAsyncLifetime
         Set("ZENRIZA_HYPERV_STATE", HyperVState);
         await RunPowerShellAsync($"New-VMSwitch -Name {SwitchName} -SwitchType Internal | Out-Null");
         licenseServer = LicenseServerStandIn.Start(port, Path.Combine(Root, "license"));
+        // Consoles on, with the console host stand-in of stubs/console-host; the signalling ports
+        // start at a random point of the allowed range, so that runs side by side rarely meet.
+        var signalingPort = 49200 + Random.Shared.Next(90);
         foreach (var (key, value) in new Dictionary<string, string>
         {
             ["DatabasePath"] = Path.Combine(Root, "state", "agent.db"),
@@ -75,6 +79,13 @@ public sealed class AgentFixture : IAsyncLifetime
             ["Networks__0__VlanId"] = "120",
             ["AllowedRemoteCidrs__0"] = AllowedCidr,
             ["TemplateDiscovery__Mode"] = "auto",
+            ["Console__Enabled"] = "true",
+            ["Console__ConsoleHostPath"] = Path.Combine(repository, "stubs", "console-host", "out", "ConsoleHostStandIn"),
+            ["Console__GatewayPath"] = Path.Combine(Root, "console-gateway"),
+            ["Console__DataRoot"] = ConsoleDataRoot,
+            ["Console__PublicBaseUrl"] = "http://localhost",
+            ["Console__SignalingPortStart"] = signalingPort.ToString(),
+            ["Console__SignalingPortEnd"] = (signalingPort + 9).ToString(),
             ["License__ServerUrl"] = $"https://localhost:{port}/api/v1",
             // Not a licence: a value for the stand-in server to refuse, so that the check runs.
             ["License__LicenseKey"] = "UNLICENSED-LOCAL-NODE",
