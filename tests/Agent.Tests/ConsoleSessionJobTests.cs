@@ -71,11 +71,11 @@ public sealed class ConsoleSessionJobTests(AgentFixture agent, ITestOutputHelper
     }
 
     [Fact]
-    public async Task A26_The_signal_takes_the_one_time_token_once_and_refuses_a_wrong_one()
+    public async Task A26_The_signal_reaches_the_host_right_after_the_create_and_takes_the_one_time_token_once()
     {
         await ConsoleVm;
+        // The browser attaches as soon as the session is created, as a viewer opened at once does.
         var session = await CreateBehindGateAsync("CS130001", """{"ttlSeconds":60}""", "console-i13-0002");
-        await HostRecordAsync(session.Id);
         using var wrong = await AttachAsync(session, new string('0', 64));
         var wrongAnswer = await ReceiveAsync(wrong);
         using var first = await AttachAsync(session, session.AccessToken);
@@ -136,7 +136,7 @@ public sealed class ConsoleSessionJobTests(AgentFixture agent, ITestOutputHelper
         return await services.GetRequiredService<ConsoleSessionService>().CreateAsync(vm!, request, idempotencyKey, bodyHash, CancellationToken.None);
     }
 
-    /// <summary>Waits until the session's console host listens and has recorded its pid and arguments.</summary>
+    /// <summary>Waits until the session's console host has recorded its pid and arguments.</summary>
     private async Task<JsonElement> HostRecordAsync(string sessionId)
     {
         var path = Path.Combine(agent.ConsoleDataRoot, sessionId, "console-host.json");

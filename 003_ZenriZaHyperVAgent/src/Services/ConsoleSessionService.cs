@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -116,7 +118,7 @@ public sealed class ConsoleSessionService(
                 new ConsoleControlCapabilities(true, true, false, true, false),
                 "h264")
             { ViewerUrl = urls.ViewerUrl };
-            sessions[id] = new ConsoleSession
+            var session = sessions[id] = new ConsoleSession
             {
                 Id = id,
                 VmId = response.VmId,
@@ -134,6 +136,14 @@ public sealed class ConsoleSessionService(
                 UpdatedAt = now,
                 Response = response,
             };
+            // The session is ready once its host listens on the signalling port, so that a
+            // browser attaching at once reaches it instead of spending its one-time token.
+            if (!await HostListensAsync(session, cancellationToken))
+            {
+                sessions.TryRemove(id, out _);
+                await StopAsync(session, "closed", "CONSOLE_HOST_START_FAILED");
+                throw new ConsoleSessionException("CONSOLE_HOST_START_FAILED", "The console host could not be started.", StatusCodes.Status503ServiceUnavailable);
+            }
             logger.LogInformation("event=console_session_created session={SessionId} vm={VmName} signalingPort={Port}", id, vm.Name, signalingPort);
             return response;
         }
@@ -253,6 +263,28 @@ public sealed class ConsoleSessionService(
         for (var port = first; port <= last; port++)
             if (!taken.Contains(port)) return port;
         throw new ConsoleSessionException("CONSOLE_CAPACITY_EXHAUSTED", "No console port is free.", StatusCodes.Status429TooManyRequests);
+    }
+
+    /// <summary>
+    /// Waits up to 30 seconds for the host to accept a connection on its signalling port; false
+    /// when it exits or never listens.
+    /// </summary>
+    private static async Task<bool> HostListensAsync(ConsoleSession session, CancellationToken cancellationToken)
+    {
+        for (var attempt = 0; attempt < 300 && !session.Process.HasExited; attempt++)
+        {
+            using var probe = new TcpClient();
+            try
+            {
+                await probe.ConnectAsync(IPAddress.Loopback, session.SignalingPort, cancellationToken);
+                return true;
+            }
+            catch (SocketException)
+            {
+                await Task.Delay(100, cancellationToken);
+            }
+        }
+        return false;
     }
 
     private async Task StopAsync(ConsoleSession session, string status, string errorCode)
