@@ -30,6 +30,13 @@ function Complete-Action($Details) {
     Write-ZenriZaResult ([ordered]@{ state = [string]$current.State; operation = $action; hyperVVmId = [string]$current.Id; details = $Details })
 }
 
+# A PowerShell Direct credential of the guest's admin account; an empty password stays empty.
+function New-GuestCredential([string]$User, [string]$Password) {
+    $secure = New-Object System.Security.SecureString
+    foreach ($character in $Password.ToCharArray()) { $secure.AppendChar($character) }
+    New-Object System.Management.Automation.PSCredential($User, $secure)
+}
+
 try {
     $envelope = [Console]::In.ReadToEnd() | ConvertFrom-Json
     $runtime = $envelope.runtime
@@ -46,6 +53,33 @@ try {
     Import-Module Hyper-V -ErrorAction Stop
 
     switch ($action) {
+        # Windows guests (Linux guests go over SSH): the guest's own account and remote desktop,
+        # changed over PowerShell Direct, signed in with the current admin password.
+        'change-password' {
+            $user = [string]$vm.adminUsername
+            Step 'guest_password' 30 "Setting the new password of $user in the guest."
+            Invoke-Command -VMId $vm.hyperVVmId -Credential (New-GuestCredential $user $parameters.currentAdminPassword) -ErrorAction Stop -ArgumentList $user, ([string]$parameters.newAdminPassword) -ScriptBlock {
+                param($name, $password)
+                $ErrorActionPreference = 'Stop'
+                Set-LocalUser -Name $name -Password (ConvertTo-SecureString -String $password -AsPlainText -Force)
+            }
+            Step 'guest_verify' 70 'Signing in to the guest with the new password.'
+            Invoke-Command -VMId $vm.hyperVVmId -Credential (New-GuestCredential $user $parameters.newAdminPassword) -ErrorAction Stop -ScriptBlock { $true } | Out-Null
+            Complete-Action ([ordered]@{ adminUsername = $user; verified = $true })
+        }
+        'remote-access-update' {
+            $port = [int]$parameters.port
+            $sources = @($parameters.allowedSourceCidrs | Where-Object { $_ })
+            Step 'guest_remote_access' 30 "Moving the guest's remote desktop to port $port."
+            Invoke-Command -VMId $vm.hyperVVmId -Credential (New-GuestCredential $vm.adminUsername $parameters.currentAdminPassword) -ErrorAction Stop -ArgumentList $port, $sources -ScriptBlock {
+                param($port, $sources)
+                $ErrorActionPreference = 'Stop'
+                Set-ItemProperty -Path 'HKLM:\SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp' -Name PortNumber -Value $port
+                Set-NetFirewallRule -Name 'ZenriZa-RDP-In' -LocalPort $port -RemoteAddress $(if ($sources.Count -gt 0) { $sources } else { 'Any' })
+                Restart-Service -Name TermService -Force
+            }
+            Complete-Action ([ordered]@{ protocol = 'rdp'; port = $port; allowedSourceCidrs = $sources })
+        }
         default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
     }
 }

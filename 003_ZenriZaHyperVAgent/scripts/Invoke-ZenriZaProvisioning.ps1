@@ -2,8 +2,10 @@
 # stdin: one ProvisionEnvelope {order, runtime} as camelCase JSON. It creates the order's Windows VM
 # on this Hyper-V host: the system VHD copied from the template and checked against
 # runtime.templateSha256, the VM with its CPU, memory, generation and secure boot, one network
-# adapter per NIC on its mapped switch and VLAN, the data disks; then it starts the VM and waits for
-# the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
+# adapter per NIC on its mapped switch and VLAN, the data disks and, for windows-unattend, the
+# Windows Setup answer in the system disk (admin password, static addresses, remote desktop port
+# and sources); then it starts the VM and waits for the guest's heartbeat. stdout:
+# {"type":"progress",...} lines and one {"type":"result",...} line.
 # On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
 # exits 1. Written for Windows PowerShell 5.1.
 
@@ -92,6 +94,12 @@ try {
     $templateBytes = [int64](Get-VHD -Path $systemVhd -ErrorAction Stop).Size
     if ($templateBytes -gt $systemBytes) { throw "SYSTEM_DISK_TOO_SMALL: the template's disk is $templateBytes bytes, more than the $($order.diskGb) GB ordered." }
     if ($templateBytes -lt $systemBytes) { Resize-VHD -Path $systemVhd -SizeBytes $systemBytes -ErrorAction Stop }
+
+    if ([string]$runtime.provisioningMode -eq 'windows-unattend') {
+        Step 'unattend' 40 'Writing the Windows Setup answer into the system disk.'
+        Write-ZenriZaUnattend -VhdPath $systemVhd -ComputerName $vmName -AdminUsername ([string]$runtime.adminUsername) -AdminPassword ([string]$order.adminPassword) `
+            -RdpPort ([int]$order.remoteAccess.port) -AllowedSourceCidrs @($order.remoteAccess.allowedSourceCidrs) -Nics @($order.nics | Where-Object { $null -ne $_ })
+    }
 
     Step 'vm_create' 45 "Creating virtual machine $vmName."
     Initialize-Directory $vmPath

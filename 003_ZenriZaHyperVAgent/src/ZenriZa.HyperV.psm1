@@ -1,6 +1,7 @@
 # ZenriZa Hyper-V helpers shared by the agent's worker scripts: the JSON line protocol that the
-# agent reads from stdout, the template hash check, rollback of what a failed run made, and error
-# output with secrets removed. Written for Windows PowerShell 5.1; runs unchanged on PowerShell 7.
+# agent reads from stdout, the template hash check, rollback of what a failed run made, error
+# output with secrets removed, and the Windows Setup answer in a system disk. Written for Windows
+# PowerShell 5.1; runs unchanged on PowerShell 7.
 
 $script:RollbackSteps = New-Object System.Collections.ArrayList
 
@@ -66,4 +67,86 @@ function Write-ZenriZaError {
     [Console]::Error.Flush()
 }
 
-Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError
+function ConvertTo-ZenriZaLiteral([string]$Value) { "'" + $Value.Replace("'", "''") + "'" }
+
+# Writes the Windows Setup answer of provisioningMode windows-unattend into the Windows volume of a
+# system disk: Windows\Panther\unattend.xml (computer name, the admin account's password encoded as
+# Windows System Image Manager writes it, remote desktop on, and the specialize pass's first-boot
+# script) and that script, Windows\Setup\Scripts\ZenriZa-FirstBoot.ps1: the static addresses and
+# DNS servers of each NIC on the guest's adapters (Ethernet, Ethernet 2, ... in the NICs' order)
+# and the RDP port, opened to the allowed sources only. The disk is attached to this host only while
+# the files are written.
+function Write-ZenriZaUnattend {
+    param(
+        [Parameter(Mandatory = $true)][string]$VhdPath,
+        [Parameter(Mandatory = $true)][string]$ComputerName,
+        [Parameter(Mandatory = $true)][string]$AdminUsername,
+        [Parameter(Mandatory = $true)][string]$AdminPassword,
+        [Parameter(Mandatory = $true)][int]$RdpPort,
+        [string[]]$AllowedSourceCidrs = @(),
+        [object[]]$Nics = @())
+    $firstBoot = @('$ErrorActionPreference = ''Stop''')
+    $index = 0
+    foreach ($nic in $Nics) {
+        $index++
+        $alias = ConvertTo-ZenriZaLiteral $(if ($index -eq 1) { 'Ethernet' } else { "Ethernet $index" })
+        if (-not $nic.ipAddress) { continue }
+        $line = "New-NetIPAddress -InterfaceAlias $alias -IPAddress $(ConvertTo-ZenriZaLiteral $nic.ipAddress) -PrefixLength $([int]$nic.prefixLength)"
+        if ($nic.gateway) { $line += " -DefaultGateway $(ConvertTo-ZenriZaLiteral $nic.gateway)" }
+        $firstBoot += "$line | Out-Null"
+        foreach ($extra in @($nic.additionalIpAddresses | Where-Object { $null -ne $_ })) {
+            $firstBoot += "New-NetIPAddress -InterfaceAlias $alias -IPAddress $(ConvertTo-ZenriZaLiteral $extra.ipAddress) -PrefixLength $([int]$extra.prefixLength) -SkipAsSource `$true | Out-Null"
+        }
+        $dns = @($nic.dnsServers | Where-Object { $_ } | ForEach-Object { ConvertTo-ZenriZaLiteral $_ })
+        if ($dns.Count -gt 0) { $firstBoot += "Set-DnsClientServerAddress -InterfaceAlias $alias -ServerAddresses $($dns -join ',')" }
+    }
+    $sources = @($AllowedSourceCidrs | Where-Object { $_ } | ForEach-Object { ConvertTo-ZenriZaLiteral $_ })
+    if ($sources.Count -eq 0) { $sources = @("'Any'") }
+    $firstBoot += "Set-ItemProperty -Path 'HKLM:\SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp' -Name PortNumber -Value $RdpPort"
+    $firstBoot += "New-NetFirewallRule -Name 'ZenriZa-RDP-In' -DisplayName 'ZenriZa remote desktop' -Direction Inbound -Protocol TCP -LocalPort $RdpPort -RemoteAddress $($sources -join ',') -Action Allow | Out-Null"
+
+    $suffix = if ($AdminUsername -eq 'Administrator') { 'AdministratorPassword' } else { 'Password' }
+    $password = '<Value>{0}</Value><PlainText>false</PlainText>' -f [Convert]::ToBase64String([Text.Encoding]::Unicode.GetBytes($AdminPassword + $suffix))
+    $account = if ($AdminUsername -eq 'Administrator') { "<AdministratorPassword>$password</AdministratorPassword>" }
+        else { "<LocalAccounts><LocalAccount wcm:action=""add""><Name>$([Security.SecurityElement]::Escape($AdminUsername))</Name><Group>Administrators</Group><Password>$password</Password></LocalAccount></LocalAccounts>" }
+    $component = 'processorArchitecture="amd64" publicKeyToken="31bf3856ad364e35" language="neutral" versionScope="nonSxS"'
+    $answer = @"
+<?xml version="1.0" encoding="utf-8"?>
+<unattend xmlns="urn:schemas-microsoft-com:unattend" xmlns:wcm="http://schemas.microsoft.com/WMIConfig/2002/State">
+  <settings pass="specialize">
+    <component name="Microsoft-Windows-Shell-Setup" $component>
+      <ComputerName>$([Security.SecurityElement]::Escape($ComputerName))</ComputerName>
+    </component>
+    <component name="Microsoft-Windows-TerminalServices-LocalSessionManager" $component>
+      <fDenyTSConnections>false</fDenyTSConnections>
+    </component>
+    <component name="Microsoft-Windows-Deployment" $component>
+      <RunSynchronous>
+        <RunSynchronousCommand wcm:action="add"><Order>1</Order><Path>powershell.exe -NoProfile -ExecutionPolicy Bypass -File C:\Windows\Setup\Scripts\ZenriZa-FirstBoot.ps1</Path></RunSynchronousCommand>
+      </RunSynchronous>
+    </component>
+  </settings>
+  <settings pass="oobeSystem">
+    <component name="Microsoft-Windows-Shell-Setup" $component>
+      <OOBE><HideEULAPage>true</HideEULAPage><ProtectYourPC>3</ProtectYourPC></OOBE>
+      <UserAccounts>$account</UserAccounts>
+    </component>
+  </settings>
+</unattend>
+"@
+
+    $disk = Mount-VHD -Path $VhdPath -NoDriveLetter -PassThru -ErrorAction Stop
+    try {
+        $volume = Get-Partition -DiskNumber $disk.DiskNumber -ErrorAction Stop | Where-Object { $_.Type -eq 'Basic' -and $_.AccessPaths } | Select-Object -First 1
+        if (-not $volume) { throw "UNATTEND_VOLUME_MISSING: the system disk '$VhdPath' has no Windows volume." }
+        $root = @($volume.AccessPaths)[0]
+        $utf8 = New-Object System.Text.UTF8Encoding($false)
+        $scripts = [IO.Directory]::CreateDirectory([IO.Path]::Combine($root, 'Windows', 'Setup', 'Scripts')).FullName
+        [IO.File]::WriteAllText([IO.Path]::Combine($scripts, 'ZenriZa-FirstBoot.ps1'), ($firstBoot -join "`r`n"), $utf8)
+        $panther = [IO.Directory]::CreateDirectory([IO.Path]::Combine($root, 'Windows', 'Panther')).FullName
+        [IO.File]::WriteAllText([IO.Path]::Combine($panther, 'unattend.xml'), $answer, $utf8)
+    }
+    finally { Dismount-VHD -Path $VhdPath -ErrorAction Stop }
+}
+
+Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError, Write-ZenriZaUnattend

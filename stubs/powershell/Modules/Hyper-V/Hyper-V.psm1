@@ -135,6 +135,7 @@ function Start-VM {
             # Hyper-V hands out dynamic MAC addresses from its own range at the first start.
             foreach ($adapter in @($vm.NetworkAdapters)) { if ($adapter.MacAddress -eq '000000000000') { $adapter.MacAddress = New-HvDynamicMac } }
         }
+        Start-HvWindowsGuest $Name
     }
 }
 
