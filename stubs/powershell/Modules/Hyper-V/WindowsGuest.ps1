@@ -53,7 +53,7 @@ function Get-Partition {
     [CmdletBinding()]
     param([Parameter(Mandatory)][uint32]$DiskNumber)
     Invoke-HvCmdlet $PSCmdlet {
-        $disk = @(Read-HvState disks | Where-Object { $_.DiskNumber -eq $DiskNumber })[0]
+        $disk = @((Read-HvState disks) | Where-Object { $_.DiskNumber -eq $DiskNumber })[0]
         if (-not $disk) { throw "No MSFT_Disk objects found with property 'Number' equal to '$DiskNumber'." }
         [PSCustomObject]@{ DiskNumber = $DiskNumber; Type = 'Basic'; AccessPaths = @("$($disk.Path).volume") }
     }
@@ -62,7 +62,7 @@ function Get-Partition {
 function Get-HvPasswordHash([string]$Password) { [Convert]::ToHexString([Security.Cryptography.SHA256]::HashData([Text.Encoding]::UTF8.GetBytes($Password))) }
 
 # The guest record of the VM whose id the caller holds in $HvGuestVmId.
-function Get-HvGuest { @(Read-HvState vms | Where-Object { $_.Id -eq $HvGuestVmId })[0].Guest }
+function Get-HvGuest { @((Read-HvState vms) | Where-Object { $_.Id -eq $HvGuestVmId })[0].Guest }
 
 function Update-HvGuest([scriptblock]$GuestChange) {
     Update-HvState vms { param($vmItems) & $GuestChange @($vmItems | Where-Object { $_.Id -eq $HvGuestVmId })[0].Guest }
@@ -211,7 +211,7 @@ function Invoke-HvGuestCommand {
     [CmdletBinding()]
     param([Parameter(Mandatory)][guid]$VMId, [Parameter(Mandatory)][pscredential]$Credential, [Parameter(Mandatory, Position = 0)][scriptblock]$ScriptBlock, [object[]]$ArgumentList = @())
     Invoke-HvCmdlet $PSCmdlet {
-        $vm = @(Read-HvState vms | Where-Object { $_.Id -eq [string]$VMId })[0]
+        $vm = @((Read-HvState vms) | Where-Object { $_.Id -eq [string]$VMId })[0]
         if (-not $vm) { throw "Hyper-V was unable to find a virtual machine with id `"$VMId`"." }
         if (-not $vm.Guest -or (Get-HvHeartbeat $vm) -notlike 'Ok*') { throw "The virtual machine '$($vm.Name)' has no running Windows guest to connect to." }
         $user = ($Credential.UserName -split '\\')[-1]
