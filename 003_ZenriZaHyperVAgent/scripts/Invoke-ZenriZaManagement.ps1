@@ -48,7 +48,8 @@ try {
     }
     $vm = $envelope.vm
     $vmName = [string]$vm.name
-    Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
+    # A relative module path names a file under the agent's working directory, as the agent checks it.
+    Import-Module -Name ([IO.Path]::GetFullPath([string]$runtime.powerShellModulePath)) -Force -DisableNameChecking -ErrorAction Stop
     $moduleLoaded = $true
     Import-Module Hyper-V -ErrorAction Stop
 

@@ -51,7 +51,8 @@ try {
     if (-not $order -or -not $runtime) { throw 'PROVISION_ENVELOPE_INVALID: stdin must hold a ProvisionEnvelope with order and runtime.' }
     $secrets = @([string]$order.adminPassword)
     $rollbackOnFailure = [bool]$runtime.rollbackOnFailure
-    Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
+    # A relative module path names a file under the agent's working directory, as the agent checks it.
+    Import-Module -Name ([IO.Path]::GetFullPath([string]$runtime.powerShellModulePath)) -Force -DisableNameChecking -ErrorAction Stop
     $moduleLoaded = $true
     Import-Module Hyper-V -ErrorAction Stop
 
