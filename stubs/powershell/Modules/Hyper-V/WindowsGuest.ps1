@@ -31,7 +31,7 @@ function Mount-VHD {
             $number
         }
         New-Item -ItemType Directory -Path "$full.volume" -Force | Out-Null
-        if ($PassThru) { [PSCustomObject]@{ Path = $full; DiskNumber = [uint32]$disk; Attached = $true } }
+        if ($PassThru) { [PSCustomObject]@{ Path = $full; DiskNumber = [uint32]$disk } }
     }
 }
 
@@ -55,7 +55,7 @@ function Get-Partition {
     Invoke-HvCmdlet $PSCmdlet {
         $disk = @((Read-HvState disks) | Where-Object { $_.DiskNumber -eq $DiskNumber })[0]
         if (-not $disk) { throw "No MSFT_Disk objects found with property 'Number' equal to '$DiskNumber'." }
-        [PSCustomObject]@{ DiskNumber = $DiskNumber; Type = 'Basic'; AccessPaths = @("$($disk.Path).volume") }
+        [PSCustomObject]@{ Type = 'Basic'; AccessPaths = @("$($disk.Path).volume") }
     }
 }
 
@@ -105,7 +105,6 @@ $script:GuestCmdlets = {
             if (@($guest.FirewallRules | Where-Object { $_.Name -eq $Name })) { throw "Cannot create a file when that file already exists: firewall rule '$Name'." }
             $guest.FirewallRules = @($guest.FirewallRules) + $rule
         }
-        $rule
     }
 
     function Set-NetFirewallRule {
@@ -119,13 +118,13 @@ $script:GuestCmdlets = {
         }
     }
 
-    function Get-NetAdapter { foreach ($interface in @((Get-HvGuest).Interfaces)) { [PSCustomObject]@{ Name = $interface.Name; MacAddress = $interface.MacAddress; Status = 'Up' } } }
+    function Get-NetAdapter { foreach ($interface in @((Get-HvGuest).Interfaces)) { [PSCustomObject]@{ Name = $interface.Name; MacAddress = $interface.MacAddress } } }
 
     # Every address of the guest is one that New-NetIPAddress set: PrefixOrigin Manual.
     function Get-NetIPAddress {
         param([Parameter(Mandatory)][string]$InterfaceAlias)
         foreach ($address in @((Find-HvGuestInterface (Get-HvGuest) $InterfaceAlias).IPAddresses)) {
-            [PSCustomObject]@{ InterfaceAlias = $InterfaceAlias; IPAddress = $address.IPAddress; PrefixLength = [byte]$address.PrefixLength; PrefixOrigin = 'Manual'; SkipAsSource = [bool]$address.SkipAsSource }
+            [PSCustomObject]@{ IPAddress = $address.IPAddress; PrefixLength = [byte]$address.PrefixLength; PrefixOrigin = 'Manual' }
         }
     }
 
