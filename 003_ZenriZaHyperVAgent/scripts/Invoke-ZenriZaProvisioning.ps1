@@ -3,8 +3,9 @@
 # on this Hyper-V host: the system VHD copied from the template and checked against
 # runtime.templateSha256, the VM with its CPU, memory, generation and secure boot, one network
 # adapter per NIC on its mapped switch and VLAN, the order's bandwidth limits on the external
-# adapter, the data disks; then it starts the VM and waits for
-# the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
+# adapter, the data disks and, for windows-unattend, the Windows Setup answer in the system disk
+# (admin password, static addresses, remote desktop port and sources); then it starts the VM and
+# waits for the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
 # On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
 # exits 1. Written for Windows PowerShell 5.1.
 
@@ -50,7 +51,8 @@ try {
     if (-not $order -or -not $runtime) { throw 'PROVISION_ENVELOPE_INVALID: stdin must hold a ProvisionEnvelope with order and runtime.' }
     $secrets = @([string]$order.adminPassword)
     $rollbackOnFailure = [bool]$runtime.rollbackOnFailure
-    Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
+    # A relative module path names a file under the agent's working directory, as the agent checks it.
+    Import-Module -Name ([IO.Path]::GetFullPath([string]$runtime.powerShellModulePath)) -Force -DisableNameChecking -ErrorAction Stop
     $moduleLoaded = $true
     Import-Module Hyper-V -ErrorAction Stop
 
@@ -93,6 +95,12 @@ try {
     $templateBytes = [int64](Get-VHD -Path $systemVhd -ErrorAction Stop).Size
     if ($templateBytes -gt $systemBytes) { throw "SYSTEM_DISK_TOO_SMALL: the template's disk is $templateBytes bytes, more than the $($order.diskGb) GB ordered." }
     if ($templateBytes -lt $systemBytes) { Resize-VHD -Path $systemVhd -SizeBytes $systemBytes -ErrorAction Stop }
+
+    if ([string]$runtime.provisioningMode -eq 'windows-unattend') {
+        Step 'unattend' 40 'Writing the Windows Setup answer into the system disk.'
+        Write-ZenriZaUnattend -VhdPath $systemVhd -ComputerName $vmName -AdminUsername ([string]$runtime.adminUsername) -AdminPassword ([string]$order.adminPassword) `
+            -RdpPort ([int]$order.remoteAccess.port) -AllowedSourceCidrs @($order.remoteAccess.allowedSourceCidrs) -Nics @($order.nics | Where-Object { $null -ne $_ })
+    }
 
     Step 'vm_create' 45 "Creating virtual machine $vmName."
     Initialize-Directory $vmPath
