@@ -44,8 +44,12 @@ try {
     Import-Module -Name $runtime.powerShellModulePath -Force -DisableNameChecking -ErrorAction Stop
     $moduleLoaded = $true
     Import-Module Hyper-V -ErrorAction Stop
+    . (Join-Path $PSScriptRoot 'Expand-ZenriZaDisk.ps1')
 
     switch ($action) {
+        'disk-inventory' { Invoke-DiskInventory }
+        { $_ -in 'disk-add', 'disk-resize' } { Invoke-DiskChange $parameters }
+        'disk-reconcile-inventory' { Invoke-DiskReconcileInventory $parameters }
         default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
     }
 }

@@ -278,6 +278,9 @@ WHERE id=$id", command =>
                 // overwrites, even if algorithm or fingerprint is empty and those columns keep
                 // their old values.
                 command.Parameters.AddWithValue("$sshObservedAt", (object?)result.SshHostKey?.ObservedAt.ToString("O") ?? DBNull.Value);
+                // The storage reserved for a VM is committed once the VM stands, by the rule the
+                // start applies to the ledger: provisioning and failed VMs keep their reservation.
+                command.CommandText += ";\nUPDATE storage_allocations SET state='committed',updated_at=$updated WHERE vm_id=(SELECT vm_id FROM tasks WHERE id=$taskId) AND state='reserved' AND lower($state) NOT IN ('provisioning','failed')";
             }
             command.Parameters.AddWithValue("$updated", now);
             command.Parameters.AddWithValue("$taskId", taskId);

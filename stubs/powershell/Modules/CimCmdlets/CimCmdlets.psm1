@@ -1,6 +1,8 @@
 # Stand-in for the Windows CimCmdlets module (Get-CimInstance), which PowerShell on Linux lacks:
 # only the CIM classes and properties that the project's scripts read, filled from this machine
 # (/proc/meminfo, /proc/stat, /proc/cpuinfo, the DMI names, the OS description).
+# Hyper-V's classes (its virtualization namespace and performance counters) come from the Hyper-V
+# stand-in, which holds the VMs.
 
 function Read-MemInfoKb([string]$Key) {
     $line = Get-Content -LiteralPath '/proc/meminfo' | Where-Object { $_ -like "${Key}:*" } | Select-Object -First 1
@@ -58,9 +60,16 @@ function Get-Win32Processor {
     }
 }
 
+# A WQL filter of the one form the scripts send: Property='value', with '' for a quote in the value.
+function Test-WqlFilter($Instance, [string]$Filter) {
+    if (-not $Filter) { return $true }
+    if ($Filter -notmatch "^\s*(\w+)\s*=\s*'((?:[^']|'')*)'\s*$") { throw "Invalid query: $Filter" }
+    [string]$Instance.($Matches[1]) -eq $Matches[2].Replace("''", "'")
+}
+
 function Get-CimInstance {
     [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$ClassName)
+    param([Parameter(Mandatory, Position = 0)][string]$ClassName, [string]$Namespace = 'root/cimv2', [string]$Filter)
     try {
         switch ($ClassName) {
             'Win32_ComputerSystem' {
@@ -83,6 +92,10 @@ function Get-CimInstance {
                 }
             }
             'Win32_Processor' { Get-Win32Processor }
+            { $_ -like 'Msvm_*' -or $_ -like 'Win32_Perf*Data_*' } {
+                Import-Module Hyper-V -ErrorAction Stop
+                Get-HvCimInstance -Namespace $Namespace -ClassName $ClassName | Where-Object { Test-WqlFilter $_ $Filter }
+            }
             default { throw "Invalid class: $ClassName" }
         }
     }
