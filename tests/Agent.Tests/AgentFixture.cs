@@ -82,6 +82,11 @@ public sealed class AgentFixture : IAsyncLifetime
             ["StorageProfiles__1__StorageProfileId"] = "bulk",
             ["StorageProfiles__1__Capacity__Enabled"] = "true",
             ["StorageProfiles__1__Capacity__SystemDiskQuotaGB"] = "100",
+            // A disk change needs its growth free beyond the profile's reserve; the reserve is kept
+            // small so that the test machine's disk holds it.
+            ["StorageProfiles__0__Capacity__MinimumPhysicalFreeGB"] = "1",
+            ["StorageProfiles__0__Capacity__MinimumPhysicalFreePercent"] = "0",
+            ["StorageProfiles__0__Capacity__ProvisioningHeadroomGB"] = "1",
         })
             Set("Agent__" + key, value);
         foreach (var (profile, index) in new[] { ("fast", 0), ("bulk", 1) })
