@@ -30,6 +30,8 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
     [Fact]
     public async Task A16_Traffic_metrics_and_the_collected_history_of_a_running_vm_report_its_idle_guest()
     {
+        // Another running VM beside it: each VM reports its own figures.
+        await agent.RunningVm;
         Assert.Equal("succeeded", (await StatsVm).Task.GetProperty("status").GetString());
         var traffic = await agent.SendAsync("GET", "/api/v1/vms/CS90001/traffic");
         var metrics = await agent.SendAsync("GET", "/api/v1/vms/CS90001/metrics");

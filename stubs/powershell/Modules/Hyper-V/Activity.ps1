@@ -38,7 +38,7 @@ function Read-HvGuestCounters($Vm) {
 # Each running VM with its guest's counters; -Rates adds what they grew by per second, measured over
 # one second as Windows formats its counters (the second is waited only when some guest used anything).
 function Measure-HvGuests([switch]$Rates) {
-    $measured = @(Read-HvState vms | Where-Object { $_.State -eq 'Running' } | ForEach-Object { [pscustomobject]@{ Vm = $_; Now = Read-HvGuestCounters $_; PerSecond = $null } })
+    $measured = @(foreach ($vm in (Read-HvState vms)) { if ($vm.State -eq 'Running') { [pscustomobject]@{ Vm = $vm; Now = Read-HvGuestCounters $vm; PerSecond = $null } } })
     if (-not $Rates) { return $measured }
     $active = $measured | Where-Object { $_.Now.CpuSeconds -gt 0 -or @($_.Now.Adapters.Values | Where-Object { $_.BytesSent -or $_.BytesReceived }).Count -gt 0 }
     if ($active) { Start-Sleep -Seconds 1 }
