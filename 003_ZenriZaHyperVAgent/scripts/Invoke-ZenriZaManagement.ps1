@@ -52,6 +52,7 @@ try {
     Import-Module -Name ([IO.Path]::GetFullPath([string]$runtime.powerShellModulePath)) -Force -DisableNameChecking -ErrorAction Stop
     $moduleLoaded = $true
     Import-Module Hyper-V -ErrorAction Stop
+    . (Join-Path $PSScriptRoot 'Expand-ZenriZaDisk.ps1')
 
     switch ($action) {
         # Windows guests (Linux guests go over SSH): the guest's own account and remote desktop,
@@ -81,6 +82,9 @@ try {
             }
             Complete-Action ([ordered]@{ protocol = 'rdp'; port = $port; allowedSourceCidrs = $sources })
         }
+        'disk-inventory' { Invoke-DiskInventory }
+        { $_ -in 'disk-add', 'disk-resize' } { Invoke-DiskChange $parameters }
+        'disk-reconcile-inventory' { Invoke-DiskReconcileInventory $parameters }
         default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
     }
 }

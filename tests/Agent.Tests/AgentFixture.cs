@@ -97,6 +97,11 @@ public sealed class AgentFixture : IAsyncLifetime
             ["BandwidthControl__DownloadProvider"] = "zenriza-vswitch-driver",
             ["BandwidthControl__DriverControlPath"] = Path.Combine(repository, "stubs", "trafficguard", "PelnoNix-TrafficGuard.exe"),
             ["NetworkLock__ReconcileIntervalSeconds"] = "5",
+            // A disk change needs its growth free beyond the profile's reserve; the reserve is kept
+            // small so that the test machine's disk holds it.
+            ["StorageProfiles__0__Capacity__MinimumPhysicalFreeGB"] = "1",
+            ["StorageProfiles__0__Capacity__MinimumPhysicalFreePercent"] = "0",
+            ["StorageProfiles__0__Capacity__ProvisioningHeadroomGB"] = "1",
         })
             Set("Agent__" + key, value);
         foreach (var (profile, index) in new[] { ("fast", 0), ("bulk", 1) })
