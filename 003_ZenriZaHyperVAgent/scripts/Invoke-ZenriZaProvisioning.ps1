@@ -56,9 +56,7 @@ try {
     Step 'validating' 5 'Checking the order against this host.'
     if ([string]$runtime.guestOs -ne 'windows') { throw "GUEST_OS_UNSUPPORTED: this worker creates Windows guests; the template's guest OS is '$($runtime.guestOs)'." }
     $orderId = [string]$order.orderId
-    if (-not $orderId -or $orderId -in @('.', '..') -or $orderId.IndexOfAny([char[]]([IO.Path]::GetInvalidFileNameChars() + [char[]]'/\')) -ge 0) {
-        throw "ORDER_ID_INVALID: '$orderId' cannot name a folder."
-    }
+    Assert-ZenriZaFolderName -Value $orderId -Code 'ORDER_ID_INVALID'
     $vmName = [string]$order.hostname
     $nicPlan = @()
     foreach ($nic in @($order.nics | Where-Object { $null -ne $_ })) {
@@ -142,14 +140,7 @@ try {
 
     $timeoutMinutes = [int]$runtime.guestReadyTimeoutMinutes
     Step 'guest_wait' 80 "Waiting up to $timeoutMinutes minutes for the guest's heartbeat."
-    $deadline = (Get-Date).AddMinutes($timeoutMinutes)
-    while ($true) {
-        $vm = Get-VM -Name $vmName -ErrorAction Stop
-        if ([string]$vm.State -ne 'Running') { throw "GUEST_NOT_RUNNING: $vmName is $($vm.State) while waiting for the guest." }
-        if ([string]$vm.Heartbeat -like 'Ok*') { break }
-        if ((Get-Date) -ge $deadline) { throw "GUEST_READY_TIMEOUT: the guest of $vmName sent no heartbeat within $timeoutMinutes minutes." }
-        Start-Sleep -Seconds 2
-    }
+    $vm = Wait-ZenriZaGuestReady -VmName $vmName -TimeoutMinutes $timeoutMinutes
 
     Step 'guest_ready' 95 'The guest is up.'
     $nics = @()

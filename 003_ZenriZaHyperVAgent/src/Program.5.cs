@@ -242,7 +242,25 @@ public partial class Program
         {
             return licenseGate;
         }
+        return await QueueHardwareResizeAsync(vmRef, context, request, configured, repo, queries, payloadStore, queue, loggerFactory, cancellationToken);
+    }
 
+    /// <summary>
+    /// The resize work of POST /api/v1/vms/{vmRef}/hardware/resize behind its licence gate: checks
+    /// the request and a fresh preview against the host, then queues the hardware-resize task.
+    /// </summary>
+    internal static async Task<IResult> QueueHardwareResizeAsync(
+        string vmRef,
+        HttpContext context,
+        HardwareResizeRequest request,
+        IOptions<AgentOptions> configured,
+        AgentRepository repo,
+        VmOperationsQueryService queries,
+        ProtectedPayloadStore payloadStore,
+        ProvisioningQueue queue,
+        ILoggerFactory loggerFactory,
+        CancellationToken cancellationToken)
+    {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {

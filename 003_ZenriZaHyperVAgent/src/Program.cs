@@ -560,7 +560,40 @@ public partial class Program
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            return await CreateManagementTaskAsync(vmRef, "reinstall", request, http, repository, protectedPayloads, queue, options.Value, ct);
+            var errors = ValidationDetails(request);
+            if (errors.Count > 0)
+                return RequestInvalid(errors);
+            var vm = await repository.ResolveVmAsync(vmRef, ct);
+            if (vm is null)
+                return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
+            // The task names the template that the image code resolves to in the VM's storage profile,
+            // so that the script copies that file and checks it against the catalog's hash.
+            ResolvedTemplate? template;
+            try
+            {
+                template = options.Value.FindStorageProfile(vm.StorageProfileId) is { } profile
+                    ? await TemplateCatalog.ResolveAsync(options.Value, profile, request.ImageCode, ct)
+                    : null;
+            }
+            catch (Exception exception)
+            {
+                return Results.BadRequest(CoreError("TEMPLATE_INVALID", exception.Message));
+            }
+            if (template is null)
+                return RequestInvalid(new Dictionary<string, string[]>
+                {
+                    ["imageCode"] = ["The template filename identifier does not exist in the VM's storage profile."]
+                });
+            return await CreateManagementTaskForVmAsync(vm, "reinstall", new
+            {
+                request.ImageCode,
+                request.AdminPassword,
+                request.PreserveDataDisks,
+                request.RemoteAccess,
+                TemplatePath = template.Path,
+                TemplateSha256 = template.Sha256,
+                template.GuestOs
+            }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/snapshots", async (string vmRef, HttpContext http, CreateSnapshotRequest request,
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,

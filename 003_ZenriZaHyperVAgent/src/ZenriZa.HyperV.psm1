@@ -1,6 +1,7 @@
 # ZenriZa Hyper-V helpers shared by the agent's worker scripts: the JSON line protocol that the
-# agent reads from stdout, the template hash check, rollback of what a failed run made, and error
-# output with secrets removed. Written for Windows PowerShell 5.1; runs unchanged on PowerShell 7.
+# agent reads from stdout, the template hash check, folder name checks, the wait for a started
+# guest, rollback of what a failed run made, and error output with secrets removed. Written for
+# Windows PowerShell 5.1; runs unchanged on PowerShell 7.
 
 $script:RollbackSteps = New-Object System.Collections.ArrayList
 
@@ -29,6 +30,28 @@ function Assert-ZenriZaSha256 {
     $actual = (Get-FileHash -LiteralPath $Path -Algorithm SHA256 -ErrorAction Stop).Hash
     if (-not $actual.Equals($ExpectedSha256.Trim(), [StringComparison]::OrdinalIgnoreCase)) {
         throw "TEMPLATE_HASH_MISMATCH: the SHA-256 of '$Path' is $($actual.ToLowerInvariant()), the template catalog expects $($ExpectedSha256.Trim().ToLowerInvariant())."
+    }
+}
+
+# Fails with $Code unless $Value can name one folder (no separator, not '.' or '..').
+function Assert-ZenriZaFolderName {
+    param([string]$Value, [Parameter(Mandatory = $true)][string]$Code)
+    if (-not $Value -or $Value -in @('.', '..') -or $Value.IndexOfAny([char[]]([IO.Path]::GetInvalidFileNameChars() + [char[]]'/\')) -ge 0) {
+        throw "${Code}: '$Value' cannot name a folder."
+    }
+}
+
+# Waits until the started VM's guest answers its heartbeat and returns the VM; fails when the VM
+# stops running or no heartbeat comes within the timeout.
+function Wait-ZenriZaGuestReady {
+    param([Parameter(Mandatory = $true)][string]$VmName, [Parameter(Mandatory = $true)][int]$TimeoutMinutes)
+    $deadline = (Get-Date).AddMinutes($TimeoutMinutes)
+    while ($true) {
+        $vm = Get-VM -Name $VmName -ErrorAction Stop
+        if ([string]$vm.State -ne 'Running') { throw "GUEST_NOT_RUNNING: $VmName is $($vm.State) while waiting for the guest." }
+        if ([string]$vm.Heartbeat -like 'Ok*') { return $vm }
+        if ((Get-Date) -ge $deadline) { throw "GUEST_READY_TIMEOUT: the guest of $VmName sent no heartbeat within $TimeoutMinutes minutes." }
+        Start-Sleep -Seconds 2
     }
 }
 
@@ -66,4 +89,4 @@ function Write-ZenriZaError {
     [Console]::Error.Flush()
 }
 
-Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError
+Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Assert-ZenriZaFolderName, Wait-ZenriZaGuestReady, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError

@@ -7,7 +7,7 @@
 
 $script:GuestBootSeconds = 2
 $script:StateFiles = @{
-    vms      = 'Hyper-V virtual machines: configuration, power state, hard disk drives and network adapters'
+    vms      = 'Hyper-V virtual machines: configuration, power state, hard disk drives, network adapters and checkpoints'
     switches = 'Hyper-V virtual switches'
 }
 
@@ -140,9 +140,16 @@ function Start-VM {
 
 function Stop-VM {
     [CmdletBinding(DefaultParameterSetName = 'Name')]
-    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$TurnOff, [switch]$Force)
+    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$TurnOff, [switch]$Shutdown, [switch]$Force)
     if ($VM) { $Name = $VM.Name }
-    Invoke-HvCmdlet $PSCmdlet { Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 } }
+    Invoke-HvCmdlet $PSCmdlet {
+        Update-HvVm $Name {
+            param($vm)
+            # Without -TurnOff the guest is asked to shut down, which only a guest that answers its heartbeat does.
+            if (-not $TurnOff -and $vm.State -eq 'Running' -and (Get-HvHeartbeat $vm) -notlike 'Ok*') { throw "'$($vm.Name)' could not shut down: its guest does not answer the shutdown integration service." }
+            $vm.State = 'Off'; $vm.StartedAtUnixMs = 0
+        }
+    }
 }
 
 function Remove-VM {
@@ -203,7 +210,7 @@ function Get-VMNetworkAdapter {
     Invoke-HvCmdlet $PSCmdlet {
         foreach ($vm in (Find-HvVm (Read-HvState vms) $VMName)) {
             foreach ($adapter in @($vm.NetworkAdapters | Where-Object { -not $Name -or $_.Name -eq $Name })) {
-                [PSCustomObject]@{ VMName = $vm.Name; Name = $adapter.Name; SwitchName = $adapter.SwitchName; MacAddress = $adapter.MacAddress }
+                [PSCustomObject]@{ VMName = $vm.Name; Name = $adapter.Name; SwitchName = $adapter.SwitchName; MacAddress = $adapter.MacAddress; Status = @(if ($vm.State -eq 'Running') { 'Ok' }); IsManagementOs = $false }
             }
         }
     }
