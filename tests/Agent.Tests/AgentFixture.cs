@@ -132,25 +132,33 @@ public sealed class AgentFixture : IAsyncLifetime
 
     /// <summary>
     /// POST /api/v1/vms as the route runs it once RequireForMutation lets it pass (PLAN.md §5):
-    /// Program.CreateVmAsync on this app's services, with the body hash that the HMAC middleware
+    /// Program.CreateVmAsync on this app's services.
+    /// </summary>
+    public Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey) =>
+        BehindGateAsync("/api/v1/vms", body, idempotencyKey, (http, services) => Program.CreateVmAsync(http,
+            services.GetRequiredService<IOptions<AgentOptions>>(), services.GetRequiredService<AgentRepository>(),
+            services.GetRequiredService<ProtectedPayloadStore>(), services.GetRequiredService<ProvisioningQueue>(),
+            services.GetRequiredService<ILoggerFactory>(), CancellationToken.None));
+
+    /// <summary>
+    /// A gated POST as its route runs it once RequireForMutation lets it pass: the route's work after
+    /// the gate on this app's services, with the body and the body hash that the HMAC middleware
     /// records for a signed request.
     /// </summary>
-    public async Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey)
+    public async Task<Response> BehindGateAsync(string path, string body, string? idempotencyKey, Func<HttpContext, IServiceProvider, Task<IResult>> work)
     {
         var bytes = Encoding.UTF8.GetBytes(body);
         using var scope = Factory.Services.CreateScope();
         var services = scope.ServiceProvider;
         var http = new DefaultHttpContext { RequestServices = services };
         http.Request.Method = "POST";
-        http.Request.Path = "/api/v1/vms";
+        http.Request.Path = path;
         http.Request.ContentType = "application/json";
         http.Request.Body = new MemoryStream(bytes);
         if (idempotencyKey is not null) http.Request.Headers["Idempotency-Key"] = idempotencyKey;
         http.Items["ZenriZa.BodySha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
         http.Response.Body = new MemoryStream();
-        var result = await Program.CreateVmAsync(http, services.GetRequiredService<IOptions<AgentOptions>>(),
-            services.GetRequiredService<AgentRepository>(), services.GetRequiredService<ProtectedPayloadStore>(),
-            services.GetRequiredService<ProvisioningQueue>(), services.GetRequiredService<ILoggerFactory>(), CancellationToken.None);
+        var result = await work(http, services);
         await result.ExecuteAsync(http);
         http.Response.Body.Position = 0;
         return new Response(http.Response.StatusCode, await new StreamReader(http.Response.Body).ReadToEndAsync());
