@@ -152,8 +152,7 @@ public sealed class AgentFixture : IAsyncLifetime
 
     /// <summary>
     /// POST /api/v1/vms as the route runs it once RequireForMutation lets it pass (PLAN.md §5):
-    /// Program.CreateVmAsync on this app's services, with the body hash that the HMAC middleware
-    /// records for a signed request.
+    /// Program.CreateVmAsync on this app's services.
     /// </summary>
     public Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey) =>
         BehindGateAsync("POST", "/api/v1/vms", body, idempotencyKey, (http, services) => Program.CreateVmAsync(http,
