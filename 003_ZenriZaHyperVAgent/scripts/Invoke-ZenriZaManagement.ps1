@@ -239,6 +239,13 @@ try {
                 }
                 $dataDisks += [ordered]@{ vhdPath = $path; preserved = $preserve }
             }
+            if ([string]$parameters.provisioningMode -eq 'windows-unattend') {
+                # The new Windows takes the order's admin password and remote access from its answer, as at create.
+                Step 'unattend' 70 'Writing the Windows Setup answer into the new system disk.'
+                $access = if ($parameters.remoteAccess) { $parameters.remoteAccess } else { [pscustomobject]@{ port = $vm.remotePort; allowedSourceCidrs = $vm.remoteAllowedSourceCidrs } }
+                Write-ZenriZaUnattend -VhdPath $systemVhd -ComputerName $vmName -AdminUsername ([string]$parameters.adminUsername) -AdminPassword ([string]$parameters.adminPassword) `
+                    -RdpPort ([int]$access.port) -AllowedSourceCidrs @($access.allowedSourceCidrs) -Nics @($envelope.nics | Where-Object { $null -ne $_ })
+            }
             Start-Guest 75
             Complete-Action ([ordered]@{ imageCode = [string]$parameters.imageCode; systemVhdPath = $systemVhd; dataDisks = $dataDisks })
         }

@@ -585,7 +585,9 @@ public partial class Program
                 request.RemoteAccess,
                 TemplatePath = template.Path,
                 TemplateSha256 = template.Sha256,
-                template.GuestOs
+                template.GuestOs,
+                template.AdminUsername,
+                template.ProvisioningMode
             }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
         app.MapPost("/api/v1/vms/{vmRef}/snapshots", async (string vmRef, HttpContext http, CreateSnapshotRequest request,

@@ -111,13 +111,17 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         var disks = HyperVVm("i8-reinstall").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
         var marker = "i8-data-disk-content"u8.ToArray();
         using (var data = File.OpenWrite(disks[1])) data.Write(marker);
+        const string newPassword = "Reinstalled-Secret-Value-7";
         var reinstalled = await RunAsync("POST", "/api/v1/vms/CS80004/reinstall",
-            $$"""{"imageCode":"i8-next","adminPassword":"{{AgentFixture.AdminPassword}}","preserveDataDisks":true}""", "i8-reinstall-1");
+            $$$"""{"imageCode":"i8-next","adminPassword":"{{{newPassword}}}","preserveDataDisks":true,"remoteAccess":{"protocol":"rdp","port":43390,"allowedSourceCidrs":["10.20.30.0/24"]}}""", "i8-reinstall-1");
         var vm = (await agent.SendAsync("GET", "/api/v1/vms/CS80004")).Json;
         output.WriteLine($"reinstall: {reinstalled}");
 
         Assert.Equal(("succeeded", "Running"), (reinstalled.GetProperty("status").GetString(), reinstalled.GetProperty("result").GetProperty("state").GetString()));
-        Assert.DoesNotContain(AgentFixture.AdminPassword, reinstalled.ToString());
+        Assert.DoesNotContain(newPassword, reinstalled.ToString());
+        var guest = HyperVVm("i8-reinstall").GetProperty("Guest");
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(newPassword))), guest.GetProperty("AdminPasswordSha256").GetString());
+        Assert.Equal((43390, 43390), (guest.GetProperty("RdpPortNumber").GetInt32(), vm.GetProperty("remote_access").GetProperty("port").GetInt32()));
         var template = File.ReadAllBytes(Path.Combine(agent.ImageRoot, "i8-next.vhdx"));
         Assert.Equal(template, Head(disks[0], template.Length));
         Assert.Equal(40L << 30, new FileInfo(disks[0]).Length);

@@ -194,6 +194,8 @@ public sealed partial class ProvisioningWorker
                 result = await managementExecutor.RunAsync(envelopeJson, progress, cancellationToken);
                 var reinstall = JsonSerializer.Deserialize<ReinstallVmRequest>(envelope.ParametersJson, JsonOptions)!;
                 await repository.UpdateVmImageCodeAsync(task.Id, reinstall.ImageCode, cancellationToken);
+                if (reinstall.RemoteAccess is { } reinstalledAccess)
+                    await repository.UpdateVmRemoteAccessAsync(task.Id, reinstalledAccess.Protocol, reinstalledAccess.Port, reinstalledAccess.AllowedSourceCidrs, cancellationToken);
                 break;
             default:
                 // Power, delete, snapshot, backup and Windows password changes.

@@ -2,7 +2,8 @@
 # - Mount-VHD/Dismount-VHD attach a VHD to this host; the disk's Windows volume is the folder
 #   "<vhd>.volume" beside the VHD file, reported by Get-Partition (Windows' Storage module) as the
 #   access path of the disk's one Basic partition. Attached disks and their numbers: disks.json.
-# - The guest: at a VM's first start, Windows Setup takes the answer in its system disk
+# - The guest: at the first start of its system disk (a VM's first start, or a start after a reinstall
+#   swapped the disk file), Windows Setup takes the answer in that disk
 #   (Windows\Panther\unattend.xml): computer name, admin account and password, and the specialize
 #   pass's "powershell.exe ... -File C:\..." commands, which run in the guest. The guest record
 #   (admin user and the SHA-256 of its password, RDP port, firewall rules, network interfaces with
@@ -170,8 +171,12 @@ function Invoke-HvGuestScript([string]$HvGuestVmId, [string]$GuestScript, [objec
 function Start-HvWindowsGuest([string]$VmName) {
     foreach ($vm in (Find-HvVm (Read-HvState vms) $VmName)) {
         $HvGuestVmId = $vm.Id
-        if (-not $vm.Guest) {
-            $volume = "$(@($vm.HardDrives)[0].Path).volume"
+        $systemPath = @($vm.HardDrives)[0].Path
+        if (-not $systemPath -or -not (Test-Path -LiteralPath $systemPath)) { continue }
+        # Setup runs at the first start of a system disk: a disk file swapped in (a reinstall) is a new Windows.
+        $systemDisk = [string](& stat -c '%i' -- $systemPath)
+        if (-not $vm.Guest -or $vm.Guest.SystemDisk -ne $systemDisk) {
+            $volume = "$systemPath.volume"
             $answerPath = [IO.Path]::Combine($volume, 'Windows', 'Panther', 'unattend.xml')
             if (-not (Test-Path -LiteralPath $answerPath)) { continue }
             $answer = [xml](Get-Content -LiteralPath $answerPath -Raw)
@@ -191,7 +196,7 @@ function Start-HvWindowsGuest([string]$VmName) {
             })
             $guest = [PSCustomObject]@{
                 ComputerName = $setup.ComputerName; AdminUser = $user; AdminPasswordSha256 = Get-HvPasswordHash $plain.Substring(0, $plain.Length - $suffix.Length)
-                RdpPortNumber = 3389; RdpListeningPort = $null; FirewallRules = @(); Interfaces = $interfaces
+                RdpPortNumber = 3389; RdpListeningPort = $null; FirewallRules = @(); Interfaces = $interfaces; SystemDisk = $systemDisk
             }
             Update-HvState vms { param($vmItems) $vmItems | Where-Object { $_.Id -eq $HvGuestVmId } | Add-Member -NotePropertyName Guest -NotePropertyValue $guest -Force }
             $deployment = $components | Where-Object { $_.Pass -eq 'specialize' -and $_.name -eq 'Microsoft-Windows-Deployment' }
