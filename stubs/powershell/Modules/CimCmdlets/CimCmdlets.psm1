@@ -1,6 +1,7 @@
 # Stand-in for the Windows CimCmdlets module (Get-CimInstance), which PowerShell on Linux lacks:
 # only the CIM classes and properties that the project's scripts read, filled from this machine
-# (/proc/meminfo, /proc/stat, /proc/cpuinfo, the DMI names, the OS description).
+# (/proc/meminfo, /proc/stat, /proc/cpuinfo, the DMI names, the OS description, the processes in
+# /proc, the kernel modules in /sys/module).
 
 function Read-MemInfoKb([string]$Key) {
     $line = Get-Content -LiteralPath '/proc/meminfo' | Where-Object { $_ -like "${Key}:*" } | Select-Object -First 1
@@ -58,9 +59,46 @@ function Get-Win32Processor {
     }
 }
 
+# A WQL filter of the one form the scripts send: Property='value', with '' for a quote in the value.
+function Test-WqlFilter($Instance, [string]$Filter) {
+    if (-not $Filter) { return $true }
+    if ($Filter -notmatch "^\s*(\w+)\s*=\s*'((?:[^']|'')*)'\s*$") { throw "Invalid query: $Filter" }
+    [string]$Instance.($Matches[1]) -eq $Matches[2].Replace("''", "'")
+}
+
+# One Win32_Process per process in /proc. Name is the file name of its executable, with the .exe that
+# Windows names executables with; a kernel thread, which has none, goes by its command name.
+function Get-Win32Process {
+    foreach ($process in [IO.Directory]::GetDirectories('/proc')) {
+        if ($process -notmatch '/(\d+)$') { continue }
+        $processId = [uint32]$Matches[1]
+        try {
+            $executable = [IO.FileInfo]::new("$process/exe").LinkTarget
+            $name = if ($executable) { [IO.Path]::GetFileName(($executable -replace ' \(deleted\)$', '')) } else { [IO.File]::ReadAllText("$process/comm").Trim() }
+        }
+        catch { continue }
+        if ($executable -and -not [IO.Path]::HasExtension($name)) { $name += '.exe' }
+        [PSCustomObject]@{ Name = $name; ProcessId = $processId }
+    }
+}
+
+# One Win32_SystemDriver per kernel module: a loadable one (with an initstate) is started on demand
+# and runs while live; a built-in one starts with the kernel.
+function Get-Win32SystemDriver {
+    foreach ($module in [IO.Directory]::GetDirectories('/sys/module')) {
+        $name = [IO.Path]::GetFileName($module)
+        $initState = if ([IO.File]::Exists("$module/initstate")) { [IO.File]::ReadAllText("$module/initstate").Trim() }
+        [PSCustomObject]@{
+            Name = $name; DisplayName = $name; PathName = $null
+            StartMode = $(if ($initState) { 'Manual' } else { 'Boot' })
+            State = $(if (-not $initState -or $initState -eq 'live') { 'Running' } elseif ($initState -eq 'coming') { 'Start Pending' } else { 'Stop Pending' })
+        }
+    }
+}
+
 function Get-CimInstance {
     [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$ClassName)
+    param([Parameter(Mandatory, Position = 0)][string]$ClassName, [string]$Filter)
     try {
         switch ($ClassName) {
             'Win32_ComputerSystem' {
@@ -83,6 +121,8 @@ function Get-CimInstance {
                 }
             }
             'Win32_Processor' { Get-Win32Processor }
+            'Win32_Process' { Get-Win32Process | Where-Object { Test-WqlFilter $_ $Filter } }
+            'Win32_SystemDriver' { Get-Win32SystemDriver | Where-Object { Test-WqlFilter $_ $Filter } }
             default { throw "Invalid class: $ClassName" }
         }
     }

@@ -319,8 +319,12 @@ function Resize-VHD {
 
 function Get-VMSwitch {
     [CmdletBinding()]
-    param()
-    Invoke-HvCmdlet $PSCmdlet { foreach ($item in (Read-HvState switches)) { [PSCustomObject]@{ Name = $item.Name; SwitchType = $item.SwitchType } } }
+    param([Parameter(Position = 0)][string]$Name)
+    Invoke-HvCmdlet $PSCmdlet {
+        $found = @((Read-HvState switches) | Where-Object { -not $Name -or $_.Name -eq $Name })
+        if ($Name -and $found.Count -eq 0) { throw "Hyper-V was unable to find a virtual switch with name `"$Name`"." }
+        foreach ($item in $found) { [PSCustomObject]@{ Name = $item.Name; SwitchType = $item.SwitchType; NetAdapterInterfaceDescription = $item.NetAdapterInterfaceDescription } }
+    }
 }
 
 # This machine's processors and memory; the default folders of VMs and VHDs lie in the state folder.
@@ -338,11 +342,19 @@ function Get-VMHost {
     }
 }
 
+# An external switch (-NetAdapterName) records the adapter it binds (its description, from
+# Get-NetAdapter) and whether the host shares it; this machine's own adapter is left as it is.
 function New-VMSwitch {
     [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$Name, [Parameter(Mandatory)][ValidateSet('Internal', 'Private')][string]$SwitchType)
+    param([Parameter(Mandatory, Position = 0)][string]$Name, [Parameter(Mandatory, ParameterSetName = 'SwitchType')][ValidateSet('Internal', 'Private')][string]$SwitchType,
+        [Parameter(Mandatory, ParameterSetName = 'NetAdapterName')][string]$NetAdapterName, [Parameter(ParameterSetName = 'NetAdapterName')][bool]$AllowManagementOS = $true)
     Invoke-HvCmdlet $PSCmdlet {
         $newSwitch = [PSCustomObject]@{ Name = $Name; Id = [guid]::NewGuid().ToString(); SwitchType = $SwitchType }
+        if ($NetAdapterName) {
+            $newSwitch.SwitchType = 'External'
+            $newSwitch | Add-Member NetAdapterInterfaceDescription (Get-NetAdapter -Name $NetAdapterName -ErrorAction Stop).InterfaceDescription
+            $newSwitch | Add-Member AllowManagementOS $AllowManagementOS
+        }
         Update-HvState switches {
             param($switchItems)
             if ($switchItems | Where-Object { $_.Name -eq $Name }) { throw "A virtual switch named `"$Name`" already exists." }
