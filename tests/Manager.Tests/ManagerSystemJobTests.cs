@@ -22,13 +22,13 @@ public class ManagerSystemJobTests
             .First(fields => fields[1].Trim() == "00000000" && fields[7].Trim() == "00000000")[0];
 
     [Fact]
-    public void M4_firewall_rules_are_created_and_replaced_from_the_configured_sources()
+    public async Task M4_firewall_rules_are_created_and_replaced_from_the_configured_sources()
     {
         using var state = new StandInState();
         var root = BaseConfig();
         root["Agent"]!["BindUrl"] = "http://127.0.0.1:18150";
         root["Agent"]!["AllowedRemoteCidrs"] = new JsonArray("198.51.100.7/32");
-        WithForm(state.NodeAsync(root).Result, async form =>
+        WithForm(await state.NodeAsync(root), async form =>
         {
             await StartupJobs(form);
             Assert.Equal("Windows firewall rules synced. Port=18150; RemoteAddress=198.51.100.7/32",
@@ -49,12 +49,12 @@ public class ManagerSystemJobTests
     }
 
     [Fact]
-    public void M7_adapters_are_scanned_switches_inspected_and_created_then_the_mapping_save_stops_at_the_protected_write()
+    public async Task M7_adapters_are_scanned_switches_inspected_and_created_then_the_mapping_save_stops_at_the_protected_write()
     {
         using var state = new StandInState();
         var adapter = DefaultRouteAdapter();
-        var description = PowerShellAsync($"(Get-NetAdapter -Name '{adapter}').InterfaceDescription").Result.Trim();
-        var path = state.NodeAsync(BaseConfig()).Result;
+        var description = (await PowerShellAsync($"(Get-NetAdapter -Name '{adapter}').InterfaceDescription")).Trim();
+        var path = await state.NodeAsync(BaseConfig());
         var saved = File.ReadAllText(path);
         WithForm(path, async form =>
         {
@@ -84,13 +84,13 @@ public class ManagerSystemJobTests
     }
 
     [Fact]
-    public void M8_bandwidth_driver_is_inspected_and_its_package_installs_then_the_config_change_stops_at_the_protected_write()
+    public async Task M8_bandwidth_driver_is_inspected_and_its_package_installs_then_the_config_change_stops_at_the_protected_write()
     {
         using var state = new StandInState();
-        var path = state.NodeAsync(BaseConfig(), driverPackage: true).Result;
+        var path = await state.NodeAsync(BaseConfig(), driverPackage: true);
         var saved = File.ReadAllText(path);
         var node = Path.GetDirectoryName(path)!;
-        PowerShellAsync($"New-VMSwitch -Name zenriza_extranet_vmswitch -NetAdapterName '{DefaultRouteAdapter()}' | Out-Null").Wait();
+        await PowerShellAsync($"New-VMSwitch -Name zenriza_extranet_vmswitch -NetAdapterName '{DefaultRouteAdapter()}' | Out-Null");
         WithForm(path, async form =>
         {
             await StartupJobs(form);
@@ -110,12 +110,12 @@ public class ManagerSystemJobTests
     }
 
     [Fact]
-    public void M9_certificate_jobs_run_until_what_this_machine_lacks()
+    public async Task M9_certificate_jobs_run_until_what_this_machine_lacks()
     {
         using var state = new StandInState();
-        var path = state.NodeAsync(BaseConfig()).Result;
-        PowerShellAsync("New-NetFirewallRule -DisplayName 'PelnoNix ACME HTTP-01 Temporary Allow' -Direction Inbound -Action Allow -Protocol TCP -LocalPort 80 | Out-Null").Wait();
-        PowerShellAsync("New-NetFirewallRule -DisplayName 'ZenriZa Hyper-V Agent API' -Protocol TCP -LocalPort 8790 | Out-Null").Wait();
+        var path = await state.NodeAsync(BaseConfig());
+        await PowerShellAsync("New-NetFirewallRule -DisplayName 'PelnoNix ACME HTTP-01 Temporary Allow' -Direction Inbound -Action Allow -Protocol TCP -LocalPort 80 | Out-Null");
+        await PowerShellAsync("New-NetFirewallRule -DisplayName 'ZenriZa Hyper-V Agent API' -Protocol TCP -LocalPort 8790 | Out-Null");
         WithForm(path, async form =>
         {
             await StartupJobs(form);
@@ -149,11 +149,11 @@ public class ManagerSystemJobTests
 public class ManagerAgentJobTests(AgentServiceFixture agent)
 {
     [Fact]
-    public void M12_agent_status_restart_console_health_check_and_log_folder()
+    public async Task M12_agent_status_restart_console_health_check_and_log_folder()
     {
-        agent.RunningAsync().Wait();
+        await agent.RunningAsync();
         var before = agent.ProcessId;
-        WithForm(agent.State.NodeAsync(agent.Configuration()).Result, async form =>
+        WithForm(await agent.State.NodeAsync(agent.Configuration()), async form =>
         {
             await StartupJobs(form);
             var running = await ClickUntil(form, "health", "刷新 Agent 状态", "Agent 运行状态：");
@@ -184,10 +184,10 @@ public class ManagerAgentJobTests(AgentServiceFixture agent)
     }
 
     [Fact]
-    public void M13_host_metrics_card_shows_the_agents_signed_answer()
+    public async Task M13_host_metrics_card_shows_the_agents_signed_answer()
     {
-        agent.RunningAsync().Wait();
-        WithForm(agent.State.NodeAsync(agent.Configuration()).Result, async form =>
+        await agent.RunningAsync();
+        WithForm(await agent.State.NodeAsync(agent.Configuration()), async form =>
         {
             await StartupJobs(form);
             Assert.Equal("宿主机监控已刷新：HTTP 200 OK", await ClickUntil(form, "health", "刷新宿主机监控", "宿主机监控已刷新："));
@@ -199,10 +199,10 @@ public class ManagerAgentJobTests(AgentServiceFixture agent)
     }
 
     [Fact]
-    public void M14_migration_capabilities_come_from_the_agent_and_the_precheck_shows_its_licence_refusal()
+    public async Task M14_migration_capabilities_come_from_the_agent_and_the_precheck_shows_its_licence_refusal()
     {
-        agent.RunningAsync().Wait();
-        WithForm(agent.State.NodeAsync(agent.Configuration()).Result, async form =>
+        await agent.RunningAsync();
+        WithForm(await agent.State.NodeAsync(agent.Configuration()), async form =>
         {
             await StartupJobs(form);
             Assert.StartsWith("热迁移能力检查完成：\r\nHTTP 200 OK\r\n预检结论：暂不能迁移",

@@ -11,10 +11,10 @@ namespace Manager.Tests;
 public class ManagerSystemRuleTests
 {
     [Fact]
-    public void Firewall_sources_follow_the_endpoint_and_a_refused_source_writes_no_rule()
+    public async Task Firewall_sources_follow_the_endpoint_and_a_refused_source_writes_no_rule()
     {
         using var state = new StandInState();
-        WithForm(state.NodeAsync(BaseConfig()).Result, async form =>
+        WithForm(await state.NodeAsync(BaseConfig()), async form =>
         {
             await StartupJobs(form);
             string Remote() => string.Join(" ", state.Items("firewall-rules").Select(rule => rule!["LocalPort"]!.ToJsonString() + rule["RemoteAddress"]!.ToJsonString()));
@@ -38,10 +38,10 @@ public class ManagerSystemRuleTests
     }
 
     [Fact]
-    public void Switch_creation_refuses_a_switch_of_another_type_or_adapter_and_equal_names()
+    public async Task Switch_creation_refuses_a_switch_of_another_type_or_adapter_and_equal_names()
     {
         using var state = new StandInState();
-        WithForm(state.NodeAsync(BaseConfig()).Result, async form =>
+        WithForm(await state.NodeAsync(BaseConfig()), async form =>
         {
             await StartupJobs(form);
             var mappings = Field<TextBox>(form, "networkMappings").Text;
@@ -66,10 +66,10 @@ public class ManagerSystemRuleTests
     }
 
     [Fact]
-    public void Without_the_agent_service_the_status_says_so_and_the_restart_names_what_is_missing()
+    public async Task Without_the_agent_service_the_status_says_so_and_the_restart_names_what_is_missing()
     {
         using var state = new StandInState();
-        WithForm(state.NodeAsync(BaseConfig()).Result, async form =>
+        WithForm(await state.NodeAsync(BaseConfig()), async form =>
         {
             await StartupJobs(form);
             Assert.StartsWith("Agent 运行状态：\r\n启动方式：未找到 Windows 服务 ZenriZaHyperVAgent，也未找到旧计划任务 ZenriZa Hyper-V Agent\r\n",
@@ -80,10 +80,10 @@ public class ManagerSystemRuleTests
     }
 
     [Fact]
-    public void Bandwidth_driver_without_its_switch_or_package_reports_each_and_leaves_the_configuration()
+    public async Task Bandwidth_driver_without_its_switch_or_package_reports_each_and_leaves_the_configuration()
     {
         using var state = new StandInState();
-        var path = state.NodeAsync(BaseConfig()).Result;
+        var path = await state.NodeAsync(BaseConfig());
         var saved = File.ReadAllText(path);
         WithForm(path, async form =>
         {
@@ -105,10 +105,10 @@ public class ManagerSystemRuleTests
 public class ManagerAgentRuleTests(AgentServiceFixture agent)
 {
     [Fact]
-    public void Signed_calls_need_the_saved_credentials_and_show_the_agents_refusal_of_a_wrong_secret()
+    public async Task Signed_calls_need_the_saved_credentials_and_show_the_agents_refusal_of_a_wrong_secret()
     {
-        agent.RunningAsync().Wait();
-        var path = agent.State.NodeAsync(agent.Configuration()).Result;
+        await agent.RunningAsync();
+        var path = await agent.State.NodeAsync(agent.Configuration());
         void Save(Action<JsonNode> change, ManagerForm form)
         {
             var root = agent.Configuration();
