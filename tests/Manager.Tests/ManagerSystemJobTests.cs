@@ -173,7 +173,7 @@ public class ManagerAgentJobTests(AgentServiceFixture agent)
             Assert.Contains("\r\n正常：Agent /health - HTTP 200 {\"ok\":true,", health);
 
             Click(form, "health", "打开 Manager 日志");
-            Assert.StartsWith("打开 Manager 日志目录失败：\r\n", Status(form));
+            Assert.DoesNotContain("打开 Manager 日志目录失败", Status(form));
             Assert.True(Directory.Exists(Path.GetDirectoryName(ManagerLog.CurrentLogPath)));
 
             await agent.StopAsync();
