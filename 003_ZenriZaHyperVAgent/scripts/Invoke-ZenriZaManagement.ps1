@@ -321,6 +321,36 @@ try {
                 checks = $checks; readyForRestore = -not ($checks.Values -contains $false)
             })
         }
+        'migration' {
+            # Live migration with storage (offline migration has its own executor). As the precheck
+            # maps them, each adapter on a switch goes to the destination switch mapped from its
+            # source switch, else from its own name (keys trimmed, case ignored); one without a
+            # mapping stops the move before anything moves.
+            Step 'validating' 5 'Checking the confirmation and the switch mappings.'
+            Assert-Confirmation ([string]$parameters.confirmVmId) 'confirmVmId'
+            $destination = [string]$parameters.destinationHost
+            $storagePath = [string]$parameters.destinationStoragePath
+            $mappings = @{}
+            foreach ($mapping in @($parameters.switchMappings.PSObject.Properties | Where-Object { $_ })) { $mappings[$mapping.Name.Trim().ToLowerInvariant()] = [string]$mapping.Value }
+            Step 'compatibility' 15 "Comparing $vmName with $destination."
+            $report = Compare-VM -Name $vmName -DestinationHost $destination -IncludeStorage -DestinationStoragePath $storagePath -ErrorAction Stop
+            $connected = [ordered]@{}
+            foreach ($adapter in @($report.VM.NetworkAdapters | Where-Object { $_.SwitchName })) {
+                $target = @($mappings[([string]$adapter.SwitchName).Trim().ToLowerInvariant()], $mappings[([string]$adapter.Name).Trim().ToLowerInvariant()]) | Where-Object { $_ } | Select-Object -First 1
+                if (-not $target) { throw "SWITCH_MAPPING_MISSING: adapter '$($adapter.Name)' on switch '$($adapter.SwitchName)' has no destination switch mapping." }
+                Connect-VMNetworkAdapter -VMNetworkAdapter $adapter -SwitchName $target -ErrorAction Stop
+                $connected[[string]$adapter.Name] = $target
+            }
+            Step 'live_migration' 30 "Moving $vmName and its storage to $storagePath on $destination."
+            Move-VM -CompatibilityReport $report -ErrorAction Stop
+            Step 'destination_verify' 90 "Reading $vmName back on $destination."
+            $moved = Invoke-Command -ComputerName $destination -ErrorAction Stop -ArgumentList $vmName -ScriptBlock {
+                param($name)
+                $found = Get-VM -Name $name -ErrorAction Stop
+                [pscustomobject]@{ Id = [string]$found.Id; State = [string]$found.State }
+            }
+            Write-ZenriZaResult ([ordered]@{ state = 'Migrated'; operation = $action; hyperVVmId = $moved.Id; details = [ordered]@{ destinationHost = $destination; destinationStoragePath = $storagePath; destinationState = $moved.State; switchMappings = $connected } })
+        }
         default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
     }
 }

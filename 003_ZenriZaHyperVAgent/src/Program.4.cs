@@ -151,7 +151,19 @@ public partial class Program
         var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
+        return await CreateMigrationReceiveSessionAsync(request, context, receive, cancellationToken);
+    }
 
+    /// <summary>
+    /// The work of POST /api/v1/migration-receive-sessions behind its licence gate: validates the
+    /// request and opens the receive session.
+    /// </summary>
+    internal static async Task<IResult> CreateMigrationReceiveSessionAsync(
+        CreateMigrationReceiveSessionRequest request,
+        HttpContext context,
+        OfflineMigrationReceiveService receive,
+        CancellationToken cancellationToken)
+    {
         // Null collections are replaced before validation so the mapping loop and the service
         // never see null.
         request.SwitchMappings ??= new(StringComparer.OrdinalIgnoreCase);
@@ -368,7 +380,20 @@ public partial class Program
         var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
+        return await MigrationPrecheckAsync(vmRef, request, repo, migration, cancellationToken);
+    }
 
+    /// <summary>
+    /// The work of POST /api/v1/vms/{vmRef}/migration/precheck behind its licence gate: validates
+    /// the request and runs the precheck on the VM.
+    /// </summary>
+    internal static async Task<IResult> MigrationPrecheckAsync(
+        string vmRef,
+        MigrationPrecheckRequest request,
+        AgentRepository repo,
+        LiveMigrationPrecheckService migration,
+        CancellationToken cancellationToken)
+    {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {
@@ -423,7 +448,23 @@ public partial class Program
         var blocked = RequireForMutation(configured.Value, license, "liveMigration");
         if (blocked is not null)
             return blocked;
+        return await QueueMigrationAsync(vmRef, context, request, configured, repo, payloadStore, queue, cancellationToken);
+    }
 
+    /// <summary>
+    /// The work of POST /api/v1/vms/{vmRef}/migration behind its licence gate: validates the
+    /// request and queues the migration task.
+    /// </summary>
+    internal static async Task<IResult> QueueMigrationAsync(
+        string vmRef,
+        HttpContext context,
+        MigrationExecuteRequest request,
+        IOptions<AgentOptions> configured,
+        AgentRepository repo,
+        ProtectedPayloadStore payloadStore,
+        ProvisioningQueue queue,
+        CancellationToken cancellationToken)
+    {
         var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
         if (vm is null)
         {

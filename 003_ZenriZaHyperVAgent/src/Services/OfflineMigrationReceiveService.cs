@@ -182,9 +182,10 @@ public sealed class OfflineMigrationReceiveService(
     }
 
     /// <summary>
-    /// With every file complete, Hyper-V registers the exported VM in place, its adapters are
-    /// connected to the mapped switches, and the VM's record is adopted here, still Off. A repeated
-    /// commit returns the recorded result.
+    /// With every file complete, Hyper-V registers the exported VM in place, its adapters
+    /// connected to the mapped switches first (Import-VM refuses a VM whose switch this host
+    /// lacks, so the mapping goes into the compatibility report it imports), and the VM's record is
+    /// adopted here, still Off. A repeated commit returns the recorded result.
     /// </summary>
     public async Task<MigrationReceiveCommitResult> CommitAsync(string sessionId, string token, IPAddress? remote, CancellationToken cancellationToken)
     {
@@ -205,12 +206,13 @@ public sealed class OfflineMigrationReceiveService(
             var output = await OfflineMigrationExecutor.RunPowerShellAsync("""
 param($vmcx,$mappingsJson)
 Import-Module Hyper-V -ErrorAction Stop
-$vm=Import-VM -Path $vmcx -ErrorAction Stop
+$report=Compare-VM -Path $vmcx -Register -ErrorAction Stop
 $mappings=$mappingsJson|ConvertFrom-Json
-foreach($adapter in @(Get-VMNetworkAdapter -VM $vm -ErrorAction Stop)){
+foreach($adapter in @($report.VM.NetworkAdapters|Where-Object{$_.SwitchName})){
   $target=$mappings.([string]$adapter.SwitchName)
   if($target){Connect-VMNetworkAdapter -VMNetworkAdapter $adapter -SwitchName ([string]$target) -ErrorAction Stop}
 }
+$vm=Import-VM -CompatibilityReport $report -ErrorAction Stop
 [PSCustomObject]@{hyperVVmId=[string]$vm.Id;state=[string]$vm.State}|ConvertTo-Json -Compress
 """, [vmcx, JsonSerializer.Serialize(session.SwitchMappings)], cancellationToken);
             using var document = JsonDocument.Parse(output);

@@ -78,12 +78,13 @@ function Invoke-HvCmdlet($Cmdlet, [scriptblock]$Body) {
 
 function Get-VM {
     [CmdletBinding()]
-    param([Parameter(Position = 0)][string[]]$Name)
+    param([Parameter(Position = 0)][string[]]$Name, [string]$Id)
     Invoke-HvCmdlet $PSCmdlet {
         $all = Read-HvState vms
-        $selected = if ($Name) { foreach ($n in $Name) { Find-HvVm $all $n } } else { $all }
+        $selected = if ($Name) { foreach ($n in $Name) { Find-HvVm $all $n } } elseif ($Id) { @($all | Where-Object { $_.Id -eq $Id }) } else { $all }
+        if ($Id -and -not $selected) { throw "Hyper-V was unable to find a virtual machine with id `"$Id`"." }
         foreach ($vm in $selected) {
-            [PSCustomObject]@{ Name = $vm.Name; Id = [guid]$vm.Id; State = $vm.State; Heartbeat = Get-HvHeartbeat $vm }
+            [PSCustomObject]@{ Name = $vm.Name; Id = [guid]$vm.Id; State = $vm.State; Heartbeat = Get-HvHeartbeat $vm; Generation = [int]$vm.Generation; ProcessorCount = [long]$vm.ProcessorCount; MemoryAssigned = [long]$(if ($vm.State -eq 'Running') { $vm.MemoryStartup } else { 0 }) }
         }
     }
 }
@@ -124,8 +125,9 @@ function Set-VM {
 }
 
 function Start-VM {
-    [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)][string]$Name)
+    [CmdletBinding(DefaultParameterSetName = 'Name')]
+    param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM)
+    if ($VM) { $Name = $VM.Name }
     Invoke-HvCmdlet $PSCmdlet {
         Update-HvVm $Name {
             param($vm)
@@ -343,6 +345,10 @@ function Get-VMHost {
             MemoryCapacity = [long](Get-CimInstance -ClassName Win32_ComputerSystem -ErrorAction Stop).TotalPhysicalMemory
             VirtualMachinePath = Join-Path $root 'Virtual Machines'
             VirtualHardDiskPath = Join-Path $root 'Virtual Hard Disks'
+            # Off until Enable-VMMigration (Migration.ps1); authentication and performance keep Hyper-V's defaults.
+            VirtualMachineMigrationEnabled = [bool]@(Read-HvState vmhost)[0].VirtualMachineMigrationEnabled
+            VirtualMachineMigrationAuthenticationType = 'CredSSP'
+            VirtualMachineMigrationPerformanceOption = 'Compression'
         }
     }
 }

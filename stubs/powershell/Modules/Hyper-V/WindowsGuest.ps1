@@ -11,7 +11,8 @@
 #   port of the registry. The guest's heartbeat is the VM's.
 # - PowerShell Direct: Invoke-Command -VMId -Credential runs a script block in a running guest whose
 #   admin credential it matches, with guest stand-ins of just the cmdlets that the project's script
-#   blocks call there. Every other form of Invoke-Command goes on to the core cmdlet unchanged.
+#   blocks call there. Invoke-Command -ComputerName runs on another stand-in host (Migration.ps1).
+#   Every other form of Invoke-Command goes on to the core cmdlet unchanged.
 
 $script:StateFiles.disks = 'Virtual hard disks attached to this host (Mount-VHD) and their disk numbers'
 $script:RdpKey = 'HKLM:\SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp'
@@ -226,6 +227,7 @@ function Invoke-HvGuestCommand {
 
 function Invoke-Command {
     if ($args -match '^-VMId:?$') { Invoke-HvGuestCommand @args }
+    elseif ($args -match '^-ComputerName:?$') { Invoke-HvRemoteCommand @args }
     elseif ($MyInvocation.ExpectingInput) { $input | Microsoft.PowerShell.Core\Invoke-Command @args }
     else { Microsoft.PowerShell.Core\Invoke-Command @args }
 }
