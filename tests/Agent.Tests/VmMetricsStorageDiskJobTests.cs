@@ -37,7 +37,9 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         var metrics = await agent.SendAsync("GET", "/api/v1/vms/CS90001/metrics");
         var history = await agent.SendAsync("GET", "/api/v1/vms/CS90001/metrics/history?intervalMinutes=1");
         var deadline = DateTime.UtcNow.AddSeconds(150);
-        while (history.Json.GetProperty("rawSampleCount").GetInt32() == 0 && DateTime.UtcNow < deadline)
+        // A sample taken while the VM was still being created finds no VM in Hyper-V (NotFound): the
+        // test waits for one of the created VM.
+        while (!history.Json.GetProperty("points").EnumerateArray().Any(x => x.GetProperty("vmState").GetString() == "Running") && DateTime.UtcNow < deadline)
         {
             await Task.Delay(1000);
             history = await agent.SendAsync("GET", "/api/v1/vms/CS90001/metrics/history?intervalMinutes=1");
@@ -57,7 +59,7 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         Assert.Equal((0L, 0L), (sample.GetProperty("bytesReceived").GetInt64(), sample.GetProperty("networkOutBytesPerSecond").GetInt64()));
 
         Assert.True(history.Json.GetProperty("rawSampleCount").GetInt32() >= 1, "The background collection stored no sample within its interval.");
-        var point = history.Json.GetProperty("points")[0];
+        var point = history.Json.GetProperty("points").EnumerateArray().First(x => x.GetProperty("vmState").GetString() == "Running");
         Assert.Equal(("Running", true, 0.0), (point.GetProperty("vmState").GetString(), point.GetProperty("metricsAvailable").GetBoolean(), point.GetProperty("cpuPercent").GetDouble()));
         Assert.Equal((0L, 2048L << 20, 0L), (point.GetProperty("memoryUsedBytes").GetInt64(), point.GetProperty("memoryTotalBytes").GetInt64(), point.GetProperty("networkInTotalBytes").GetInt64()));
     }
