@@ -30,6 +30,9 @@ function Complete-Action($Details) {
     Write-ZenriZaResult ([ordered]@{ state = [string]$current.State; operation = $action; hyperVVmId = [string]$current.Id; details = $Details })
 }
 
+# The transient seed media of a Linux access repair, in the VM's folder and named by the repair.
+function Get-AccessRepairSeed { Join-Path (Join-Path $runtime.instanceRoot $vmName) "access-repair-$([guid]$parameters.repairId).iso" }
+
 try {
     $envelope = [Console]::In.ReadToEnd() | ConvertFrom-Json
     $runtime = $envelope.runtime
@@ -46,6 +49,37 @@ try {
     Import-Module Hyper-V -ErrorAction Stop
 
     switch ($action) {
+        'linux-access-repair-prepare' {
+            # A NoCloud seed of a new instance (the repair id) that sets root's password, sshd's
+            # password and root login on the VM's port, the repair marker, and the VM's network and
+            # host key as they are; the guest takes it at the restart.
+            Step 'access_repair_seed' 30 'Making the transient seed media of the repair.'
+            $seed = Get-AccessRepairSeed
+            New-ZenriZaNoCloudSeed -Path $seed -ToolPath ([string]$runtime.noCloudIsoToolPath) -InstanceId ([string]$parameters.repairId) -Hostname $vmName -Nics @($envelope.nics | Sort-Object nicIndex) -UserData ([ordered]@{
+                chpasswd = [ordered]@{ expire = $false; users = @([ordered]@{ name = [string]$parameters.defaultLoginUser; password = [string]$parameters.newAdminPassword; type = 'text' }) }
+                ssh_deletekeys = $false
+                ssh_genkeytypes = @()
+                write_files = @(
+                    [ordered]@{ path = '/etc/ssh/sshd_config.d/00-zenriza-access.conf'; permissions = '0644'; content = "Port $([int]$parameters.defaultLoginPort)`nPasswordAuthentication yes`nPermitRootLogin yes`n" },
+                    [ordered]@{ path = '/var/lib/zenriza/access-repair.id'; permissions = '0600'; content = "$([guid]$parameters.repairId)`n" })
+            })
+            Step 'access_repair_restart' 45 "Restarting $vmName with the seed media."
+            Stop-VM -Name $vmName -Force -ErrorAction Stop
+            $drive = @(Get-VMDvdDrive -VMName $vmName -ErrorAction Stop) | Select-Object -First 1
+            if ($drive) { Set-VMDvdDrive -VMName $vmName -ControllerNumber $drive.ControllerNumber -ControllerLocation $drive.ControllerLocation -Path $seed -ErrorAction Stop }
+            else { Add-VMDvdDrive -VMName $vmName -Path $seed -ErrorAction Stop }
+            Start-VM -Name $vmName -ErrorAction Stop
+            Complete-Action ([ordered]@{ repairId = [string]$parameters.repairId; seedMedia = $seed })
+        }
+        'linux-access-repair-cleanup' {
+            Step 'access_repair_cleanup' 50 'Removing the transient seed media of the repair.'
+            $seed = Get-AccessRepairSeed
+            foreach ($drive in @(Get-VMDvdDrive -VMName $vmName -ErrorAction Stop | Where-Object { $_.Path -eq $seed })) {
+                Set-VMDvdDrive -VMName $vmName -ControllerNumber $drive.ControllerNumber -ControllerLocation $drive.ControllerLocation -Path $null -ErrorAction Stop
+            }
+            if (Test-Path -LiteralPath $seed) { Remove-Item -LiteralPath $seed -Force -ErrorAction Stop }
+            Complete-Action ([ordered]@{ repairId = [string]$parameters.repairId; seedMediaRemoved = $true })
+        }
         default { throw "MANAGEMENT_ACTION_UNSUPPORTED: this worker has no action '$action'." }
     }
 }

@@ -1,9 +1,13 @@
 # ZenriZa provisioning worker (Agent:ProvisionScriptPath), run by PowerShellProvisioner.
-# stdin: one ProvisionEnvelope {order, runtime} as camelCase JSON. It creates the order's Windows VM
-# on this Hyper-V host: the system VHD copied from the template and checked against
+# stdin: one ProvisionEnvelope {order, runtime} as camelCase JSON. It creates the order's Windows or
+# Linux VM on this Hyper-V host: the system VHD copied from the template and checked against
 # runtime.templateSha256, the VM with its CPU, memory, generation and secure boot, one network
-# adapter per NIC on its mapped switch and VLAN, the data disks; then it starts the VM and waits for
-# the guest's heartbeat. stdout: {"type":"progress",...} lines and one {"type":"result",...} line.
+# adapter per NIC on its mapped switch and VLAN, the data disks; for a Linux guest (cloud-init) an
+# SSH host key made with runtime.sshKeygenPath and a NoCloud seed in a DVD drive (hostname, root
+# password, sshd password login and port, host key, network) made with runtime.noCloudIsoToolPath;
+# then it starts the VM and waits for the guest's heartbeat (and a Linux guest's SSH port, after
+# which the seed leaves the VM). stdout: {"type":"progress",...} lines and one {"type":"result",...}
+# line, with a Linux guest's sshHostKey.
 # On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
 # exits 1. Written for Windows PowerShell 5.1.
 
@@ -35,6 +39,11 @@ function Initialize-Directory([string]$Path) {
     }
 }
 
+function Test-TcpPort([string]$Address, [int]$Port) {
+    $client = New-Object System.Net.Sockets.TcpClient
+    try { $client.ConnectAsync($Address, $Port).Wait(2000) } catch { $false } finally { $client.Dispose() }
+}
+
 function Register-FileRollback([string]$Path) {
     Register-ZenriZaRollback -Description "remove file $Path" -ArgumentList $Path -Action {
         param($file)
@@ -54,7 +63,9 @@ try {
     Import-Module Hyper-V -ErrorAction Stop
 
     Step 'validating' 5 'Checking the order against this host.'
-    if ([string]$runtime.guestOs -ne 'windows') { throw "GUEST_OS_UNSUPPORTED: this worker creates Windows guests; the template's guest OS is '$($runtime.guestOs)'." }
+    $linux = [string]$runtime.guestOs -eq 'linux'
+    if (-not $linux -and [string]$runtime.guestOs -ne 'windows') { throw "GUEST_OS_UNSUPPORTED: this worker creates Windows and Linux guests; the template's guest OS is '$($runtime.guestOs)'." }
+    if ($linux -and [string]$runtime.provisioningMode -ne 'cloud-init') { throw "PROVISIONING_MODE_UNSUPPORTED: a Linux guest takes its settings through cloud-init, not '$($runtime.provisioningMode)'." }
     $orderId = [string]$order.orderId
     if (-not $orderId -or $orderId -in @('.', '..') -or $orderId.IndexOfAny([char[]]([IO.Path]::GetInvalidFileNameChars() + [char[]]'/\')) -ge 0) {
         throw "ORDER_ID_INVALID: '$orderId' cannot name a folder."
@@ -137,6 +148,36 @@ try {
         $dataDisks += [ordered]@{ label = [string]$disk.label; sizeGb = [int]$disk.sizeGb; vhdPath = $diskPath }
     }
 
+    if ($linux) {
+        Step 'cloud_init_seed' 70 'Making the SSH host key and the NoCloud seed.'
+        $keyDirectory = Join-Path $vmPath ('.hostkey-' + [guid]::NewGuid().ToString('N'))
+        New-Item -ItemType Directory -Path $keyDirectory -Force | Out-Null
+        try {
+            $keyFile = Join-Path $keyDirectory 'ssh_host_ed25519_key'
+            # Windows PowerShell 5.1 drops an empty argument of a native command; '""' passes it.
+            $noPassphrase = if ($PSVersionTable.PSVersion.Major -ge 7) { '' } else { '""' }
+            $keygen = & $runtime.sshKeygenPath -q -t ed25519 -N $noPassphrase -C $vmName -f $keyFile 2>&1
+            if ($LASTEXITCODE -ne 0) { throw "SSH_HOST_KEY_FAILED: $($runtime.sshKeygenPath) exited with $LASTEXITCODE`: $($keygen -join ' ')" }
+            $privateKey = Get-Content -LiteralPath $keyFile -Raw
+            $publicKey = (Get-Content -LiteralPath "$keyFile.pub" -Raw).Trim()
+        }
+        finally { Remove-Item -LiteralPath $keyDirectory -Recurse -Force }
+        $algorithm, $keyBlob = $publicKey.Split(' ')[0, 1]
+        $keyHash = [Security.Cryptography.SHA256]::Create().ComputeHash([Convert]::FromBase64String($keyBlob))
+        $sshHostKey = [ordered]@{ algorithm = $algorithm; fingerprintSha256 = 'SHA256:' + [Convert]::ToBase64String($keyHash).TrimEnd('='); observedAt = (Get-Date).ToUniversalTime().ToString('o') }
+        $keyType = $algorithm -replace '^ssh-', ''
+        $seedIso = Join-Path $vmPath 'cloud-init-seed.iso'
+        New-ZenriZaNoCloudSeed -Path $seedIso -ToolPath ([string]$runtime.noCloudIsoToolPath) -InstanceId ([guid]::NewGuid().ToString()) -Hostname $vmName -Nics @($nicPlan | ForEach-Object { $_.Order }) -UserData ([ordered]@{
+            chpasswd = [ordered]@{ expire = $false; users = @([ordered]@{ name = [string]$runtime.adminUsername; password = [string]$order.adminPassword; type = 'text' }) }
+            ssh_deletekeys = $true
+            ssh_genkeytypes = @()
+            ssh_keys = [ordered]@{ "$($keyType)_private" = $privateKey; "$($keyType)_public" = $publicKey }
+            write_files = @([ordered]@{ path = '/etc/ssh/sshd_config.d/00-zenriza-access.conf'; permissions = '0644'; content = "Port $([int]$order.remoteAccess.port)`nPasswordAuthentication yes`nPermitRootLogin yes`n" })
+        })
+        Add-VMDvdDrive -VMName $vmName -Path $seedIso -ErrorAction Stop
+        $sshNic = @($nicPlan | Where-Object { [string]$_.Runtime.networkRole -eq 'external' }) + @($nicPlan) | Select-Object -First 1
+    }
+
     Step 'vm_start' 75 "Starting $vmName."
     Start-VM -Name $vmName -ErrorAction Stop
 
@@ -146,12 +187,19 @@ try {
     while ($true) {
         $vm = Get-VM -Name $vmName -ErrorAction Stop
         if ([string]$vm.State -ne 'Running') { throw "GUEST_NOT_RUNNING: $vmName is $($vm.State) while waiting for the guest." }
-        if ([string]$vm.Heartbeat -like 'Ok*') { break }
+        if ([string]$vm.Heartbeat -like 'Ok*' -and (-not $linux -or (Test-TcpPort ([string]$sshNic.Order.ipAddress) ([int]$order.remoteAccess.port)))) { break }
         if ((Get-Date) -ge $deadline) { throw "GUEST_READY_TIMEOUT: the guest of $vmName sent no heartbeat within $timeoutMinutes minutes." }
         Start-Sleep -Seconds 2
     }
 
     Step 'guest_ready' 95 'The guest is up.'
+    if ($linux) {
+        # The seed holds the root password; the guest has taken it, so it leaves the VM.
+        foreach ($drive in @(Get-VMDvdDrive -VMName $vmName -ErrorAction Stop | Where-Object { $_.Path -eq $seedIso })) {
+            Set-VMDvdDrive -VMName $vmName -ControllerNumber $drive.ControllerNumber -ControllerLocation $drive.ControllerLocation -Path $null -ErrorAction Stop
+        }
+        Remove-Item -LiteralPath $seedIso -Force
+    }
     $nics = @()
     foreach ($item in $nicPlan) {
         $adapter = Get-VMNetworkAdapter -VMName $vmName -Name ([string]$item.Order.adapterName) -ErrorAction Stop | Select-Object -First 1
@@ -166,16 +214,18 @@ try {
         }
     }
     $primaryIp = if ($order.ipAddress) { [string]$order.ipAddress } else { [string]$nicPlan[0].Order.ipAddress }
-    Write-ZenriZaResult ([ordered]@{
+    $result = [ordered]@{
         hyperVVmId = [string]$vm.Id
         state = [string]$vm.State
         ipAddress = $primaryIp
         provisioningStatus = 'guest_ready'
         nics = $nics
         dataDisks = $dataDisks
-        guestOs = 'windows'
+        guestOs = [string]$runtime.guestOs
         adminUsername = [string]$runtime.adminUsername
-    })
+    }
+    if ($linux) { $result.sshHostKey = $sshHostKey }
+    Write-ZenriZaResult $result
 }
 catch {
     $message = "Provisioning failed at stage '$stage': $($_.Exception.Message)"

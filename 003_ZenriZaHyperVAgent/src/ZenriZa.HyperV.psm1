@@ -1,6 +1,7 @@
 # ZenriZa Hyper-V helpers shared by the agent's worker scripts: the JSON line protocol that the
-# agent reads from stdout, the template hash check, rollback of what a failed run made, and error
-# output with secrets removed. Written for Windows PowerShell 5.1; runs unchanged on PowerShell 7.
+# agent reads from stdout, the template hash check, rollback of what a failed run made, the NoCloud
+# seed of Linux guests, and error output with secrets removed. Written for Windows PowerShell 5.1;
+# runs unchanged on PowerShell 7.
 
 $script:RollbackSteps = New-Object System.Collections.ArrayList
 
@@ -56,6 +57,53 @@ function Invoke-ZenriZaRollback {
     , $failed
 }
 
+# Writes a NoCloud seed to $Path: an ISO whose volume is "cidata" with user-data (#cloud-config
+# written as JSON, a form of YAML), meta-data (instance id and hostname) and network-config
+# (version 2: one ethernet a NIC, eth0 first, with its addresses, default route and DNS servers).
+# $ToolPath "builtin-imapi" makes the image with Windows' IMAPI2 file system image; any other value
+# names an mkisofs-compatible tool (genisoimage).
+function New-ZenriZaNoCloudSeed {
+    param([Parameter(Mandatory = $true)][string]$Path, [Parameter(Mandatory = $true)][string]$ToolPath, [Parameter(Mandatory = $true)][string]$InstanceId,
+        [Parameter(Mandatory = $true)][string]$Hostname, [Parameter(Mandatory = $true)][System.Collections.IDictionary]$UserData, [object[]]$Nics = @())
+    $ethernets = [ordered]@{}
+    foreach ($nic in $Nics) {
+        $ethernet = [ordered]@{ addresses = @("$($nic.ipAddress)/$($nic.prefixLength)") + @($nic.additionalIpAddresses | Where-Object { $null -ne $_ } | ForEach-Object { "$($_.ipAddress)/$($_.prefixLength)" }) }
+        if ($nic.gateway) { $ethernet.routes = @([ordered]@{ to = 'default'; via = [string]$nic.gateway }) }
+        $dns = @($nic.dnsServers | Where-Object { $_ })
+        if ($dns.Count -gt 0) { $ethernet.nameservers = [ordered]@{ addresses = $dns } }
+        $ethernets["eth$($ethernets.Count)"] = $ethernet
+    }
+    $UserData.hostname = $Hostname
+    $files = [ordered]@{
+        'user-data' = "#cloud-config`n" + (ConvertTo-Json -InputObject $UserData -Depth 8)
+        'meta-data' = ConvertTo-Json -InputObject ([ordered]@{ 'instance-id' = $InstanceId; 'local-hostname' = $Hostname })
+        'network-config' = ConvertTo-Json -InputObject ([ordered]@{ network = [ordered]@{ version = 2; ethernets = $ethernets } }) -Depth 8
+    }
+    $staging = Join-Path ([IO.Path]::GetDirectoryName($Path)) ('.seed-' + [guid]::NewGuid().ToString('N'))
+    New-Item -ItemType Directory -Path $staging -Force | Out-Null
+    try {
+        foreach ($name in $files.Keys) { [IO.File]::WriteAllText((Join-Path $staging $name), $files[$name] + "`n", (New-Object System.Text.UTF8Encoding($false))) }
+        if ($ToolPath -eq 'builtin-imapi') {
+            $image = New-Object -ComObject IMAPI2FS.MsftFileSystemImage
+            $image.FileSystemsToCreate = 3
+            $image.VolumeName = 'cidata'
+            $image.Root.AddTree($staging, $false)
+            if (-not ('ZenriZaIsoWriter' -as [type])) {
+                Add-Type -TypeDefinition 'public static class ZenriZaIsoWriter { public static void Save(object image, string path) {
+                    var stream = (System.Runtime.InteropServices.ComTypes.IStream)image; var buffer = new byte[65536]; var read = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+                    try { using (var file = System.IO.File.Create(path)) { while (true) { stream.Read(buffer, buffer.Length, read); var count = System.Runtime.InteropServices.Marshal.ReadInt32(read); if (count == 0) break; file.Write(buffer, 0, count); } } }
+                    finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(read); } } }'
+            }
+            [ZenriZaIsoWriter]::Save($image.CreateResultImage().ImageStream, $Path)
+        }
+        else {
+            $output = & $ToolPath -quiet -output $Path -volid cidata -joliet -rock @($files.Keys | ForEach-Object { Join-Path $staging $_ }) 2>&1
+            if ($LASTEXITCODE -ne 0) { throw "NOCLOUD_SEED_FAILED: $ToolPath exited with $LASTEXITCODE`: $($output -join ' ')" }
+        }
+    }
+    finally { Remove-Item -LiteralPath $staging -Recurse -Force -ErrorAction SilentlyContinue }
+}
+
 # Writes one line to stderr with every secret value replaced.
 function Write-ZenriZaError {
     param([Parameter(Mandatory = $true)][string]$Message, [string[]]$Secret = @())
@@ -66,4 +114,5 @@ function Write-ZenriZaError {
     [Console]::Error.Flush()
 }
 
-Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError
+Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError,
+    New-ZenriZaNoCloudSeed

@@ -24,7 +24,7 @@ for s in Invoke-ZenriZaProvisioning HostOperations Invoke-ZenriZaManagement Expa
          Resolve-ZenriZaAdapterIdentity Invoke-ZenriZaIpExpansion; do script "Agent/scripts/$s.ps1"; done
 script Agent/src/ZenriZa.HyperV.psm1
 # The agent's own scripts and module replace their placeholders.
-cp "$repo"/003_ZenriZaHyperVAgent/scripts/*.ps1 "$out/Agent/scripts/"
+cp "$repo"/003_ZenriZaHyperVAgent/scripts/* "$out/Agent/scripts/"
 cp "$repo/003_ZenriZaHyperVAgent/src/ZenriZa.HyperV.psm1" "$out/Agent/src/"
 for f in ZenriZa-ConsoleHost-Phase3D.exe ZenriZa-ConsoleGateway-Phase3D.exe ZenriZa-H264-Phase3D-Consumer.exe \
          ZenriZa-WebRTC-Phase3D-Lab.exe viewer.html datachannel.dll freerdp3.dll juice.dll libcrypto-3-x64.dll \

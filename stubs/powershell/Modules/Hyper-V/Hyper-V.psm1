@@ -135,6 +135,7 @@ function Start-VM {
             # Hyper-V hands out dynamic MAC addresses from its own range at the first start.
             foreach ($adapter in @($vm.NetworkAdapters)) { if ($adapter.MacAddress -eq '000000000000') { $adapter.MacAddress = New-HvDynamicMac } }
         }
+        Start-HvLinuxGuest $Name
     }
 }
 
@@ -142,7 +143,7 @@ function Stop-VM {
     [CmdletBinding(DefaultParameterSetName = 'Name')]
     param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$TurnOff, [switch]$Force)
     if ($VM) { $Name = $VM.Name }
-    Invoke-HvCmdlet $PSCmdlet { Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 } }
+    Invoke-HvCmdlet $PSCmdlet { Stop-HvLinuxGuest $Name; Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 } }
 }
 
 function Remove-VM {
@@ -154,6 +155,7 @@ function Remove-VM {
             param($vmItems)
             foreach ($vm in (Find-HvVm $vmItems $Name)) {
                 if ($vm.State -ne 'Off') { throw "'$($vm.Name)' must be turned off before it is removed." }
+                Remove-HvLinuxGuest $vm
                 [void]$vmItems.Remove($vm)
             }
         }
@@ -271,7 +273,7 @@ function Add-VMHardDiskDrive {
             param($vm)
             if ($ControllerType -eq 'IDE' -and $vm.Generation -eq 2) { throw "'$($vm.Name)' is a generation 2 virtual machine and has no IDE controller." }
             # The disk takes the first free location of controller 0 (IDE 0-1, SCSI 0-63).
-            $used = @($vm.HardDrives | Where-Object { $_.ControllerType -eq $ControllerType -and $_.ControllerNumber -eq 0 } | ForEach-Object { [int]$_.ControllerLocation })
+            $used = @(@($vm.HardDrives) + @($vm.DvdDrives) | Where-Object { $_ } | Where-Object { $_.ControllerType -eq $ControllerType -and $_.ControllerNumber -eq 0 } | ForEach-Object { [int]$_.ControllerLocation })
             $location = 0
             while ($used -contains $location) { $location++ }
             if ($location -ge $(if ($ControllerType -eq 'IDE') { 2 } else { 64 })) { throw "$ControllerType controller 0 of '$($vm.Name)' has no free location." }
