@@ -72,6 +72,8 @@ public sealed class AgentFixture : IAsyncLifetime
             ["ProvisionScriptPath"] = Path.Combine(AppContext.BaseDirectory, "scripts", "Invoke-ZenriZaProvisioning.ps1"),
             ["PowerShellModulePath"] = Path.Combine(AppContext.BaseDirectory, "src", "ZenriZa.HyperV.psm1"),
             ["RetryDelaySeconds"] = "1",
+            ["SshKeygenPath"] = "ssh-keygen",
+            ["NoCloudIsoToolPath"] = "genisoimage",
             ["Networks__0__VlanId"] = "120",
             ["AllowedRemoteCidrs__0"] = AllowedCidr,
             ["TemplateDiscovery__Mode"] = "auto",
@@ -162,6 +164,38 @@ public sealed class AgentFixture : IAsyncLifetime
          "dataDisks":[{"sizeGb":10,"label":"data"}],
          "nics":[{"networkId":"extranet","adapterName":"External","ipAddress":"{{ipAddress}}","prefixLength":24,"gateway":"192.0.2.1","dnsServers":["192.0.2.53"]}]}
         """;
+
+    /// <summary>
+    /// POST /api/v1/vms/{vmRef}/network/ips as it runs once its requireLicense delegate lets it pass
+    /// (PLAN.md §5): the IP expansion routes mapped as the Agent maps them, with a delegate that
+    /// refuses nothing, run on this app's services with the body hash that the HMAC middleware
+    /// records for a signed request.
+    /// </summary>
+    public async Task<Response> AddIpsBehindGateAsync(string vmRef, string body, string idempotencyKey)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        foreach (var type in new[] { typeof(AgentRepository), typeof(IpExpansionExecutor), typeof(ProtectedPayloadStore), typeof(ProvisioningQueue), typeof(LicenseStatusService), typeof(IOptions<AgentOptions>) })
+            builder.Services.AddSingleton(type, Factory.Services.GetRequiredService(type));
+        await using var routes = builder.Build();
+        routes.MapIpExpansionEndpoints((_, _, _) => null);
+        var endpoint = ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)routes).DataSources.SelectMany(x => x.Endpoints)
+            .OfType<Microsoft.AspNetCore.Routing.RouteEndpoint>()
+            .Single(x => x.RoutePattern.RawText == "/api/v1/vms/{vmRef}/network/ips" && x.Metadata.GetMetadata<Microsoft.AspNetCore.Routing.HttpMethodMetadata>()!.HttpMethods.Contains("POST"));
+        var bytes = Encoding.UTF8.GetBytes(body);
+        using var scope = Factory.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        http.Request.Method = "POST";
+        http.Request.RouteValues["vmRef"] = vmRef;
+        http.Request.ContentType = "application/json";
+        http.Request.Body = new MemoryStream(bytes);
+        http.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(true));
+        http.Request.Headers["Idempotency-Key"] = idempotencyKey;
+        http.Items["ZenriZa.BodySha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        http.Response.Body = new MemoryStream();
+        await endpoint.RequestDelegate!(http);
+        http.Response.Body.Position = 0;
+        return new Response(http.Response.StatusCode, await new StreamReader(http.Response.Body).ReadToEndAsync());
+    }
 
     public sealed record CreatedVm(string Body, string IdempotencyKey, Response Accepted, JsonElement Task, IReadOnlyList<string> Stages);
 

@@ -106,11 +106,16 @@ function Start-HvLinuxGuest([string]$VMName) {
         if (-not (Test-Path -LiteralPath (Join-Path $root 'etc'))) {
             # The first boot: the image's /etc is this machine's, without its SSH host keys.
             foreach ($folder in 'var/lib', 'var/log', 'var/tmp', 'root', 'host') { New-Item -ItemType Directory -Path (Join-Path $root $folder) -Force | Out-Null }
-            # Relative links, so that from outside the guest they lead nowhere on this machine.
+            # Links are relative, so that from outside the guest they lead nowhere on this machine.
             Invoke-HvLinux ln @('-s', '../run', (Join-Path $root 'var/run')) | Out-Null
             Invoke-HvLinux ln @('-s', '../run/lock', (Join-Path $root 'var/lock')) | Out-Null
             Invoke-HvLinux cp @('-a', '/etc', $root) | Out-Null
             Remove-Item -Path (Join-Path $root 'etc/ssh/ssh_host_*') -Force
+            foreach ($link in @(Get-ChildItem -LiteralPath (Join-Path $root 'etc') -Recurse -Force | Where-Object { $_.LinkTarget -like '/*' })) {
+                $depth = $link.FullName.Substring($root.Length).Trim('/').Split('/').Count - 1
+                [IO.File]::Delete($link.FullName)
+                [void][IO.File]::CreateSymbolicLink($link.FullName, ('../' * $depth) + $link.LinkTarget.TrimStart('/'))
+            }
         }
         # cloud-init, local stage: a seed of a new instance writes the guest's files and network.
         $userData = $null
@@ -161,7 +166,7 @@ function Start-HvLinuxGuest([string]$VMName) {
                 $name = $ethernet.Name
                 if (-not $bridges.ContainsKey($name)) { continue }
                 foreach ($address in @($ethernet.Value.addresses | Where-Object { $_ })) {
-                    if (-not (Invoke-HvLinux ip @('-n', $guest.Namespace, '-o', 'addr', 'show', 'dev', $name, 'to', $address))) { Invoke-HvLinux ip @('-n', $guest.Namespace, 'addr', 'add', $address, 'dev', $name) | Out-Null }
+                    if (-not (Invoke-HvLinux ip @('-n', $guest.Namespace, '-o', 'addr', 'show', 'dev', $name, 'to', ($address -split '/')[0]))) { Invoke-HvLinux ip @('-n', $guest.Namespace, 'addr', 'add', $address, 'dev', $name) | Out-Null }
                 }
                 foreach ($route in @($ethernet.Value.routes | Where-Object { $_ -and $_.to -in 'default', '0.0.0.0/0' })) {
                     # The switch is the guest's way out: its bridge holds the gateway, with the prefix of
