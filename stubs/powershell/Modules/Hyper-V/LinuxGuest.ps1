@@ -101,7 +101,7 @@ function Start-HvLinuxGuest([string]$VMName) {
     foreach ($vm in (Find-HvVm (Read-HvState vms) $VMName)) {
         $guest = Get-HvLinuxGuest $vm
         $root = $guest.Root
-        $seed = @($vm.DvdDrives | Where-Object { $_ -and $_.Path -and (Test-Path -LiteralPath $_.Path) -and ((Invoke-HvLinux isoinfo @('-d', '-i', $_.Path)) -match '^Volume id: cidata$') }) | Select-Object -First 1
+        $seed = @($vm.DvdDrives | Where-Object { $_ -and $_.Path -and (Test-Path -LiteralPath $_.Path) -and ((& isoinfo -d -i $_.Path 2>$null) -match '^Volume id: cidata$') }) | Select-Object -First 1
         if (-not $seed -and -not (Test-Path -LiteralPath (Join-Path $root 'etc'))) { continue }
         if (-not (Test-Path -LiteralPath (Join-Path $root 'etc'))) {
             # The first boot: the image's /etc is this machine's, without its SSH host keys.
@@ -169,8 +169,9 @@ function Start-HvLinuxGuest([string]$VMName) {
                     if (-not (Invoke-HvLinux ip @('-n', $guest.Namespace, '-o', 'addr', 'show', 'dev', $name, 'to', ($address -split '/')[0]))) { Invoke-HvLinux ip @('-n', $guest.Namespace, 'addr', 'add', $address, 'dev', $name) | Out-Null }
                 }
                 foreach ($route in @($ethernet.Value.routes | Where-Object { $_ -and $_.to -in 'default', '0.0.0.0/0' })) {
-                    # The switch is the guest's way out: its bridge holds the gateway, with the prefix of
-                    # the guest's address in that network; an address this machine already has elsewhere is refused.
+                    # The switch is the guest's way out: its bridge holds the gateway, with the prefix
+                    # of the guest's address in that network. A gateway that is this machine's own
+                    # address elsewhere, or its own gateway, is refused.
                     $prefix = @($ethernet.Value.addresses | Where-Object { [Net.IPNetwork]::Parse($_).Contains([Net.IPAddress]::Parse($route.via)) } | ForEach-Object { ($_ -split '/')[1] }) | Select-Object -First 1
                     $bridge = $bridges[$name]
                     $holder = Invoke-HvLinux ip @('-o', '-4', 'addr', 'show', 'to', $route.via)
@@ -193,7 +194,7 @@ function Stop-HvLinuxGuest([string]$VMName) {
     foreach ($vm in (Find-HvVm (Read-HvState vms) $VMName)) {
         if (-not $vm.LinuxGuest) { continue }
         $supervisor = [int]$vm.LinuxGuest.SupervisorPid
-        if (Test-Path -LiteralPath "/proc/$supervisor") {
+        if ((Get-Content -LiteralPath "/proc/$supervisor/cmdline" -Raw -ErrorAction SilentlyContinue) -like '*LinuxGuest.sh*supervise*') {
             Invoke-HvLinux kill @('-TERM', [string]$supervisor) | Out-Null
             $deadline = [DateTime]::UtcNow.AddSeconds(15)
             while (Test-Path -LiteralPath (Join-Path $vm.LinuxGuest.Root 'host/pids')) {
