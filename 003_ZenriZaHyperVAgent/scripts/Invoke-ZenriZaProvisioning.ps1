@@ -5,8 +5,8 @@
 # adapter per NIC on its mapped switch and VLAN, the data disks; for a Linux guest (cloud-init) an
 # SSH host key made with runtime.sshKeygenPath and a NoCloud seed in a DVD drive (hostname, root
 # password, sshd password login and port, host key, network) made with runtime.noCloudIsoToolPath;
-# then it starts the VM and waits for the guest's heartbeat (and a Linux guest's SSH port, after
-# which the seed leaves the VM). stdout: {"type":"progress",...} lines and one {"type":"result",...}
+# then it starts the VM and waits for the guest's heartbeat (and a Linux guest's sshd, after which
+# the seed leaves the VM). stdout: {"type":"progress",...} lines and one {"type":"result",...}
 # line, with a Linux guest's sshHostKey.
 # On failure it undoes what it made (runtime.rollbackOnFailure), writes the error to stderr and
 # exits 1. Written for Windows PowerShell 5.1.
@@ -187,14 +187,20 @@ try {
     while ($true) {
         $vm = Get-VM -Name $vmName -ErrorAction Stop
         if ([string]$vm.State -ne 'Running') { throw "GUEST_NOT_RUNNING: $vmName is $($vm.State) while waiting for the guest." }
-        if ([string]$vm.Heartbeat -like 'Ok*' -and (-not $linux -or (Test-TcpPort ([string]$sshNic.Order.ipAddress) ([int]$order.remoteAccess.port)))) { break }
+        if ([string]$vm.Heartbeat -like 'Ok*') { break }
         if ((Get-Date) -ge $deadline) { throw "GUEST_READY_TIMEOUT: the guest of $vmName sent no heartbeat within $timeoutMinutes minutes." }
         Start-Sleep -Seconds 2
     }
 
     Step 'guest_ready' 95 'The guest is up.'
     if ($linux) {
-        # The seed holds the root password; the guest has taken it, so it leaves the VM.
+        # A Linux guest is up once its sshd answers on the order's port. The seed holds the root
+        # password; the guest has taken it then, so it leaves the VM.
+        $sshDeadline = (Get-Date).AddMinutes($timeoutMinutes)
+        while (-not (Test-TcpPort ([string]$sshNic.Order.ipAddress) ([int]$order.remoteAccess.port))) {
+            if ((Get-Date) -ge $sshDeadline) { throw "GUEST_READY_TIMEOUT: the guest of $vmName did not answer SSH on port $($order.remoteAccess.port) within $timeoutMinutes minutes." }
+            Start-Sleep -Seconds 2
+        }
         foreach ($drive in @(Get-VMDvdDrive -VMName $vmName -ErrorAction Stop | Where-Object { $_.Path -eq $seedIso })) {
             Set-VMDvdDrive -VMName $vmName -ControllerNumber $drive.ControllerNumber -ControllerLocation $drive.ControllerLocation -Path $null -ErrorAction Stop
         }

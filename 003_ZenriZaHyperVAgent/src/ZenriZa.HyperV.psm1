@@ -1,7 +1,6 @@
 # ZenriZa Hyper-V helpers shared by the agent's worker scripts: the JSON line protocol that the
-# agent reads from stdout, the template hash check, rollback of what a failed run made, the NoCloud
-# seed of Linux guests, and error output with secrets removed. Written for Windows PowerShell 5.1;
-# runs unchanged on PowerShell 7.
+# agent reads from stdout, the template hash check, rollback of what a failed run made, and error
+# output with secrets removed. Written for Windows PowerShell 5.1; runs unchanged on PowerShell 7.
 
 $script:RollbackSteps = New-Object System.Collections.ArrayList
 
@@ -104,6 +103,8 @@ function New-ZenriZaNoCloudSeed {
     finally { Remove-Item -LiteralPath $staging -Recurse -Force -ErrorAction SilentlyContinue }
 }
 
+Export-ModuleMember -Function New-ZenriZaNoCloudSeed
+
 # Writes one line to stderr with every secret value replaced.
 function Write-ZenriZaError {
     param([Parameter(Mandatory = $true)][string]$Message, [string[]]$Secret = @())
@@ -114,5 +115,4 @@ function Write-ZenriZaError {
     [Console]::Error.Flush()
 }
 
-Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError,
-    New-ZenriZaNoCloudSeed
+Export-ModuleMember -Function Write-ZenriZaProgress, Write-ZenriZaResult, Assert-ZenriZaSha256, Register-ZenriZaRollback, Invoke-ZenriZaRollback, Write-ZenriZaError

@@ -143,7 +143,7 @@ function Stop-VM {
     [CmdletBinding(DefaultParameterSetName = 'Name')]
     param([Parameter(Mandatory, Position = 0, ParameterSetName = 'Name')][string]$Name, [Parameter(Mandatory, ParameterSetName = 'VM')]$VM, [switch]$TurnOff, [switch]$Force)
     if ($VM) { $Name = $VM.Name }
-    Invoke-HvCmdlet $PSCmdlet { Stop-HvLinuxGuest $Name; Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 } }
+    Invoke-HvCmdlet $PSCmdlet { Update-HvVm $Name { param($vm) $vm.State = 'Off'; $vm.StartedAtUnixMs = 0 }; Stop-HvLinuxGuest $Name }
 }
 
 function Remove-VM {

@@ -9,8 +9,9 @@
 # cloud-init takes a seed whose meta-data names an instance it has not run yet: hostname, root
 # password (chpasswd), SSH host keys, files to write (user-data written as JSON, a form of YAML) and
 # network-config (version 2, kept as /etc/netplan/50-cloud-init.yaml). Every boot applies the
-# guest's /etc/netplan files in the namespace and puts each default gateway on its bridge, and the
-# VM record keeps the guest's namespace, init and supervisor process ids (LinuxGuest). Stop-VM ends
+# guest's /etc/netplan files in the namespace and puts each default gateway on its bridge. The VM
+# record names the namespace (GuestNetns) and the guest's disk folder, init and supervisor process
+# ids (LinuxGuest), each adapter the host end of its veth (HostInterface). Stop-VM ends
 # the guest's processes and removes its namespace and the bridges left empty; Remove-VM removes its
 # disk folder. Needs root, iproute2, util-linux (unshare, nsenter), openssh-server and isoinfo.
 
@@ -155,8 +156,14 @@ function Start-HvLinuxGuest([string]$VMName) {
             $index++
         }
         $processIds = (Invoke-HvLinux bash (@((Join-Path $PSScriptRoot 'LinuxGuest.sh'), 'start', $guest.Namespace, $root) + $nics)) -split ' '
-        $record = [PSCustomObject]@{ Namespace = $guest.Namespace; Root = $root; SupervisorPid = [int]$processIds[0]; InitPid = [int]$processIds[1]; HostInterfaces = @($nics | ForEach-Object { ($_ -split ',')[0] }) }
-        Update-HvVm $VMName { param($item) $item | Add-Member -NotePropertyName LinuxGuest -NotePropertyValue $record -Force }
+        $record = [PSCustomObject]@{ Root = $root; SupervisorPid = [int]$processIds[0]; InitPid = [int]$processIds[1] }
+        Update-HvVm $VMName {
+            param($item)
+            $item | Add-Member -NotePropertyName GuestNetns -NotePropertyValue $guest.Namespace -Force
+            $item | Add-Member -NotePropertyName LinuxGuest -NotePropertyValue $record -Force
+            $hostIndex = 0
+            foreach ($adapter in @($item.NetworkAdapters | Where-Object { $_.SwitchName })) { $adapter | Add-Member -NotePropertyName HostInterface -NotePropertyValue "$($guest.HostPrefix)$(($hostIndex++))" -Force }
+        }
         $enter = @('-t', [string]$record.InitPid, '-m', '-u', '-n', '-p', '--', 'env', '-i', 'PATH=/usr/sbin:/usr/bin:/sbin:/bin')
         # Every boot: the guest's netplan files, in name order, each adding its addresses and routes.
         $resolvers = @()
@@ -202,7 +209,7 @@ function Stop-HvLinuxGuest([string]$VMName) {
                 Start-Sleep -Milliseconds 100
             }
         }
-        Update-HvVm $VMName { param($item) $item.LinuxGuest = $null }
+        Update-HvVm $VMName { param($item) $item.LinuxGuest = $null; $item.GuestNetns = $null }
     }
 }
 
