@@ -65,11 +65,11 @@ supervise)
   rm -f "$root/host/pids" ;;
 init)
   root=$1
-  # The guest's own folders first (ROOT may lie under /tmp; a bind of a read-only mount is
-  # read-only), then the rest of this machine's files read-only.
+  # The guest's own folders and systemctl first (ROOT and this file may lie under /tmp; a bind of
+  # a read-only mount is read-only), then the rest of this machine's files read-only.
   mount --bind "$root/etc" /etc && mount --bind "$root/var" /var && mount --bind "$root/root" /root &&
-    mount -o remount,bind,ro / && mount -t tmpfs -o mode=755 tmpfs /run && mount -t tmpfs -o mode=1777 tmpfs /tmp &&
-    mount --bind "$0" /usr/bin/systemctl && mkdir -p /run/lock /run/sshd || exit 1
+    mount --bind "$0" /usr/bin/systemctl && mount -o remount,bind,ro / &&
+    mount -t tmpfs -o mode=755 tmpfs /run && mount -t tmpfs -o mode=1777 tmpfs /tmp && mkdir -p /run/lock /run/sshd || exit 1
   hostname -F /etc/hostname 2>/dev/null
   env -i PATH=/usr/sbin:/usr/bin:/sbin:/bin /etc/init.d/ssh start
   touch /run/zenriza-guest-ready
