@@ -76,6 +76,8 @@ public sealed class AgentFixture : IAsyncLifetime
             ["ProvisionScriptPath"] = Path.Combine(AppContext.BaseDirectory, "scripts", "Invoke-ZenriZaProvisioning.ps1"),
             ["PowerShellModulePath"] = Path.Combine(AppContext.BaseDirectory, "src", "ZenriZa.HyperV.psm1"),
             ["RetryDelaySeconds"] = "1",
+            ["SshKeygenPath"] = "ssh-keygen",
+            ["NoCloudIsoToolPath"] = "genisoimage",
             ["Networks__0__VlanId"] = "120",
             ["AllowedRemoteCidrs__0"] = AllowedCidr,
             ["TemplateDiscovery__Mode"] = "auto",

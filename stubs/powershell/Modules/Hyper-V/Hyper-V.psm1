@@ -138,6 +138,7 @@ function Start-VM {
             foreach ($adapter in @($vm.NetworkAdapters)) { if ($adapter.MacAddress -eq '000000000000') { $adapter.MacAddress = New-HvDynamicMac } }
         }
         Start-HvWindowsGuest $Name
+        Start-HvLinuxGuest $Name
     }
 }
 
@@ -152,6 +153,7 @@ function Stop-VM {
             if (-not $TurnOff -and $vm.State -eq 'Running' -and (Get-HvHeartbeat $vm) -notlike 'Ok*') { throw "'$($vm.Name)' could not shut down: its guest does not answer the shutdown integration service." }
             $vm.State = 'Off'; $vm.StartedAtUnixMs = 0
         }
+        Stop-HvLinuxGuest $Name
     }
 }
 
@@ -164,6 +166,7 @@ function Remove-VM {
             param($vmItems)
             foreach ($vm in (Find-HvVm $vmItems $Name)) {
                 if ($vm.State -ne 'Off') { throw "'$($vm.Name)' must be turned off before it is removed." }
+                Remove-HvLinuxGuest $vm
                 [void]$vmItems.Remove($vm)
             }
         }
@@ -282,7 +285,7 @@ function Add-VMHardDiskDrive {
             param($vm)
             if ($ControllerType -eq 'IDE' -and $vm.Generation -eq 2) { throw "'$($vm.Name)' is a generation 2 virtual machine and has no IDE controller." }
             # The disk takes the first free location of controller 0 (IDE 0-1, SCSI 0-63).
-            $used = @($vm.HardDrives | Where-Object { $_.ControllerType -eq $ControllerType -and $_.ControllerNumber -eq 0 } | ForEach-Object { [int]$_.ControllerLocation })
+            $used = @(@($vm.HardDrives) + @($vm.DvdDrives) | Where-Object { $_ } | Where-Object { $_.ControllerType -eq $ControllerType -and $_.ControllerNumber -eq 0 } | ForEach-Object { [int]$_.ControllerLocation })
             $location = 0
             while ($used -contains $location) { $location++ }
             if ($location -ge $(if ($ControllerType -eq 'IDE') { 2 } else { 64 })) { throw "$ControllerType controller 0 of '$($vm.Name)' has no free location." }
