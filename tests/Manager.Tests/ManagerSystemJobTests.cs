@@ -209,7 +209,8 @@ public class ManagerAgentJobTests(AgentServiceFixture agent)
                 await ClickUntil(form, "migration", "检查迁移能力", "热迁移能力检查完成："));
             var display = Field<TextBox>(form, "migrationResultDisplay").Text;
             Assert.Contains("  ✔ [fail] hyperv_module：Hyper-V PowerShell module is available.", display);
-            Assert.Contains("  ✘ [fail] move_vm_command：Move-VM command is available.\r\n      建议：请确认 Hyper-V PowerShell 模块可用，Move-VM 命令可执行。",
+            Assert.Contains("  ✔ [fail] move_vm_command：Move-VM command is available.", display);
+            Assert.Contains("  ✘ [fail] local_switches：Local virtual switches were enumerated.\r\n      建议：请先创建或修复本机 Hyper-V 虚拟交换机。",
                 display.Replace(Environment.NewLine, "\r\n"));
 
             Field<TextBox>(form, "migrationVmRef").Text = "CS150001";
