@@ -30,10 +30,12 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
         var reported = result.GetProperty("details").GetProperty("sshHostKey").GetProperty("fingerprintSha256").GetString();
         var guest = await SshAsync("192.0.2.113", AgentFixture.AdminPassword, "hostname; passwd -S root | cut -d' ' -f1,2; ip -4 -o addr show dev eth0 | awk '{print $4}'; ip route show default");
         var record = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i11-create");
+        // What Hyper-V reports of the guest is what it uses here: its processes and its adapter's bytes.
+        var metrics = (await agent.SendAsync("GET", "/api/v1/vms/CS110001/metrics")).Json;
         // A host key that changed in the guest after the create is refused on the next SSH job.
         await SshAsync("192.0.2.113", AgentFixture.AdminPassword, "rm /etc/ssh/ssh_host_ed25519_key*; ssh-keygen -q -t ed25519 -N '' -f /etc/ssh/ssh_host_ed25519_key; systemctl restart ssh");
         var mismatch = await RunTaskAsync("POST", "/api/v1/vms/CS110001/password", $$"""{"currentAdminPassword":"{{AgentFixture.AdminPassword}}","newAdminPassword":"{{NewPassword}}"}""", "i11-create-password");
-        output.WriteLine($"stages: {string.Join(" > ", created.Stages)}\ntask: {created.Task}\nssh: {guest}\nvms.json: {record}\nafter a new host key: {mismatch}");
+        output.WriteLine($"stages: {string.Join(" > ", created.Stages)}\ntask: {created.Task}\nssh: {guest}\nvms.json: {record}\nmetrics: {metrics}\nafter a new host key: {mismatch}");
 
         Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
         Assert.Equal(("linux", "root"), (result.GetProperty("details").GetProperty("guestOs").GetString(), result.GetProperty("details").GetProperty("adminUsername").GetString()));
@@ -44,6 +46,8 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
         Assert.Null(Assert.Single(record.GetProperty("DvdDrives").EnumerateArray()).GetProperty("Path").GetString());
         Assert.Empty(Directory.GetFiles(Path.Combine(agent.Root, "fast", "instances", "i11-create"), "*.iso"));
         Assert.Equal(("failed", "LINUX_SSH_HOST_KEY_MISMATCH"), (mismatch.GetProperty("status").GetString(), mismatch.GetProperty("errorCode").GetString()));
+        Assert.True(metrics.GetProperty("memoryUsedBytes").GetInt64() > 0, metrics.ToString());
+        Assert.True(metrics.GetProperty("bytesReceived").GetInt64() > 0, metrics.ToString());
     }
 
     [Fact]
