@@ -243,6 +243,29 @@ public sealed class AgentFixture : IAsyncLifetime
     }
 
     /// <summary>
+    /// Creates a VM behind the gate from the template, its order edited where a test needs another
+    /// one, and asserts that its create succeeded.
+    /// </summary>
+    public async Task<CreatedVm> CreateSucceededAsync(string orderId, string hostname, string ipAddress, string imageCode = "good", Func<string, string>? editOrder = null)
+    {
+        var body = CreateBody(orderId, hostname, ipAddress, imageCode);
+        var created = await CreateAsync(editOrder is null ? body : editOrder(body), "create-" + hostname);
+        Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
+        return created;
+    }
+
+    /// <summary>Waits for the task that an accepted (202) request queued and returns its last answer.</summary>
+    public async Task<JsonElement> TaskOfAsync(Response accepted)
+    {
+        Assert.True(accepted.Status == 202, accepted.Body);
+        return (await WaitForTaskAsync(accepted.Json.GetProperty("taskId").GetString()!)).Task;
+    }
+
+    /// <summary>Sends a signed request that queues a task and waits for the task to end.</summary>
+    public async Task<JsonElement> RunTaskAsync(string method, string path, string? body, string idempotencyKey) =>
+        await TaskOfAsync(await SendAsync(method, path, body, idempotencyKey: idempotencyKey));
+
+    /// <summary>
     /// Polls GET /api/v1/tasks/{id} until the task succeeds or fails; returns its last answer and
     /// each stage:progress it showed on the way.
     /// </summary>
@@ -267,6 +290,9 @@ public sealed class AgentFixture : IAsyncLifetime
         var path = Path.Combine(HyperVState, "vms.json");
         return File.Exists(path) ? JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("items").EnumerateArray().ToArray() : [];
     }
+
+    /// <summary>The Hyper-V stand-in's record of the one VM of that name.</summary>
+    public JsonElement HyperVVm(string name) => Assert.Single(HyperVVms(), x => x.GetProperty("Name").GetString() == name);
 
     public static async Task RunPowerShellAsync(string command)
     {

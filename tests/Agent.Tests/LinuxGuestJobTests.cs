@@ -29,12 +29,12 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
         var result = created.Task.GetProperty("result");
         var reported = result.GetProperty("details").GetProperty("sshHostKey").GetProperty("fingerprintSha256").GetString();
         var guest = await SshAsync("192.0.2.113", AgentFixture.AdminPassword, "hostname; passwd -S root | cut -d' ' -f1,2; ip -4 -o addr show dev eth0 | awk '{print $4}'; ip route show default");
-        var record = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i11-create");
+        var record = agent.HyperVVm("i11-create");
         // What Hyper-V reports of the guest is what it uses here: its processes and its adapter's bytes.
         var metrics = (await agent.SendAsync("GET", "/api/v1/vms/CS110001/metrics")).Json;
         // A host key that changed in the guest after the create is refused on the next SSH job.
         await SshAsync("192.0.2.113", AgentFixture.AdminPassword, "rm /etc/ssh/ssh_host_ed25519_key*; ssh-keygen -q -t ed25519 -N '' -f /etc/ssh/ssh_host_ed25519_key; systemctl restart ssh");
-        var mismatch = await RunTaskAsync("POST", "/api/v1/vms/CS110001/password", $$"""{"currentAdminPassword":"{{AgentFixture.AdminPassword}}","newAdminPassword":"{{NewPassword}}"}""", "i11-create-password");
+        var mismatch = await agent.RunTaskAsync("POST", "/api/v1/vms/CS110001/password", $$"""{"currentAdminPassword":"{{AgentFixture.AdminPassword}}","newAdminPassword":"{{NewPassword}}"}""", "i11-create-password");
         output.WriteLine($"stages: {string.Join(" > ", created.Stages)}\ntask: {created.Task}\nssh: {guest}\nvms.json: {record}\nmetrics: {metrics}\nafter a new host key: {mismatch}");
 
         Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
@@ -54,8 +54,8 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
     public async Task A18_Linux_password_changes_over_ssh_and_a_wrong_current_password_is_refused()
     {
         await CreateLinuxAsync("CS110002", "i11-passwd", "192.0.2.114");
-        var wrong = await RunTaskAsync("POST", "/api/v1/vms/CS110002/password", $$"""{"currentAdminPassword":"Not-The-Password-1","newAdminPassword":"{{NewPassword}}"}""", "i11-passwd-wrong");
-        var changed = await RunTaskAsync("POST", "/api/v1/vms/CS110002/password", $$"""{"currentAdminPassword":"{{AgentFixture.AdminPassword}}","newAdminPassword":"{{NewPassword}}"}""", "i11-passwd-change");
+        var wrong = await agent.RunTaskAsync("POST", "/api/v1/vms/CS110002/password", $$"""{"currentAdminPassword":"Not-The-Password-1","newAdminPassword":"{{NewPassword}}"}""", "i11-passwd-wrong");
+        var changed = await agent.RunTaskAsync("POST", "/api/v1/vms/CS110002/password", $$"""{"currentAdminPassword":"{{AgentFixture.AdminPassword}}","newAdminPassword":"{{NewPassword}}"}""", "i11-passwd-change");
         var withNew = await SshAsync("192.0.2.114", NewPassword, "id -un; passwd -S root | cut -d' ' -f2");
         var withOld = await SshAsync("192.0.2.114", AgentFixture.AdminPassword, "id -un");
         output.WriteLine($"wrong current password: {wrong}\nchanged: {changed}\nssh with the new password: {withNew}\nssh with the old password: {withOld}");
@@ -74,10 +74,10 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
         string Body(int port) => $$"""{"confirmVmId":"CS110003","currentAdminPassword":"{{AgentFixture.AdminPassword}}","protocol":"ssh","port":{{port}},"allowedSourceCidrs":["{{Subnet}}","198.51.100.0/24"]}""";
         // A guest whose sshd is held to port 22 on its command line does not take the new port.
         await SshAsync("192.0.2.115", AgentFixture.AdminPassword, "sed -i 's/^SSHD_OPTS=.*/SSHD_OPTS=\"-p 22\"/' /etc/default/ssh; systemctl restart ssh");
-        var refused = await RunTaskAsync("PUT", "/api/v1/vms/CS110003/remote-access", Body(22023), "i11-access-refused");
+        var refused = await agent.RunTaskAsync("PUT", "/api/v1/vms/CS110003/remote-access", Body(22023), "i11-access-refused");
         var kept = (await agent.SendAsync("GET", "/api/v1/vms/CS110003")).Json.GetProperty("remote_access");
         var afterRollback = await SshAsync("192.0.2.115", AgentFixture.AdminPassword, "sed -i 's/^SSHD_OPTS=.*/SSHD_OPTS=/' /etc/default/ssh; sshd -T | grep '^port '; systemctl restart ssh >/dev/null");
-        var moved = await RunTaskAsync("PUT", "/api/v1/vms/CS110003/remote-access", Body(22022), "i11-access-moved");
+        var moved = await agent.RunTaskAsync("PUT", "/api/v1/vms/CS110003/remote-access", Body(22022), "i11-access-moved");
         var record = (await agent.SendAsync("GET", "/api/v1/vms/CS110003")).Json.GetProperty("remote_access");
         var onNewPort = await SshAsync("192.0.2.115", AgentFixture.AdminPassword, "sshd -T | grep -E '^(port|permitrootlogin|passwordauthentication) ' | sort; iptables -S INPUT | grep 22022", port: 22022);
         var onOldPort = await SshAsync("192.0.2.115", AgentFixture.AdminPassword, "id -un");
@@ -99,11 +99,11 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
         await CreateLinuxAsync("CS110004", "i11-repair", "192.0.2.116");
         var recorded = (await agent.SendAsync("GET", "/api/v1/vms/CS110004")).Json.GetProperty("ssh_host_key").GetProperty("fingerprint_sha256").GetString();
         // Access that works needs no repair and no restart.
-        var healthy = await RunTaskAsync("POST", "/api/v1/vms/CS110004/linux/access-repair", $$"""{"confirmVmId":"CS110004","newAdminPassword":"{{AgentFixture.AdminPassword}}"}""", "i11-repair-healthy");
+        var healthy = await agent.RunTaskAsync("POST", "/api/v1/vms/CS110004/linux/access-repair", $$"""{"confirmVmId":"CS110004","newAdminPassword":"{{AgentFixture.AdminPassword}}"}""", "i11-repair-healthy");
         await SshAsync("192.0.2.116", AgentFixture.AdminPassword, "echo root:Lost-Password-9 | chpasswd");
-        var repaired = await RunTaskAsync("POST", "/api/v1/vms/CS110004/linux/access-repair", $$"""{"confirmVmId":"CS110004","newAdminPassword":"{{NewPassword}}"}""", "i11-repair-lost");
+        var repaired = await agent.RunTaskAsync("POST", "/api/v1/vms/CS110004/linux/access-repair", $$"""{"confirmVmId":"CS110004","newAdminPassword":"{{NewPassword}}"}""", "i11-repair-lost");
         var guest = await SshAsync("192.0.2.116", NewPassword, "cat /var/lib/zenriza/access-repair.id; hostname; ip -4 -o addr show dev eth0 | awk '{print $4}'");
-        var record = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i11-repair");
+        var record = agent.HyperVVm("i11-repair");
         output.WriteLine($"healthy: {healthy}\nrepaired: {repaired}\nssh with the new password: {guest}\nvms.json DvdDrives: {record.GetProperty("DvdDrives")}");
 
         Assert.Equal("succeeded", healthy.GetProperty("status").GetString());
@@ -152,20 +152,9 @@ public sealed class LinuxGuestJobTests(AgentFixture agent, ITestOutputHelper out
             agent.WriteTemplate("debian-12", readOnly: true, sidecarMatches: true);
             File.WriteAllText(Path.ChangeExtension(image, ".json"), """{"guestOs":"linux","osDistribution":"debian-12"}""");
         }
-        var body = AgentFixture.CreateBody(orderId, hostname, ipAddress, "debian-12")
+        return await agent.CreateSucceededAsync(orderId, hostname, ipAddress, "debian-12", body => body
             .Replace("\"prefixLength\":24,\"gateway\":\"192.0.2.1\"", $"\"prefixLength\":29,\"gateway\":\"{Gateway}\"")
-            .Replace("\"adminPassword\"", $"\"remoteAccess\":{{\"protocol\":\"ssh\",\"port\":22,\"allowedSourceCidrs\":[\"{Subnet}\"]}},\"adminPassword\"");
-        var created = await agent.CreateAsync(body, "create-" + hostname);
-        Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
-        return created;
-    }
-
-    /// <summary>Sends a signed request that queues a task and waits for the task to end.</summary>
-    private async Task<JsonElement> RunTaskAsync(string method, string path, string body, string idempotencyKey)
-    {
-        var accepted = await agent.SendAsync(method, path, body, idempotencyKey: idempotencyKey);
-        Assert.True(accepted.Status == 202, accepted.Body);
-        return (await agent.WaitForTaskAsync(accepted.Json.GetProperty("taskId").GetString()!)).Task;
+            .Replace("\"adminPassword\"", $"\"remoteAccess\":{{\"protocol\":\"ssh\",\"port\":22,\"allowedSourceCidrs\":[\"{Subnet}\"]}},\"adminPassword\""));
     }
 
     private sealed record SshAnswer(string? Output, string? HostKey, bool Refused)

@@ -22,19 +22,19 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
     [Fact]
     public async Task A10_Power_stop_start_and_restart_follow_in_the_vm_record_and_the_stand_in()
     {
-        await CreateVmAsync("CS80001", "i8-power", "192.0.2.80");
+        await agent.CreateSucceededAsync("CS80001", "i8-power", "192.0.2.80");
         const string path = "/api/v1/vms/CS80001/power";
         var stop = await agent.SendAsync("POST", path, """{"action":"stop"}""", idempotencyKey: "i8-power-stop-1");
         var repeated = await agent.SendAsync("POST", path, """{"action":"stop"}""", idempotencyKey: "i8-power-stop-1");
         var other = await agent.SendAsync("POST", path, """{"action":"start"}""", idempotencyKey: "i8-power-start-1");
-        var stopped = await WaitAsync(stop);
+        var stopped = await agent.TaskOfAsync(stop);
         var stoppedVm = (await agent.SendAsync("GET", "/api/v1/vms/CS80001")).Json;
-        var stoppedRecord = HyperVVm("i8-power");
-        var started = await RunAsync("POST", path, """{"action":"start"}""", "i8-power-start-2");
-        var bootedAt = HyperVVm("i8-power").GetProperty("StartedAtUnixMs").GetInt64();
-        var restarted = await RunAsync("POST", path, """{"action":"restart"}""", "i8-power-restart-1");
+        var stoppedRecord = agent.HyperVVm("i8-power");
+        var started = await agent.RunTaskAsync("POST", path, """{"action":"start"}""", "i8-power-start-2");
+        var bootedAt = agent.HyperVVm("i8-power").GetProperty("StartedAtUnixMs").GetInt64();
+        var restarted = await agent.RunTaskAsync("POST", path, """{"action":"restart"}""", "i8-power-restart-1");
         var restartedVm = (await agent.SendAsync("GET", "/api/v1/vms/CS80001")).Json;
-        output.WriteLine($"stop: {stopped}\nrestart: {restarted}\nvms.json: {HyperVVm("i8-power")}");
+        output.WriteLine($"stop: {stopped}\nrestart: {restarted}\nvms.json: {agent.HyperVVm("i8-power")}");
 
         Assert.Equal(202, repeated.Status);
         Assert.True(repeated.Json.GetProperty("replayed").GetBoolean());
@@ -47,17 +47,17 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         Assert.Equal(("succeeded", "Running"), (started.GetProperty("status").GetString(), started.GetProperty("result").GetProperty("state").GetString()));
         Assert.Equal(("succeeded", "Running"), (restarted.GetProperty("status").GetString(), restarted.GetProperty("result").GetProperty("state").GetString()));
         Assert.Equal("Running", restartedVm.GetProperty("state").GetString());
-        Assert.True(HyperVVm("i8-power").GetProperty("StartedAtUnixMs").GetInt64() > bootedAt);
+        Assert.True(agent.HyperVVm("i8-power").GetProperty("StartedAtUnixMs").GetInt64() > bootedAt);
     }
 
     [Fact]
     public async Task A11_Delete_removes_the_vm_its_disks_and_folder_and_keeps_a_tombstone()
     {
-        var internalId = await CreateVmAsync("CS80002", "i8-delete", "192.0.2.81");
-        var disks = HyperVVm("i8-delete").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
+        var internalId = (await agent.CreateSucceededAsync("CS80002", "i8-delete", "192.0.2.81")).Accepted.Json.GetProperty("internalVmId").GetString()!;
+        var disks = agent.HyperVVm("i8-delete").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
         var unconfirmed = await agent.SendAsync("POST", "/api/v1/vms/CS80002/delete", "{}", idempotencyKey: "i8-delete-0");
         var mismatched = await agent.SendAsync("POST", "/api/v1/vms/CS80002/delete", """{"confirmVmId":"CS80001"}""", idempotencyKey: "i8-delete-0");
-        var deleted = await RunAsync("POST", "/api/v1/vms/CS80002/delete", """{"confirmVmId":"CS80002"}""", "i8-delete-1");
+        var deleted = await agent.RunTaskAsync("POST", "/api/v1/vms/CS80002/delete", """{"confirmVmId":"CS80002"}""", "i8-delete-1");
         var tombstone = await agent.SendAsync("GET", "/api/v1/vms/CS80002");
         var list = await agent.SendAsync("GET", "/api/v1/vms");
         output.WriteLine($"delete: {deleted}\nGET: {tombstone.Body}");
@@ -80,14 +80,14 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
     [Fact]
     public async Task A12_Hardware_view_preview_and_a_resize_behind_the_gate_give_the_vm_its_new_cpu_and_memory()
     {
-        await CreateVmAsync("CS80003", "i8-resize", "192.0.2.82");
+        await agent.CreateSucceededAsync("CS80003", "i8-resize", "192.0.2.82");
         const string body = """{"cpu":4,"memoryMb":3072,"confirmVmId":"CS80003"}""";
         var hardware = await agent.SendAsync("GET", "/api/v1/vms/CS80003/hardware");
         var preview = await agent.SendAsync("POST", "/api/v1/vms/CS80003/hardware/resize/preview", body);
         var gated = await agent.SendAsync("POST", "/api/v1/vms/CS80003/hardware/resize", body, idempotencyKey: "i8-resize-1");
-        var resized = await WaitAsync(await ResizeBehindGateAsync("CS80003", body, "i8-resize-1"));
+        var resized = await agent.TaskOfAsync(await ResizeBehindGateAsync("CS80003", body, "i8-resize-1"));
         var vm = (await agent.SendAsync("GET", "/api/v1/vms/CS80003")).Json;
-        var record = HyperVVm("i8-resize");
+        var record = agent.HyperVVm("i8-resize");
         output.WriteLine($"hardware: {hardware.Body}\npreview: {preview.Body}\nresize: {resized}\nvms.json: {record}");
 
         var actual = hardware.Json.GetProperty("actual");
@@ -107,19 +107,19 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
     public async Task A13_Reinstall_replaces_the_system_disk_from_the_template_keeps_the_data_disk_and_updates_the_image()
     {
         agent.WriteTemplate("i8-next", readOnly: true, sidecarMatches: true);
-        await CreateVmAsync("CS80004", "i8-reinstall", "192.0.2.83");
-        var disks = HyperVVm("i8-reinstall").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
+        await agent.CreateSucceededAsync("CS80004", "i8-reinstall", "192.0.2.83");
+        var disks = agent.HyperVVm("i8-reinstall").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
         var marker = "i8-data-disk-content"u8.ToArray();
         using (var data = File.OpenWrite(disks[1])) data.Write(marker);
         const string newPassword = "Reinstalled-Secret-Value-7";
-        var reinstalled = await RunAsync("POST", "/api/v1/vms/CS80004/reinstall",
+        var reinstalled = await agent.RunTaskAsync("POST", "/api/v1/vms/CS80004/reinstall",
             $$$"""{"imageCode":"i8-next","adminPassword":"{{{newPassword}}}","preserveDataDisks":true,"remoteAccess":{"protocol":"rdp","port":43390,"allowedSourceCidrs":["10.20.30.0/24"]}}""", "i8-reinstall-1");
         var vm = (await agent.SendAsync("GET", "/api/v1/vms/CS80004")).Json;
         output.WriteLine($"reinstall: {reinstalled}");
 
         Assert.Equal(("succeeded", "Running"), (reinstalled.GetProperty("status").GetString(), reinstalled.GetProperty("result").GetProperty("state").GetString()));
         Assert.DoesNotContain(newPassword, reinstalled.ToString());
-        var guest = HyperVVm("i8-reinstall").GetProperty("Guest");
+        var guest = agent.HyperVVm("i8-reinstall").GetProperty("Guest");
         Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(newPassword))), guest.GetProperty("AdminPasswordSha256").GetString());
         Assert.Equal((43390, 43390), (guest.GetProperty("RdpPortNumber").GetInt32(), vm.GetProperty("remote_access").GetProperty("port").GetInt32()));
         var template = File.ReadAllBytes(Path.Combine(agent.ImageRoot, "i8-next.vhdx"));
@@ -127,20 +127,20 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         Assert.Equal(40L << 30, new FileInfo(disks[0]).Length);
         Assert.Equal(marker, Head(disks[1], marker.Length));
         Assert.Equal(("i8-next", "Running"), (vm.GetProperty("image_code").GetString(), vm.GetProperty("state").GetString()));
-        Assert.Equal("Running", HyperVVm("i8-reinstall").GetProperty("State").GetString());
+        Assert.Equal("Running", agent.HyperVVm("i8-reinstall").GetProperty("State").GetString());
     }
 
     [Fact]
     public async Task A14_Snapshots_are_created_listed_restored_and_deleted()
     {
-        await CreateVmAsync("CS80005", "i8-snapshots", "192.0.2.84");
-        var dataDisk = HyperVVm("i8-snapshots").GetProperty("HardDrives")[1].GetProperty("Path").GetString()!;
-        var created = await RunAsync("POST", "/api/v1/vms/CS80005/snapshots", "{}", "i8-snapshot-create-1");
+        await agent.CreateSucceededAsync("CS80005", "i8-snapshots", "192.0.2.84");
+        var dataDisk = agent.HyperVVm("i8-snapshots").GetProperty("HardDrives")[1].GetProperty("Path").GetString()!;
+        var created = await agent.RunTaskAsync("POST", "/api/v1/vms/CS80005/snapshots", "{}", "i8-snapshot-create-1");
         var name = created.GetProperty("result").GetProperty("details").GetProperty("name").GetString()!;
         var listed = await agent.SendAsync("GET", "/api/v1/vms/CS80005/snapshots");
         using (var data = File.OpenWrite(dataDisk)) data.Write("written-after-the-checkpoint"u8);
-        var restored = await RunAsync("POST", $"/api/v1/vms/CS80005/snapshots/{Uri.EscapeDataString(name)}/restore", """{"confirmVmId":"CS80005"}""", "i8-snapshot-restore-1");
-        var deleted = await RunAsync("DELETE", $"/api/v1/vms/CS80005/snapshots/{Uri.EscapeDataString(name)}", null, "i8-snapshot-delete-1");
+        var restored = await agent.RunTaskAsync("POST", $"/api/v1/vms/CS80005/snapshots/{Uri.EscapeDataString(name)}/restore", """{"confirmVmId":"CS80005"}""", "i8-snapshot-restore-1");
+        var deleted = await agent.RunTaskAsync("DELETE", $"/api/v1/vms/CS80005/snapshots/{Uri.EscapeDataString(name)}", null, "i8-snapshot-delete-1");
         var after = await agent.SendAsync("GET", "/api/v1/vms/CS80005/snapshots");
         output.WriteLine($"create: {created}\nlist: {listed.Body}\nrestore: {restored}\ndelete: {deleted}");
 
@@ -157,15 +157,15 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
     [Fact]
     public async Task A15_Backups_are_created_listed_read_previewed_dry_run_and_deleted()
     {
-        await CreateVmAsync("CS80006", "i8-backups", "192.0.2.85");
-        var created = await RunAsync("POST", "/api/v1/vms/CS80006/backups", "{}", "i8-backup-create-1");
+        await agent.CreateSucceededAsync("CS80006", "i8-backups", "192.0.2.85");
+        var created = await agent.RunTaskAsync("POST", "/api/v1/vms/CS80006/backups", "{}", "i8-backup-create-1");
         var name = created.GetProperty("result").GetProperty("details").GetProperty("name").GetString()!;
         var listed = await agent.SendAsync("GET", "/api/v1/vms/CS80006/backups");
         var detail = await agent.SendAsync("GET", $"/api/v1/vms/CS80006/backups/{name}");
         var preview = await agent.SendAsync("POST", $"/api/v1/vms/CS80006/backups/{name}/restore/preview");
-        var dryRun = await RunAsync("POST", $"/api/v1/vms/CS80006/backups/{name}/restore/dry-run",
+        var dryRun = await agent.RunTaskAsync("POST", $"/api/v1/vms/CS80006/backups/{name}/restore/dry-run",
             $$"""{"confirmVmId":"CS80006","confirmBackupName":"{{name}}"}""", "i8-backup-dry-run-1");
-        var deleted = await RunAsync("DELETE", $"/api/v1/vms/CS80006/backups/{name}", null, "i8-backup-delete-1");
+        var deleted = await agent.RunTaskAsync("DELETE", $"/api/v1/vms/CS80006/backups/{name}", null, "i8-backup-delete-1");
         var after = await agent.SendAsync("GET", "/api/v1/vms/CS80006/backups");
         output.WriteLine($"create: {created}\ndetail: {detail.Body}\npreview: {preview.Body}\ndry-run: {dryRun}\ndelete: {deleted}");
 
@@ -186,7 +186,7 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
     [Fact]
     public async Task Management_requests_the_code_refuses_queue_no_task_and_the_script_refuses_a_wrong_confirmation()
     {
-        await CreateVmAsync("CS80007", "i8-refusals", "192.0.2.86");
+        await agent.CreateSucceededAsync("CS80007", "i8-refusals", "192.0.2.86");
         const string vm = "/api/v1/vms/CS80007";
         var badAction = await agent.SendAsync("POST", vm + "/power", """{"action":"hibernate"}""", idempotencyKey: "i8-refusal-1");
         var unkeyed = await agent.SendAsync("POST", vm + "/power", """{"action":"stop"}""");
@@ -196,7 +196,7 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         var missingBackup = await agent.SendAsync("GET", vm + "/backups/none");
         var unsafeBackup = await agent.SendAsync("GET", vm + "/backups/..%2Fx");
         var state = (await agent.SendAsync("GET", vm)).Json;
-        var dryRun = await RunAsync("POST", vm + "/backups/none/restore/dry-run", """{"confirmVmId":"CS80007","confirmBackupName":"other"}""", "i8-refusal-5");
+        var dryRun = await agent.RunTaskAsync("POST", vm + "/backups/none/restore/dry-run", """{"confirmVmId":"CS80007","confirmBackupName":"other"}""", "i8-refusal-5");
         output.WriteLine($"downgrade: {downgrade.Body}\ndry-run: {dryRun}");
 
         Assert.Equal(("REQUEST_INVALID", "IDEMPOTENCY_KEY_REQUIRED"), (badAction.ErrorCode, unkeyed.ErrorCode));
@@ -209,24 +209,7 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         Assert.Equal(JsonValueKind.Null, state.GetProperty("operation_task_id").ValueKind);
         Assert.Equal(("failed", "MANAGEMENT_WORKER_FAILED"), (dryRun.GetProperty("status").GetString(), dryRun.GetProperty("errorCode").GetString()));
         Assert.Contains("stage 'validating': CONFIRMATION_MISMATCH", dryRun.GetProperty("errorMessage").GetString());
-        Assert.Equal("Running", HyperVVm("i8-refusals").GetProperty("State").GetString());
-    }
-
-    /// <summary>Creates a VM behind the gate and returns its internal id once its task succeeded.</summary>
-    private async Task<string> CreateVmAsync(string orderId, string hostname, string ipAddress)
-    {
-        var created = await agent.CreateAsync(AgentFixture.CreateBody(orderId, hostname, ipAddress, "good"), "create-" + hostname);
-        Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
-        return created.Accepted.Json.GetProperty("internalVmId").GetString()!;
-    }
-
-    private async Task<JsonElement> RunAsync(string method, string path, string? body, string idempotencyKey) =>
-        await WaitAsync(await agent.SendAsync(method, path, body, idempotencyKey: idempotencyKey));
-
-    private async Task<JsonElement> WaitAsync(AgentFixture.Response accepted)
-    {
-        Assert.True(accepted.Status == 202, accepted.Body);
-        return (await agent.WaitForTaskAsync(accepted.Json.GetProperty("taskId").GetString()!)).Task;
+        Assert.Equal("Running", agent.HyperVVm("i8-refusals").GetProperty("State").GetString());
     }
 
     /// <summary>POST …/hardware/resize as the route runs it once RequireForMutation lets it pass.</summary>
@@ -245,5 +228,4 @@ public sealed class ManagementJobTests(AgentFixture agent, ITestOutputHelper out
         return head;
     }
 
-    private JsonElement HyperVVm(string name) => Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == name);
 }

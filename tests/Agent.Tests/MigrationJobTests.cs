@@ -27,7 +27,6 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
 {
     private const string PeerHost = "I14-PEER";
     private const string PeerSwitch = "i14_peer_vmswitch";
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     private static Task? peerHost;
 
     private string PeerState => Path.Combine(agent.Root, "i14-peer", "hyperv");
@@ -36,8 +35,8 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
     public async Task A27_Precheck_checks_the_destination_host_and_the_live_migration_moves_the_vm_there()
     {
         await PeerHostAsync();
-        var hyperVVmId = await CreateVmAsync("CS140001", "i14-live", "192.0.2.140");
-        var disks = Disks(HyperVVm("i14-live"));
+        var hyperVVmId = (await agent.CreateSucceededAsync("CS140001", "i14-live", "192.0.2.140")).Task.GetProperty("result").GetProperty("hyperVVmId").GetString()!;
+        var disks = Disks(agent.HyperVVm("i14-live"));
         var storage = Path.Combine(PeerState, "store", "i14-live");
         var request = $$"""{"destinationHost":"{{PeerHost}}","destinationStorageRoot":"{{storage}}","switchMappings":{"{{AgentFixture.SwitchName}}":"{{PeerSwitch}}"}""";
         var probed = await PrecheckAsync("CS140001", request + ""","probeDestination":true}""");
@@ -76,7 +75,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
     public async Task A27_A_missing_switch_mapping_or_an_unreachable_destination_blocks_and_the_vm_stays()
     {
         await PeerHostAsync();
-        await CreateVmAsync("CS140002", "i14-blocked", "192.0.2.141");
+        await agent.CreateSucceededAsync("CS140002", "i14-blocked", "192.0.2.141");
         var storage = Path.Combine(PeerState, "store", "i14-blocked");
         var unmapped = await PrecheckAsync("CS140002", $$"""{"destinationHost":"{{PeerHost}}","destinationStorageRoot":"{{storage}}","probeDestination":true}""");
         var unreachable = await PrecheckAsync("CS140002", $$$"""{"destinationHost":"i14-nowhere","probeDestination":true,"switchMappings":{"{{{AgentFixture.SwitchName}}}":"{{{PeerSwitch}}}"}}""");
@@ -96,7 +95,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
         Assert.True(elsewhere.Json.GetProperty("error").GetProperty("details").TryGetProperty("destinationStoragePath", out _));
         Assert.Equal("failed", failed.GetProperty("status").GetString());
         Assert.Contains("SWITCH_MAPPING_MISSING: adapter 'External'", failed.GetProperty("errorMessage").GetString());
-        Assert.Equal("Running", HyperVVm("i14-blocked").GetProperty("State").GetString());
+        Assert.Equal("Running", agent.HyperVVm("i14-blocked").GetProperty("State").GetString());
         Assert.DoesNotContain(Vms(PeerState), x => x.GetProperty("Name").GetString() == "i14-blocked");
         Assert.Equal("Running", (await agent.SendAsync("GET", "/api/v1/vms/CS140002")).Json.GetProperty("state").GetString());
     }
@@ -104,8 +103,8 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
     [Fact]
     public async Task A28_Offline_send_reaches_a_second_agent_whose_receive_stays_gated_and_the_vm_keeps_running()
     {
-        await CreateVmAsync("CS140003", "i14-offline", "192.0.2.142");
-        var startedAt = HyperVVm("i14-offline").GetProperty("StartedAtUnixMs").GetInt64();
+        await agent.CreateSucceededAsync("CS140003", "i14-offline", "192.0.2.142");
+        var startedAt = agent.HyperVVm("i14-offline").GetProperty("StartedAtUnixMs").GetInt64();
         await using var peer = await PeerAgent.StartAsync(Path.Combine(agent.Root, "i14-peer-agent"));
         var sessionPath = Path.Combine(peer.Root, "received", "i14-offline");
         var session = await peer.SendAsync(HttpMethod.Post, "/api/v1/migration-receive-sessions",
@@ -117,7 +116,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
              "destinationSessionId":"{{sessionId}}","destinationTransferToken":"{{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32))}}","shutdownTimeoutSeconds":60}
             """, "i14-offline-0001");
         var vm = (await agent.SendAsync("GET", "/api/v1/vms/CS140003")).Json;
-        output.WriteLine($"peer session create: {session.Status} {session.Body}\nstages: {string.Join(" > ", stages)}\ntask: {sent}\nsource vms.json: {HyperVVm("i14-offline")}");
+        output.WriteLine($"peer session create: {session.Status} {session.Body}\nstages: {string.Join(" > ", stages)}\ntask: {sent}\nsource vms.json: {agent.HyperVVm("i14-offline")}");
 
         Assert.Equal((403, "LICENSE_REQUIRED"), (session.Status, session.ErrorCode));
         Assert.Equal(("failed", "MIGRATION_DESTINATION_HTTP_FAILED"), (sent.GetProperty("status").GetString(), sent.GetProperty("errorCode").GetString()));
@@ -125,7 +124,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
         Assert.Contains("MIGRATION_SESSION_NOT_FOUND", sent.GetProperty("errorMessage").GetString());
         // 8 is the progress of its first step, the check of the destination's receive session.
         Assert.Equal("failed:8", stages[^1]);
-        Assert.Equal(("Running", startedAt), (HyperVVm("i14-offline").GetProperty("State").GetString(), HyperVVm("i14-offline").GetProperty("StartedAtUnixMs").GetInt64()));
+        Assert.Equal(("Running", startedAt), (agent.HyperVVm("i14-offline").GetProperty("State").GetString(), agent.HyperVVm("i14-offline").GetProperty("StartedAtUnixMs").GetInt64()));
         Assert.Equal("Running", vm.GetProperty("state").GetString());
         Assert.False(Directory.Exists(Path.Combine(agent.Root, "state", "migration-export", "i14-offline-" + sessionId)));
         Assert.Empty(Vms(peer.HyperVState));
@@ -156,7 +155,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
         var status = await TransferAsync(client, HttpMethod.Get, session, token);
         var committed = await TransferAsync(client, HttpMethod.Post, session + "/commit", token, "{}");
         var imported = (await agent.SendAsync("GET", "/api/v1/vms/CS140004")).Json;
-        var importedRecord = HyperVVm("i14-receive");
+        var importedRecord = agent.HyperVVm("i14-receive");
         var activated = await TransferAsync(client, HttpMethod.Post, session + "/activate", token, "{}");
         var running = (await agent.SendAsync("GET", "/api/v1/vms/CS140004")).Json;
         output.WriteLine($"create: {created.Body}\nmanifest: {accepted.Body}\nchunks: {string.Join("\n  ", answers)}\nstatus: {status.Body}\ncommit: {committed.Body}\n" +
@@ -172,7 +171,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
         Assert.Equal(AgentFixture.SwitchName, importedRecord.GetProperty("NetworkAdapters").EnumerateArray().Single(x => x.GetProperty("Name").GetString() == "External").GetProperty("SwitchName").GetString());
         Assert.All(Disks(importedRecord), x => Assert.StartsWith(destination + "/", x));
         Assert.Equal((200, "activated", true), (activated.Status, activated.Json.GetProperty("state").GetString(), activated.Json.GetProperty("activated").GetBoolean()));
-        Assert.Equal(("Running", "Running"), (running.GetProperty("state").GetString(), HyperVVm("i14-receive").GetProperty("State").GetString()));
+        Assert.Equal(("Running", "Running"), (running.GetProperty("state").GetString(), agent.HyperVVm("i14-receive").GetProperty("State").GetString()));
     }
 
     [Fact]
@@ -244,28 +243,20 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
         {
             vm, vmName = name, orderId, nics = new[] { nic },
             files = entries.Select(x => new { fileId = x.FileId, relativePath = x.Relative, length = new FileInfo(x.Path).Length }),
-        }, Web);
+        }, JsonSerializerOptions.Web);
         return (manifest, entries.Select(x => (x.FileId, x.Path)).ToList());
-    }
-
-    /// <summary>Creates a VM behind the gate; returns its Hyper-V id once its task succeeded.</summary>
-    private async Task<string> CreateVmAsync(string orderId, string hostname, string ipAddress)
-    {
-        var created = await agent.CreateAsync(AgentFixture.CreateBody(orderId, hostname, ipAddress, "good"), "create-" + hostname);
-        Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
-        return HyperVVm(hostname).GetProperty("Id").GetString()!;
     }
 
     /// <summary>POST …/migration/precheck as the route runs it once RequireForMutation lets it pass.</summary>
     private Task<AgentFixture.Response> PrecheckAsync(string vmRef, string body) =>
         agent.BehindGateAsync("POST", $"/api/v1/vms/{vmRef}/migration/precheck", body, null, (_, services) => Program.MigrationPrecheckAsync(
-            vmRef, JsonSerializer.Deserialize<MigrationPrecheckRequest>(body, Web)!, services.GetRequiredService<AgentRepository>(),
+            vmRef, JsonSerializer.Deserialize<MigrationPrecheckRequest>(body, JsonSerializerOptions.Web)!, services.GetRequiredService<AgentRepository>(),
             services.GetRequiredService<LiveMigrationPrecheckService>(), CancellationToken.None));
 
     /// <summary>POST …/migration as the route runs it once RequireForMutation lets it pass.</summary>
     private Task<AgentFixture.Response> QueueMigrationAsync(string vmRef, string body, string idempotencyKey) =>
         agent.BehindGateAsync("POST", $"/api/v1/vms/{vmRef}/migration", body, idempotencyKey, (http, services) => Program.QueueMigrationAsync(
-            vmRef, http, JsonSerializer.Deserialize<MigrationExecuteRequest>(body, Web)!, services.GetRequiredService<IOptions<AgentOptions>>(),
+            vmRef, http, JsonSerializer.Deserialize<MigrationExecuteRequest>(body, JsonSerializerOptions.Web)!, services.GetRequiredService<IOptions<AgentOptions>>(),
             services.GetRequiredService<AgentRepository>(), services.GetRequiredService<ProtectedPayloadStore>(), services.GetRequiredService<ProvisioningQueue>(), CancellationToken.None));
 
     private async Task<(JsonElement Task, IReadOnlyList<string> Stages)> MigrateAsync(string vmRef, string body, string idempotencyKey)
@@ -279,7 +270,7 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
     private async Task<AgentFixture.Response> CreateSessionAsync(string body, string idempotencyKey)
     {
         var created = await agent.BehindGateAsync("POST", "/api/v1/migration-receive-sessions", body, idempotencyKey, (http, services) => Program.CreateMigrationReceiveSessionAsync(
-            JsonSerializer.Deserialize<CreateMigrationReceiveSessionRequest>(body, Web)!, http, services.GetRequiredService<OfflineMigrationReceiveService>(), CancellationToken.None));
+            JsonSerializer.Deserialize<CreateMigrationReceiveSessionRequest>(body, JsonSerializerOptions.Web)!, http, services.GetRequiredService<OfflineMigrationReceiveService>(), CancellationToken.None));
         Assert.True(created.Status == 200, created.Body);
         return created;
     }
@@ -310,8 +301,6 @@ public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper outp
 
     private static JsonElement Check(AgentFixture.Response precheck, string code) =>
         precheck.Json.GetProperty("checks").EnumerateArray().Single(x => x.GetProperty("code").GetString() == code);
-
-    private JsonElement HyperVVm(string name) => Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == name);
 
     private static List<string> Disks(JsonElement record) => record.GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
 

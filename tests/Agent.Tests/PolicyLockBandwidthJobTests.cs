@@ -24,7 +24,6 @@ public sealed class PolicyLockBandwidthJobTests(AgentFixture agent, ITestOutputH
         "rules":[{"ruleId":"https","direction":"inbound","protocol":"tcp","portFrom":443,"portTo":443,"remoteCidr":"0.0.0.0/0","action":"allow","priority":100},
                  {"ruleId":"dns","direction":"outbound","protocol":"udp","portFrom":53,"portTo":53,"remoteCidr":"192.0.2.53","action":"allow","priority":200}]
         """;
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     private static Task<AgentFixture.CreatedVm>? policyVm;
 
     private Task<AgentFixture.CreatedVm> PolicyVm => policyVm ??= CreateAsync("CS120001", "i12-policy", "192.0.2.120", "\"securityPolicy\":{" + Policy + "}");
@@ -187,19 +186,19 @@ public sealed class PolicyLockBandwidthJobTests(AgentFixture agent, ITestOutputH
 
     private Task<AgentFixture.Response> PutPolicyBehindGateAsync(string vmRef, string body, string key) =>
         agent.BehindGateAsync("PUT", $"/api/v1/vms/{vmRef}/security-policy", body, key, (http, services) => Program.UpdateSecurityPolicyBehindGateAsync(vmRef, http,
-            JsonSerializer.Deserialize<SecurityPolicyUpdateRequest>(body, Web)!, services.GetRequiredService<AgentRepository>(),
+            JsonSerializer.Deserialize<SecurityPolicyUpdateRequest>(body, JsonSerializerOptions.Web)!, services.GetRequiredService<AgentRepository>(),
             services.GetRequiredService<ProtectedPayloadStore>(), services.GetRequiredService<ProvisioningQueue>(),
             services.GetRequiredService<IOptions<AgentOptions>>(), services.GetRequiredService<SecurityPolicyService>(), CancellationToken.None));
 
     private Task<AgentFixture.Response> SetBandwidthBehindGateAsync(string vmRef, string body, string key) =>
         agent.BehindGateAsync("POST", $"/api/v1/vms/{vmRef}/bandwidth", body, key, (http, services) => Program.SetVmBandwidthAsync(vmRef, http,
-            JsonSerializer.Deserialize<BandwidthLimitRequest>(body, Web)!, services.GetRequiredService<AgentRepository>(),
+            JsonSerializer.Deserialize<BandwidthLimitRequest>(body, JsonSerializerOptions.Web)!, services.GetRequiredService<AgentRepository>(),
             services.GetRequiredService<ProtectedPayloadStore>(), services.GetRequiredService<ProvisioningQueue>(),
             services.GetRequiredService<IOptions<AgentOptions>>(), services.GetRequiredService<BandwidthControlService>(), CancellationToken.None));
 
     /// <summary>The stand-in's record of the VM's External adapter.</summary>
     private JsonElement Adapter(string vmName) => Assert.Single(
-        Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == vmName).GetProperty("NetworkAdapters").EnumerateArray(),
+        agent.HyperVVm(vmName).GetProperty("NetworkAdapters").EnumerateArray(),
         x => x.GetProperty("Name").GetString() == "External");
 
     /// <summary>The adapter's extended port ACL entries in the stand-in's record, by weight.</summary>

@@ -28,7 +28,7 @@ public sealed class VmJobTests(AgentFixture agent, ITestOutputHelper output)
         Assert.Equal(progress.Order(), progress);
         var result = created.Task.GetProperty("result");
         Assert.Equal("Running", result.GetProperty("state").GetString());
-        var record = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "web01");
+        var record = agent.HyperVVm("web01");
         output.WriteLine($"vms.json: {record}");
         Assert.Equal(record.GetProperty("Id").GetString(), result.GetProperty("hyperVVmId").GetString());
         Assert.Equal("Running", record.GetProperty("State").GetString());
@@ -156,7 +156,7 @@ public sealed class VmJobTests(AgentFixture agent, ITestOutputHelper output)
 
         Assert.Contains("VM_ALREADY_EXISTS", task.GetProperty("errorMessage").GetString());
         Assert.Equal(200, cleaned.Status);
-        var foreign = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i16-app05");
+        var foreign = agent.HyperVVm("i16-app05");
         output.WriteLine($"vms.json after the cleanup: {foreign}");
         Assert.True(Directory.Exists(Path.Combine(instances, "i16-app05")));
     }

@@ -21,7 +21,6 @@ namespace Agent.Tests;
 public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutputHelper output)
 {
     private const long GiB = 1L << 30;
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     private static Task<AgentFixture.CreatedVm>? statsVm;
 
     /// <summary>The VM that the reading jobs read, created once behind the gate.</summary>
@@ -46,7 +45,7 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         }
         output.WriteLine($"traffic: {traffic.Body}\nmetrics: {metrics.Body}\nhistory: {history.Body}");
 
-        var mac = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i9-stats").GetProperty("NetworkAdapters")[0].GetProperty("MacAddress").GetString();
+        var mac = agent.HyperVVm("i9-stats").GetProperty("NetworkAdapters")[0].GetProperty("MacAddress").GetString();
         var adapter = Assert.Single(traffic.Json.GetProperty("adapters").EnumerateArray());
         Assert.Equal(("External", mac, 0L, 0L), (adapter.GetProperty("adapterName").GetString(), adapter.GetProperty("macAddress").GetString(), adapter.GetProperty("bytesSent").GetInt64(), adapter.GetProperty("bytesReceived").GetInt64()));
         Assert.Equal(0L, traffic.Json.GetProperty("bytesSent").GetInt64());
@@ -71,7 +70,7 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         var storage = await agent.SendAsync("GET", "/api/v1/vms/CS90001/storage");
         output.WriteLine($"storage: {storage.Body}");
 
-        var paths = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i9-stats").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
+        var paths = agent.HyperVVm("i9-stats").GetProperty("HardDrives").EnumerateArray().Select(x => x.GetProperty("Path").GetString()!).ToList();
         var disks = storage.Json.GetProperty("disks").EnumerateArray().ToList();
         Assert.Equal([("system", 0, 40 * GiB), ("data", 0, 10 * GiB)], disks.Select(x => (x.GetProperty("role").GetString(), x.GetProperty("index").GetInt32(), x.GetProperty("virtualSizeBytes").GetInt64())));
         Assert.Equal(paths.Select(AllocatedBytes), disks.Select(x => x.GetProperty("physicalFileSizeBytes").GetInt64()));
@@ -91,7 +90,7 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         var (resized, _) = await agent.WaitForTaskAsync(resize.Json.GetProperty("taskId").GetString()!);
         var status = await agent.SendAsync("GET", "/api/v1/vms/CS90002/disks/expansion-status");
         var vm = await agent.SendAsync("GET", "/api/v1/vms/CS90002");
-        var record = Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i9-disks");
+        var record = agent.HyperVVm("i9-disks");
         var files = record.GetProperty("HardDrives").EnumerateArray().Select(x => new FileInfo(x.GetProperty("Path").GetString()!)).ToList();
         output.WriteLine($"add preview: {addPreview.Body}\nadd: {added}\nstages: {string.Join(" > ", addStages)}\nresize preview: {resizePreview.Body}\nresize: {resized}\nexpansion-status: {status.Body}\nvms.json: {record}");
         output.WriteLine("VHD files: " + string.Join(", ", files.Select(x => $"{x.FullName} {x.Length}")));
@@ -145,7 +144,7 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         Assert.Equal((200, "unchanged_reservation_released"), (reconciled.Status, reconciled.Json.GetProperty("outcome").GetString()));
         Assert.Equal(JsonValueKind.Null, released.Json.GetProperty("pending").ValueKind);
         Assert.Equal(("failed", "DISK_UNCHANGED_VERIFIED"), (original.GetProperty("status").GetString(), original.GetProperty("errorCode").GetString()));
-        Assert.Equal(2, Assert.Single(agent.HyperVVms(), x => x.GetProperty("Name").GetString() == "i9-recon").GetProperty("HardDrives").GetArrayLength());
+        Assert.Equal(2, agent.HyperVVm("i9-recon").GetProperty("HardDrives").GetArrayLength());
     }
 
     [Fact]
@@ -191,14 +190,14 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
         var service = services.GetRequiredService<DiskExpansionService>();
         var vm = (await repo.ResolveVmAsync(vmRef, CancellationToken.None))!;
         var (preview, plan) = await service.PreviewAsync(vm, request, action, CancellationToken.None);
-        if (key is null) return new(200, JsonSerializer.Serialize(preview, Web));
+        if (key is null) return new(200, JsonSerializer.Serialize(preview, JsonSerializerOptions.Web));
         if (!preview.CanProceed || plan is null)
-            return new(409, JsonSerializer.Serialize(new { error = "DISK_PRECHECK_FAILED", checks = preview.Checks.Where(x => !x.Passed) }, Web));
+            return new(409, JsonSerializer.Serialize(new { error = "DISK_PRECHECK_FAILED", checks = preview.Checks.Where(x => !x.Passed) }, JsonSerializerOptions.Web));
         var submitted = await repo.CreateManagementTaskOrReplayAsync(vm.Id, action, key, BodyHash(request), 1, CancellationToken.None, "queued_disk_expansion", plan);
         beforeQueue?.Invoke(plan);
-        await services.GetRequiredService<ProtectedPayloadStore>().SaveAsync(submitted.Task.Id, JsonSerializer.Serialize(service.Envelope(vm, action, plan), Web), CancellationToken.None);
+        await services.GetRequiredService<ProtectedPayloadStore>().SaveAsync(submitted.Task.Id, JsonSerializer.Serialize(service.Envelope(vm, action, plan), JsonSerializerOptions.Web), CancellationToken.None);
         await services.GetRequiredService<ProvisioningQueue>().EnqueueAsync(submitted.Task.Id, CancellationToken.None);
-        return new(202, JsonSerializer.Serialize(new { taskId = submitted.Task.Id }, Web));
+        return new(202, JsonSerializer.Serialize(new { taskId = submitted.Task.Id }, JsonSerializerOptions.Web));
     }
 
     /// <summary>
@@ -218,19 +217,19 @@ public sealed class VmMetricsStorageDiskJobTests(AgentFixture agent, ITestOutput
             task = await repo.CreateManagementTaskOrReplayAsync(vm.Id, "disk-reconcile", key, BodyHash(taskId), 1, CancellationToken.None, "queued", null);
             await repo.BeginAttemptAsync(task.Task.Id, CancellationToken.None);
             var result = await scope.ServiceProvider.GetRequiredService<DiskExpansionService>().ReconcileAsync(vm, plan, CancellationToken.None);
-            var unchanged = !JsonSerializer.SerializeToElement(result.Details, Web).GetProperty("applied").GetBoolean();
-            await repo.CompleteDiskExpansionAsync(taskId, result, JsonSerializer.Serialize(result, Web), CancellationToken.None, task.Task.Id, unchanged);
-            return new(200, JsonSerializer.Serialize(new { outcome = unchanged ? "unchanged_reservation_released" : "applied_capacity_committed" }, Web));
+            var unchanged = !JsonSerializer.SerializeToElement(result.Details, JsonSerializerOptions.Web).GetProperty("applied").GetBoolean();
+            await repo.CompleteDiskExpansionAsync(taskId, result, JsonSerializer.Serialize(result, JsonSerializerOptions.Web), CancellationToken.None, task.Task.Id, unchanged);
+            return new(200, JsonSerializer.Serialize(new { outcome = unchanged ? "unchanged_reservation_released" : "applied_capacity_committed" }, JsonSerializerOptions.Web));
         }
         catch (Exception exception)
         {
             output.WriteLine($"reconcile refused: {exception.Message}");
             if (task is not null) await repo.FailAsync(task.Task.Id, "DISK_RECONCILIATION_REQUIRED", "Actual disk state could not be reconciled safely.", CancellationToken.None);
-            return new(409, JsonSerializer.Serialize(new { error = "DISK_RECONCILIATION_REQUIRED" }, Web));
+            return new(409, JsonSerializer.Serialize(new { error = "DISK_RECONCILIATION_REQUIRED" }, JsonSerializerOptions.Web));
         }
     }
 
-    private static string BodyHash(object body) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, Web))));
+    private static string BodyHash(object body) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, JsonSerializerOptions.Web))));
 
     /// <summary>The bytes the file system allocated to a (sparse) VHD file.</summary>
     private static long AllocatedBytes(string path)

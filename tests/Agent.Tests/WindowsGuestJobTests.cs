@@ -21,12 +21,12 @@ public sealed class WindowsGuestJobTests(AgentFixture agent, ITestOutputHelper o
     [Fact]
     public async Task A18_The_guest_takes_the_new_password_and_the_old_one_no_longer_signs_in()
     {
-        var created = await CreateAsync("CS100001", "i10-pass", "192.0.2.100");
+        var created = await agent.CreateSucceededAsync("CS100001", "i10-pass", "192.0.2.100");
         var answer = File.ReadAllText(Path.Combine(SystemVhd("i10-pass") + ".volume", "Windows", "Panther", "unattend.xml"));
         var before = Guest("i10-pass");
-        var changed = await SendTaskAsync("POST", "/api/v1/vms/CS100001/password", Password(AgentFixture.AdminPassword, NewPassword), "i10-pass-0001");
+        var changed = await agent.RunTaskAsync("POST", "/api/v1/vms/CS100001/password", Password(AgentFixture.AdminPassword, NewPassword), "i10-pass-0001");
         var after = Guest("i10-pass");
-        var stale = await SendTaskAsync("POST", "/api/v1/vms/CS100001/password", Password(AgentFixture.AdminPassword, WrongPassword), "i10-pass-0002");
+        var stale = await agent.RunTaskAsync("POST", "/api/v1/vms/CS100001/password", Password(AgentFixture.AdminPassword, WrongPassword), "i10-pass-0002");
         output.WriteLine($"guest before: {before}\npassword task: {changed}\nguest after: {after}\nold password: {stale}");
 
         Assert.Contains("unattend:40", created.Stages);
@@ -49,9 +49,9 @@ public sealed class WindowsGuestJobTests(AgentFixture agent, ITestOutputHelper o
     [Fact]
     public async Task A19_Remote_access_moves_the_guests_rdp_port_and_sources_and_the_vm_record_follows()
     {
-        await CreateAsync("CS100002", "i10-rdp", "192.0.2.101");
+        await agent.CreateSucceededAsync("CS100002", "i10-rdp", "192.0.2.101");
         var before = Guest("i10-rdp");
-        var task = await SendTaskAsync("PUT", "/api/v1/vms/CS100002/remote-access", RemoteAccess("CS100002", AgentFixture.AdminPassword, "rdp", 33890, "198.51.100.0/24", "203.0.113.7"), "i10-rdp-0001");
+        var task = await agent.RunTaskAsync("PUT", "/api/v1/vms/CS100002/remote-access", RemoteAccess("CS100002", AgentFixture.AdminPassword, "rdp", 33890, "198.51.100.0/24", "203.0.113.7"), "i10-rdp-0001");
         var after = Guest("i10-rdp");
         var record = (await agent.SendAsync("GET", "/api/v1/vms/CS100002")).Json.GetProperty("remote_access");
         output.WriteLine($"guest before: {before}\nremote-access task: {task}\nguest after: {after}\nVM record: {record}");
@@ -69,9 +69,9 @@ public sealed class WindowsGuestJobTests(AgentFixture agent, ITestOutputHelper o
     [Fact]
     public async Task A19_A_refused_update_leaves_the_guest_and_the_vm_record_as_they_were()
     {
-        await CreateAsync("CS100003", "i10-keep", "192.0.2.102");
+        await agent.CreateSucceededAsync("CS100003", "i10-keep", "192.0.2.102");
         var ssh = await agent.SendAsync("PUT", "/api/v1/vms/CS100003/remote-access", RemoteAccess("CS100003", AgentFixture.AdminPassword, "ssh", 22), idempotencyKey: "i10-keep-0001");
-        var wrong = await SendTaskAsync("PUT", "/api/v1/vms/CS100003/remote-access", RemoteAccess("CS100003", WrongPassword, "rdp", 40000), "i10-keep-0002");
+        var wrong = await agent.RunTaskAsync("PUT", "/api/v1/vms/CS100003/remote-access", RemoteAccess("CS100003", WrongPassword, "rdp", 40000), "i10-keep-0002");
         var record = (await agent.SendAsync("GET", "/api/v1/vms/CS100003")).Json.GetProperty("remote_access");
 
         Assert.Equal(400, ssh.Status);
@@ -85,7 +85,7 @@ public sealed class WindowsGuestJobTests(AgentFixture agent, ITestOutputHelper o
     public async Task A25_Additional_ips_are_added_in_the_guest_behind_the_gate_and_listed_and_a_conflict_is_refused()
     {
         var other = await agent.RunningVm;
-        await CreateAsync("CS100004", "i10-ips", "192.0.2.103");
+        await agent.CreateSucceededAsync("CS100004", "i10-ips", "192.0.2.103");
         var listedBefore = await agent.SendAsync("GET", "/api/v1/vms/CS100004/network/ips");
         var body = Ips("CS100004", "192.0.2.104", "192.0.2.105");
         var preview = await agent.SendAsync("POST", "/api/v1/vms/CS100004/network/ips/preview", body);
@@ -113,26 +113,11 @@ public sealed class WindowsGuestJobTests(AgentFixture agent, ITestOutputHelper o
         Assert.False(conflict.Json.GetProperty("preview").GetProperty("checks").EnumerateArray().Single(x => x.GetProperty("code").GetString() == "address_ownership").GetProperty("passed").GetBoolean());
     }
 
-    private async Task<AgentFixture.CreatedVm> CreateAsync(string orderId, string hostname, string ipAddress)
-    {
-        var created = await agent.CreateAsync(AgentFixture.CreateBody(orderId, hostname, ipAddress, "good"), "create-" + hostname);
-        Assert.Equal("succeeded", created.Task.GetProperty("status").GetString());
-        return created;
-    }
-
-    /// <summary>Sends a request that queues a task and waits for the task to end.</summary>
-    private async Task<JsonElement> SendTaskAsync(string method, string path, string body, string idempotencyKey)
-    {
-        var accepted = await agent.SendAsync(method, path, body, idempotencyKey: idempotencyKey);
-        Assert.True(accepted.Status == 202, accepted.Body);
-        return (await agent.WaitForTaskAsync(accepted.Json.GetProperty("taskId").GetString()!)).Task;
-    }
-
     /// <summary>The Windows guest record that the Hyper-V stand-in keeps for the VM.</summary>
-    private JsonElement Guest(string name) => agent.HyperVVms().Single(x => x.GetProperty("Name").GetString() == name).GetProperty("Guest");
+    private JsonElement Guest(string name) => agent.HyperVVm(name).GetProperty("Guest");
 
     private string SystemVhd(string name) =>
-        agent.HyperVVms().Single(x => x.GetProperty("Name").GetString() == name).GetProperty("HardDrives")[0].GetProperty("Path").GetString()!;
+        agent.HyperVVm(name).GetProperty("HardDrives")[0].GetProperty("Path").GetString()!;
 
     private static JsonElement Rule(JsonElement guest) => guest.GetProperty("FirewallRules").EnumerateArray().Single(x => x.GetProperty("Name").GetString() == "ZenriZa-RDP-In");
 
