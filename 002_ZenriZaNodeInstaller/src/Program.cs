@@ -265,9 +265,6 @@ internal static class Program
         CheckFile(Path.Combine("Agent", "src", "ZenriZa.HyperV.psm1"));
         CheckDirectory("Manager");
         CheckDirectory("ConsoleHost");
-        // This makes the TrafficGuard folder required in every case. The optional handling below
-        // then only adds the driver file checks or the info line.
-        CheckDirectory("TrafficGuard");
         CheckDirectory("Docs");
         CheckFile("README-请先阅读.md");
         CheckFile("README-EXE安装器.md");

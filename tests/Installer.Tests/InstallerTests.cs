@@ -43,6 +43,16 @@ public sealed class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void PackageWithoutTrafficGuardIsValid()
+    {
+        Directory.Delete(Path.Combine(package, "TrafficGuard"), recursive: true);
+        var (code, output) = Installer("--validate-only", "--package-root", package);
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("[MISSING]", output);
+        Assert.Contains("[INFO] TrafficGuard\\ not present. Bandwidth driver installation will be skipped.", output);
+    }
+
+    [Fact]
     public void ScriptWithSyntaxErrorIsInvalid()
     {
         File.WriteAllText(Path.Combine(package, "Install", "Repair-AcmeOnly.ps1"), "function Repair( {\n");
