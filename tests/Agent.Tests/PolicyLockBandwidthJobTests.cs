@@ -77,12 +77,14 @@ public sealed class PolicyLockBandwidthJobTests(AgentFixture agent, ITestOutputH
         var stale = await PutPolicyBehindGateAsync("CS120001", body.Replace("\"revision\":5", "\"revision\":4"), "policy-i12-stale");
         var reused = await PutPolicyBehindGateAsync("CS120001", body.Replace("\"revision\":5", $"\"revision\":{revision}").Replace("sg-web", "sg-other"), "policy-i12-reused");
         var unconfirmed = await PutPolicyBehindGateAsync("CS120001", body.Replace("\"confirmVmId\":\"CS120001\"", "\"confirmVmId\":\"CS120002\""), "policy-i12-other");
+        var padded = await PutPolicyBehindGateAsync("CS120001", body.Replace("\"192.0.2.53\"", "\"192.0.2.053\""), "policy-i21-padded");
 
         Assert.Equal((400, "REQUEST_INVALID"), (invalid.Status, invalid.ErrorCode));
         Assert.True(invalid.Json.GetProperty("error").GetProperty("details").TryGetProperty("securityPolicy.rules[1].portFrom", out _));
         Assert.Equal((409, "SECURITY_POLICY_REVISION_STALE"), (stale.Status, stale.ErrorCode));
         Assert.Equal((409, "SECURITY_POLICY_REVISION_CONFLICT"), (reused.Status, reused.ErrorCode));
         Assert.True(unconfirmed.Json.GetProperty("error").GetProperty("details").TryGetProperty("confirmVmId", out _));
+        Assert.True(padded.Json.GetProperty("error").GetProperty("details").TryGetProperty("securityPolicy.rules[1].remoteCidr", out _));
     }
 
     [Fact]

@@ -176,8 +176,9 @@ public static class SecurityPolicyValidator
     {
         var parts = (value ?? string.Empty).Trim().Split('/', StringSplitOptions.TrimEntries);
         // Only IPv4 is accepted; an IPv6 literal parses but is rejected here, and more than one
-        // slash fails the length check.
-        if (parts.Length is < 1 or > 2 || !IPAddress.TryParse(parts[0], out var address) || address.AddressFamily != AddressFamily.InterNetwork)
+        // slash fails the length check. Only four plain decimal octets pass: a zero-padded octet
+        // or a shortened address parses to another address and is rejected.
+        if (parts.Length is < 1 or > 2 || !IPAddress.TryParse(parts[0], out var address) || address.AddressFamily != AddressFamily.InterNetwork || address.ToString() != parts[0])
             throw new InvalidOperationException("Invalid IPv4 CIDR.");
         // A bare address counts as a /32, and a non-numeric prefix maps to -1 so it fails the
         // range check below.
