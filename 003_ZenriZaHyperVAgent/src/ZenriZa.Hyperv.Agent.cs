@@ -77,6 +77,8 @@ public partial class Program
 
         var app = builder.Build();
         app.UseWebSockets();
+        // Every /v1 route is signed, as the API of the current start is; health and the viewer page stay open.
+        app.UseWhen(context => context.Request.Path.StartsWithSegments("/v1"), signed => signed.UseMiddleware<HmacAuthenticationMiddleware>());
         var repo = app.Services.GetRequiredService<AgentRepository>();
         var authorization = app.Services.GetRequiredService<IAgentAuthorizationPolicy>();
         var payloadStore = app.Services.GetRequiredService<ProtectedPayloadStore>();
@@ -706,7 +708,7 @@ public partial class Program
                 configured.Value.Console.Enable3270,
                 configured.Value.Console.AllowInternalKvmMode);
 
-            if (string.Equals(request.Mode, "token3270", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(selectedMode, "token3270", StringComparison.OrdinalIgnoreCase))
             {
                 var productMode = authorization.ResolveProductMode(context.User);
                 if (!string.Equals(productMode, AgentProductModes.FastDedicated, StringComparison.OrdinalIgnoreCase)
@@ -719,7 +721,7 @@ public partial class Program
                 }
             }
 
-            if (string.Equals(request.Mode, "kvm", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(selectedMode, "kvm", StringComparison.OrdinalIgnoreCase))
             {
                 var productMode = authorization.ResolveProductMode(context.User);
                 if (!string.Equals(productMode, AgentProductModes.InternalOps, StringComparison.OrdinalIgnoreCase))
