@@ -93,6 +93,7 @@ public sealed class IpExpansionExecutor(IOptions<AgentOptions> configured)
         // only the connection.
         var connection=new Renci.SshNet.ConnectionInfo(nic.IpAddress,vm.RemotePort,"root",new Renci.SshNet.PasswordAuthenticationMethod("root",parameters.CurrentAdminPassword)){Timeout=TimeSpan.FromSeconds(15)};
         using var client=new Renci.SshNet.SshClient(connection);
+        var started=false;
         // The fingerprint is built as "SHA256:" plus base64 without padding and compared in fixed
         // time; any difference rejects the host before authentication.
         client.HostKeyReceived += (_,args)=>{var observed="SHA256:"+Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(args.HostKey)).TrimEnd('=');args.CanTrust=System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(observed),Encoding.ASCII.GetBytes(vm.SshHostKeyFingerprintSha256));};
@@ -105,12 +106,15 @@ public sealed class IpExpansionExecutor(IOptions<AgentOptions> configured)
             var command="p=$(command -v python3 || command -v /usr/libexec/platform-python || true); [ -n \"$p\" ] || { printf '%s' '{\"success\":false,\"code\":\"IP_EXPANSION_GUEST_UNSUPPORTED\",\"rollbackSucceeded\":true}'; exit 0; }; printf '%s' '"+Convert.ToBase64String(Encoding.UTF8.GetBytes(payload))+"' | \"$p\" -c \"import base64;exec(base64.b64decode('"+Convert.ToBase64String(Encoding.UTF8.GetBytes(script))+"'))\"";
             using var executed=client.CreateCommand(command);
             executed.CommandTimeout=TimeSpan.FromSeconds(90);
+            started=true;
             var output=await Task.Run(executed.Execute,ct);
             // A non-zero exit means the guest result is unknown, so manual review is required
             // instead of parsing the output.
             if(executed.ExitStatus != 0) throw new ProvisioningException("IP_EXPANSION_MANUAL_REVIEW_REQUIRED","The Linux guest response could not be confirmed; guest IP state requires review.");
             return output.Trim();
         }
-        catch(ProvisioningException){throw;}catch{throw new ProvisioningException("IP_EXPANSION_SSH_FAILED","SSH authentication, host-key verification or IP expansion verification failed; credentials and guest output were suppressed.");}
+        // Once the script has started, a timeout, cancellation or dropped session leaves the guest
+        // result unknown, so manual review is required.
+        catch(ProvisioningException){throw;}catch when(started){throw new ProvisioningException("IP_EXPANSION_MANUAL_REVIEW_REQUIRED","The Linux guest response could not be confirmed; guest IP state requires review.");}catch{throw new ProvisioningException("IP_EXPANSION_SSH_FAILED","SSH authentication, host-key verification or IP expansion verification failed; credentials and guest output were suppressed.");}
     }
 }

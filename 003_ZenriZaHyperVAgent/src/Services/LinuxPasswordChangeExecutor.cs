@@ -263,6 +263,8 @@ public sealed class LinuxPasswordChangeExecutor(ILogger<LinuxPasswordChangeExecu
             }
             var trusted = CryptographicOperations.FixedTimeEquals(fingerprint, observedHash);
             CryptographicOperations.ZeroMemory(observedHash);
+            // A key other than the one pinned earlier in this task is a mismatch as well.
+            MismatchDetected |= !trusted;
             return trusted;
         }
 

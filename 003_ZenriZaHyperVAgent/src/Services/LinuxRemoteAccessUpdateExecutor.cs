@@ -263,6 +263,11 @@ public sealed class LinuxRemoteAccessUpdateExecutor
                 }
                 lastTransient = ex;
             }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
         }
 
         // An authentication rejection on any port outranks transient failures on the others, so
@@ -289,7 +294,20 @@ public sealed class LinuxRemoteAccessUpdateExecutor
         // out of the remote command line.
         using var command = client.CreateCommand($"printf '%s' '{encoded}' | base64 -d | bash");
         command.CommandTimeout = CommandTimeout;
-        command.Execute();
+        try
+        {
+            command.Execute();
+        }
+        catch (Exception ex) when (IsTransient(ex))
+        {
+            // A timed-out or dropped session may leave the script half done, so it fails as the
+            // update script does and the caller rolls back.
+            throw new ProvisioningException(
+                "LINUX_REMOTE_ACCESS_UPDATE_FAILED",
+                "The Linux remote-access update script did not complete.",
+                retryable: true,
+                innerException: ex);
+        }
         // `Execute` is synchronous, so cancellation is observed only after the remote script
         // returns or `CommandTimeout` (35 s) expires.
         cancellationToken.ThrowIfCancellationRequested();
@@ -707,6 +725,8 @@ public sealed class LinuxRemoteAccessUpdateExecutor
 
             var trusted = System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(fingerprint, observed);
             System.Security.Cryptography.CryptographicOperations.ZeroMemory(observed);
+            // A key other than the one read first in this task is a mismatch as well.
+            MismatchDetected |= !trusted;
             return trusted;
         }
 

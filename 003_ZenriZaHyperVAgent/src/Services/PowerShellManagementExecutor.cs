@@ -92,9 +92,10 @@ public sealed class PowerShellManagementExecutor
     private static string SafeError(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return string.Empty;
-        // Masks "name=value" or "name: value" pairs for the listed keys, stopping at a comma,
-        // semicolon or whitespace; "password: abc def" becomes "password=[REDACTED] def".
-        var redacted = Regex.Replace(value, @"(?i)\b(currentAdminPassword|newAdminPassword|adminPassword|password)\b\s*[=:]\s*[^,;\s]+", "$1=[REDACTED]");
+        // Masks "name=value", "name: value" or JSON "name":"value" pairs for the listed keys: a
+        // quoted value whole, any other up to a comma, semicolon or line end; "password: abc def"
+        // becomes "password=[REDACTED]".
+        var redacted = Regex.Replace(value, @"(?i)\b(currentAdminPassword|newAdminPassword|adminPassword|password)\b""?\s*[=:]\s*(?:""(?:[^""\\]|\\.)*""?|[^,;\r\n]+)", "$1=[REDACTED]");
         // Caps the message at 2000 characters after redaction, so truncation cannot cut a secret
         // in half before it is masked.
         return redacted.Length <= 2000 ? redacted : redacted[..2000];
