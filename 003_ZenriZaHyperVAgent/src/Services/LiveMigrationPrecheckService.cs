@@ -459,6 +459,8 @@ public sealed class LiveMigrationPrecheckService
         {
             // Process.Start can return null, which is turned into an exception here.
             using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start PowerShell.");
+            // Cancellation kills the whole process tree, so no precheck script outlives the call.
+            using var kill = cancellationToken.Register(() => { try { process.Kill(true); } catch { } });
             // Both pipes are drained before the wait and at the same time. If either buffer filled
             // while nothing read it, the child would block and WaitForExitAsync would never
             // finish.

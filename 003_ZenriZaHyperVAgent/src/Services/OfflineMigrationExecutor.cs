@@ -217,15 +217,16 @@ public sealed class OfflineMigrationExecutor
                 if (destinationImported)
                 {
                     // Cleanup errors are logged and not thrown, so the original exception is still
-                    // the one rethrown below.
-                    try { await SendNoResultAsync(client, HttpMethod.Delete, sessionBase, request.DestinationTransferToken, null, cancellationToken); }
+                    // the one rethrown below. The rollback calls do not take the task's token, which
+                    // may be the very cancellation that brought the task here.
+                    try { await SendNoResultAsync(client, HttpMethod.Delete, sessionBase, request.DestinationTransferToken, null, CancellationToken.None); }
                     catch (Exception cleanupEx) { logger.LogError(cleanupEx, "Destination migration rollback failed for session {SessionId}.", request.DestinationSessionId); }
                 }
                 // The source is restarted only if it was running when this attempt began. A VM
                 // that was already Off stays Off.
                 if (originallyRunning)
                 {
-                    try { await StartSourceVmAsync(envelope.Vm.Name, cancellationToken); }
+                    try { await StartSourceVmAsync(envelope.Vm.Name, CancellationToken.None); }
                     catch (Exception startEx) { logger.LogError(startEx, "Source VM restart failed during offline migration rollback for {VmName}.", envelope.Vm.Name); }
                 }
             }
@@ -324,6 +325,8 @@ public sealed class OfflineMigrationExecutor
             // They are never pasted into the script text.
             foreach (string arg in arguments) info.ArgumentList.Add(arg);
             using Process process = Process.Start(info) ?? throw new InvalidOperationException("PowerShell could not be started.");
+            // Cancellation kills the whole process tree, so no script outlives the call.
+            using CancellationTokenRegistration kill = cancellationToken.Register(() => { try { process.Kill(true); } catch { } });
             // Both streams are read concurrently before waiting for exit. Otherwise a full output
             // pipe could block the child process forever.
             Task<string> outputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);

@@ -383,6 +383,9 @@
                 StandardErrorEncoding = new UTF8Encoding(false)
             };
             using var process = Process.Start(startInfo) ?? throw new ProvisioningException("SECURITY_POLICY_POWERSHELL_START_FAILED", "Unable to start the Hyper-V security policy worker.", true);
+            // Cancellation kills the whole process tree, so no worker keeps changing the ACL after
+            // the call.
+            using var kill = cancellationToken.Register(() => { try { process.Kill(true); } catch { } });
             if (!string.IsNullOrEmpty(standardInput))
                 await process.StandardInput.WriteAsync(standardInput.AsMemory(), cancellationToken);
             // Stdin is always closed, even when empty, so that [Console]::In.ReadToEnd() in the

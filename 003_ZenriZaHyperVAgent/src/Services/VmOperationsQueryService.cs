@@ -46,13 +46,13 @@ public sealed class VmOperationsQueryService
         // memory, and metricsAvailable is false.
         return RunAsync(
             "param($vmName,$externalAdapterName)\n" +
-            "$escapedVmName=$vmName.Replace(\"'\",\"''\")\n" +
+            "$escapedVmName=$vmName.Replace('\\','\\\\').Replace(\"'\",\"\\'\")\n" +
             "$vmSystem=Get-CimInstance -Namespace root/virtualization/v2 -ClassName Msvm_ComputerSystem -Filter (\"ElementName='\"+$escapedVmName+\"'\") -ErrorAction Stop | Select-Object -First 1\n" +
             "if(-not $vmSystem) { throw 'Hyper-V virtual machine was not found.' }\n" +
             "$state=switch([int]$vmSystem.EnabledState) {\n" +
             "  2 {'Running'}\n  3 {'Off'}\n  32768 {'Paused'}\n  32769 {'Saved'}\n  32770 {'Starting'}\n  32771 {'Snapshotting'}\n  32773 {'Saving'}\n  32774 {'Stopping'}\n  32776 {'Pausing'}\n  32777 {'Resuming'}\n  default {'Unknown'}\n}\n" +
             "$isRunning=$state -eq 'Running'\n$unavailable=[System.Collections.Generic.List[string]]::new()\n\n" +
-            "$cpuPercent=0.0\nif($isRunning) {\n  $cpuItems=@(Get-CimInstance -ClassName Win32_PerfFormattedData_HvStats_HyperVHypervisorVirtualProcessor -ErrorAction SilentlyContinue |\n    Where-Object { $_.Name -like ($vmName+':Hv VP *') })\n  if($cpuItems.Count -gt 0) {\n    $cpuPercent=[Math]::Round([double](($cpuItems|Measure-Object -Property PercentTotalRunTime -Average).Average),2)\n  } else {\n    $unavailable.Add('cpu')\n    $cpuPercent=$null\n  }\n}\n\n" +
+            "$cpuPercent=0.0\nif($isRunning) {\n  $cpuItems=@(Get-CimInstance -ClassName Win32_PerfFormattedData_HvStats_HyperVHypervisorVirtualProcessor -ErrorAction SilentlyContinue |\n    Where-Object { $_.Name -like ([WildcardPattern]::Escape($vmName)+':Hv VP *') })\n  if($cpuItems.Count -gt 0) {\n    $cpuPercent=[Math]::Round([double](($cpuItems|Measure-Object -Property PercentTotalRunTime -Average).Average),2)\n  } else {\n    $unavailable.Add('cpu')\n    $cpuPercent=$null\n  }\n}\n\n" +
             "$memoryUsedBytes=$null\n$memoryTotalBytes=$null\n$memoryPercent=$null\n$memorySource=$null\nif($isRunning) {\n  $memoryCounter=Get-CimInstance -ClassName Win32_PerfFormattedData_BalancerStats_HyperVDynamicMemoryVM -ErrorAction SilentlyContinue |\n    Where-Object { $_.Name -eq $vmName } | Select-Object -First 1\n  if($memoryCounter -and [int64]$memoryCounter.GuestVisiblePhysicalMemory -gt 0 -and [int64]$memoryCounter.GuestAvailableMemory -ge 0) {\n    $totalMb=[int64]$memoryCounter.GuestVisiblePhysicalMemory\n    $availableMb=[Math]::Min($totalMb,[int64]$memoryCounter.GuestAvailableMemory)\n    $usedMb=[Math]::Max(0,$totalMb-$availableMb)\n    $memoryUsedBytes=[int64]($usedMb*1MB)\n    $memoryTotalBytes=[int64]($totalMb*1MB)\n    $memoryPercent=[Math]::Round(($memoryUsedBytes*100.0)/$memoryTotalBytes,2)\n    $memorySource='hyperv_dynamic_memory_counter'\n  } else {\n    $unavailable.Add('memory')\n  }\n} else {\n  $memoryUsedBytes=0L\n  $memoryTotalBytes=0L\n  $memoryPercent=0.0\n  $memorySource='vm_not_running'\n}\n\n" +
             "$instancePrefix=$vmName+'_'\n$vmGuid=([string]$vmSystem.Name).ToUpperInvariant()\n$instanceMarker='_'+$vmGuid+'--'\n" +
             "$rawNetwork=if($isRunning){@(Get-CimInstance -ClassName Win32_PerfRawData_NvspNicStats_HyperVVirtualNetworkAdapter -ErrorAction SilentlyContinue |\n  Where-Object { ([string]$_.Name).StartsWith($instancePrefix,[StringComparison]::OrdinalIgnoreCase) })}else{@()}\n" +
@@ -429,11 +429,12 @@ $canRestore=($backupExists -and $vmConfigs.Count -eq 1 -and $vhdFiles.Count -gt 
         // wrapper sets inside PowerShell.
         var info=new ProcessStartInfo("powershell.exe","-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand "+encoded){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};
         using var process=Process.Start(info)?? throw new InvalidOperationException("Unable to start PowerShell.");
+        using var kill=cancellationToken.Register(()=>{try{process.Kill(true);}catch{}});
         // Both streams are read concurrently before waiting for exit. If one pipe filled while the
         // other was unread, the child process could block and never exit.
         var outputTask=process.StandardOutput.ReadToEndAsync(cancellationToken);var errorTask=process.StandardError.ReadToEndAsync(cancellationToken);
-        // Cancellation stops the wait and the reads, but nothing here kills the powershell.exe
-        // process.
+        // Cancellation stops the wait and the reads, and the registration above kills the
+        // powershell.exe process tree.
         await process.WaitForExitAsync(cancellationToken);
         var output=await outputTask;var error=await errorTask;
         var jsonPayload=TryExtractJsonPayload(output);

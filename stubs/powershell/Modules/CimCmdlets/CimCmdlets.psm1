@@ -60,11 +60,12 @@ function Get-Win32Processor {
     }
 }
 
-# A WQL filter of the one form the scripts send: Property='value', with '' for a quote in the value.
+# A WQL filter of the one form the scripts send: Property='value', with \ before a quote or a
+# backslash in the value, as WQL escapes them.
 function Test-WqlFilter($Instance, [string]$Filter) {
     if (-not $Filter) { return $true }
-    if ($Filter -notmatch "^\s*(\w+)\s*=\s*'((?:[^']|'')*)'\s*$") { throw "Invalid query: $Filter" }
-    [string]$Instance.($Matches[1]) -eq $Matches[2].Replace("''", "'")
+    if ($Filter -notmatch "^\s*(\w+)\s*=\s*'((?:[^'\\]|\\.)*)'\s*$") { throw "Invalid query: $Filter" }
+    [string]$Instance.($Matches[1]) -eq ($Matches[2] -replace '\\(.)', '$1')
 }
 
 # One Win32_Process per process in /proc. Name is the file name of its executable, with the .exe that
