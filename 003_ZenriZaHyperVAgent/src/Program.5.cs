@@ -164,9 +164,9 @@ public partial class Program
                 capabilities = new
                 {
                     increase_cpu = true,
-                    decrease_cpu = !actual.DynamicMemoryEnabled,
+                    decrease_cpu = true,
                     increase_memory = true,
-                    decrease_memory = true,
+                    decrease_memory = !actual.DynamicMemoryEnabled,
                     storage_offline = true,
                     storage_online = true,
                     live_cpu = false,
@@ -359,10 +359,15 @@ public partial class Program
             return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist.", retryable: false));
         }
 
-        // SingleOrDefault throws when more than one external NIC is stored, so only the zero-NIC
-        // case reaches the 409 below.
-        var externalNic = (await repo.GetVmNicsAsync(vm.Id, cancellationToken)).SingleOrDefault(x =>
-            x.NetworkRole.Equals("external", StringComparison.OrdinalIgnoreCase));
+        // Several stored external NICs are a conflict, as on the other endpoints; none gives the 409
+        // below.
+        var externalNics = (await repo.GetVmNicsAsync(vm.Id, cancellationToken)).Where(x =>
+            x.NetworkRole.Equals("external", StringComparison.OrdinalIgnoreCase)).ToArray();
+        if (externalNics.Length > 1)
+        {
+            return Results.Conflict(CoreError("EXTERNAL_NIC_CONFIGURATION_INVALID", "Exactly one persisted external NIC is required.", retryable: false));
+        }
+        var externalNic = externalNics.SingleOrDefault();
         if (externalNic is null)
         {
             return Results.Conflict(CoreError("EXTERNAL_NIC_NOT_FOUND", "The VM has no persisted external NIC.", retryable: false));
@@ -400,7 +405,7 @@ public partial class Program
                 vm_ref = VmDisplayId(vm),
                 vm_id = vm.Id,
                 attachment_status = "not_configured",
-                configured = true,
+                configured = false,
                 desired = (object?)null,
                 actual = (object?)null
             });

@@ -93,7 +93,7 @@ builder.Services.AddAuthorization();
 var app = builder.Build();
 var options = configured;
 // Every configured storage location feeds the volume check below; each path is made absolute and
-// stripped of trailing separators so lengths compare fairly. An empty TemplatePaths or
+// stripped of trailing separators. An empty TemplatePaths or
 // StorageProfiles list only narrows the set, because StateRoot and BackupRoot are always present.
 var dataRoots = new[] { options.StateRoot, options.BackupRoot }
     .Concat(options.TemplatePaths)
@@ -105,13 +105,6 @@ var dataRoots = new[] { options.StateRoot, options.BackupRoot }
     }))
     .Select(path => Path.GetFullPath(path)
         .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-// Only one root is inspected: the longest full path wins, and ties are broken by case-insensitive
-// ordinal order so the choice is stable between runs. For example, "D:\Agent\State" (14
-// characters) is chosen over "D:\Backups" (10 characters).
-var dataRoot = dataRoots
-    .OrderByDescending(root => root.Length)
-    .ThenBy(root => root, StringComparer.OrdinalIgnoreCase)
-    .First();
 // These host checks run in sequence before the database is opened, so an unsuitable host is
 // rejected before any state is read or migrated.
 if (!OperatingSystem.IsWindows())
@@ -134,16 +127,20 @@ if (!HyperVPreconditions.HasSufficientSystemMemory())
 {
     Preflight(false, "The host does not expose at least two GiB of ordinary RAM to Windows.");
 }
-// Any failure while inspecting the volume, such as a missing drive or denied access, is handled
-// the same way as a wrong volume type and passes the exception message to Preflight.
+// Every root's volume is inspected. Any failure while inspecting one, such as a missing drive or
+// denied access, is handled the same way as a wrong volume type and passes the exception message
+// to Preflight.
 try
 {
-    var fileSystem = HostFileSystem.InspectPath(dataRoot);
-    // The file system names are matched exactly in uppercase, so only the values "NTFS" and "REFS"
-    // pass this check.
-    if (fileSystem.DriveType != DriveType.Fixed || fileSystem.FileSystemType is not ("NTFS" or "REFS"))
+    foreach (var dataRoot in dataRoots)
     {
-        Preflight(false, "Agent state and backup roots must be on a local fixed data volume formatted as NTFS or ReFS.");
+        var fileSystem = HostFileSystem.InspectPath(dataRoot);
+        // The file system names are matched exactly in uppercase, so only the values "NTFS" and
+        // "REFS" pass this check.
+        if (fileSystem.DriveType != DriveType.Fixed || fileSystem.FileSystemType is not ("NTFS" or "REFS"))
+        {
+            Preflight(false, "Agent state and backup roots must be on a local fixed data volume formatted as NTFS or ReFS.");
+        }
     }
 }
 catch (Exception exception)

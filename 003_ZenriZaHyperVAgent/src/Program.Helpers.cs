@@ -243,9 +243,8 @@ public partial class Program
             nic.DnsServers ??= [];
             nic.AdditionalIpAddresses ??= [];
             nic.IpAddress = nic.IpAddress?.Trim() ?? string.Empty;
-            // This throws if an entry in the list is null, and it runs before validation can
-            // report that entry.
-            nic.AdditionalIpAddresses.ForEach(address => address.IpAddress = address.IpAddress?.Trim() ?? string.Empty);
+            // A null entry is left for validation to report.
+            nic.AdditionalIpAddresses.ForEach(address => { if (address is not null) address.IpAddress = address.IpAddress?.Trim() ?? string.Empty; });
         }
 
         if (request.Nics.Count == 0)

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 
 namespace ZenriZa.HyperV.Agent.Contracts;
 
@@ -19,9 +20,9 @@ public sealed class CreateMigrationReceiveSessionRequest
     [Range(15, 240)] public int ExpiresInMinutes { get; set; } = 120;
     /// <summary>
     /// MaxLength caps the number of mappings at 16, not the length of a name; source switch names
-    /// are matched ignoring case.
+    /// are matched ignoring case. The body fills this dictionary rather than replacing it.
     /// </summary>
-    [MaxLength(16)] public Dictionary<string, string> SwitchMappings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [MaxLength(16), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] public Dictionary<string, string> SwitchMappings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     [MaxLength(16)] public string[] AllowedSourceCidrs { get; set; } = Array.Empty<string>();
 }
 

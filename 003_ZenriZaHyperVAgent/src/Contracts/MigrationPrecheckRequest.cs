@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 
 namespace ZenriZa.HyperV.Agent.Contracts;
 
@@ -32,8 +33,9 @@ public sealed class MigrationPrecheckRequest
 
     /// <summary>
     /// MaxLength on a dictionary limits the entry count to 16. Keys compare ignoring case, so "Ext"
-    /// and "ext" are one entry.
+    /// and "ext" are one entry; the body fills this dictionary rather than replacing it.
     /// </summary>
     [MaxLength(16)]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> SwitchMappings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }

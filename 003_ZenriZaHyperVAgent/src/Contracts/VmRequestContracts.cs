@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 
 namespace ZenriZa.HyperV.Agent.Contracts;
 
@@ -208,6 +209,7 @@ public sealed class MigrationExecuteRequest
     public bool StartAfterMigration { get; set; }
 
     [MaxLength(16)]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> SwitchMappings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

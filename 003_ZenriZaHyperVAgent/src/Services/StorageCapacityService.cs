@@ -121,8 +121,10 @@ public sealed class StorageCapacityService
                 }
             }
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
+            // A partly read inventory is dropped, so the recorded sizes below stand in for all of it.
+            disks.Clear();
         }
         if (disks.Count == 0)
         {
@@ -151,17 +153,21 @@ public sealed class StorageCapacityService
         foreach (var group in paths.GroupBy(x => NormalizeVolume(x.Path), StringComparer.OrdinalIgnoreCase))
         {
             var drive = new DriveInfo(group.Key);
+            // A drive that is not ready has no sizes to read; it counts as empty.
+            bool ready = drive.IsReady;
+            long totalSize = ready ? drive.TotalSize : 0;
+            long availableFreeSpace = ready ? drive.AvailableFreeSpace : 0;
             // Multiply before dividing so small percentages keep precision; for example, a 2,000
             // GiB volume at 10% reserves 200 GiB.
-            long percentage = checked(drive.TotalSize * profile.Capacity.MinimumPhysicalFreePercent) / 100;
+            long percentage = checked(totalSize * profile.Capacity.MinimumPhysicalFreePercent) / 100;
             // The reserve is the larger of the fixed floor and the percentage, e.g. max(50 GiB,
             // 200 GiB) = 200 GiB; with 20 GiB headroom, provisioning needs 220 GiB free.
             long minimum = Math.Max(checked(profile.Capacity.MinimumPhysicalFreeGB * GiB), percentage);
             long required = checked(minimum + (profile.Capacity.ProvisioningHeadroomGB * GiB));
             // A drive that is not ready is always unhealthy, which blocks provisioning for
             // quota-enabled profiles.
-            bool healthy = drive.IsReady && drive.AvailableFreeSpace >= required;
-            result.Add(new StoragePhysicalVolumeStatus(group.Key, group.Select(x => x.Categories).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), drive.TotalSize, drive.AvailableFreeSpace, minimum, healthy));
+            bool healthy = ready && availableFreeSpace >= required;
+            result.Add(new StoragePhysicalVolumeStatus(group.Key, group.Select(x => x.Categories).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), totalSize, availableFreeSpace, minimum, healthy));
         }
         return result;
     }
