@@ -398,7 +398,7 @@ internal static partial class LogSanitizer
     [GeneratedRegex(@"(?i)\b(API\s+Secret\s+(?:is|为)\s+)(\S+)", RegexOptions.CultureInvariant)]
     private static partial Regex SpokenSecret();
 
-    [GeneratedRegex(@"(?i)(Authorization\s*:\s*)(?:Bearer|Basic)\s+\S+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?i)(Authorization\s*[=:]\s*)(?:Bearer|Basic)\s+\S+", RegexOptions.CultureInvariant)]
     private static partial Regex AuthorizationHeader();
 
     [GeneratedRegex(@"(?i)(\""X-Signature\""\s*:\s*\"")([^\""]{9,})(\"")", RegexOptions.CultureInvariant)]

@@ -52,6 +52,7 @@ public class ManagerRuleTests
 
     [Theory]
     [InlineData("Authorization: Bearer tok.en-123", "Authorization: [REDACTED]")]
+    [InlineData("Authorization=Basic dXNlcjpwYXNz", "Authorization=[REDACTED]")]
     [InlineData("{\"apiSecret\":\"abc\",\"n\":1}", "{\"apiSecret\":\"[REDACTED]\",\"n\":1}")]
     [InlineData("password: p@ss, next", "password: [REDACTED], next")]
     [InlineData("-AdminPassword 'p w' -Force", "-AdminPassword [REDACTED] -Force")]
