@@ -43,7 +43,7 @@ internal static class Program
         try
         {
             var tempDirectory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "ZenriZa",
                 "AgentManager",
                 "temp");
