@@ -30,6 +30,7 @@ internal sealed class LogCenterView : UserControl
     };
     private readonly Button pauseButton;
     private readonly BufferedDataGridView grid = new();
+    private readonly Font levelFont = new("Microsoft YaHei UI", 8.5F, FontStyle.Bold);
     private readonly TextBox detailBox = new()
     {
         Dock = DockStyle.Fill,
@@ -128,6 +129,7 @@ internal sealed class LogCenterView : UserControl
             searchTimer.Stop();
             refreshTimer.Dispose();
             searchTimer.Dispose();
+            levelFont.Dispose();
         }
         base.Dispose(disposing);
     }
@@ -300,8 +302,8 @@ internal sealed class LogCenterView : UserControl
                     "Warning" => Color.FromArgb(194, 111, 0),
                     _ => UiTheme.Success
                 };
-                // A new Font is made for each formatted Level cell.
-                args.CellStyle.Font = new Font("Microsoft YaHei UI", 8.5F, FontStyle.Bold);
+                // Every formatted Level cell shares the one bold font of the view.
+                args.CellStyle.Font = levelFont;
             }
         };
     }
