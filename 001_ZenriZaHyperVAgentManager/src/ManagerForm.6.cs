@@ -248,8 +248,16 @@ internal sealed class SmoothScrollPanel : Panel
         }
 
         // Child controls take the wheel events while the pointer is over them. Forwarding lets the
-        // panel scroll from anywhere on the content.
-        control.MouseWheel += (_, args) => ScrollByWheel(args.Delta);
+        // panel scroll from anywhere on the content. The event is then marked handled, so it does
+        // not bubble on to the hooked parents and the panel, which would scroll it again.
+        control.MouseWheel += (_, args) =>
+        {
+            ScrollByWheel(args.Delta);
+            if (args is HandledMouseEventArgs handled)
+            {
+                handled.Handled = true;
+            }
+        };
         // Also hooks controls added later, at any depth. Handlers are never removed, so content
         // that is replaced keeps forwarding to this panel.
         control.ControlAdded += (_, args) => AttachWheelForwarding(args.Control);
