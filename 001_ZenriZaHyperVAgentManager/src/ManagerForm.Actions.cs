@@ -17,10 +17,10 @@ internal sealed partial class ManagerForm
             externalAdapterName.Enabled = true;
             ManagerLog.Info("开始扫描宿主机物理网卡。");
             JsonNode? adapterNode = JsonNode.Parse((await RunPowerShellAsync(
-                "$ips=@(Get-NetIPAddress -AddressFamily IPv4 -ErrorAction Stop | Where-Object {$_.IPAddress -notlike '127.*'} | Select-Object InterfaceIndex,IPAddress); $defaultRoutes=@(Get-NetRoute -AddressFamily IPv4 -DestinationPrefix '0.0.0.0/0' -ErrorAction Stop | Select-Object InterfaceIndex); $items=@(Get-NetAdapter -Physical -ErrorAction Stop | Where-Object {$_.Status -eq 'Up'} | ForEach-Object {$adapter=$_; $ipv4=@($ips | Where-Object {$_.InterfaceIndex -eq $adapter.ifIndex} | ForEach-Object {$_.IPAddress}) -join ','; $hasDefaultRoute=@($defaultRoutes | Where-Object {$_.InterfaceIndex -eq $adapter.ifIndex}).Count -gt 0; [PSCustomObject]@{Name=$adapter.Name; Description=$adapter.InterfaceDescription; MacAddress=$adapter.MacAddress; IPv4=$ipv4; HasDefaultRoute=$hasDefaultRoute}}); $items | ConvertTo-Json -Compress")).TrimStart('\uFEFF', '\0', '\r', '\n', ' ', '\t'))!;
+                "$ips=@(Get-NetIPAddress -AddressFamily IPv4 -ErrorAction Stop | Where-Object {$_.IPAddress -notlike '127.*'} | Select-Object InterfaceIndex,IPAddress); $defaultRoutes=@(Get-NetRoute -AddressFamily IPv4 -DestinationPrefix '0.0.0.0/0' -ErrorAction Stop | Select-Object InterfaceIndex); $items=@(Get-NetAdapter -Physical -ErrorAction Stop | Where-Object {$_.Status -eq 'Up'} | ForEach-Object {$adapter=$_; $ipv4=@($ips | Where-Object {$_.InterfaceIndex -eq $adapter.ifIndex} | ForEach-Object {$_.IPAddress}) -join ','; $hasDefaultRoute=@($defaultRoutes | Where-Object {$_.InterfaceIndex -eq $adapter.ifIndex}).Count -gt 0; [PSCustomObject]@{Name=$adapter.Name; Description=$adapter.InterfaceDescription; MacAddress=$adapter.MacAddress; IPv4=$ipv4; HasDefaultRoute=$hasDefaultRoute}}); $items | ConvertTo-Json -Compress")).TrimStart('\uFEFF', '\0', '\r', '\n', ' ', '\t') is { Length: > 0 } adapterJson ? adapterJson : "[]")!;
             // ConvertTo-Json emits a bare object, not an array, when exactly one adapter matches,
-            // and nothing usable when none do, so all three shapes are normalised to an array
-            // here.
+            // and nothing at all when none do (read above as an empty array), so all three shapes
+            // are normalised to an array here.
             JsonArray adapters = (adapterNode as JsonArray) ?? (adapterNode is JsonObject single ? new JsonArray(single) : new JsonArray());
             List<PhysicalAdapterOption> options = adapters.OfType<JsonObject>()
                 .Select(item =>
