@@ -83,9 +83,12 @@ internal sealed partial class ManagerForm
             var selected = string.Equals(button.Tag as string, key, StringComparison.Ordinal);
             button.BackColor = selected ? UiTheme.SelectionBackground : Color.White;
             button.ForeColor = selected ? UiTheme.Primary : UiTheme.TextSecondary;
-            // A new Font is created for each button on every switch; the bold weight is the only
-            // difference between selected and unselected text.
+            // A new Font is created for each button on every switch and the one it replaces, the
+            // button's own, is released; the bold weight is the only difference between selected
+            // and unselected text.
+            var previousFont = button.Font;
             button.Font = new Font("Microsoft YaHei UI", 9F, selected ? FontStyle.Bold : FontStyle.Regular);
+            previousFont.Dispose();
             button.FlatAppearance.BorderColor = selected ? UiTheme.Primary : UiTheme.Border;
         }
         if (resultPanel is not null)
