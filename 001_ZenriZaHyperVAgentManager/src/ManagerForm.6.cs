@@ -81,7 +81,11 @@ internal sealed class SmoothScrollPanel : Panel
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
-        ScrollByWheel(e.Delta);
+        // An event over the content was already forwarded by the control under the pointer.
+        if (GetChildAtPoint(e.Location, GetChildAtPointSkip.Invisible) != content)
+        {
+            ScrollByWheel(e.Delta);
+        }
         base.OnMouseWheel(e);
     }
 
@@ -248,14 +252,14 @@ internal sealed class SmoothScrollPanel : Panel
         }
 
         // Child controls take the wheel events while the pointer is over them. Forwarding lets the
-        // panel scroll from anywhere on the content. The event is then marked handled, so it does
-        // not bubble on to the hooked parents and the panel, which would scroll it again.
+        // panel scroll from anywhere on the content. Only the innermost control under the pointer
+        // forwards: an event that bubbles on to its hooked parents finds that child there and
+        // does not scroll the panel again.
         control.MouseWheel += (_, args) =>
         {
-            ScrollByWheel(args.Delta);
-            if (args is HandledMouseEventArgs handled)
+            if (control.GetChildAtPoint(args.Location, GetChildAtPointSkip.Invisible) is null)
             {
-                handled.Handled = true;
+                ScrollByWheel(args.Delta);
             }
         };
         // Also hooks controls added later, at any depth. Handlers are never removed, so content
