@@ -10,8 +10,8 @@ internal static class ApiSourcePolicy
         Uri endpoint,
         IReadOnlyCollection<string> sources)
     {
-        // AN EMPTY SOURCE LIST IS REJECTED ONLY FOR REMOTE PLAIN HTTP; LOOPBACK OR HTTPS MAY STAY
-        // OPEN.
+        // An empty source list is rejected only for remote plain HTTP; loopback or HTTPS may stay
+        // open.
         if (!endpoint.IsLoopback
             && endpoint.Scheme != Uri.UriSchemeHttps
             && sources.Count == 0)
@@ -19,27 +19,27 @@ internal static class ApiSourcePolicy
                 "远程 HTTP 必须填写来源 IP/CIDR；使用 HTTPS 后可留空，并保留 HMAC 认证和限流。");
     }
 
-    // THIS MUTATES THE INPUT LIST. NEVER REPLACE AN OPERATOR SELECTION, OR
-    // ADD LOCAL MANAGEMENT TO A DELIBERATELY OPEN CONFIGURATION.
+    // This mutates the input list. Never replace an operator selection, or
+    // add local management to a deliberately open configuration.
     public static void MergeLocalManagementSource(
         List<string> sources,
         string localSource)
     {
-        // AN EMPTY LIST MEANS OPEN, SO ADDING HERE WOULD NARROW IT; DUPLICATES ARE SKIPPED
-        // IGNORING CASE.
+        // An empty list means open, so adding here would narrow it; duplicates are skipped
+        // ignoring case.
         if (sources.Count > 0 && !sources.Contains(
                 localSource,
                 StringComparer.OrdinalIgnoreCase))
             sources.Add(localSource);
     }
 
-    // EXPLICIT SOURCES ARE RETURNED AS THEY ARE. EMPTY SOURCES NORMALIZE TO
-    // BOTH LOOPBACK ADDRESSES ON A LOOPBACK ENDPOINT AND TO ANY OTHERWISE.
+    // Explicit sources are returned as they are. Empty sources normalize to
+    // both loopback addresses on a loopback endpoint and to Any otherwise.
     public static IReadOnlyList<string> FirewallSources(
         Uri endpoint,
         IReadOnlyList<string> sources)
     {
-        // VALIDATION RUNS FIRST SO A REMOTE HTTP ENDPOINT NEVER FALLS THROUGH TO "ANY".
+        // Validation runs first so a remote HTTP endpoint never falls through to "Any".
         Validate(endpoint, sources);
         if (sources.Count > 0)
             return sources;

@@ -5,16 +5,16 @@ namespace ZenriZa.HyperV.Agent.Manager;
 
 public static class CertificateEndpointPolicy
 {
-    // THE CERTIFICATE PUBLIC HOSTNAME AND THE BOUND LISTENER INTENTIONALLY
-    // STAY SEPARATE, SO A PUBLIC HOSTNAME CAN BE ADVERTISED WHILE THE
-    // LISTENER KEEPS THE SAME HTTPS PORT.
+    // The certificate public hostname and the bound listener intentionally
+    // stay separate, so a public hostname can be advertised while the
+    // listener keeps the same HTTPS port.
     public static string PublicUrl(JsonObject agent, string bindUrl)
     {
         var configured = agent["CertificatePublicUrl"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(configured))
             return bindUrl;
         Uri endpoint;
-        // ONLY SCHEME, HOST AND PORT MAY BE SET; AN ABSOLUTE PATH OF "/" MEANS NO PATH WAS GIVEN.
+        // Only scheme, host and port may be set; an absolute path of "/" means no path was given.
         if (!Uri.TryCreate(configured, UriKind.Absolute, out endpoint)
             || endpoint.Scheme != Uri.UriSchemeHttps
             || endpoint.UserInfo.Length != 0

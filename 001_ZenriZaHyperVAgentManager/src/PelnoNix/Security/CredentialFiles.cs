@@ -5,9 +5,9 @@ using System.Security.Principal;
 
 namespace PelnoNix.Security;
 
-// REPARSE POINTS ARE REJECTED WITH A LINK COUNT OF EXACTLY ONE.
-// WINDOWS ACLS ARE SET: SYSTEM/ADMIN FULL, ONE CANONICAL SID READ ONLY.
-// TEMPORARY BACKUP FILES GET FRESH PROTECTED ACLS AFTER CREATION.
+// Reparse points are rejected with a link count of exactly one.
+// Windows ACLs are set: SYSTEM/admin full, one canonical SID read only.
+// Temporary backup files get fresh protected ACLs after creation.
 public static class CredentialFiles
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -47,11 +47,11 @@ public static class CredentialFiles
     {
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) throw new IOException("Absolute credential path required.");
         var full = Path.GetFullPath(path);
-        // SKIPPING THE DRIVE PREFIX, ANY FURTHER COLON NAMES AN ALTERNATE DATA STREAM.
+        // Skipping the drive prefix, any further colon names an alternate data stream.
         if (full.StartsWith(@"\\", StringComparison.Ordinal) || full.Substring(2).Contains(":"))
             throw new IOException("Remote paths and alternate streams are not allowed for credentials.");
-        // EVERY ANCESTOR IS CHECKED UP TO THE ROOT, NOT ONLY THE LEAF, SO A JUNCTIONED PARENT IS
-        // ALSO REFUSED.
+        // Every ancestor is checked up to the root, not only the leaf, so a junctioned parent is
+        // also refused.
         for (var p = full; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
             if ((File.Exists(p) || Directory.Exists(p))
                 && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0)
@@ -60,21 +60,21 @@ public static class CredentialFiles
     }
     static string ValidateReader(string sidText)
     {
-        // SYSTEM ALREADY HAS FULL ACCESS, SO IT MAPS TO NO EXTRA READER ACE.
+        // SYSTEM already has full access, so it maps to no extra reader ACE.
         if (string.IsNullOrEmpty(sidText) || sidText == "S-1-5-18") return "";
         var sid = new SecurityIdentifier(sidText);
-        // A SID THAT ROUND-TRIPS TO DIFFERENT TEXT IS REJECTED SO THE SDDL STRING ONLY EVER EMBEDS
-        // CANONICAL FORM.
+        // A SID that round-trips to different text is rejected so the SDDL string only ever embeds
+        // canonical form.
         if (sid.Value != sidText) throw new IOException("Noncanonical service SID.");
         if (sidText == "S-1-5-19" || sidText == "S-1-5-20" || sidText.StartsWith("S-1-5-80-", StringComparison.Ordinal)) return sidText;
         var raw = new byte[sid.BinaryLength];
         sid.GetBinaryForm(raw, 0);
         uint nameLength = 0, domainLength = 0;
-        // THE FIRST CALL ONLY SIZES THE BUFFERS; A ZERO NAME LENGTH MEANS THE SID DID NOT RESOLVE.
+        // The first call only sizes the buffers; a zero name length means the SID did not resolve.
         LookupAccountSid(null, raw, null, ref nameLength, null, ref domainLength, out _);
         if (nameLength == 0) throw new IOException("Service SID could not be resolved.");
-        // ONLY SID USE 1 (USER) OR 9 (COMPUTER) IS ACCEPTED, SO GROUPS AND ALIASES CANNOT BECOME
-        // THE READER.
+        // Only SID use 1 (user) or 9 (computer) is accepted, so groups and aliases cannot become
+        // the reader.
         if (!LookupAccountSid(null, raw, new System.Text.StringBuilder((int)nameLength), ref nameLength,
                 new System.Text.StringBuilder((int)domainLength), ref domainLength, out var use)
             || (use != 1 && use != 9))
@@ -83,13 +83,13 @@ public static class CredentialFiles
     }
     static IntPtr Descriptor(string reader, bool directory)
     {
-        // INHERITANCE IS INTENTIONALLY ALLOWED ON DIRECTORIES SO BACKUP SUBTREES
-        // REMAIN PROTECTED BEFORE WRITEPRIVATE APPLIES FILE-SPECIFIC ACLS.
+        // Inheritance is intentionally allowed on directories so backup subtrees
+        // remain protected before WritePrivate applies file-specific ACLs.
         var inherit = directory ? "OICI" : "";
         reader = ValidateReader(reader);
         var sddl = "O:BAG:BAD:P(A;" + inherit + ";FA;;;SY)(A;" + inherit + ";FA;;;BA)";
-        // THE READER ACE IS ADDED ONLY FOR A NONEMPTY VALIDATED SID, SO SYSTEM OR AN EMPTY READER
-        // YIELDS A SYSTEM/ADMIN-ONLY DESCRIPTOR.
+        // The reader ACE is added only for a nonempty validated SID, so SYSTEM or an empty reader
+        // yields a SYSTEM/admin-only descriptor.
         if (reader.Length > 0) sddl += "(A;" + inherit + ";FR;;;" + reader + ")";
         if (!ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, 1, out var descriptor, out _))
             throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Credential security descriptor failed.");
@@ -100,8 +100,8 @@ public static class CredentialFiles
         if (handle.IsInvalid) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Credential file could not be opened safely.");
         FileInfoNative info;
         if (!GetFileInformationByHandle(handle, out info)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-        // 0x10 IS THE DIRECTORY ATTRIBUTE; A LINK COUNT ABOVE ONE WOULD LET ANOTHER NAME SHARE THE
-        // PROTECTED CONTENT.
+        // 0x10 is the directory attribute; a link count above one would let another name share the
+        // protected content.
         if ((info.Attributes & (ReparsePoint | 0x10)) != 0 || info.Links != 1) throw new IOException("Credential files must be regular single-link files.");
     }
     public static void ProtectExisting(string path, string serviceReadSid)
@@ -110,13 +110,13 @@ public static class CredentialFiles
         var descriptor = Descriptor(serviceReadSid, false);
         try {
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
-            // SHARE MODE ZERO AND DISPOSITION 3 OPEN ONLY AN EXISTING FILE, EXCLUSIVELY, WITHOUT
-            // FOLLOWING A REPARSE POINT.
+            // Share mode zero and disposition 3 open only an existing file, exclusively, without
+            // following a reparse point.
             using (var handle = CreateFile(path, ReadControl | WriteDac | WriteOwner | 0x80,
                 0, ref attributes, 3, OpenReparsePoint, IntPtr.Zero)) {
                 CheckHandle(handle);
-                // 0x80000005 SETS OWNER AND DACL AND MARKS THE DACL PROTECTED, SO INHERITED
-                // ENTRIES ARE DROPPED.
+                // 0x80000005 sets owner and DACL and marks the DACL protected, so inherited
+                // entries are dropped.
                 if (!SetKernelObjectSecurity(handle, 0x80000005, descriptor))
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Credential file ACL could not be protected.");
             }
@@ -146,8 +146,8 @@ public static class CredentialFiles
         var descriptor = Descriptor("", true);
         try {
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
-            // CREATEDIRECTORY FAILS ON AN EXISTING PATH, SO A PRE-PLANTED DIRECTORY WITH WEAKER
-            // ACLS IS NEVER REUSED.
+            // CreateDirectory fails on an existing path, so a pre-planted directory with weaker
+            // ACLs is never reused.
             if (!CreateDirectory(path, ref attributes))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Private backup directory must be new and securely created.");
         } finally { LocalFree(descriptor); }
@@ -156,7 +156,7 @@ public static class CredentialFiles
     {
         source = CheckedPath(source);
         destination = CheckedPath(destination);
-        // THE SEPARATOR SUFFIX STOPS A SIBLING LIKE C:\A2 FROM MATCHING SOURCE C:\A.
+        // The separator suffix stops a sibling like C:\A2 from matching source C:\A.
         if (destination.StartsWith(source + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Backup must not be inside its source.");
         CreatePrivateDirectory(destination);
@@ -173,7 +173,7 @@ public static class CredentialFiles
                     using (var input = new FileStream(sourceHandle, FileAccess.Read))
                     using (var output = new FileStream(destinationHandle, FileAccess.ReadWrite)) {
                         input.CopyTo(output);
-                        // FLUSH(TRUE) FORCES THE COPY TO DISK BEFORE THE HANDLE CLOSES.
+                        // Flush(true) forces the copy to disk before the handle closes.
                         output.Flush(true);
                     }
                 }
@@ -188,8 +188,8 @@ public static class CredentialFiles
         var descriptor = Descriptor(reader, false);
         try {
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
-            // CREATE-NEW WITH NO SHARING; AN EXISTING TARGET MAKES THIS FAIL INSTEAD OF BEING
-            // OVERWRITTEN.
+            // Create-new with no sharing; an existing target makes this fail instead of being
+            // overwritten.
             using (var handle = CreateFile(path, unchecked((uint)0xc0000000), 0, ref attributes, 1, OpenReparsePoint, IntPtr.Zero)) {
                 CheckHandle(handle);
                 using (var stream = new FileStream(handle, FileAccess.ReadWrite)) {
@@ -206,8 +206,8 @@ public static class CredentialFiles
         bool found = false;
         using (var services = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services")) {
             if (services == null) throw new IOException("Windows service registry unavailable.");
-            // WITHOUT A NAME EVERY SERVICE IS SCANNED; WITH ONE, A MISMATCH THROWS INSTEAD OF
-            // BEING SKIPPED.
+            // Without a name every service is scanned; with one, a mismatch throws instead of
+            // being skipped.
             var names = string.IsNullOrEmpty(serviceName) ? services.GetSubKeyNames() : new[] { serviceName };
             foreach (var candidate in names) {
                 if (candidate.Contains(@"\") || candidate.Contains("/")) throw new IOException("Invalid service name.");
@@ -216,8 +216,8 @@ public static class CredentialFiles
                     var imagePath = Environment.ExpandEnvironmentVariables(Convert.ToString(key.GetValue("ImagePath")) ?? "").Trim();
                     var extension = imagePath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                     if (extension < 0) continue;
-                    // THE PATH IS CUT AFTER THE FIRST ".EXE", SO ARGUMENTS AND QUOTES AROUND A
-                    // SPACED PATH ARE DROPPED.
+                    // The path is cut after the first ".exe", so arguments and quotes around a
+                    // spaced path are dropped.
                     var executable = imagePath.Substring(0, extension + 4).Trim('"');
                     var matches = false;
                     try { matches = string.Equals(Path.GetFullPath(executable), expected, StringComparison.OrdinalIgnoreCase); }
@@ -230,13 +230,13 @@ public static class CredentialFiles
                     if (string.IsNullOrEmpty(account)) throw new IOException("Existing service identity is unknown.");
                     string sid = "";
                     if (!account.Equals("LocalSystem", StringComparison.OrdinalIgnoreCase) && !account.Equals(@"NT AUTHORITY\SYSTEM", StringComparison.OrdinalIgnoreCase)) {
-                        // ".\NAME" MEANS A LOCAL ACCOUNT AND IS REWRITTEN TO MACHINE\NAME SO
-                        // NTACCOUNT CAN TRANSLATE IT.
+                        // ".\name" means a local account and is rewritten to machine\name so
+                        // NTAccount can translate it.
                         if (account.StartsWith(@".\", StringComparison.Ordinal)) account = Environment.MachineName + account.Substring(1);
                         sid = ValidateReader((((SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier))).Value));
                     }
-                    // SEVERAL SERVICES MAY MATCH ONLY IF THEY SHARE ONE IDENTITY; NO MATCH RETURNS
-                    // THE EMPTY READER.
+                    // Several services may match only if they share one identity; no match returns
+                    // the empty reader.
                     if (found && matched != sid) throw new IOException("Multiple different service identities match this configuration; explicit selection required.");
                     found = true;
                     matched = sid;
@@ -250,12 +250,12 @@ public static class CredentialFiles
         if (!System.Text.RegularExpressions.Regex.IsMatch(backupTag ?? "", "^[A-Za-z0-9_-]{1,40}$"))
             throw new IOException("Invalid backup tag.");
         path = CheckedPath(path);
-        // TIMESTAMP PLUS GUID KEEPS BACKUP NAMES UNIQUE, WHICH CREATE-NEW IN WRITEPRIVATE
-        // REQUIRES.
+        // Timestamp plus GUID keeps backup names unique, which create-new in WritePrivate
+        // requires.
         var backup = path + ".bak-" + backupTag + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("N");
         var owner = ResolveServiceReadSid(path, serviceName);
-        // SIBLINGS ARE PROTECTED FIRST SO THE BACKUP IS TAKEN ONLY FROM A FILE ALREADY UNDER
-        // RESTRICTED ACLS.
+        // Siblings are protected first so the backup is taken only from a file already under
+        // restricted ACLs.
         ProtectFamily(path, owner);
         if (!File.Exists(path)) throw new FileNotFoundException("Existing configuration required.");
         WritePrivate(backup, File.ReadAllBytes(path), "");
@@ -277,16 +277,16 @@ public static class CredentialFiles
     {
         path = CheckedPath(path);
         serviceReadSid = ValidateReader(serviceReadSid);
-        // OLD ALERTABLE CONFIGURATION TEMPORARY FILES MAY CONTAIN ACCOUNT/PROXY
-        // SECRETS AND MAY NOT BE CLEANED BEFORE A CREDENTIAL TEMP PATH CHANGES.
+        // Old alertable configuration temporary files may contain account/proxy
+        // secrets and may not be cleaned before a credential temp path changes.
         ProtectFamily(path, serviceReadSid);
         var temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
         var pending = false;
         try {
             WritePrivate(temporary, bytes, serviceReadSid);
             pending = true;
-            // 0x9 IS REPLACE-EXISTING PLUS WRITE-THROUGH, SO THE SWAP IS ONE RENAME FLUSHED TO
-            // DISK.
+            // 0x9 is replace-existing plus write-through, so the swap is one rename flushed to
+            // disk.
             if (!MoveFileEx(temporary, path, 0x9))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Atomic protected configuration replacement failed.");
             pending = false;
