@@ -13,17 +13,15 @@ public static class CertificateEndpointPolicy
         var configured = agent["CertificatePublicUrl"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(configured))
             return bindUrl;
-        Uri endpoint;
         // Only scheme, host and port may be set; an absolute path of "/" means no path was given.
-        if (!Uri.TryCreate(configured, UriKind.Absolute, out endpoint)
+        if (!Uri.TryCreate(configured, UriKind.Absolute, out var endpoint)
             || endpoint.Scheme != Uri.UriSchemeHttps
             || endpoint.UserInfo.Length != 0
             || endpoint.AbsolutePath != "/"
             || endpoint.Query.Length != 0
             || endpoint.Fragment.Length != 0)
             throw new InvalidOperationException("证书对外地址必须是 HTTPS 域名或 IP 源地址，不能含路径或凭据。");
-        Uri binding;
-        if (!Uri.TryCreate(bindUrl, UriKind.Absolute, out binding)
+        if (!Uri.TryCreate(bindUrl, UriKind.Absolute, out var binding)
             || binding.Scheme != Uri.UriSchemeHttps
             || binding.Port != endpoint.Port)
             throw new InvalidOperationException("域名证书模式下，监听地址必须保持 HTTPS，端口须与证书对外地址一致。");

@@ -48,7 +48,7 @@ internal sealed partial class ManagerForm : Form
         // the top and its width comes from the parent. The 1-pixel padding on the border-coloured
         // panel shows as a 1-pixel frame around the white inner panel.
         chromeBar.chrome = new BufferedPanel { Dock = inputWidth > 0 ? DockStyle.None : DockStyle.Top, Width = inputWidth > 0 ? inputWidth : 0, Height = height, BackColor = UiTheme.Border, Padding = new Padding(1) };
-        var inner = new BufferedPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(11, input is TextBox { Multiline: true } ? 8 : 8, 8, 8) };
+        var inner = new BufferedPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(11, 8, 8, 8) };
         input.Dock = DockStyle.Fill; input.Margin = Padding.Empty;
         if (input is TextBox textBox) { textBox.BorderStyle = BorderStyle.None; textBox.BackColor = Color.White; textBox.ForeColor = UiTheme.TextPrimary; }
         if (input is NumericUpDown numeric) { numeric.BorderStyle = BorderStyle.None; numeric.BackColor = Color.White; numeric.ForeColor = UiTheme.TextPrimary; numeric.TextAlign = HorizontalAlignment.Left; }

@@ -156,8 +156,7 @@ internal sealed partial class ManagerForm : Form
         normalizedUri.Query = string.Empty;
         normalizedUri.Fragment = string.Empty;
         var cleanUri = normalizedUri.Uri;
-        IPAddress? ipAddress = null;
-        var isIpAddress = IPAddress.TryParse(cleanUri.Host, out ipAddress);
+        var isIpAddress = IPAddress.TryParse(cleanUri.Host, out var ipAddress);
 
         return new AccessEndpoint
         {

@@ -98,8 +98,7 @@ public static class CredentialFiles
     static void CheckHandle(Microsoft.Win32.SafeHandles.SafeFileHandle handle)
     {
         if (handle.IsInvalid) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Credential file could not be opened safely.");
-        FileInfoNative info;
-        if (!GetFileInformationByHandle(handle, out info)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        if (!GetFileInformationByHandle(handle, out var info)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         // 0x10 is the directory attribute; a link count above one would let another name share the
         // protected content.
         if ((info.Attributes & (ReparsePoint | 0x10)) != 0 || info.Links != 1) throw new IOException("Credential files must be regular single-link files.");
@@ -166,8 +165,8 @@ public static class CredentialFiles
             var descriptor = Descriptor("", false);
             try {
                 var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
-                using (var sourceHandle = CreateFile(checkedFile, unchecked((uint)0x80000080), 1, ref attributes, 3, OpenReparsePoint, IntPtr.Zero))
-                using (var destinationHandle = CreateFile(child, unchecked((uint)0xc0000000), 0, ref attributes, 1, OpenReparsePoint, IntPtr.Zero)) {
+                using (var sourceHandle = CreateFile(checkedFile, 0x80000080, 1, ref attributes, 3, OpenReparsePoint, IntPtr.Zero))
+                using (var destinationHandle = CreateFile(child, 0xc0000000, 0, ref attributes, 1, OpenReparsePoint, IntPtr.Zero)) {
                     CheckHandle(sourceHandle);
                     CheckHandle(destinationHandle);
                     using (var input = new FileStream(sourceHandle, FileAccess.Read))
@@ -190,7 +189,7 @@ public static class CredentialFiles
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
             // Create-new with no sharing; an existing target makes this fail instead of being
             // overwritten.
-            using (var handle = CreateFile(path, unchecked((uint)0xc0000000), 0, ref attributes, 1, OpenReparsePoint, IntPtr.Zero)) {
+            using (var handle = CreateFile(path, 0xc0000000, 0, ref attributes, 1, OpenReparsePoint, IntPtr.Zero)) {
                 CheckHandle(handle);
                 using (var stream = new FileStream(handle, FileAccess.ReadWrite)) {
                     stream.Write(bytes, 0, bytes.Length);
@@ -233,7 +232,7 @@ public static class CredentialFiles
                         // ".\name" means a local account and is rewritten to machine\name so
                         // NTAccount can translate it.
                         if (account.StartsWith(@".\", StringComparison.Ordinal)) account = Environment.MachineName + account.Substring(1);
-                        sid = ValidateReader((((SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier))).Value));
+                        sid = ValidateReader(((SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier))).Value);
                     }
                     // Several services may match only if they share one identity; no match returns
                     // the empty reader.
