@@ -156,10 +156,10 @@ internal static partial class LogCenterReader
 
         // Only the last 2 MiB is read: a 5 MiB file starts at byte 3,145,728, while a file under 2
         // MiB starts at 0 and is read whole.
-        var startsInline = Math.Max(0L, stream.Length - MaximumBytesPerFile);
-        stream.Seek(startsInline, SeekOrigin.Begin);
+        var startOffset = Math.Max(0L, stream.Length - MaximumBytesPerFile);
+        stream.Seek(startOffset, SeekOrigin.Begin);
         // The difference is at most 2 MiB, so the checked cast cannot overflow.
-        var capacity = checked((int)(stream.Length - startsInline));
+        var capacity = checked((int)(stream.Length - startOffset));
         var buffer = new byte[capacity];
         var read = 0;
         // Read may return fewer bytes than asked; loop until full or until the file turns out
@@ -178,7 +178,7 @@ internal static partial class LogCenterReader
         var text = Encoding.UTF8.GetString(buffer, 0, read);
         // A tail read usually begins mid-line (and possibly mid UTF-8 sequence), so everything up
         // to the first newline is dropped; a chunk with no newline at all is kept as is.
-        if (startsInline > 0)
+        if (startOffset > 0)
         {
             var firstBreak = text.IndexOf('\n');
             if (firstBreak >= 0)

@@ -108,8 +108,8 @@ internal sealed partial class ManagerForm
             var endpoint = NormalizeAccessEndpoint(bindUrl.Text, true);
             if (endpoint.Uri.IsLoopback || endpoint.Uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
             {
-                var localHttpsAddress = ResolvePublicCertificateIp(endpoint);
-                endpoint = NormalizeAccessEndpoint($"https://{localHttpsAddress}:{endpoint.Uri.Port.ToString(CultureInfo.InvariantCulture)}", true);
+                var publicIp = ResolvePublicCertificateIp(endpoint);
+                endpoint = NormalizeAccessEndpoint($"https://{publicIp}:{endpoint.Uri.Port.ToString(CultureInfo.InvariantCulture)}", true);
             }
             bindUrl.Text = endpoint.PublicBaseUrl;
             automaticCertificate.Checked = true;

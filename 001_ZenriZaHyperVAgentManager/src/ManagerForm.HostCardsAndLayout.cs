@@ -215,14 +215,14 @@ sealed partial class ManagerForm : Form
         // This button's label differs from the operation name it reports, "创建 Hyper-V 网络".
         var createButton = CreatePrimaryButton("创建/修复并保存映射", (_, _) => RunOperationAsync(null, "创建 Hyper-V 网络", CreateVirtualSwitchesAsync));
         createButton.Width = 178;
-        var failoverInspectButton = CreateOutlinedButton("检查限速驱动", (_, _) => RunOperationAsync(null, "检查限速驱动", InspectTrafficGuardAsync));
-        failoverInspectButton.Width = 132;
-        var failoverInstallButton = CreateOutlinedButton("安装/启用限速驱动", (_, _) => RunOperationAsync(null, "安装/启用限速驱动", InstallTrafficGuardFromManagerAsync));
-        failoverInstallButton.Width = 164;
+        var trafficGuardInspectButton = CreateOutlinedButton("检查限速驱动", (_, _) => RunOperationAsync(null, "检查限速驱动", InspectTrafficGuardAsync));
+        trafficGuardInspectButton.Width = 132;
+        var trafficGuardInstallButton = CreateOutlinedButton("安装/启用限速驱动", (_, _) => RunOperationAsync(null, "安装/启用限速驱动", InstallTrafficGuardFromManagerAsync));
+        trafficGuardInstallButton.Width = 164;
         actionFlow.Controls.Add(inspectButton);
         actionFlow.Controls.Add(createButton);
-        actionFlow.Controls.Add(failoverInspectButton);
-        actionFlow.Controls.Add(failoverInstallButton);
+        actionFlow.Controls.Add(trafficGuardInspectButton);
+        actionFlow.Controls.Add(trafficGuardInstallButton);
 
         // This hint states what the create action does, which is to rebind the adapter and write
         // the two mappings. If that behaviour changes, the text has to change with it.

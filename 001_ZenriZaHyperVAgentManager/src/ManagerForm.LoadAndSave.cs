@@ -235,7 +235,7 @@ internal sealed partial class ManagerForm : Form
         bindUrl.Text = normalizedEndpoint.PublicBaseUrl;
         UpdateAccessModeSummary();
         if (uri.Scheme is not ("http" or "https")) throw new InvalidOperationException("监听地址只能使用 HTTP 或 HTTPS。");
-        var isNetworkPrefix = !uri.IsLoopback && !uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase);
+        var isRemoteListener = !uri.IsLoopback && !uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase);
         var allowed = Lines(allowedCidrs.Text);
         var platformCidrs = Lines(platformManagementCidrs.Text);
         var managerSettings = root["ManagerSettings"] as JsonObject ?? new JsonObject();
@@ -260,7 +260,7 @@ internal sealed partial class ManagerForm : Form
         var consoleOrigins = ParseConsoleAllowedOrigins(consoleAllowedOrigins.Text);
         // For a non-loopback listener with the console enabled and no origins given, the
         // listener's own base URL becomes the single allowed origin.
-        if (isNetworkPrefix && consoleOrigins.Count == 0 && NodeBool(agent["Console"]?["Enabled"], false))
+        if (isRemoteListener && consoleOrigins.Count == 0 && NodeBool(agent["Console"]?["Enabled"], false))
         {
             consoleOrigins.Add(normalizedEndpoint.PublicBaseUrl);
             consoleAllowedOrigins.Text = normalizedEndpoint.PublicBaseUrl;

@@ -348,7 +348,7 @@ internal sealed class BrandMark : Control
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         e.Graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        var mark = ManagerAssets.WhaleMark;
+        var mark = ManagerAssets.LogoMark;
         if (mark is not null)
         {
             // The image is drawn square, centred, with 1 pixel of margin on the shorter side.
@@ -378,7 +378,7 @@ internal sealed class ShieldIllustration : Control
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         e.Graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        var illustration = ManagerAssets.WhaleIllustration;
+        var illustration = ManagerAssets.LogoIllustration;
         if (illustration is not null)
         {
             // Capped at 82 pixels and kept 10 pixels from each side. A very small control can make
@@ -423,15 +423,15 @@ internal static class ManagerAssets
     /// Each image is loaded at most once, on first access. A failed load stays cached as null, and
     /// every caller then falls back to the vector drawing.
     /// </summary>
-    private static readonly Lazy<Image?> WhaleMarkLazy = new(() => LoadEmbeddedImage("PelnoNix-192.png"));
+    private static readonly Lazy<Image?> LogoMarkLazy = new(() => LoadEmbeddedImage("PelnoNix-192.png"));
     /// <summary>
     /// Falls back to the 192 image when the 512 image is absent.
     /// </summary>
-    private static readonly Lazy<Image?> WhaleIllustrationLazy = new(() => LoadEmbeddedImage("PelnoNix-512.png") ?? LoadEmbeddedImage("PelnoNix-192.png"));
+    private static readonly Lazy<Image?> LogoIllustrationLazy = new(() => LoadEmbeddedImage("PelnoNix-512.png") ?? LoadEmbeddedImage("PelnoNix-192.png"));
 
-    public static Image? WhaleMark => WhaleMarkLazy.Value;
+    public static Image? LogoMark => LogoMarkLazy.Value;
 
-    public static Image? WhaleIllustration => WhaleIllustrationLazy.Value;
+    public static Image? LogoIllustration => LogoIllustrationLazy.Value;
 
     public static Icon? LoadApplicationIcon()
     {

@@ -213,11 +213,11 @@ public static class CredentialFiles
                 using (var key = services.OpenSubKey(candidate)) {
                     if (key == null) continue;
                     var imagePath = Environment.ExpandEnvironmentVariables(Convert.ToString(key.GetValue("ImagePath")) ?? "").Trim();
-                    var extension = imagePath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                    if (extension < 0) continue;
+                    var exeIndex = imagePath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                    if (exeIndex < 0) continue;
                     // The path is cut after the first ".exe", so arguments and quotes around a
                     // spaced path are dropped.
-                    var executable = imagePath.Substring(0, extension + 4).Trim('"');
+                    var executable = imagePath.Substring(0, exeIndex + 4).Trim('"');
                     var matches = false;
                     try { matches = string.Equals(Path.GetFullPath(executable), expected, StringComparison.OrdinalIgnoreCase); }
                     catch (ArgumentException) when (string.IsNullOrEmpty(serviceName)) { continue; }
@@ -252,13 +252,13 @@ public static class CredentialFiles
         // Timestamp plus GUID keeps backup names unique, which create-new in WritePrivate
         // requires.
         var backup = path + ".bak-" + backupTag + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("N");
-        var owner = ResolveServiceReadSid(path, serviceName);
+        var serviceReadSid = ResolveServiceReadSid(path, serviceName);
         // Siblings are protected first so the backup is taken only from a file already under
         // restricted ACLs.
-        ProtectFamily(path, owner);
+        ProtectFamily(path, serviceReadSid);
         if (!File.Exists(path)) throw new FileNotFoundException("Existing configuration required.");
         WritePrivate(backup, File.ReadAllBytes(path), "");
-        WriteConfiguration(path, text, owner);
+        WriteConfiguration(path, text, serviceReadSid);
         return backup;
     }
     public static void CopyPrivateFile(string source, string destination, string serviceReadSid)
