@@ -199,7 +199,7 @@ internal sealed partial class ManagerForm : Form
         apiSecret.UseSystemPasswordChar = false;
         apiSecret.SelectAll();
         apiSecret.Focus();
-        secretStatus.BackColor = Color.FromArgb(255, 247, 237);
+        secretStatus.BackColor = UiTheme.WarningSoft;
         secretStatus.ForeColor = Color.FromArgb(216, 137, 22);
         secretStatus.Text = "ⓘ  已生成新的 Secret；请复制到业务系统后端安全配置，然后点击“保存配置”进行本机 DPAPI 加密。";
         SetStatus("已生成新的 API Key ID 和 API Secret。尚未写入配置文件。", false);
@@ -256,8 +256,8 @@ internal sealed partial class ManagerForm : Form
     private void UpdateSecretStatusAppearance(bool protectedSecret, bool legacySecret)
     {
         if (protectedSecret) { secretStatus.BackColor = UiTheme.SuccessSoft; secretStatus.ForeColor = UiTheme.Success; secretStatus.Text = "ⓘ  Secret 已安全保存，系统不会显示明文内容。"; return; }
-        if (legacySecret) { secretStatus.BackColor = Color.FromArgb(255, 247, 237); secretStatus.ForeColor = Color.FromArgb(216, 137, 22); secretStatus.Text = "⚠  检测到旧明文 Secret，请输入新的 Secret 后保存以迁移。"; return; }
-        secretStatus.BackColor = Color.FromArgb(255, 247, 237);
+        if (legacySecret) { secretStatus.BackColor = UiTheme.WarningSoft; secretStatus.ForeColor = Color.FromArgb(216, 137, 22); secretStatus.Text = "⚠  检测到旧明文 Secret，请输入新的 Secret 后保存以迁移。"; return; }
+        secretStatus.BackColor = UiTheme.WarningSoft;
         secretStatus.ForeColor = Color.FromArgb(216, 137, 22);
         secretStatus.Text = "ⓘ  尚未配置 Secret；保存前必须输入新的 Secret，系统不会显示现有 Secret。";
     }
