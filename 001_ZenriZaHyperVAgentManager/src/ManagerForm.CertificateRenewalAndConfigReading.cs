@@ -492,16 +492,11 @@ internal sealed partial class ManagerForm
             }
         }
 
-        void AddConfigCandidates(string? directory)
-        {
-            AddCandidate(directory);
-        }
-
         // Insertion order is the search priority: environment variable, current text, default
         // install directory, service image path, then running processes.
         AddCandidate(Environment.GetEnvironmentVariable("ZENRIZA_AGENT_CONFIG"));
         AddCandidate(configPath.Text);
-        AddConfigCandidates(@"D:\ZenriZa-HyperV-Agent");
+        AddCandidate(@"D:\ZenriZa-HyperV-Agent");
 
         try
         {
@@ -512,7 +507,7 @@ internal sealed partial class ManagerForm
             var executable = ExtractExecutablePath(imagePath);
             if (!string.IsNullOrWhiteSpace(executable))
             {
-                AddConfigCandidates(Path.GetDirectoryName(executable));
+                AddCandidate(Path.GetDirectoryName(executable));
             }
         }
         catch (Exception error)
@@ -529,7 +524,7 @@ internal sealed partial class ManagerForm
                 {
                     try
                     {
-                        AddConfigCandidates(Path.GetDirectoryName(process.MainModule?.FileName));
+                        AddCandidate(Path.GetDirectoryName(process.MainModule?.FileName));
                     }
                     catch
                     {
