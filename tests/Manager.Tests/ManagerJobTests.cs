@@ -136,7 +136,7 @@ public class ManagerJobTests
             var summary = Field<Label>(form, "localManagementIpSummary");
             Assert.StartsWith("已识别：" + local + "/32", summary.Text);
 
-            Field<TextBox>(form, "apiKeyId").Text = "zenriza-m6";
+            Field<TextBox>(form, "apiKeyId").Text = "zenriza-manager";
             Field<TextBox>(form, "apiSecret").Text = new string('s', 40);
             Click(form, "finish", "验证配置");
             Assert.Equal("配置结构与安全规则验证通过；尚未写入文件。", Status(form));
@@ -224,7 +224,7 @@ public class ManagerJobTests
             "   at ZenriZa.Agent.Security.Check()",
             At(1) + " [Warning] ZenriZa.Agent.Network vswitch missing"
         });
-        ManagerLog.Info("m15-manager-line password=manager-secret-value");
+        ManagerLog.Info("manager-line password=manager-secret-value");
         var exportPath = Path.Combine(logRoot, "export.log");
         WithForm(WriteConfig(root), async form =>
         {
@@ -238,7 +238,7 @@ public class ManagerJobTests
             var error = Rows().Single(entry => entry.Level == "Error" && entry.Source == "Agent");
             Assert.Equal("ZenriZa.Agent.Security · signature check failed apiSecret=[REDACTED]", error.Message);
             Assert.EndsWith("at ZenriZa.Agent.Security.Check()", error.Detail);
-            Assert.Contains(Rows(), entry => entry.Source == "Manager" && entry.Message == "m15-manager-line password=[REDACTED]");
+            Assert.Contains(Rows(), entry => entry.Source == "Manager" && entry.Message == "manager-line password=[REDACTED]");
             Assert.DoesNotContain(Rows(), entry => entry.Detail.Contains("hunter2") || entry.Detail.Contains("manager-secret-value"));
 
             Field<ComboBox>(view, "sourceFilter").SelectedItem = "Agent";
