@@ -48,7 +48,7 @@ internal sealed partial class ManagerForm : Form
         // the top and its width comes from the parent. The 1-pixel padding on the border-coloured
         // panel shows as a 1-pixel frame around the white inner panel.
         chromeBar.chrome = new BufferedPanel { Dock = inputWidth > 0 ? DockStyle.None : DockStyle.Top, Width = inputWidth > 0 ? inputWidth : 0, Height = height, BackColor = UiTheme.Border, Padding = new Padding(1) };
-        var inner = new BufferedPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(11, input is TextBox { Multiline: true } ? 8 : 8, 8, 8) };
+        var inner = new BufferedPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(11, 8, 8, 8) };
         input.Dock = DockStyle.Fill; input.Margin = Padding.Empty;
         if (input is TextBox textBox) { textBox.BorderStyle = BorderStyle.None; textBox.BackColor = Color.White; textBox.ForeColor = UiTheme.TextPrimary; }
         if (input is NumericUpDown numeric) { numeric.BorderStyle = BorderStyle.None; numeric.BackColor = Color.White; numeric.ForeColor = UiTheme.TextPrimary; numeric.TextAlign = HorizontalAlignment.Left; }
@@ -199,7 +199,7 @@ internal sealed partial class ManagerForm : Form
         apiSecret.UseSystemPasswordChar = false;
         apiSecret.SelectAll();
         apiSecret.Focus();
-        secretStatus.BackColor = Color.FromArgb(255, 247, 237);
+        secretStatus.BackColor = UiTheme.WarningSoft;
         secretStatus.ForeColor = Color.FromArgb(216, 137, 22);
         secretStatus.Text = "ⓘ  已生成新的 Secret；请复制到业务系统后端安全配置，然后点击“保存配置”进行本机 DPAPI 加密。";
         SetStatus("已生成新的 API Key ID 和 API Secret。尚未写入配置文件。", false);
@@ -256,8 +256,8 @@ internal sealed partial class ManagerForm : Form
     private void UpdateSecretStatusAppearance(bool protectedSecret, bool legacySecret)
     {
         if (protectedSecret) { secretStatus.BackColor = UiTheme.SuccessSoft; secretStatus.ForeColor = UiTheme.Success; secretStatus.Text = "ⓘ  Secret 已安全保存，系统不会显示明文内容。"; return; }
-        if (legacySecret) { secretStatus.BackColor = Color.FromArgb(255, 247, 237); secretStatus.ForeColor = Color.FromArgb(216, 137, 22); secretStatus.Text = "⚠  检测到旧明文 Secret，请输入新的 Secret 后保存以迁移。"; return; }
-        secretStatus.BackColor = Color.FromArgb(255, 247, 237);
+        if (legacySecret) { secretStatus.BackColor = UiTheme.WarningSoft; secretStatus.ForeColor = Color.FromArgb(216, 137, 22); secretStatus.Text = "⚠  检测到旧明文 Secret，请输入新的 Secret 后保存以迁移。"; return; }
+        secretStatus.BackColor = UiTheme.WarningSoft;
         secretStatus.ForeColor = Color.FromArgb(216, 137, 22);
         secretStatus.Text = "ⓘ  尚未配置 Secret；保存前必须输入新的 Secret，系统不会显示现有 Secret。";
     }
