@@ -182,7 +182,7 @@ public partial class Program
                 .LogWarning(exception, "Unable to query hardware for VM {VmName}.", vm.Name);
             // Inventory failures are reported as a retryable 503 with a fixed message. The
             // exception detail goes only to the log.
-            return Results.Json(CoreError("HARDWARE_QUERY_UNAVAILABLE", "Hyper-V hardware inventory is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_QUERY_UNAVAILABLE", "Hyper-V hardware inventory is temporarily unavailable.", retryable: true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -218,7 +218,7 @@ public partial class Program
         {
             loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Hardware")
                 .LogWarning(exception, "Unable to preview hardware resize for VM {VmName}.", vm.Name);
-            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -287,7 +287,7 @@ public partial class Program
         {
             loggerFactory.CreateLogger("ZenriZa.HyperV.Agent.Hardware")
                 .LogWarning(exception, "Unable to execute hardware resize precheck for VM {VmName}.", vm.Name);
-            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("HARDWARE_PRECHECK_UNAVAILABLE", "Hardware resize precheck is temporarily unavailable.", retryable: true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
 
         // A failed check returns 409 listing only the failing checks, and nothing is queued.
@@ -347,7 +347,7 @@ public partial class Program
         catch (Exception exception)
         {
             // The exception message is passed through as the problem detail with status 502.
-            return Results.Problem(exception.Message, statusCode: 502, title: "Unable to read Hyper-V network statistics.");
+            return Results.Problem(exception.Message, statusCode: StatusCodes.Status502BadGateway, title: "Unable to read Hyper-V network statistics.");
         }
     }
 
@@ -379,7 +379,7 @@ public partial class Program
         }
         catch (ProvisioningException ex)
         {
-            return Results.Problem(ex.Message, statusCode: 502, title: ex.Code, type: null, extensions: null);
+            return Results.Problem(ex.Message, statusCode: StatusCodes.Status502BadGateway, title: ex.Code, type: null, extensions: null);
         }
     }
 
@@ -448,7 +448,7 @@ public partial class Program
         {
             // Inspection errors keep their own code and retryable flag but are always returned as
             // 503.
-            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
+            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -505,7 +505,7 @@ public partial class Program
         }
         catch (ProvisioningException ex)
         {
-            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: 503);
+            return Results.Json(CoreError(ex.Code, ex.Message, ex.Retryable), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 
@@ -534,7 +534,7 @@ public partial class Program
                     "VM {VmName} has {ExternalNicCount} external NIC records; exactly one is required for metrics.",
                     vm.Name,
                     externalNics.Length);
-            return Results.Json(CoreError("METRICS_NETWORK_CONFIGURATION_INVALID", "Exactly one external network adapter is required for metrics.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("METRICS_NETWORK_CONFIGURATION_INVALID", "Exactly one external network adapter is required for metrics.", retryable: true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
 
         try
@@ -548,7 +548,7 @@ public partial class Program
                 .LogWarning(exception, "Unable to read Hyper-V metrics for VM {VmName}.", vm.Name);
             // Metric read failures keep the exception in the log only and return a fixed retryable
             // 503.
-            return Results.Json(CoreError("METRICS_UNAVAILABLE", "Hyper-V metrics are temporarily unavailable.", retryable: true), statusCode: 503);
+            return Results.Json(CoreError("METRICS_UNAVAILABLE", "Hyper-V metrics are temporarily unavailable.", retryable: true), statusCode: StatusCodes.Status503ServiceUnavailable);
         }
     }
 }

@@ -120,7 +120,7 @@ public sealed class ApiProtectionMiddleware
         if (lease is null)
         {
             // Retry-After of one second matches the length of the gate's counting window.
-            context.Response.StatusCode = 429;
+            context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
             context.Response.Headers.RetryAfter = "1";
             await context.Response.WriteAsJsonAsync(
                 new ApiErrorEnvelope(new ApiError("API_RATE_LIMITED", "Request limit exceeded. Retry later.", true)),
@@ -170,7 +170,7 @@ public sealed class ApiProtectionMiddleware
 
     private static Task TooLarge(HttpContext context)
     {
-        context.Response.StatusCode = 413;
+        context.Response.StatusCode = StatusCodes.Status413RequestEntityTooLarge;
         return context.Response.WriteAsJsonAsync(new ApiErrorEnvelope(new ApiError("REQUEST_TOO_LARGE", "JSON request body exceeds the configured limit.", false)), context.RequestAborted);
     }
 

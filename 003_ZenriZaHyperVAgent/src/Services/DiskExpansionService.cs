@@ -70,7 +70,7 @@ public static class DiskExpansionEndpoints
                                 message = "Disk expansion precheck failed.",
                                 retryable = false,
                                 checks = preview.Checks.Where(x => !x.Passed)
-                            }, statusCode: 409);
+                            }, statusCode: StatusCodes.Status409Conflict);
                         var submitted = await repo.CreateManagementTaskOrReplayAsync(
                             vm.Id, action, key, hash!, 1, ct, "queued_disk_expansion", plan);
                         // A replay or hash conflict found during creation already has its payload
@@ -202,7 +202,7 @@ public static class DiskExpansionEndpoints
             status = result.Task.Status,
             replayed = result.Replayed,
             statusUrl = "/api/v1/tasks/" + result.Task.Id
-        }, statusCode: 202);
+        }, statusCode: StatusCodes.Status202Accepted);
 }
 
 // ── Disk expansion service ──

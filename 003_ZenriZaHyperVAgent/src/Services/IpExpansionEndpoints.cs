@@ -71,7 +71,7 @@ public static class IpExpansionEndpoints
                 var replayed = await repo.TryReplayDiskExpansionAsync(vm.Id, "ip-expand", key, hash, cancellationToken);
                 if (replayed is not null) return Accepted(replayed);
                 var preview = await PreviewAsync(vm, request, repo, executor, cancellationToken);
-                if (!preview.CanProceed) return Results.Json(new { code = "IP_EXPANSION_PRECHECK_FAILED", message = "IP expansion precheck failed.", replayed = false, preview }, statusCode: 409);
+                if (!preview.CanProceed) return Results.Json(new { code = "IP_EXPANSION_PRECHECK_FAILED", message = "IP expansion precheck failed.", replayed = false, preview }, statusCode: StatusCodes.Status409Conflict);
                 var nics = await repo.GetVmNicsAsync(vm.Id, cancellationToken);
                 // Single is safe here only because the preview just passed the external_nic check;
                 // a NIC change between the two reads would throw.
@@ -166,5 +166,5 @@ public static class IpExpansionEndpoints
     private static IResult Invalid(Dictionary<string, string[]> errors) => Results.BadRequest(new { code = "REQUEST_INVALID", message = "The IP expansion request is invalid.", replayed = false, errors });
     private static IResult Accepted(SubmissionResult submission) => submission.HashConflict
         ? Failure(409, "IDEMPOTENCY_BODY_MISMATCH", "The key was already used with a different request body.")
-        : Results.Json(new CreateVmAccepted(PublicId(submission.Vm), submission.Task.Id, submission.Task.Status, TaskExecutionStatus.Resolve(submission.Task.Status), submission.Replayed, submission.Vm.Id, submission.Vm.Name, submission.Vm.OrderId), statusCode: 202);
+        : Results.Json(new CreateVmAccepted(PublicId(submission.Vm), submission.Task.Id, submission.Task.Status, TaskExecutionStatus.Resolve(submission.Task.Status), submission.Replayed, submission.Vm.Id, submission.Vm.Name, submission.Vm.OrderId), statusCode: StatusCodes.Status202Accepted);
 }
