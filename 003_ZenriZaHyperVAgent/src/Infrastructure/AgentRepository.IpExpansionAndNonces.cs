@@ -113,7 +113,7 @@ public sealed partial class AgentRepository
             await transaction.CommitAsync(cancellationToken);
             return new SubmissionResult(task, current, false, false);
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new AgentConflictException("IP_ADDRESS_CONFLICT", "The IP address or idempotency key is already reserved.", ex);
         }

@@ -36,7 +36,7 @@ public sealed partial class AgentRepository
             await transaction.CommitAsync(cancellationToken);
             return true;
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             await transaction.RollbackAsync(cancellationToken);
             return false;

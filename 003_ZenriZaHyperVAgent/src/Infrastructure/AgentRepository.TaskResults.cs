@@ -135,7 +135,7 @@ public sealed partial class AgentRepository
             // disposing it rolls back, so a partly adopted VM is never visible.
             await transaction.CommitAsync(cancellationToken);
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             await transaction.RollbackAsync(cancellationToken);
             throw new AgentConflictException("MIGRATION_DESTINATION_RESOURCE_CONFLICT", "The destination Agent already reserves the VM order, name, or IP address.", exception);

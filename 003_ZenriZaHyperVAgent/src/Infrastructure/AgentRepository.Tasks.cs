@@ -99,7 +99,7 @@ VALUES($id,$vmId,$action,$status,$stage,$progress,$attempt,$maxAttempts,NULL,NUL
             await transaction.CommitAsync(cancellationToken);
             return new(task,vm,false,false);
         }
-        catch(SqliteException exception) when(exception.SqliteErrorCode==19)
+        catch(SqliteException exception) when(exception.SqliteErrorCode==SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             await transaction.RollbackAsync(cancellationToken);
             throw new AgentConflictException("IDEMPOTENCY_CONFLICT","The idempotency key is already in use.",exception);

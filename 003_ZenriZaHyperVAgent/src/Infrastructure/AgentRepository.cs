@@ -300,7 +300,7 @@ public sealed partial class AgentRepository
             await transaction.CommitAsync(cancellationToken);
             return true;
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             return false;
         }
@@ -427,7 +427,7 @@ public sealed partial class AgentRepository
 
                 // The primary address is ip_index 0 and is_primary 1, followed by the additional
                 // addresses in request order. The UNIQUE ip_address column with NOCASE rejects an
-                // address already held by any machine, through error 19 below.
+                // address already held by any machine, through the SQLITE_CONSTRAINT catch below.
                 var allAssignments = new[] { new AdditionalIpAddressRequest { IpAddress = nic.IpAddress, PrefixLength = nic.PrefixLength } }
                     .Concat(nic.AdditionalIpAddresses);
                 var ipIndex = 0;
@@ -521,7 +521,7 @@ public sealed partial class AgentRepository
             await transaction.CommitAsync(cancellationToken);
             return new SubmissionResult(task, vm, Replayed: false, HashConflict: false);
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             await transaction.RollbackAsync(cancellationToken);
             throw new AgentConflictException(
