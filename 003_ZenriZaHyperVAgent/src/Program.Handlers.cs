@@ -173,7 +173,7 @@ public partial class Program
             !MatchesVmName(request.DestinationStoragePath, request.VmName))
         {
             // The path check runs only when a path was supplied; whether an empty path is
-            // acceptable is left to ValidateRequest.
+            // acceptable is left to ValidationDetails.
             validationErrors["destinationStoragePath"] = ["DestinationStoragePath must be a local absolute path whose final directory equals vmName."];
         }
         // A mapping with both sides invalid gets only the destination message, because the second
@@ -199,7 +199,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            // Every exception, including cancellation, goes through ToProblemResult so the status
+            // Every exception, including cancellation, goes through MapException so the status
             // code is chosen in one place for all transfer endpoints.
             return MapException(ex);
         }
@@ -400,7 +400,7 @@ public partial class Program
             return Results.NotFound(CoreError("VM_NOT_FOUND", "The requested VM does not exist."));
         }
 
-        // Inputs are normalized in place before validation, so ValidateRequest and the service see
+        // Inputs are normalized in place before validation, so ValidationDetails and the service see
         // trimmed values and a lower-case mode that defaults to "live".
         request.DestinationHost = request.DestinationHost?.Trim() ?? string.Empty;
         request.DestinationStorageRoot = request.DestinationStorageRoot?.Trim() ?? string.Empty;
@@ -646,7 +646,7 @@ public partial class Program
         CancellationToken cancellationToken)
     {
         var errors = ValidationDetails(request);
-        // The route ID is repeated in the body as a deliberate confirmation; ValidateRequest runs
+        // The route ID is repeated in the body as a deliberate confirmation; ValidationDetails runs
         // first, so ConfirmTaskId is presumed non-null at this point.
         if (!request.ConfirmTaskId.Equals(taskId, StringComparison.OrdinalIgnoreCase))
             errors["confirmTaskId"] = ["ConfirmTaskId must equal the taskId in the route."];

@@ -600,7 +600,7 @@ public partial class Program
             AgentRepository repository, ProtectedPayloadStore protectedPayloads, ProvisioningQueue queue,
             IOptions<AgentOptions> options, CancellationToken ct) =>
         {
-            // The name is unescaped and passed on as-is, with no SafeDisplayName step. The same
+            // The name is unescaped and passed on as-is, with no IsSafeVmName check. The same
             // applies to snapshot delete, backup delete and the restore dry-run.
             return await CreateManagementTaskAsync(vmRef, "snapshot-restore", new { name = Uri.UnescapeDataString(name), request.ConfirmVmId }, http, repository, protectedPayloads, queue, options.Value, ct);
         });
@@ -642,7 +642,7 @@ public partial class Program
         ProvisioningQueue queue, IOptions<AgentOptions> configured, BandwidthControlService bandwidth,
         CancellationToken cancellationToken)
     {
-        // Bandwidth requests go through the same ValidatePower check, and then receive additional
+        // Bandwidth requests go through the same ValidationDetails check, and then receive additional
         // checks for bandwidth-control support.
         var errors = ValidationDetails(request);
         ValidateBandwidthLimit(request, configured.Value, bandwidth, errors, "bandwidth");

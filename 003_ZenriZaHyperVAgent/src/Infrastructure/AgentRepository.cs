@@ -325,7 +325,7 @@ public sealed partial class AgentRepository
         await using var connection = await OpenAsync(cancellationToken);
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         // On a replay with a different body, the stored task is still returned, and the caller
-        // sees ConflictingIdempotency. Both hashes must be even-length hex, or FromHexString
+        // sees HashConflict. Both hashes must be even-length hex, or FromHexString
         // throws. Hashes of different lengths compare as unequal.
         var existing = await GetTaskByIdempotencyAsync(connection, transaction, idempotencyKey, cancellationToken);
         if (existing is not null)

@@ -103,7 +103,7 @@ public static class IpExpansionEndpoints
                 {
                     // CancellationToken.None keeps the failure record from being skipped when the
                     // client has already disconnected; the reservations made by
-                    // CreateIpExpansionTaskAsync are left in place on purpose so a retry can reuse
+                    // SubmitIpExpansionAsync are left in place on purpose so a retry can reuse
                     // them.
                     await repo.FailAsync(submission.Task.Id, "IP_EXPANSION_PAYLOAD_FAILED", "The protected payload could not be saved. IP reservations remain; retry with a new idempotency key for the same VM and addresses.", CancellationToken.None);
                     return Failure(500, "IP_EXPANSION_PAYLOAD_FAILED", "The protected payload could not be saved; IP reservations were retained.");
