@@ -62,7 +62,7 @@ public partial class Program
     private static IResult HandleListTemplates(IOptions<AgentOptions> configured)
         => Results.Ok(new { items = TemplateCatalog.List(configured.Value) });
 
-    private static IResult HandleGetTemplateDefaults(IOptions<AgentOptions> configured)
+    private static IResult HandleGetTemplateDiagnostics(IOptions<AgentOptions> configured)
         => Results.Ok(TemplateCatalog.GetDiagnostics(configured.Value));
 
     private static IResult HandleTriggerTemplateDiscovery(IOptions<AgentOptions> configured)

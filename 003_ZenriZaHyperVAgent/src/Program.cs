@@ -212,7 +212,7 @@ public partial class Program
         app.MapGet("/api/v1/license/status", HandleLicenseStatus);
         app.MapPost("/api/v1/license/deactivate", HandleDeactivateLicenseAsync);
         app.MapGet("/api/v1/templates", HandleListTemplates);
-        app.MapGet("/api/v1/templates/diagnostics", HandleGetTemplateDefaults);
+        app.MapGet("/api/v1/templates/diagnostics", HandleGetTemplateDiagnostics);
         app.MapPost("/api/v1/templates/refresh", HandleTriggerTemplateDiscovery);
         app.MapGet("/api/v1/bandwidth/capabilities", HandleGetBandwidthCapabilities);
         app.MapGet("/api/v1/security-groups/capabilities", HandleGetSecurityPolicyCapabilitiesAsync);
