@@ -33,23 +33,23 @@ public static class DiskExpansionEndpoints
                 {
                     var denied = requireLicense(options.Value, license, "provision"); if (denied is not null) return denied;
                     var vm = await repo.ResolveVmAsync(vmRef, ct);
-                    if (vm is null) return Error(404, "VM_NOT_FOUND", "The requested VM does not exist.");
+                    if (vm is null) return Error(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The requested VM does not exist.");
                     var errors = new List<ValidationResult>();
                     if (!Validator.TryValidateObject(request, new ValidationContext(request), errors, true))
-                        return Error(400, "REQUEST_INVALID", string.Join("; ", errors.Select(x => x.ErrorMessage)));
+                        return Error(StatusCodes.Status400BadRequest, "REQUEST_INVALID", string.Join("; ", errors.Select(x => x.ErrorMessage)));
                     // The caller must name the VM by agent id, order id or name,
                     // case-insensitively, as a guard against targeting the wrong VM.
                     if (!string.Equals(request.ConfirmVmId, vm.Id, StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(request.ConfirmVmId, vm.OrderId, StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(request.ConfirmVmId, vm.Name, StringComparison.OrdinalIgnoreCase))
-                        return Error(400, "CONFIRM_VM_MISMATCH", "confirmVmId must match the VM.");
+                        return Error(StatusCodes.Status400BadRequest, "CONFIRM_VM_MISMATCH", "confirmVmId must match the VM.");
                     string key = context.Request.Headers["Idempotency-Key"].ToString();
                     string? hash = context.Items["ZenriZa.BodySha256"] as string;
                     // Submissions need a key of 8 to 160 characters and a body hash placed in
                     // context.Items earlier in the pipeline; previews skip both because they queue
                     // nothing.
                     if (!isPreview && (key.Length < 8 || key.Length > 160 || string.IsNullOrEmpty(hash)))
-                        return Error(400, "IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key and authenticated body hash are required.");
+                        return Error(StatusCodes.Status400BadRequest, "IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key and authenticated body hash are required.");
                     SubmissionResult replayed = default!;
                     try
                     {
@@ -89,16 +89,16 @@ public static class DiskExpansionEndpoints
                             await repo.FailAsync(submitted.Task.Id, "DISK_PAYLOAD_PERSIST_FAILED",
                                 "Task payload failed; capacity remains reserved for verification via /disks/expansion-status.",
                                 CancellationToken.None);
-                            return Error(500, "DISK_PAYLOAD_PERSIST_FAILED",
+                            return Error(StatusCodes.Status500InternalServerError, "DISK_PAYLOAD_PERSIST_FAILED",
                                 "Task could not be queued; inspect expansion-status before retrying.");
                         }
                         return Accepted(submitted);
                     }
-                    catch (AgentConflictException e) { return Error(409, e.Code, e.Message); }
+                    catch (AgentConflictException e) { return Error(StatusCodes.Status409Conflict, e.Code, e.Message); }
                     catch (Exception e)
                     {
                         loggers.CreateLogger("DiskExpansion").LogWarning(e, "Disk expansion precheck failed for VM {VmId}", vm.Id);
-                        return Error(503, "DISK_PRECHECK_UNAVAILABLE", "Disk inventory or capacity could not be verified.");
+                        return Error(StatusCodes.Status503ServiceUnavailable, "DISK_PRECHECK_UNAVAILABLE", "Disk inventory or capacity could not be verified.");
                     }
                 });
             }
@@ -111,17 +111,17 @@ public static class DiskExpansionEndpoints
         {
             var denied = requireLicense(options.Value, license, "provision"); if (denied is not null) return denied;
             var vm = await repo.ResolveVmAsync(vmRef, ct);
-            if (vm is null) return Error(404, "VM_NOT_FOUND", "The requested VM does not exist.");
+            if (vm is null) return Error(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The requested VM does not exist.");
             // The && chain binds tighter than ||, so a bad TaskId alone also rejects the request.
             if (!string.Equals(request.ConfirmVmId, vm.Id, StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(request.ConfirmVmId, vm.OrderId, StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(request.ConfirmVmId, vm.Name, StringComparison.OrdinalIgnoreCase)
                 || !Guid.TryParse(request.TaskId, out _))
-                return Error(400, "REQUEST_INVALID", "confirmVmId and the failed disk taskId are required.");
+                return Error(StatusCodes.Status400BadRequest, "REQUEST_INVALID", "confirmVmId and the failed disk taskId are required.");
             string key = context.Request.Headers["Idempotency-Key"].ToString();
             string? hash = context.Items["ZenriZa.BodySha256"] as string;
             if (key.Length is < 8 or > 160 || string.IsNullOrEmpty(hash))
-                return Error(400, "IDEMPOTENCY_KEY_REQUIRED", "An authenticated body and Idempotency-Key are required.");
+                return Error(StatusCodes.Status400BadRequest, "IDEMPOTENCY_KEY_REQUIRED", "An authenticated body and Idempotency-Key are required.");
             SubmissionResult? task = null;
             try
             {
@@ -164,7 +164,7 @@ public static class DiskExpansionEndpoints
                     await repo.FailAsync(task.Task.Id, "DISK_RECONCILIATION_REQUIRED",
                         "Actual disk state could not be reconciled safely; original capacity remains reserved.",
                         CancellationToken.None);
-                return Error(409,
+                return Error(StatusCodes.Status409Conflict,
                     e is AgentConflictException conflict ? conflict.Code : "DISK_RECONCILIATION_REQUIRED",
                     e is AgentConflictException ? e.Message :
                     "Actual disk state is neither the verified original nor complete target state. Inspect expansion-status and disks; capacity remains reserved.");
@@ -177,7 +177,7 @@ public static class DiskExpansionEndpoints
             AgentRepository repo, CancellationToken ct) =>
         {
             var vm = await repo.ResolveVmAsync(vmRef, ct);
-            return vm is null ? Error(404, "VM_NOT_FOUND", "The requested VM does not exist.")
+            return vm is null ? Error(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The requested VM does not exist.")
                 : Results.Ok(new
                 {
                     vmId = vm.OrderId,
@@ -193,7 +193,7 @@ public static class DiskExpansionEndpoints
     /// for acceptance.
     /// </summary>
     private static IResult Accepted(SubmissionResult result) => result.HashConflict
-        ? Error(409, "IDEMPOTENCY_BODY_MISMATCH", "The idempotency key was already used with a different request body.")
+        ? Error(StatusCodes.Status409Conflict, "IDEMPOTENCY_BODY_MISMATCH", "The idempotency key was already used with a different request body.")
         : Results.Json(new
         {
             taskId = result.Task.Id,

@@ -14,10 +14,10 @@ public static class IpExpansionEndpoints
         app.MapGet("/api/v1/vms/{vmRef}/network/ips", async (string vmRef, AgentRepository repo, CancellationToken cancellationToken) =>
         {
             var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
-            if (vm is null) return Failure(404, "VM_NOT_FOUND", "The VM does not exist.");
+            if (vm is null) return Failure(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The VM does not exist.");
             var nics = await repo.GetVmNicsAsync(vm.Id, cancellationToken);
             var external = nics.Where(x => x.NetworkRole.Equals("external", StringComparison.OrdinalIgnoreCase)).ToArray();
-            if (external.Length != 1) return Failure(409, "EXTERNAL_NIC_INVALID", "Exactly one external NIC is required.");
+            if (external.Length != 1) return Failure(StatusCodes.Status409Conflict, "EXTERNAL_NIC_INVALID", "Exactly one external NIC is required.");
             var reserved = await repo.GetReservedAdditionalIpsAsync(vm.Id, external[0].NicIndex, cancellationToken);
             var pending = await repo.HasPendingIpExpansionReviewAsync(vm.Id, cancellationToken);
             return Results.Ok(new
@@ -36,13 +36,13 @@ public static class IpExpansionEndpoints
         {
             if (requireLicense(configured.Value, license, "provision") is { } noPreview) return noPreview;
             var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
-            if (vm is null) return Failure(404, "VM_NOT_FOUND", "The VM does not exist.");
+            if (vm is null) return Failure(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The VM does not exist.");
             // The preview skips the current password because it never touches the guest
             // credential; the submit path below requires it.
             var errors = IpExpansionValidation.Validate(request, vm, requireCurrentPassword: false);
             if (errors.Count > 0) return Invalid(errors);
             try { return Results.Ok(await PreviewAsync(vm, request, repo, executor, cancellationToken)); }
-            catch (ProvisioningException exception) { return Failure(503, exception.Code, exception.Message); }
+            catch (ProvisioningException exception) { return Failure(StatusCodes.Status503ServiceUnavailable, exception.Code, exception.Message); }
         });
 
         app.MapPost("/api/v1/vms/{vmRef}/network/ips", async (
@@ -52,17 +52,17 @@ public static class IpExpansionEndpoints
         {
             if (requireLicense(configured.Value, license, "provision") is { } noExpand) return noExpand;
             var vm = await repo.ResolveVmAsync(vmRef, cancellationToken);
-            if (vm is null) return Failure(404, "VM_NOT_FOUND", "The VM does not exist.");
+            if (vm is null) return Failure(StatusCodes.Status404NotFound, "VM_NOT_FOUND", "The VM does not exist.");
             var errors = IpExpansionValidation.Validate(request, vm, requireCurrentPassword: true);
             if (errors.Count > 0) return Invalid(errors);
             var key = context.Request.Headers["Idempotency-Key"].ToString();
             var hash = context.Items["ZenriZa.BodySha256"] as string;
             // Keys outside 8 to 160 characters, including a missing header read as empty, are
             // rejected before any repository call.
-            if (key.Length is < 8 or > 160) return Failure(400, "IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required.");
+            if (key.Length is < 8 or > 160) return Failure(StatusCodes.Status400BadRequest, "IDEMPOTENCY_KEY_REQUIRED", "A stable Idempotency-Key header is required.");
             // The body hash is set by earlier request authentication; without it replay cannot
             // tell a retried body from a different one.
-            if (string.IsNullOrWhiteSpace(hash)) return Failure(400, "REQUEST_HASH_MISSING", "Authenticated request hash is unavailable.");
+            if (string.IsNullOrWhiteSpace(hash)) return Failure(StatusCodes.Status400BadRequest, "REQUEST_HASH_MISSING", "Authenticated request hash is unavailable.");
             try
             {
                 // Replay is checked before any precheck or guest inspection, so a retried key
@@ -78,7 +78,7 @@ public static class IpExpansionEndpoints
                 var nic = nics.Single(x => x.NetworkRole.Equals("external", StringComparison.OrdinalIgnoreCase));
                 var options = configured.Value;
                 var profile = options.FindStorageProfile(vm.StorageProfileId);
-                if (profile is null) return Failure(409, "STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured.");
+                if (profile is null) return Failure(StatusCodes.Status409Conflict, "STORAGE_PROFILE_NOT_FOUND", "The VM storage profile is no longer configured.");
                 var runtimeNics = nics
                     .Select(n => options.Networks.SingleOrDefault(x => x.NetworkId.Equals(n.NetworkId, StringComparison.OrdinalIgnoreCase)))
                     .Where(x => x is not null)
@@ -86,7 +86,7 @@ public static class IpExpansionEndpoints
                     .ToArray();
                 // Every persisted NIC must still map to a configured network, otherwise the worker
                 // would build the guest with fewer adapters than recorded.
-                if (runtimeNics.Length != nics.Count) return Failure(409, "NETWORK_MAPPING_NOT_FOUND", "A VM network is no longer mapped by the node.");
+                if (runtimeNics.Length != nics.Count) return Failure(StatusCodes.Status409Conflict, "NETWORK_MAPPING_NOT_FOUND", "A VM network is no longer mapped by the node.");
                 var additions = request.AdditionalIpAddresses.Select(x => new AdditionalIpAddress(x.IpAddress, x.PrefixLength)).ToArray();
                 // The repository may still report a replay here when a concurrent request with the
                 // same key won the race, so no payload is written twice for one task.
@@ -106,12 +106,12 @@ public static class IpExpansionEndpoints
                     // SubmitIpExpansionAsync are left in place on purpose so a retry can reuse
                     // them.
                     await repo.FailAsync(submission.Task.Id, "IP_EXPANSION_PAYLOAD_FAILED", "The protected payload could not be saved. IP reservations remain; retry with a new idempotency key for the same VM and addresses.", CancellationToken.None);
-                    return Failure(500, "IP_EXPANSION_PAYLOAD_FAILED", "The protected payload could not be saved; IP reservations were retained.");
+                    return Failure(StatusCodes.Status500InternalServerError, "IP_EXPANSION_PAYLOAD_FAILED", "The protected payload could not be saved; IP reservations were retained.");
                 }
                 return Accepted(submission);
             }
-            catch (AgentConflictException exception) { return Failure(409, exception.Code, exception.Message); }
-            catch (ProvisioningException exception) { return Failure(503, exception.Code, exception.Message); }
+            catch (AgentConflictException exception) { return Failure(StatusCodes.Status409Conflict, exception.Code, exception.Message); }
+            catch (ProvisioningException exception) { return Failure(StatusCodes.Status503ServiceUnavailable, exception.Code, exception.Message); }
         });
     }
 
@@ -165,6 +165,6 @@ public static class IpExpansionEndpoints
     private static IResult Failure(int status, string code, string message) => Results.Json(new { code, message, replayed = false }, statusCode: status);
     private static IResult Invalid(Dictionary<string, string[]> errors) => Results.BadRequest(new { code = "REQUEST_INVALID", message = "The IP expansion request is invalid.", replayed = false, errors });
     private static IResult Accepted(SubmissionResult submission) => submission.HashConflict
-        ? Failure(409, "IDEMPOTENCY_BODY_MISMATCH", "The key was already used with a different request body.")
+        ? Failure(StatusCodes.Status409Conflict, "IDEMPOTENCY_BODY_MISMATCH", "The key was already used with a different request body.")
         : Results.Json(new CreateVmAccepted(PublicId(submission.Vm), submission.Task.Id, submission.Task.Status, TaskExecutionStatus.Resolve(submission.Task.Status), submission.Replayed, submission.Vm.Id, submission.Vm.Name, submission.Vm.OrderId), statusCode: StatusCodes.Status202Accepted);
 }
