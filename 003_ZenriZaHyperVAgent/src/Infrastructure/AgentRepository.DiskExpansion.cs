@@ -66,7 +66,7 @@ return await cmd.ExecuteScalarAsync(ct) is string json ? JsonSerializer.Deserial
 throw new AgentConflictException("DISK_RECONCILIATION_UNAVAILABLE","Only a failed disk task with retained capacity can be reconciled.");
     }
 
-    public async Task<SubmissionResult?> TryReplayDiskExpansionAsync(string vmId, string action,string key,string hash,CancellationToken cancellationToken)
+    public async Task<SubmissionResult?> TryReplayTaskAsync(string vmId, string action,string key,string hash,CancellationToken cancellationToken)
     {
 await using var connection=await OpenAsync(cancellationToken);
 await using var transaction=(SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);

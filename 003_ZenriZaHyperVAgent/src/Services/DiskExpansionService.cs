@@ -58,7 +58,7 @@ public static class DiskExpansionEndpoints
                             // Replay is checked before the precheck, so a retried submit returns
                             // its original task even if the VM has since changed and the precheck
                             // would now fail.
-                            replayed = await repo.TryReplayDiskExpansionAsync(vm.Id, action, key, hash!, ct);
+                            replayed = await repo.TryReplayTaskAsync(vm.Id, action, key, hash!, ct);
                             if (replayed is not null) return Accepted(replayed);
                         }
                         var (preview, plan) = await service.PreviewAsync(vm, request, action, ct);
@@ -125,7 +125,7 @@ public static class DiskExpansionEndpoints
             SubmissionResult? task = null;
             try
             {
-                var replayed = await repo.TryReplayDiskExpansionAsync(vm.Id, "disk-reconcile", key, hash!, ct);
+                var replayed = await repo.TryReplayTaskAsync(vm.Id, "disk-reconcile", key, hash!, ct);
                 if (replayed is not null) return Accepted(replayed);
                 // The failed plan is loaded before the reconcile task is created, so an unknown or
                 // non-failed TaskId fails without leaving a new task row.

@@ -68,7 +68,7 @@ public static class IpExpansionEndpoints
                 // Replay is checked before any precheck or guest inspection, so a retried key
                 // returns the stored result even if the guest or reservations have since changed;
                 // a body-hash mismatch surfaces as 409 through Accepted.
-                var replayed = await repo.TryReplayDiskExpansionAsync(vm.Id, "ip-expand", key, hash, cancellationToken);
+                var replayed = await repo.TryReplayTaskAsync(vm.Id, "ip-expand", key, hash, cancellationToken);
                 if (replayed is not null) return Accepted(replayed);
                 var preview = await PreviewAsync(vm, request, repo, executor, cancellationToken);
                 if (!preview.CanProceed) return Results.Json(new { code = "IP_EXPANSION_PRECHECK_FAILED", message = "IP expansion precheck failed.", replayed = false, preview }, statusCode: StatusCodes.Status409Conflict);
