@@ -18,12 +18,12 @@ public static class DiskExpansionEndpoints
     {
         // Four POST routes are mapped: add and resize, each with a side-effect-free preview and a
         // queued submit; action is "disk-add" or "disk-resize".
-        foreach (var role in new[] { "add", "resize" })
+        foreach (var operation in new[] { "add", "resize" })
         {
-            string action = "disk-" + role;
+            string action = "disk-" + operation;
             foreach (bool isPreview in new[] { true, false })
             {
-                app.MapPost("/api/v1/vms/{vmRef}/disks/" + role + (isPreview ? "/preview" : ""), async (string vmRef,
+                app.MapPost("/api/v1/vms/{vmRef}/disks/" + operation + (isPreview ? "/preview" : ""), async (string vmRef,
                     DiskExpansionRequest request, HttpContext context,
                     AgentRepository repo, DiskExpansionService service,
                     ProtectedPayloadStore payloads, ProvisioningQueue queue,
