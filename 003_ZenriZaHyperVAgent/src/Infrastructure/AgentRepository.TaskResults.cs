@@ -47,8 +47,8 @@ public sealed partial class AgentRepository
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         // Any match on name, order id or VM id counts as a clash, so an adopted record can never
         // shadow a local VM that one of those keys already resolves to.
-        var nameExists = await ResolveVmAsync(connection, transaction, source.Name, cancellationToken) is not null || await ResolveVmAsync(connection, transaction, source.OrderId, cancellationToken) is not null || await ResolveVmAsync(connection, transaction, source.Id, cancellationToken) is not null;
-        if (nameExists)
+        var recordExists = await ResolveVmAsync(connection, transaction, source.Name, cancellationToken) is not null || await ResolveVmAsync(connection, transaction, source.OrderId, cancellationToken) is not null || await ResolveVmAsync(connection, transaction, source.Id, cancellationToken) is not null;
+        if (recordExists)
         {
             throw new AgentConflictException("MIGRATION_DESTINATION_VM_CONFLICT", "A destination Agent VM record already uses this VM name.", null);
         }
