@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Security.Cryptography.X509Certificates;
 
-// Moved here from EarlierStart.V1Routes.cs (an earlier start, out of the build).
+// Moved here from ZenriZa.Hyperv.Agent.cs (an earlier start, out of the build).
 internal static class ZenriZaProcessErrorMode
 {
     private const uint SemFailCriticalErrors = 0x0001;
