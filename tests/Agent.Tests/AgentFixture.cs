@@ -153,7 +153,7 @@ public sealed class AgentFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// POST /api/v1/vms as the route runs it once RequireForMutation lets it pass (PLAN.md §5):
+    /// POST /api/v1/vms as the route runs it once RequireForMutation lets it pass:
     /// Program.CreateVmAsync on this app's services.
     /// </summary>
     public Task<Response> CreateBehindGateAsync(string body, string? idempotencyKey) =>
@@ -194,8 +194,8 @@ public sealed class AgentFixture : IAsyncLifetime
         """;
 
     /// <summary>
-    /// POST /api/v1/vms/{vmRef}/network/ips as it runs once its requireLicense delegate lets it pass
-    /// (PLAN.md §5): the IP expansion routes mapped as the Agent maps them, with a delegate that
+    /// POST /api/v1/vms/{vmRef}/network/ips as it runs once its requireLicense delegate lets it pass:
+    /// the IP expansion routes mapped as the Agent maps them, with a delegate that
     /// refuses nothing, run on this app's services with the body hash that the HMAC middleware
     /// records for a signed request.
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace Agent.Tests;
 
 /// <summary>
-/// One test per job of issue 4, each through the running Agent with signed requests, then the
+/// One test per job, each through the running Agent with signed requests, then the
 /// rules those jobs rest on.
 /// </summary>
 [Collection("agent")]

@@ -13,7 +13,7 @@ using ZenriZa.HyperV.Agent.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// The job of issue 13 (A26, browser console sessions) through the running Agent: sessions are
+/// The browser console job (A26) through the running Agent: sessions are
 /// created right behind the licence gate of POST …/console-sessions (the gated route itself
 /// answers LICENSE_REQUIRED in AgentJobTests), each starts the console host stand-in of
 /// stubs/console-host, and the signalling WebSocket goes through the Agent's own relay.
@@ -123,8 +123,8 @@ public sealed class ConsoleSessionJobTests(AgentFixture agent, ITestOutputHelper
     }
 
     /// <summary>
-    /// POST …/console-sessions as the route runs it once RequireForMutation lets it pass (PLAN.md
-    /// §5): the VM resolved by the repository, then ConsoleSessionService.CreateAsync with the
+    /// POST …/console-sessions as the route runs it once RequireForMutation lets it pass: the
+    /// VM resolved by the repository, then ConsoleSessionService.CreateAsync with the
     /// Idempotency-Key and the body hash that the HMAC middleware records for a signed request.
     /// </summary>
     private async Task<ConsoleSessionResponse> CreateBehindGateAsync(string vmRef, string body, string idempotencyKey)

@@ -9,7 +9,7 @@ using Xunit.Abstractions;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 11 on Linux guests of the Hyper-V stand-in (network namespaces of this machine
+/// The jobs on Linux guests of the Hyper-V stand-in (network namespaces of this machine
 /// with their own /etc and sshd): a create behind the gate that ends with root SSH on the reported
 /// host key, and the password, remote access, root access repair and additional IPs over SSH. Each
 /// test makes its own VM on 192.0.2.112/29 (the gateway .118 on the switch's bridge) and looks into the

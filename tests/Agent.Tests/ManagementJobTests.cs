@@ -13,7 +13,7 @@ using ZenriZa.HyperV.Agent.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 8 (power, delete, hardware, reinstall, snapshots, backups) through the running
+/// The management jobs (power, delete, hardware, reinstall, snapshots, backups) through the running
 /// Agent, its management script and the Hyper-V stand-in, each on its own VM created behind the gate.
 /// </summary>
 [Collection("agent")]

@@ -17,7 +17,7 @@ using ZenriZa.HyperV.Agent.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 14 (A27 precheck and live migration, A28 offline send, A29 offline receive)
+/// The migration jobs (A27 precheck and live migration, A28 offline send, A29 offline receive)
 /// through the running Agent; the gated work starts right behind the licence gate. Live migration's
 /// destination is a second Hyper-V stand-in host that the Agent's host reaches by name (peers.json);
 /// offline migration's peer is a second Agent process, the built exe started as the README starts it.

@@ -12,7 +12,7 @@ using ZenriZa.HyperV.Agent.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 12 (a VM's security policy, network lock and bandwidth) through the running
+/// The jobs of a VM's security policy, network lock and bandwidth through the running
 /// Agent, its queued tasks and the Hyper-V and bandwidth driver stand-ins; the gated writes start
 /// right behind their licence gates. Each job works on its own VM.
 /// </summary>

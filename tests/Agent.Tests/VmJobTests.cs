@@ -5,7 +5,7 @@ using Xunit.Abstractions;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 5 (create, task status and failed-create cleanup, VM status and list, host
+/// The VM jobs (create, task status and failed-create cleanup, VM status and list, host
 /// inventory and metrics) through the running Agent, its provisioning script and the Hyper-V
 /// stand-in; the create starts right behind its licence gate.
 /// </summary>

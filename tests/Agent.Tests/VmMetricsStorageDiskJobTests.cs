@@ -12,7 +12,7 @@ using ZenriZa.HyperV.Agent.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// The jobs of issue 9 (a VM's traffic, metrics and metrics history; its storage; its disks) through
+/// The jobs of a VM's traffic, metrics and metrics history, its storage and its disks through
 /// the running Agent, its management script and the Hyper-V stand-in. The stand-in's VMs run no
 /// guest processes, so a running VM honestly reports no activity. Disk changes start right behind
 /// their licence gate.

@@ -7,7 +7,7 @@ using Xunit.Abstractions;
 namespace Agent.Tests;
 
 /// <summary>
-/// The Windows guest jobs of issue 10 (A18 password, A19 remote access, A25 additional IPs) through
+/// The Windows guest jobs (A18 password, A19 remote access, A25 additional IPs) through
 /// the running Agent, its management and IP expansion scripts and the Windows guest of the Hyper-V
 /// stand-in, each on a VM created behind the gate, whose admin password reached the guest through
 /// the unattend answer that the provisioning script wrote into the system disk.

@@ -1,5 +1,5 @@
-# Stand-in for Hyper-V's DVD drives (Add-, Get-, Set-VMDvdDrive) and for the Linux guest OS of a VM
-# (PLAN.md §3). A started VM that has a NoCloud seed in a DVD drive (an ISO whose volume is cidata),
+# Stand-in for Hyper-V's DVD drives (Add-, Get-, Set-VMDvdDrive) and for the Linux guest OS of a VM.
+# A started VM that has a NoCloud seed in a DVD drive (an ISO whose volume is cidata),
 # or has booted Linux before, runs its guest on this machine: LinuxGuest.sh makes the network
 # namespace "zenriza-<VM Id>" (one veth an adapter: eth0, eth1, ... inside with the adapter's MAC,
 # the host end zzv<VM Id digits><index> on the bridge zzb<switch Id digits> of the adapter's switch)

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Stand-in for a Linux guest's boot and init, the helper of LinuxGuest.ps1 (PLAN.md §3): the guest
+# Stand-in for a Linux guest's boot and init, the helper of LinuxGuest.ps1: the guest
 # of a started VM is a network namespace of this machine (one veth a VM network adapter, the host
 # end on the bridge of the adapter's switch) with its own mount, UTS and PID namespaces, whose /etc,
 # /var and /root are the guest's own folders (ROOT/etc, ROOT/var, ROOT/root), /run and /tmp its own,
