@@ -25,7 +25,7 @@ namespace Agent.Tests;
 [Collection("agent")]
 public sealed class MigrationJobTests(AgentFixture agent, ITestOutputHelper output)
 {
-    private const string PeerHost = "I14-PEER";
+    private const string PeerHost = "HV-PEER";
     private const string PeerSwitch = "i14_peer_vmswitch";
     private static Task? peerHost;
 
