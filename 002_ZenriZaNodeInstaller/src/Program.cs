@@ -295,7 +295,7 @@ internal static class Program
         }
         if (File.Exists(agentExe))
         {
-            var agentVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(agentExe).FileVersion ?? string.Empty;
+            var agentVersion = FileVersionInfo.GetVersionInfo(agentExe).FileVersion ?? string.Empty;
             if (Version.TryParse(agentVersion, out var parsedAgentVersion) && parsedAgentVersion >= new Version(1, 9, 9, 17))
             {
                 messages.Add($"[OK] Agent version: {agentVersion}");
@@ -308,7 +308,7 @@ internal static class Program
         }
         if (File.Exists(managerExe))
         {
-            var managerVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(managerExe).FileVersion ?? string.Empty;
+            var managerVersion = FileVersionInfo.GetVersionInfo(managerExe).FileVersion ?? string.Empty;
             if (Version.TryParse(managerVersion, out var parsedManagerVersion) && parsedManagerVersion >= new Version(1, 3, 46, 0))
             {
                 messages.Add($"[OK] Manager version: {managerVersion}");
@@ -341,10 +341,10 @@ internal static class Program
             CheckFile(Path.Combine("ConsoleHost", consoleFile));
         }
         // Any one of the three zlib names is enough, and it must be non-empty.
-        var zlibDll = new[] { "zlib1.dll", "zlib.dll", "z.dll" }
+        var zlibPresent = new[] { "zlib1.dll", "zlib.dll", "z.dll" }
             .Any(name => File.Exists(Path.Combine(packageRoot, "ConsoleHost", name)) &&
                          new FileInfo(Path.Combine(packageRoot, "ConsoleHost", name)).Length > 0);
-        if (!zlibDll)
+        if (!zlibPresent)
         {
             messages.Add("[MISSING] ConsoleHost zlib runtime (zlib1.dll, zlib.dll or z.dll)");
             ok = false;
@@ -594,8 +594,8 @@ internal static class Program
 
     private static string ResolvePowerShell()
     {
-        var system = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        var path = Path.Combine(system, "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var path = Path.Combine(windows, "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
         // Falls back to a bare name resolved through PATH when the usual full path is missing, and
         // File.Exists in ValidatePackage then reports it as missing.
         return File.Exists(path) ? path : "powershell.exe";
