@@ -115,7 +115,6 @@ internal static class Program
             }
 
             var stdoutCapture = new StringBuilder();
-            var stderrCapture = new StringBuilder();
             using var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
             process.OutputDataReceived += (_, e) =>
             {
@@ -129,7 +128,6 @@ internal static class Program
             process.ErrorDataReceived += (_, e) =>
             {
                 if (e.Data == null) return;
-                lock (stderrCapture) stderrCapture.AppendLine(e.Data);
                 Console.Error.WriteLine(e.Data);
             };
             process.Start();
